@@ -1,0 +1,25 @@
+namespace SelroTro.Domain.Live;
+
+public enum ChampSelectCard
+{
+    TierList,
+    Build,
+    Rune,
+    Counters,
+    Spells,
+    Synergy,
+    Enemy,
+}
+
+public enum LiveTabState
+{
+    ChampSelect,
+    LoadingReview,
+    InGameWaiting,
+    /// <summary>
+    /// This state is separate from live ChampSelect, covering a champion select shown from saved
+    /// data.
+    /// </summary>
+    PersistedChampSelect,
+    Idle,
+}

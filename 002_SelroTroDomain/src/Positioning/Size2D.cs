@@ -1,0 +1,7 @@
+namespace SelroTro.Domain.Positioning;
+
+/// <summary>
+/// Immutable width/height pair. Pure value type — no Win32 or WPF dependencies
+/// (design.md A1).
+/// </summary>
+public readonly record struct Size2D(double Width, double Height);

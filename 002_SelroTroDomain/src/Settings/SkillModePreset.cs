@@ -1,0 +1,14 @@
+namespace SelroTro.Domain.Settings;
+
+/// <summary>
+/// The mode-skill preset that sets the skill-mode chips at once.
+/// </summary>
+public enum SkillModePreset
+{
+    /// <summary>
+    /// Each preset sets all skill-mode chips at once rather than one chip.
+    /// </summary>
+    Beginner,
+    Pro,
+    Smurf,
+}
