@@ -10,3 +10,14 @@ public partial class SideNavView : System.Windows.Controls.UserControl
     /// </summary>
     public SideNavView() { InitializeComponent(); }
 }
+
+/// <summary>An <see cref="AppTab"/>'s localized rail title; the parameter "short" asks for the narrow one.</summary>
+[System.Windows.Data.ValueConversion(typeof(AppTab), typeof(string))]
+public sealed class AppTabTitleConverter : System.Windows.Data.IValueConverter
+{
+    public object? Convert(object? value, System.Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+        => value is AppTab tab ? (parameter as string == "short" ? tab.ShortTitle() : tab.Title()) : null;
+
+    public object ConvertBack(object? value, System.Type targetType, object? parameter, System.Globalization.CultureInfo culture)
+        => throw new System.NotSupportedException();
+}
