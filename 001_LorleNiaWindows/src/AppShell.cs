@@ -55,7 +55,7 @@ public sealed class AppShell : IDisposable
     private readonly Dictionary<PanelId, OverlayPanelWindow> _panels;
     private readonly OverlayScale _overlayScale = new();
     private readonly PanelPositionStore _positionStore;
-    private RepositionMode _currentMode = RepositionMode.OutsideGame;
+    private RepositionMode _currentMode = RepositionMode.SummonersRift;
     private OverlayDragController _dragController;
     private Rect2D? _lastGameFrame; // retained through a drag for anchor/layout continuity
     private readonly HashSet<PanelId> _visiblePanelIds = new();
@@ -123,9 +123,9 @@ public sealed class AppShell : IDisposable
         _keyValueStore = new JsonFileKeyValueStore(appFolder);
         BuildIdentity.ConfigureStore(_keyValueStore);
         _settings = new OverlaySettingsStore(_keyValueStore);
-        const CdTimeFormat FallbackCooldownFormat = CdTimeFormat.DecimalPreferred;
+        const CdTimeFormat FallbackCooldownFormat = CdTimeFormat.Seconds;
         // The game's own cooldown format is detected only when no stored format exists. A saved
-        // choice is never overwritten, and detection failure falls back to DecimalPreferred.
+        // choice is never overwritten, and detection failure falls back to Seconds.
         if (_settings.CooldownFormat is not { } existingCooldownFormat)
         {
             var detectedCooldownFormat = LeagueGameSettings.CooldownFormat() ?? FallbackCooldownFormat;
@@ -163,21 +163,22 @@ public sealed class AppShell : IDisposable
 
         _panels = new Dictionary<PanelId, OverlayPanelWindow>
         {
-            [PanelId.Cooldowns] = new(new CooldownsPanelView { DataContext = _cooldownsPanelViewModel }),
-            [PanelId.Gold] = new(new GoldTrackerPanelView { DataContext = _goldTrackerPanelViewModel }, isDefaultZone: true),
-            [PanelId.Farm] = new(new FarmBenchmarkPanelView { DataContext = _farmBenchmarkPanelViewModel }, isDefaultZone: true),
-            [PanelId.Popular] = new(new PopularBuildPanelView { DataContext = _popularBuildPanelViewModel }, isDefaultZone: true),
-            [PanelId.Matchup] = new(new MatchupPanelView { DataContext = _matchupPanelViewModel }, isDefaultZone: true),
-            [PanelId.Combos] = new(new CombosPanelView { DataContext = _combosPanelViewModel }, isDefaultZone: true),
+            // The cooldowns panel has its own tap targets; the other panels let clicks through to the game.
+            [PanelId.Cooldowns] = new(new CooldownsPanelView { DataContext = _cooldownsPanelViewModel }, clickThrough: false),
+            [PanelId.GoldTracker] = new(new GoldTrackerPanelView { DataContext = _goldTrackerPanelViewModel }, clickThrough: true),
+            [PanelId.FarmBenchmark] = new(new FarmBenchmarkPanelView { DataContext = _farmBenchmarkPanelViewModel }, clickThrough: true),
+            [PanelId.PopularBuild] = new(new PopularBuildPanelView { DataContext = _popularBuildPanelViewModel }, clickThrough: true),
+            [PanelId.Matchup] = new(new MatchupPanelView { DataContext = _matchupPanelViewModel }, clickThrough: true),
+            [PanelId.Combos] = new(new CombosPanelView { DataContext = _combosPanelViewModel }, clickThrough: true),
         };
 
         _dragController = new OverlayDragController(
-            panelsProvider: () =>
+            visiblePanels: () =>
                 from kv in _panels where _visiblePanelIds.Contains(kv.Key) select kv,
-            currentGameFrame: () => _lastGameFrame,
-            dragSnapshot: FreshDragSnapshot,
-            repositionMode: () => RepositionModeExtensions.FromRoute(GameModeProvider()),
-            positionStore: _positionStore);
+            gameFrame: () => _lastGameFrame,
+            freshSnapshot: FreshDragSnapshot,
+            detectedMode: () => RepositionModeExtensions.FromRoute(GameModeProvider()),
+            store: _positionStore);
         // The gesture end may not arrive on the UI thread. Posting Tick there makes visibility and
         // placement settle right after a drop without waiting up to 120 ms.
         _dragController.GestureEnded += () => _dispatcher.BeginInvoke(Tick);
@@ -512,12 +513,12 @@ public sealed class AppShell : IDisposable
     {
         var popular = _liveClientPollLoop.PopularBuild;
         var route = _liveClientPollLoop.Gold.GameMode;
-        // The order matters: out of game is Idle before anything else, and Arena wins over advice
+        // The order matters: out of game is Waiting before anything else, and Arena wins over advice
         // state. A null advice means data is still warming up. Any result other than a built case
         // reads as unavailable.
-        var state = !popular.InGame ? InGameGuideState.Idle
-            : route == MetaModeRoute.Arena ? InGameGuideState.Arena
-            : popular.Advice is null ? InGameGuideState.Warming
+        var state = !popular.InGame ? InGameGuideState.Waiting
+            : route == MetaModeRoute.Arena ? InGameGuideState.UnsupportedMode
+            : popular.Advice is null ? InGameGuideState.Loading
             : popular.Advice.Result is MetaBuildResult.BuildCase ? InGameGuideState.Loaded : InGameGuideState.Unavailable;
         // Role is known only for a built case; anything else is Unknown.
         var role = popular.Advice?.Result is MetaBuildResult.BuildCase built ? built.Build.Role : MetaRole.Unknown;
@@ -551,7 +552,7 @@ public sealed class AppShell : IDisposable
 
     private bool ShopKeyCanDispatch()
     {
-        if (_mainViewModel.Settings.CaptureTarget != OverlayCaptureTarget.GameWindow)
+        if (_mainViewModel.Settings.CaptureTarget != KeyCaptureTarget.None)
         {
             return false;
         }
@@ -578,7 +579,7 @@ public sealed class AppShell : IDisposable
         // The shop-open trigger bit is removed from the settings flags. The shop state reaches the
         // visibility decision only through the latched flag from the shop-key poller, which
         // ShopKeyCanDispatch gates on the game window being in the foreground.
-        var triggers = _settings.Triggers & ~VisibilityTriggers.WhileShopOpen;
+        var triggers = _settings.Triggers & ~VisibilityTriggers.Shop;
         var alwaysVisiblePanels = _settings.AlwaysVisiblePanels;
         var shopLatched = _shopKeyPoller.IsLatched;
 
@@ -651,11 +652,11 @@ public sealed class AppShell : IDisposable
             var panelEnabled = EnabledFor(id, isArena, isSummonersRift);
             var retentionGates = new OverlayRetentionGates(
                 _userEnabled, inGame, !_availabilityDisabled,
-                isGameForeground: isForeground,
-                hasGameFrame: gameFrame is not null,
-                isSameRepositionMode: _dragController?.DraggingMode is not { } draggingBackdrop
-                                      || draggingBackdrop == _currentMode,
-                enabledForMode: panelEnabled);
+                GameForeground: isForeground,
+                FrameKnown: gameFrame is not null,
+                ModeMatches: _dragController?.DraggingMode is not { } draggingBackdrop
+                             || draggingBackdrop == _currentMode,
+                PanelEligible: panelEnabled);
             // A panel being dragged is kept only while the retention gates still hold (user
             // enabled, in game, foreground frame, same reposition mode, enabled for the mode).
             // Otherwise the drag is cancelled and the panel falls back to its normal show
@@ -714,10 +715,10 @@ public sealed class AppShell : IDisposable
 
     private bool EnabledFor(PanelId id, bool isArena, bool isSummonersRift) => id switch
     {
-        PanelId.Gold => _settings.ShowGold && !isArena,
-        PanelId.Popular => _settings.ShowPopular,
+        PanelId.GoldTracker => _settings.ShowGold && !isArena,
+        PanelId.PopularBuild => _settings.ShowPopular,
         PanelId.Matchup => _settings.ShowMatchup,
-        PanelId.Farm => _settings.ShowFarm && isSummonersRift,
+        PanelId.FarmBenchmark => _settings.ShowFarm && isSummonersRift,
         PanelId.Combos => _settings.ShowCombos && isSummonersRift
                                               && _combosPanelViewModel.HasContent,
         _ => true,
@@ -751,16 +752,16 @@ public sealed class AppShell : IDisposable
         var inGame = InGameProvider();
         if (gw is not { } game)
         {
-            return new OverlayDragSnapshot(gameFrame: null, mode: mode, isGameForeground: false,
-                foregroundDiagnostics: 0, isInGame: inGame);
+            return new OverlayDragSnapshot(Frame: null, Mode: mode, GameForeground: false,
+                GameId: 0, InGame: inGame);
         }
         return new OverlayDragSnapshot(
-            gameFrame: new Rect2D(game.Bounds.Left, game.Bounds.Top,
+            Frame: new Rect2D(game.Bounds.Left, game.Bounds.Top,
                 game.Bounds.Right - game.Bounds.Left, game.Bounds.Bottom - game.Bounds.Top),
-            mode: mode,
-            isGameForeground: IsGameWindowForeground(game),
-            foregroundDiagnostics: game.Handle.ToInt64(),
-            isInGame: inGame);
+            Mode: mode,
+            GameForeground: IsGameWindowForeground(game),
+            GameId: game.Handle.ToInt64(),
+            InGame: inGame);
     }
 
     private void PositionPanel(PanelId id, OverlayPanelWindow window, Rect2D frame)
@@ -798,7 +799,7 @@ public sealed class AppShell : IDisposable
         window.MoveTo((int)Math.Round(p.X), (int)Math.Round(p.Y));
     }
 
-    private static bool IsRightStackMember(PanelId id) => id is PanelId.Popular or PanelId.Matchup;
+    private static bool IsRightStackMember(PanelId id) => id is PanelId.PopularBuild or PanelId.Matchup;
 
     /// <summary>
     /// Position the Popular and Matchup panels together within the game frame
@@ -808,7 +809,7 @@ public sealed class AppShell : IDisposable
     /// </summary>
     private void PositionDefaultRightStack(Rect2D frame)
     {
-        var popular = _panels[PanelId.Popular];
+        var popular = _panels[PanelId.PopularBuild];
         var matchup = _panels[PanelId.Matchup];
         bool Qualifies(PanelId id)
         {
@@ -818,7 +819,7 @@ public sealed class AppShell : IDisposable
             var size = _panels[id].PhysicalContentSize();
             return size.Width > 0 && size.Height > 0;
         }
-        var popularQualifies = Qualifies(PanelId.Popular);
+        var popularQualifies = Qualifies(PanelId.PopularBuild);
         var matchupQualifies = Qualifies(PanelId.Matchup);
         // Both qualify: PairOrigins places them as a pair. Otherwise each qualifying one gets its
         // own default-zone origin.
@@ -833,7 +834,7 @@ public sealed class AppShell : IDisposable
         }
         foreach (var (qualifies, id, panel) in new[]
         {
-            (popularQualifies, PanelId.Popular, popular),
+            (popularQualifies, PanelId.PopularBuild, popular),
             (matchupQualifies, PanelId.Matchup, matchup),
         })
         {
@@ -926,7 +927,7 @@ public sealed class AppShell : IDisposable
             case AppAvailability.Status.DisabledStatus { Notice: var notice }:
                 // Act only on a confirmed-safe Gameflow observation; otherwise defer to the
                 // monitor's SafetyChanged.
-                if (_gameflowMonitor.Safety == RelaunchDecision.Go)
+                if (_gameflowMonitor.Safety == RelaunchDecision.Safe)
                 {
                     EnforceUnavailable(notice);
                 }
@@ -935,7 +936,7 @@ public sealed class AppShell : IDisposable
                     _pendingUnavailableNotice = notice;
                     ObserveSafetyForPendingUnavailable();
                     // A disable deferred here is enforced later by the safety handler.
-                    EnforcePendingUnavailableIfSafe(); // Safety may already be Go (replayed or raced)
+                    EnforcePendingUnavailableIfSafe(); // Safety may already be Safe (replayed or raced)
                 }
                 break;
         }
@@ -971,7 +972,7 @@ public sealed class AppShell : IDisposable
     private void ObserveSafetyForPendingUnavailable()
     {
         // Guard against adding the handler twice when several disabled statuses arrive before
-        // Safety reaches Go. Each one only replaces the pending notice.
+        // Safety reaches Safe. Each one only replaces the pending notice.
         if (_observingPendingUnavailable) return;
         _observingPendingUnavailable = true;
         _gameflowMonitor.SafetyChanged += OnSafetyChangedForPendingUnavailable;
@@ -989,8 +990,8 @@ public sealed class AppShell : IDisposable
     private void EnforcePendingUnavailableIfSafe()
     {
         if (_pendingUnavailableNotice is not { } notice) return;
-        // Safety becoming Go while a notice is pending enforces it once.
-        if (_gameflowMonitor.Safety != RelaunchDecision.Go) return; // Stop stays permanent, Unknown waits
+        // Safety becoming Safe while a notice is pending enforces it once.
+        if (_gameflowMonitor.Safety != RelaunchDecision.Safe) return; // Stop stays permanent, Unknown waits
         // Unsubscribe before enforcing, so a later SafetyChanged cannot enforce the same notice
         // again. Clearing the flag lets ObserveSafetyForPendingUnavailable subscribe afresh on a
         // later disable.

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Runtime.InteropServices;
 using System.Windows.Interop;
 using LorleNia.Windows.Interop;
@@ -23,12 +22,13 @@ public sealed record TrayMenuItem(int Id, string Title, bool Enabled, bool Check
 /// </summary>
 public sealed class TrayIcon : IDisposable
 {
-    private const int CallbackMessage = 0x8000 + 0x41; // WM_APP + 0x41
-    private const uint IconId = 1;
+    private const int CallbackMessage = Win32Ex.WM_APP + 0x41;
+    private const int IconId = 1;
 
     private readonly IntPtr _ownerHwnd;
     private readonly HwndSource? _source;
     private readonly IntPtr _icon;
+    private readonly bool _ownsIcon;
     private string _tooltip;
     private bool _added;
     private bool _disposed;
@@ -37,7 +37,7 @@ public sealed class TrayIcon : IDisposable
     {
         _ownerHwnd = ownerHwnd;
         _tooltip = tooltip;
-        _icon = LoadAppIcon();
+        (_icon, _ownsIcon) = LoadAppIcon();
         _source = HwndSource.FromHwnd(ownerHwnd);
         _source?.AddHook(WndProc);
     }
@@ -51,8 +51,8 @@ public sealed class TrayIcon : IDisposable
     /// <summary>Puts the icon into the notification area.</summary>
     public void Add()
     {
-        var data = NewData(Native.NIF_MESSAGE | Native.NIF_ICON | Native.NIF_TIP);
-        if (!Native.Shell_NotifyIcon(Native.NIM_ADD, ref data))
+        var data = NewData(Win32Ex.NIF_MESSAGE | Win32Ex.NIF_ICON | Win32Ex.NIF_TIP);
+        if (!Win32Ex.Shell_NotifyIcon(Win32Ex.NIM_ADD, ref data))
         {
             throw new InvalidOperationException("Shell_NotifyIcon(NIM_ADD) failed");
         }
@@ -63,8 +63,8 @@ public sealed class TrayIcon : IDisposable
     {
         _tooltip = tooltip;
         if (!_added || _disposed) return;
-        var data = NewData(Native.NIF_TIP);
-        Native.Shell_NotifyIcon(Native.NIM_MODIFY, ref data);
+        var data = NewData(Win32Ex.NIF_TIP);
+        Win32Ex.Shell_NotifyIcon(Win32Ex.NIM_MODIFY, ref data);
     }
 
     public void Dispose()
@@ -75,15 +75,15 @@ public sealed class TrayIcon : IDisposable
         if (_added)
         {
             var data = NewData(0);
-            Native.Shell_NotifyIcon(Native.NIM_DELETE, ref data);
+            Win32Ex.Shell_NotifyIcon(Win32Ex.NIM_DELETE, ref data);
             _added = false;
         }
-        if (_icon != IntPtr.Zero) Native.DestroyIcon(_icon);
+        if (_ownsIcon) Win32Ex.DestroyIcon(_icon);
     }
 
-    private Native.NOTIFYICONDATAW NewData(uint flags) => new()
+    private Win32Ex.NOTIFYICONDATA NewData(int flags) => new()
     {
-        cbSize = (uint)Marshal.SizeOf<Native.NOTIFYICONDATAW>(),
+        cbSize = Marshal.SizeOf<Win32Ex.NOTIFYICONDATA>(),
         hWnd = _ownerHwnd,
         uID = IconId,
         uFlags = flags,
@@ -95,9 +95,9 @@ public sealed class TrayIcon : IDisposable
 
     private IntPtr WndProc(IntPtr hwnd, int msg, IntPtr wParam, IntPtr lParam, ref bool handled)
     {
-        if (msg != CallbackMessage || (uint)wParam.ToInt64() != IconId) return IntPtr.Zero;
+        if (msg != CallbackMessage || wParam.ToInt64() != IconId) return IntPtr.Zero;
         var mouse = (int)(lParam.ToInt64() & 0xFFFF);
-        if (mouse is Native.WM_LBUTTONUP or Native.WM_RBUTTONUP)
+        if (mouse is Win32Ex.WM_LBUTTONUP or Win32Ex.WM_RBUTTONUP)
         {
             handled = true;
             ShowMenu();
@@ -116,7 +116,7 @@ public sealed class TrayIcon : IDisposable
         }
         if (items.Count == 0) return;
 
-        var menu = Native.CreatePopupMenu();
+        var menu = Win32Ex.CreatePopupMenu();
         if (menu == IntPtr.Zero) return;
         try
         {
@@ -124,122 +124,37 @@ public sealed class TrayIcon : IDisposable
             {
                 if (item.IsSeparator)
                 {
-                    Native.AppendMenuW(menu, Native.MF_SEPARATOR, UIntPtr.Zero, null);
+                    Win32Ex.AppendMenu(menu, Win32Ex.MF_SEPARATOR, UIntPtr.Zero, null);
                     continue;
                 }
-                var flags = Native.MF_STRING
-                            | (item.Enabled ? 0u : Native.MF_GRAYED)
-                            | (item.Checked ? Native.MF_CHECKED : 0u);
-                Native.AppendMenuW(menu, flags, (UIntPtr)(uint)Math.Max(item.Id, 0), item.Title);
+                var flags = Win32Ex.MF_STRING
+                            | (item.Enabled ? 0u : Win32Ex.MF_GRAYED)
+                            | (item.Checked ? Win32Ex.MF_CHECKED : 0u);
+                Win32Ex.AppendMenu(menu, flags, (UIntPtr)(uint)Math.Max(item.Id, 0), item.Title);
             }
 
             Win32Ex.GetCursorPos(out var at);
             // The owner must be foreground, or the menu does not close when the user clicks elsewhere.
-            Native.SetForegroundWindow(_ownerHwnd);
-            var chosen = Native.TrackPopupMenuEx(menu,
-                Native.TPM_RETURNCMD | Native.TPM_NONOTIFY | Native.TPM_RIGHTBUTTON,
+            Win32Ex.SetForegroundWindow(_ownerHwnd);
+            var chosen = Win32Ex.TrackPopupMenuEx(menu,
+                Win32Ex.TPM_RETURNCMD | Win32Ex.TPM_NONOTIFY | Win32Ex.TPM_RIGHTBUTTON,
                 at.X, at.Y, _ownerHwnd, IntPtr.Zero);
-            Native.PostMessageW(_ownerHwnd, 0 /* WM_NULL */, IntPtr.Zero, IntPtr.Zero);
+            Win32Ex.PostMessage(_ownerHwnd, Win32Ex.WM_NULL, IntPtr.Zero, IntPtr.Zero);
             if (chosen > 0) MenuItemClicked?.Invoke(chosen);
         }
         finally
         {
-            Native.DestroyMenu(menu);
+            Win32Ex.DestroyMenu(menu);
         }
     }
 
-    /// <summary>The small frame of the embedded app icon, or the system's default application icon.</summary>
-    private static IntPtr LoadAppIcon()
+    /// <summary>The executable's own icon (the app icon the build embeds), or the system's default application icon.</summary>
+    private static (IntPtr Handle, bool Owned) LoadAppIcon()
     {
-        try
-        {
-            using var stream = typeof(TrayIcon).Assembly.GetManifestResourceStream("LorleNia.Windows.AppIcon.ico");
-            if (stream is not null)
-            {
-                using var buffer = new MemoryStream();
-                stream.CopyTo(buffer);
-                var bytes = buffer.ToArray();
-                // ICONDIR: reserved, type, count; then 16-byte entries: width, height, ..., size at 8, offset at 12.
-                int count = BitConverter.ToUInt16(bytes, 4);
-                int best = -1, bestWidth = int.MaxValue;
-                for (var i = 0; i < count; i++)
-                {
-                    var width = bytes[6 + i * 16] == 0 ? 256 : bytes[6 + i * 16];
-                    if (width >= 16 && width < bestWidth) { best = i; bestWidth = width; }
-                }
-                if (best >= 0)
-                {
-                    var entry = 6 + best * 16;
-                    var size = BitConverter.ToInt32(bytes, entry + 8);
-                    var offset = BitConverter.ToInt32(bytes, entry + 12);
-                    var image = new byte[size];
-                    Array.Copy(bytes, offset, image, 0, size);
-                    var icon = Native.CreateIconFromResourceEx(image, (uint)size, true, 0x00030000, bestWidth, bestWidth, 0);
-                    if (icon != IntPtr.Zero) return icon;
-                }
-            }
-        }
-        catch (Exception exception)
-        {
-            FileLog.Write("TrayIcon: embedded icon unreadable: " + exception.GetType().Name);
-        }
-        return Native.CopyIcon(Native.LoadIconW(IntPtr.Zero, (IntPtr)32512 /* IDI_APPLICATION */));
-    }
-
-    private static class Native
-    {
-        public const uint NIM_ADD = 0, NIM_MODIFY = 1, NIM_DELETE = 2;
-        public const uint NIF_MESSAGE = 0x1, NIF_ICON = 0x2, NIF_TIP = 0x4;
-        public const uint MF_STRING = 0x0, MF_GRAYED = 0x1, MF_CHECKED = 0x8, MF_SEPARATOR = 0x800;
-        public const uint TPM_RIGHTBUTTON = 0x2, TPM_NONOTIFY = 0x80, TPM_RETURNCMD = 0x100;
-        public const int WM_LBUTTONUP = 0x202, WM_RBUTTONUP = 0x205;
-
-        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        public struct NOTIFYICONDATAW
-        {
-            public uint cbSize;
-            public IntPtr hWnd;
-            public uint uID;
-            public uint uFlags;
-            public uint uCallbackMessage;
-            public IntPtr hIcon;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 128)] public string szTip;
-            public uint dwState;
-            public uint dwStateMask;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 256)] public string szInfo;
-            public uint uVersion;
-            [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 64)] public string szInfoTitle;
-            public uint dwInfoFlags;
-            public Guid guidItem;
-            public IntPtr hBalloonIcon;
-        }
-
-        [DllImport("shell32.dll", EntryPoint = "Shell_NotifyIconW", CharSet = CharSet.Unicode)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool Shell_NotifyIcon(uint message, ref NOTIFYICONDATAW data);
-
-        [DllImport("user32.dll")] public static extern IntPtr CreatePopupMenu();
-        [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool AppendMenuW(IntPtr menu, uint flags, UIntPtr id, string? text);
-        [DllImport("user32.dll")]
-        public static extern int TrackPopupMenuEx(IntPtr menu, uint flags, int x, int y, IntPtr hwnd, IntPtr tpm);
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool DestroyMenu(IntPtr menu);
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool SetForegroundWindow(IntPtr hwnd);
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool PostMessageW(IntPtr hwnd, uint msg, IntPtr wParam, IntPtr lParam);
-        [DllImport("user32.dll")]
-        public static extern IntPtr CreateIconFromResourceEx(byte[] bits, uint size, [MarshalAs(UnmanagedType.Bool)] bool icon,
-            uint version, int cx, int cy, uint flags);
-        [DllImport("user32.dll")] public static extern IntPtr LoadIconW(IntPtr instance, IntPtr name);
-        [DllImport("user32.dll")] public static extern IntPtr CopyIcon(IntPtr icon);
-        [DllImport("user32.dll")]
-        [return: MarshalAs(UnmanagedType.Bool)]
-        public static extern bool DestroyIcon(IntPtr icon);
+        var exe = Environment.ProcessPath;
+        var icon = exe is null ? IntPtr.Zero : Win32Ex.ExtractIcon(IntPtr.Zero, exe, 0);
+        // ExtractIcon answers 1 for a file that is not an executable and 0 for one without icons.
+        if (icon.ToInt64() > 1) return (icon, true);
+        return (Win32Ex.LoadIcon(IntPtr.Zero, Win32Ex.IDI_APPLICATION), false);
     }
 }
