@@ -3,6 +3,7 @@ using System.Diagnostics;
 using System.Threading;
 using System.Threading.Tasks;
 using LorleNia.Windows.Localization;
+using LorleNia.Windows.Phone.Activation;
 using LorleNia.Windows.Simulation;
 using LorleNia.Windows.Shell;
 using SelroTro.Domain.Diagnostics;
@@ -27,6 +28,8 @@ public partial class App : Application
     private AppShell? _appShell;
     private Mutex? _singleInstanceMutex;
     private EventWaitHandle? _showWindowEvent;
+    private AccountActivationInbox? _activationInbox;
+    private AccountActivationPipeServer? _activationServer;
     private bool _startupCompleted;
     private bool _launchRefused;
     private int _suppressedDispatcherExceptions;
@@ -55,8 +58,9 @@ public partial class App : Application
         }
         var wallClockStart = DateTimeOffset.UtcNow;
         var startupClock = Stopwatch.StartNew();
-        // The result is discarded; only the call itself happens here.
-        _ = PhoneAppLaunch.Classify(Array.Empty<string>());
+        // An account link in the arguments (the sign-in or billing callback) is handed to the
+        // phone companion: by this copy when it starts, else forwarded to the running copy.
+        var phoneLaunch = PhoneAppLaunch.Classify(e.Args);
         FileLog.Write($"App: startup — version {AppVersionInfo.Current}, " +
                       $"OS {Environment.OSVersion}");
         LogTiming(
@@ -105,6 +109,15 @@ public partial class App : Application
 
         if (!createdNew)
         {
+            if (phoneLaunch.Kind == PhoneAppLaunchKind.Callback && phoneLaunch.Activation is { } callback)
+            {
+                FileLog.Write("App: second instance with an account callback — forwarding it");
+                if (PhoneAppNative.ForwardCallback(callback) == PhoneAppForwardOutcome.NotDelivered)
+                {
+                    MessageBox.Show(TExtension.Translate(PhoneAppCallbackForwarder.NotDeliveredText),
+                        "LorleNia", MessageBoxButton.OK, MessageBoxImage.Information);
+                }
+            }
             FileLog.Write(
                 "App: second instance — signaling the running instance to " +
                 "open its window");
@@ -127,6 +140,23 @@ public partial class App : Application
             FileLog.Write(
                 "App: show-window listener unavailable — a second launch won't " +
                 "surface this instance: " + eventError.Message);
+        }
+
+        // Account callbacks that later launches forward arrive through the pipe; they wait in the
+        // inbox until the shell attaches to it, as does this launch's own activation.
+        try
+        {
+            _activationInbox = new AccountActivationInbox();
+            _activationServer = new AccountActivationPipeServer(_activationInbox);
+            FileLog.Write($"App: account activation pipe {_activationServer.Start()}");
+            if (phoneLaunch.Activation is { } activation)
+            {
+                _activationInbox.Post(activation);
+            }
+        }
+        catch (Exception activationError)
+        {
+            FileLog.Write("App: account activation pipe unavailable: " + activationError.GetType().Name);
         }
 
         DispatcherUnhandledException += (_, args) =>
@@ -219,6 +249,10 @@ public partial class App : Application
         sw = startupClock.Elapsed;
         _appShell.Start();
         LogTiming($"App: timing AppShell.Start() took {Ms(startupClock, sw)}ms t={Ms(startupClock)}ms");
+        if (_activationInbox is not null)
+        {
+            _appShell.AttachActivationInbox(_activationInbox);
+        }
 
         // From here on, an unhandled dispatcher exception is logged without the startup dialog.
         _startupCompleted = true;
@@ -244,6 +278,8 @@ public partial class App : Application
         }
 
         FileLog.Write("App: exiting");
+        _activationServer?.Dispose();
+        _activationInbox?.Close();
         _appShell?.Dispose();
         _showWindowEvent?.Dispose();
         base.OnExit(e);
@@ -314,9 +350,9 @@ public partial class App : Application
         }
         catch (Exception)
         {
-            // Any open failure, for example access denied, is passed on as Unreadable for
+            // Any open failure, for example access denied, is passed on as Unknown for
             // InstallStartupGuard to weigh.
-            return InstallSignal.Unreadable;
+            return InstallSignal.Unknown;
         }
     }
 

@@ -18,6 +18,7 @@ using LorleNia.Windows.Updates;
 using LorleNia.Windows.Localization;
 using LorleNia.Windows.Phone.Activation;
 using LorleNia.Windows.Phone.Runtime;
+using LorleNia.Windows.Phone.UI;
 
 using SelroTro.Domain.Availability;
 using SelroTro.Domain.Builds;
@@ -77,7 +78,7 @@ public sealed class AppShell : IDisposable
     private readonly ChampSelectPollLoop _champSelectPollLoop;
     private readonly MainViewModel _mainViewModel;
     private readonly PublicDraftActionController _publicActions;
-    private readonly PhoneAppCoordinator? _phone;
+    private readonly PhoneAppCoordinator _phone;
     private PhoneAppLifecycle? _phoneLifecycle;
     private bool _quitting;
     private readonly LiveClientPollLoop _liveClientPollLoop;
@@ -188,12 +189,26 @@ public sealed class AppShell : IDisposable
             _dragController.Attach(id, window);
         }
 
-        // The phone coordinator is not wired in this build.
-        _phone = null;
-        // Public workspace backing the draft actions and the main window.
+        // Public workspace backing the draft actions, the main window and the phone companion.
         var publicWorkspace = WorkspaceServices.CreateDefault(System.IO.Path.Combine(
             System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
             "LorleNia.Windows.PublicBeta", "cache"));
+        // The phone companion: the coordinator creates the runtime (over the workspace's builds
+        // and champions) on opt-in and hands it to the Phone tab's view model.
+        PhoneViewModel? phoneViewModel = null;
+        _phone = new PhoneAppCoordinator(
+            _keyValueStore,
+            create: () => PhoneRuntimeFactory.TryCreate(new PhoneRuntimeOptions
+            {
+                Preferences = _keyValueStore,
+                Meta = publicWorkspace.Builds,
+                Champions = publicWorkspace.Champions,
+                PostToUi = action => _dispatcher.BeginInvoke(action),
+                // Launch switches are refused in App.OnStartup, so this is always the real app.
+                SimulationOrVerify = false,
+                SafeLog = FileLog.Write,
+            })!,
+            attach: runtime => phoneViewModel?.AttachRuntime(runtime));
         _publicActions = new PublicDraftActionController(
             _keyValueStore,
             AppVersionInfo.Current,
@@ -211,8 +226,6 @@ public sealed class AppShell : IDisposable
             _publicActions,
             () => _champSelectPollLoop.LatestObservation,
             publicWorkspaceVm.MatchupProvider);
-        Action<String>? focusPhoneCode = null;
-
         _mainViewModel = new MainViewModel(
             _settings,
             _keyValueStore,
@@ -224,8 +237,8 @@ public sealed class AppShell : IDisposable
                 _champSelectPollLoop.CaptureTeam,
                 () => _userEnabled,
                 CaptureInGameRoster),
-            focusPhoneCode,
-            draftActions);
+            draftActions: draftActions,
+            createPhone: openLive => phoneViewModel = new PhoneViewModel(() => _phone.EnsureOptInAsync(), openLive));
         _mainWindow.DataContext = _mainViewModel;
         _mainViewModel.Settings.RelaunchRequested = RelaunchForLanguage;
         // Tell the phone coordinator whenever the main window is activated.
