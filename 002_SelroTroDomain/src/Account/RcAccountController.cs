@@ -603,7 +603,7 @@ public sealed class RcAccountController : IDisposable
         // process still refuses to load what remains.
         GateInhibit();
         var cleared = _store.Clear();
-        if (cleared is RcSessionClearResult.Cleared or RcSessionClearResult.NothingStored)
+        if (cleared is RcSessionClearResult.Removed or RcSessionClearResult.Tombstoned)
         {
             if (_storageProblem == RcStorageProblem.ClearFailed)
                 Set(ref _storageProblem, null);
@@ -1036,7 +1036,7 @@ public sealed class RcAccountController : IDisposable
         {
             // Only the two lease sources open a window. An Active answer from any other source
             // falls to the default branch and locks as NotSubscribed.
-            case RcPhoneAccessAnswer.Active active when value.Source is RcPhoneAccessSource.LocalOfflineLease or RcPhoneAccessSource.LastVerifiedLease:
+            case RcPhoneAccessAnswer.Active active when value.Source is RcPhoneAccessSource.Subscription or RcPhoneAccessSource.Operator:
                 var start = sentAt;
                 // The lease starts at the moment the request was sent, not when the answer came
                 // back, so network time is counted against it. For example, sentAt 10_000 with
@@ -1424,7 +1424,7 @@ public sealed class RcAccountController : IDisposable
         int seconds;
         switch (failure.Kind)
         {
-            case RcBillingFailureKind.NotReady: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.NotReady)); break;
+            case RcBillingFailureKind.NotReady: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.NotEligible)); break;
             case RcBillingFailureKind.CheckoutPending: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.CheckoutPending)); break;
             case RcBillingFailureKind.SubscriptionExists: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.SubscriptionExists)); break;
             case RcBillingFailureKind.Busy: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.Busy)); break;
@@ -1437,7 +1437,7 @@ public sealed class RcAccountController : IDisposable
             case RcBillingFailureKind.Unavailable: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.Unavailable)); break;
             case RcBillingFailureKind.Network: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.Offline)); break;
             // Expired login is handled by the common refresh-and-retry boundary.
-            case RcBillingFailureKind.Unauthorized: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.Expired)); break;
+            case RcBillingFailureKind.Unauthorized: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.SessionRejected)); break;
             default: Set(ref _billingNotice, new RcBillingNotice(RcBillingNoticeKind.Unexpected)); break;
         }
     }

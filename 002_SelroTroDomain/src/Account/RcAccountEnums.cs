@@ -15,6 +15,10 @@ public enum RcAuthFailureKind
     UnexpectedStatus,
 }
 
+/// <summary>
+/// Failure kinds a billing call can end in; Unauthorized, RateLimited and Unavailable come from the
+/// status alone, the 403/404/409 kinds need a matching service error code.
+/// </summary>
 public enum RcBillingFailureKind
 {
     Unauthorized,

@@ -3,39 +3,6 @@ using System;
 namespace SelroTro.Domain.Account;
 
 /// <summary>
-/// Why a sign-in call ended where it did. Everything here is something the
-/// person can act on, so each maps to a sentence somewhere - there is no
-/// bucket for "unknown".
-/// </summary>
-public enum RcAuthFailureKind
-{
-    Invalid,
-
-    /// <summary>
-    /// The email lookup is being asked too often. <see cref="RcAuthFailure.Value"/>
-    /// carries the server's suggestion in seconds.
-    /// </summary>
-    RateLimited,
-
-    Expired,
-    TooManyAttempts,
-
-    /// <summary>
-    /// Either the code is wrong, or the flow it belonged to is gone.
-    /// </summary>
-    WrongCode,
-
-    /// <summary>No usable internet connection.</summary>
-    Offline,
-
-    /// <summary>The service is having a bad moment - retry is reasonable.</summary>
-    ServerBusy,
-
-    /// <summary>Signed in, but the saved credentials could not be written.</summary>
-    StorageFailed,
-}
-
-/// <summary>
 /// Value means something only for some kinds, such as the wait in seconds for RateLimited;
 /// otherwise it is normally null.
 /// </summary>

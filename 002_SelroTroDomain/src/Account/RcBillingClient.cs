@@ -3,26 +3,6 @@ using System.Text.Json;
 namespace SelroTro.Domain.Account;
 
 /// <summary>
-/// Failure kinds a billing call can end in; Unauthorized, RateLimited and Unavailable come from the
-/// status alone, the 403/404/409 kinds need a matching service error code.
-/// </summary>
-public enum RcBillingFailureKind
-{
-    InvalidRequest,
-    Network,
-    MalformedResponse,
-    Unauthorized,
-    RateLimited,
-    Unavailable,
-    NotReady,
-    NoBillingAccount,
-    CheckoutPending,
-    SubscriptionExists,
-    Busy,
-    UnexpectedStatus
-}
-
-/// <summary>
 /// Value holds the retry hint in seconds for RateLimited and the HTTP status for UnexpectedStatus;
 /// it is null for every other kind.
 /// </summary>

@@ -36,7 +36,7 @@ public abstract record RcPhoneAccess
             RcPhoneLockReason.SignedOut => "Sign in to your LorleNia account to use the iPhone companion.",
             RcPhoneLockReason.NotSubscribed => "iPhone features need an active iPhone subscription on this account.",
             RcPhoneLockReason.Expired => "Your iPhone subscription has ended, or this PC couldn't renew its check in time. It retries on its own.",
-            RcPhoneLockReason.Unverified or _ => "Couldn't confirm your iPhone subscription right now. It retries on its own.",
+            RcPhoneLockReason.Unavailable or _ => "Couldn't confirm your iPhone subscription right now. It retries on its own.",
         };
 
     /// <summary>Granted: the surface's renewal deadline (epoch-milliseconds) and, when the backend reports one, a share's end.</summary>

@@ -222,7 +222,7 @@ public sealed class RcAuthClient
     private static RcAuthFailure TransportFailure(RcDelivery delivery) =>
         new(delivery == RcDelivery.NotSent
             ? RcAuthFailureKind.NotSent
-            : RcAuthFailureKind.UnknownDelivery);
+            : RcAuthFailureKind.Network);
 
     // ---- Pure interpretation ----
 

@@ -8,8 +8,8 @@ public sealed partial class BridgeHost
     {
         var cells = state.Cells.Select(cell => ProjectCellLocked(state, cell));
 
-        var bans = state.AllyBans.Select(id => new BanSlot(id, BanSide.Ally))
-            .Concat(state.EnemyBans.Select(id => new BanSlot(id, BanSide.Enemy)));
+        var bans = state.AllyBans.Select(id => new BanSlot(Team.Ally, id))
+            .Concat(state.EnemyBans.Select(id => new BanSlot(Team.Enemy, id)));
 
         OwnAction? current = null;
         // An in-progress own action takes precedence. Otherwise the last finished action that
@@ -32,8 +32,8 @@ public sealed partial class BridgeHost
         // Unknown eligible champions project as an empty list. Ordering by name,
         // case-insensitively, and then by ID gives the phone a stable order even when names tie.
         var legal = (state.LegalChampionIDs ?? new HashSet<long>())
-            .Select(id => _client.KnownChampion(id))
-            .OrderBy(c => c.Name, StringComparer.OrdinalIgnoreCase)
+            .Select(id => new ChampionChoice(id, ChampionLabelLocked(id)))
+            .OrderBy(c => c.Label, StringComparer.OrdinalIgnoreCase)
             .ThenBy(c => c.Id);
 
         var local = state.LocalCell;
@@ -143,7 +143,7 @@ public sealed partial class BridgeHost
 
         // Spells and runes are editable in all three editable phases. Locking additionally
         // requires BanPick.
-        bool editable = state.TimerPhase is DraftPhase.PickIntro or DraftPhase.BanPick or DraftPhase.FinalizationOrReview;
+        bool editable = state.TimerPhase is DraftPhase.Planning or DraftPhase.BanPick or DraftPhase.Finalization;
 
         // Checks run in a fixed order, and the first failing one supplies the reason: contract,
         // mode, ambiguity, turn, phase, eligibility, then pending intent. Reordering them changes
@@ -227,7 +227,7 @@ public sealed partial class BridgeHost
 
         // Only while the draft is still editable.
         if (state.TimerPhase is not
-            (DraftPhase.PickIntro or DraftPhase.BanPick or DraftPhase.FinalizationOrReview))
+            (DraftPhase.Planning or DraftPhase.BanPick or DraftPhase.Finalization))
         {
             return null;
         }
@@ -364,12 +364,9 @@ public sealed partial class BridgeHost
     private CommandOutcome SettleRunesOutcome(
         RuneOwnership value, CommandOutcome outcome, string intentID, string account) {
       // When the settlement cannot be recorded, the observed outcome is replaced by an unsaved
-      // result that still carries League's message.
-      if (!Settle(intentID,
-            outcome.Kind == OutcomeKind.EffectObserved
-                ? SettlementEvidence.ConfirmedEffect
-                : SettlementEvidence.ConfirmedNoEffect,
-            (account, value))) {
+      // result that still carries League's message. Either way the pages League showed settle
+      // the intent authoritatively; the outcome and the recorded ownership say how.
+      if (!Settle(intentID, SettlementEvidence.Authoritative, (account, value))) {
         return Unsaved($"League showed: {outcome.Message}");
       }
 

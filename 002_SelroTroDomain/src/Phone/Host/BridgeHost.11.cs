@@ -74,10 +74,6 @@ public sealed partial class BridgeHost
 
     private sealed record PresetIssue(PresetDeviceSyncState State, string Text);
 
-    private sealed partial record DraftContext(string? ContextID, string? DraftID, long Revision, long ObservedAtMs,
-        string? PhaseCap,
-        string? PhaseExpiry, long? PhaseEndMs, ActionType? PhaseActionType, long? PhaseLocalEndMs);
-
     private sealed record ReadyCheckProjection(
         ReadyCheckView View,
         CapabilityStatus Capability,

@@ -24,10 +24,13 @@ namespace SelroTro.Domain.Phone.Host
         /// <summary>
         /// Checks whether an uncertain rune-page write for the given account actually landed.
         /// Returns null when the intent is gone or is left marked unknown; otherwise returns the
-        /// outcome from ang along with the ownership to record.
+        /// outcome from ang, which records the ownership and settles the intent.
         /// </summary>
-        private async Task<CommandOutcome?> RecoverRuneIntent(string intentID, string account, long? createdID, bool afterAcceptance)
+        private async Task<CommandOutcome?> EvaluateRuneIntentAsync(string intentID, string account, long? createdID, bool afterAcceptance)
         {
+            CommandOutcome ang(RuneOwnership ownership, CommandOutcome outcome) =>
+                SettleRunesOutcome(ownership, outcome, intentID, account);
+
             RecoveryIntent? intent;
             AccountIdentity? accountIdentity;
             lock (_gate)
@@ -153,10 +156,11 @@ namespace SelroTro.Domain.Phone.Host
         }
 
         /// <summary>
-        /// Runs one reconcile pass. Expiry, purge and deadline checks happen under the lock; the
-        /// network work happens outside it. Status is published last so it reflects this pass.
+        /// Runs one reconcile pass (the runtime's poll loop calls it about once a second). Expiry,
+        /// purge and deadline checks happen under the lock; the network work happens outside it.
+        /// Status is published last so it reflects this pass.
         /// </summary>
-        private async Task ReconcileLoop(CancellationToken cancellationToken)
+        public async Task MaintenanceAsync(CancellationToken cancellationToken = default)
         {
             lock (_gate)
             {

@@ -229,7 +229,7 @@ namespace SelroTro.Domain.Phone.Host
                 }
 
                 if (!_tokens.TryGetValue(envelope.ActionContextToken, out token) ||
-                    token.Revoked || token.Kind != CommandKind.Draft ||
+                    token.Revoked || token.Kind != TokenKind.Draft ||
                     token.Draft == null)
                 {
                     return CommandOutcome.NotSubmitted(
@@ -263,7 +263,7 @@ namespace SelroTro.Domain.Phone.Host
                     !contract.ApprovedForWrites)
                 {
                     return CommandOutcome.NotSubmitted(
-                        RefusalCode.NotApprovedOnThisBuild,
+                        RefusalCode.CapabilityUnavailable,
                         _contracts.TryGetValue(kind, out var c) ? c.Reason ??
                             "This action isn't available on this PC."
                         : "This action isn't available on this PC.");

@@ -99,7 +99,7 @@ public sealed partial class BridgeHost
     }
 
     private async Task<ClientObservation?> ReadbackAsync() =>
-        (await CommandReadAsync().ConfigureAwait(false)).Result;
+        (await CommandReadAsync().ConfigureAwait(false)).Observation;
 
     private async Task<CommandOutcome> ExecuteCommitAsync(
         TokenRecord token, string deviceID, OperationRef operation,
@@ -123,7 +123,7 @@ public sealed partial class BridgeHost
         // Fresh state is read outside the lock; every check below uses that read, and the
         // authorization is rechecked afterward because it may have ended during the await.
         var fresh = await FreshStateAsync(token).ConfigureAwait(false);
-        if (fresh.Failure is { } freshFailure)
+        if (fresh.Refusal is { } freshFailure)
             return freshFailure;
         var initial = fresh.Read!;
         var state = initial.State;
@@ -134,7 +134,7 @@ public sealed partial class BridgeHost
             // judged.
             if (!_clock.TryNow(out var clockNow))
                 return CommandOutcome.NotSubmitted(RefusalCode.RevokedBeforeSubmission, ClockFaultText);
-            if (AuthorizationRefusalLocked(token, deviceID, scrutinizeBinding: true, now: clockNow) is { } authRefusal)
+            if (AuthorizationRefusalLocked(token, deviceID, afterAwait: true, now: clockNow) is { } authRefusal)
                 return authRefusal;
             var action = state.Action(payload.ActionID);
             if (action is null) return CommandOutcome.NotSubmitted(RefusalCode.ContextChanged, "That action no longer exists.");
@@ -293,7 +293,7 @@ public sealed partial class BridgeHost
                 return CommandOutcome.NotSubmitted(RefusalCode.PendingUnknown, "An earlier spell change is still unconfirmed.");
         }
         var fresh = await FreshStateAsync(token).ConfigureAwait(false);
-        if (fresh.Failure is { } freshFailure)
+        if (fresh.Refusal is { } freshFailure)
             return freshFailure;
         var initial = fresh.Read!;
         var state = initial.State;
@@ -301,11 +301,11 @@ public sealed partial class BridgeHost
         {
             if (!_clock.TryNow(out var clockNow))
                 return CommandOutcome.NotSubmitted(RefusalCode.RevokedBeforeSubmission, ClockFaultText);
-            if (AuthorizationRefusalLocked(token, deviceID, scrutinizeBinding: true, now: clockNow) is { } authRefusal)
+            if (AuthorizationRefusalLocked(token, deviceID, afterAwait: true, now: clockNow) is { } authRefusal)
                 return authRefusal;
             // Spells may change in champ select, game starting or finalization, unlike lock/ban,
             // which needs ban-pick.
-            if (state.TimerPhase is not (DraftPhase.ChampSelect or DraftPhase.GameStarting or DraftPhase.Finalization)
+            if (state.TimerPhase is not (DraftPhase.Planning or DraftPhase.BanPick or DraftPhase.GameStarting or DraftPhase.Finalization)
                 || !_config.SupportedQueueIDs.Contains(state.QueueID) || state.IsSpectating)
                 return CommandOutcome.NotSubmitted(RefusalCode.CapabilityUnavailable, "Spells can't be changed now.");
             if (catalog.ValidateSpells(payload.Spell1ID, payload.Spell2ID, state.AllowedSpellIDs) is { } rule)
@@ -334,9 +334,9 @@ public sealed partial class BridgeHost
 
             // Both slots must match in order; a null state or missing local cell never matches.
             bool showsRequestedSpells(ChampSelectState? shown) =>
-                shown?.LocalPlayerCell is { } cell
-                && cell.Spell1Id == payload.Spell1ID
-                && cell.Spell2Id == payload.Spell2ID;
+                shown?.LocalCell is { } cell
+                && cell.Spell1ID == payload.Spell1ID
+                && cell.Spell2ID == payload.Spell2ID;
 
             CommandOutcome settleShownSpells()
             {

@@ -64,8 +64,8 @@ public sealed partial class BridgeHost
             var phase0 = read.State.TimerPhase;
             // Rune pages are only written during planning, banning or finalization; any other
             // timer phase refuses.
-            if (phase0 is not (DraftPhase.PlanningStarted
-                    or DraftPhase.BanningStarted or DraftPhase.FinalizationStarted))
+            if (phase0 is not (DraftPhase.Planning
+                    or DraftPhase.BanPick or DraftPhase.Finalization))
                 return CommandOutcome.NotSubmitted(RefusalCode.CapabilityUnavailable,
                     "Runes can't be changed now.");
         }

@@ -122,13 +122,13 @@ public sealed partial class BridgeHost
 
     private HostInitializeResult CurrentInitializeResultLocked()
         => new(
-            IdentityLoaded: _identityProblem is null && _hostInfo is not null,
+            Ready: _identityProblem is null && _hostInfo is not null,
             IdentityProblem: _identityProblem,
             LedgerProblem: _ledgerProblem,
-            RecoveryProblem: _authority.IsJournalLoaded
+            JournalProblem: _authority.IsJournalLoaded
                 ? null
                 : _authority.JournalUnreadableDetail ?? "This PC hasn't opened its shared safety record yet; nothing was sent.",
-            PresetReceiptProblem: _presetReceiptProblem);
+            PresetAckProblem: _presetReceiptProblem);
 
     private void LoadIdentity()
     {
@@ -473,7 +473,7 @@ public sealed partial class BridgeHost
             session.ProtectedOpen = false;
             PublishStampLocked();
             session.Sink.Send(new HostMessage.HelloResultMessage(new HelloResult(
-                Authenticated: true,
+                Accepted: true,
                 BridgeEpoch: _epoch,
                 HostName: _config.HostName,
                 Refusal: null,
@@ -633,9 +633,9 @@ public sealed partial class BridgeHost
             device = new DeviceRecord(
                 DeviceID: ProtocolBytes.RandomIdentifier(),
                 Name: trimmedName.Length == 0 ? "iPhone" : trimmedName,
-                SecretVerifier: DeviceRecord.VerifierFor(deviceSecret),
+                VerifierHex: DeviceRecord.VerifierFor(deviceSecret),
                 PairedAt: _wallClock(),
-                CredentialGeneration: 1);
+                AuthorizationGeneration: 1);
             Array.Clear(deviceSecret);
             session.Pairing = true;
             // Save outside _gate; the session is re-checked under the gate below.

@@ -370,27 +370,31 @@ public sealed partial class BridgeHost
         RaiseStatus();
     }
 
+    private static string UnresolvedTextFor(ResourceKey resource) => resource switch
+    {
+        ResourceKey.DraftAction => UnresolvedCommitText,
+        ResourceKey.Spells => UnresolvedSpellsText,
+        ResourceKey.Runes => UnresolvedRunesText,
+        _ => LiveWriteAuthority.UnresolvedText,
+    };
+
     private HostStatus StatusLocked()
     {
         // Authenticated sessions always have a DeviceID here; the null-forgiving operator relies
         // on that.
         var connected = _sessions.Values.Where(s => s.Authenticated).Select(s => s.DeviceID!)
             .ToHashSet(StringComparer.Ordinal);
-        var devices = _devices.Values.OrderBy(d => d.FirstTrustedAt).Select(d =>
-            new DeviceStatus(d.DeviceID, d.FriendlyName,
-                d.AccountKey == CurrentAccountKeyLocked() ? StatusArea.DestinyTwo : StatusArea.Unknown,
-                _identityProblem is null, CurrentGenerationLocked() - d.GenerationSeq,
-                connected.Contains(d.DeviceID), d.FirstTrustedAt, d.LastConnectedAt,
-                _removalPending.Contains(d.DeviceID), d.AppliedPresetRevision,
-                PresetStateLocked(d.DeviceID))).ToList();
+        var devices = _devices.Values.OrderBy(d => d.PairedAt).Select(d =>
+            new DeviceStatus(d.DeviceID, d.Name, d.PairedAt,
+                connected.Contains(d.DeviceID),
+                IsTrustedLocked(d.DeviceID) && _accountKey is not null,
+                _removalPending.Contains(d.DeviceID))).ToList();
         var intents = (_ledger?.Intents ?? Array.Empty<RecoveryIntent>()).Select(i =>
-            new IntentStatus(i.OperationID, i.Family, i.Outcome, i.ExpectedMutation is not null,
-                i.ObservedMutation is not null, MapResolution(i))).ToList();
-        var latches = (_ledger?.RuneOwnershipByAccount ?? new())
-            .Where(entry => entry.Value.Latched)
-            .Select(entry => new RuneLatchStatus(entry.Key,
-                entry.Value.SelectedMutation ?? entry.Value.ClaimedMutation ?? "unknown",
-                entry.Value.LatchedAtMs))
+            new IntentStatus(i.Id, IntentTitleLocked(i), i.Note ?? UnresolvedTextFor(i.Resource))).ToList();
+        var latches = (_ledger?.RuneOwnershipByAccount ?? new Dictionary<string, RuneOwnership>())
+            .Where(entry => entry.Value.Latched is not null)
+            .Select(entry => new RuneLatchStatus(entry.Key, LatchText(entry.Value.Latched!.Value),
+                entry.Value.PageID, entry.Key == _accountKey))
             .ToList();
         return new HostStatus(_lifecycle, StatusSummaryLocked(), devices, intents,
             _authority.UnresolvedOperationIDs.ToList(), latches,

@@ -268,55 +268,48 @@ public sealed partial class BridgeHost
     private PresetSyncStatus PresetSyncStatusLocked()
     {
         var current = _presetLibrary?.Triple;
-        // Ordered by first pairing so the device list stays in a stable order between refreshes.
+        var available = _presetProvider is not null && _presetLibrary is not null;
+        // Ordered by pairing time so the device list stays in a stable order between refreshes.
         var devices = _devices.Values
-            .OrderBy(d => d.FirstPairedAt)
+            .OrderBy(d => d.PairedAt)
             .Select(d =>
             {
                 var acked = _presetReceipts.TryGetValue(d.DeviceID, out var ack) ? ack : null;
+                var session = _sessions.Values.FirstOrDefault(s => s.Authenticated && s.DeviceID == d.DeviceID);
                 PresetDeviceSyncState state;
-                // A per-device problem outranks everything except "nothing to sync": pairing
-                // a new device makes the host "busy", but does not make an answered refusal
-                // disappear — the Settings page must not show "Busy → retry" re-enabled while
-                // the device is still over budget.
-                if (_presetProvider is null || _presetLibrary is null)
+                string? text = null;
+                // A per-device problem outranks everything but "nothing to sync", so an answered
+                // refusal does not disappear while the phone reconnects.
+                if (!available)
                 {
-                    state = PresetDeviceSyncState.None;
-                }
-                else if (ReferenceEquals(d.PresetSync.State, PresetSyncState.Unsupported))
-                {
-                    state = PresetDeviceSyncState.Unsupported;
+                    state = PresetDeviceSyncState.Unavailable;
                 }
                 else if (_presetDevices.TryGetValue(d.DeviceID, out var issue))
                 {
                     state = issue.State;
+                    text = issue.Text;
                 }
-                else if (ReferenceEquals(d.PresetSync.State, PresetSyncState.Busy))
+                else if (acked is not null && acked.Triple == current)
                 {
-                    // Over this PC's byte budget. An operator action (removing a phone
-                    // frees space), not a library that needs editing, so it is reported
-                    // apart from Rejected and never retried automatically.
-                    state = PresetDeviceSyncState.Busy;
+                    state = PresetDeviceSyncState.Synced;
                 }
-                else if (ReferenceEquals(d.PresetSync.State, PresetSyncState.Refused))
+                else if (session is null)
                 {
-                    // Restart-fatal, refused before intake — truly terminal; no
-                    // per-device problem is being tracked for it because no Session was
-                    // ever created to hold one.
-                    state = PresetDeviceSyncState.Rejected;
+                    state = PresetDeviceSyncState.NotConnected;
                 }
-                else if (acked is not null && current is not null
-                                           && StringComparer.Ordinal.Equals(acked.LibraryID, current.LibraryID)
-                                           && acked.Revision == current.Revision
-                                           && StringComparer.Ordinal.Equals(acked.Digest, current.Digest))
+                else if (!session.OffersPresetSync)
                 {
-                    state = PresetDeviceSyncState.Current;
+                    state = PresetDeviceSyncState.UpdateRequired;
                 }
                 else
                 {
-                    state = PresetDeviceSyncState.NotSynced;
+                    // Connected and able to receive: either an offer is in flight, or none can be
+                    // sent right now (for example while phone access is locked).
+                    state = session.PresetDeadlineMs is not null
+                        ? PresetDeviceSyncState.Sending
+                        : PresetDeviceSyncState.Unavailable;
                 }
-                return new PresetDeviceSyncStatus(d.DeviceID, d.Name, state, acked?.SyncedAt);
+                return new PresetDeviceSyncStatus(d.DeviceID, state, text ?? PresetSyncHostText.Text(state), acked?.Triple);
             })
             .ToList();
         return new PresetSyncStatus(
@@ -336,7 +329,7 @@ public sealed partial class BridgeHost
         ReadyCheckContext? context) {
         // An answer League already shows wins over every other state, so the phone never offers a
         // second response.
-        if (state.Read.PlayerResponse != ReadyCheckPlayerResponse.NotResponded) {
+        if (state.Read.PlayerResponse != ReadyCheckResponse.None) {
             return (ReadyCheckAcceptance.Responded, "League already shows your answer.");
         }
         if (context is null) {
@@ -358,7 +351,7 @@ public sealed partial class BridgeHost
         if (_ledger?.IntentFor(ReadyCheckResource(context)) != null || _consumedReadyChecks.IsConsumed(context.LifecycleID)) {
             return (ReadyCheckAcceptance.Unconfirmed, ReadyCheckUnconfirmedText);
         }
-        if (state.Read.State != ReadyCheckClientState.FlowStateNone) {
+        if (state.Read.State != ReadyCheckClientState.InProgress) {
             return (ReadyCheckAcceptance.Ending, "This ready check is finishing.");
         }
         if (_ledger == null) {
@@ -581,7 +574,7 @@ public sealed partial class BridgeHost
             }
             if (!_contracts.TryGetValue(CommandKind.AcceptReadyCheck, out contract) || !contract.ApprovedForWrites) {
                 return CommandOutcome.NotSubmitted(
-                    RefusalCode.AdapterUnsupported,
+                    RefusalCode.CapabilityUnavailable,
                     _contracts.TryGetValue(CommandKind.AcceptReadyCheck, out var c) && c.Reason is { } reason
                         ? reason : ReadyCheckNotAllowedText);
             }

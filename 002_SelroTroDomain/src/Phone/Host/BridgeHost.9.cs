@@ -141,12 +141,12 @@ public sealed partial class BridgeHost
         {
             // An accept token stays live only while the same check exists and is still actionable.
             // Any other token must match the current draft's context ID.
-            var current = token.Kind == CommandKind.AcceptReadyCheck
+            var current = token.Kind == TokenKind.ReadyCheck
                 ? check is not null && actionable && token.ContextID == check.CheckID
                 : draft is not null && token.ContextID == draft.ContextID;
             if (!current)
                 RevokeTokenLocked(token,
-                    token.Kind == CommandKind.AcceptReadyCheck ? MatchChangedClosedText : DraftChangedClosedText);
+                    token.Kind == TokenKind.ReadyCheck ? MatchChangedClosedText : DraftChangedClosedText);
         }
         // Draft permits pin the specific draft they were issued for; the
         // draft closing or being replaced revokes them. Accept permits
@@ -388,23 +388,23 @@ public sealed partial class BridgeHost
 
     static DraftSnapshot Blanked(DraftSnapshot snapshot)
     {
-        var content = snapshot with { Sequence = 0, ObservationAgeMs = null };
         var draft = snapshot.Draft;
-        content.Draft = draft?.Timer is { RemainingMs: not null }
-            ? draft with { Timer = draft.Timer with { RemainingMs = 0 } }
-            : draft;
         var auth = snapshot.Authorization;
-        content.Authorization = auth is null ? null : auth with { Token = "", ExpiresInMs = 0 };
         var check = snapshot.ReadyCheck;
-        if (check is not null)
+        var auth2 = check?.Authorization;
+        return snapshot with
         {
-            var auth2 = check.Authorization;
-            content.ReadyCheck = check with
+            Sequence = 0,
+            ObservationAgeMs = null,
+            Draft = draft?.Timer is { RemainingMs: not null }
+                ? draft with { Timer = draft.Timer with { RemainingMs = 0 } }
+                : draft,
+            Authorization = auth is null ? null : auth with { Token = "", ExpiresInMs = 0 },
+            ReadyCheck = check is null ? null : check with
             {
                 Authorization = auth2 is null ? null : auth2 with { Token = "", ExpiresInMs = 0 }
-            };
-        }
-        return content;
+            },
+        };
     }
 
     DraftSnapshot BuildSnapshotLocked(Session session, long now)

@@ -6,9 +6,7 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using SelroTro.Domain.Logic;
 using SelroTro.Domain.Phone.Protocol;
-using SelroTro.Domain.Spectate;
 
 /// <summary>
 /// Owns the phone bridge on the PC: a small retained settlement ledger and
@@ -265,7 +263,7 @@ public sealed partial class BridgeHost
                         "That isn't your current action.", draft.DraftID);
                     return;
                 }
-                if (own.Kind != ActionKind.Pick)
+                if (own.Kind != ClientActionKind.Pick)
                 {
                     CandidateRefused(session, request, CandidateStatus.Refused,
                         "Recommendations are for your pick, not for bans.", draft.DraftID);
@@ -344,7 +342,7 @@ public sealed partial class BridgeHost
         // Task.Run keeps a provider that blocks synchronously from stalling this method. A throw
         // while starting the work counts as a source failure.
         try { work = Task.Run(() => provider.CandidatesAsync(query, linked.Token)); }
-        catch (Exception) { return UnavailableAnswer("The recommendation source failed."); }
+        catch (Exception) { return FailedAnswer("The recommendation source failed."); }
         // This never completes on its own. It ends only when the linked token fires, and that
         // happens for any of the three reasons.
         var timeout = Task.Delay(Timeout.Infinite, linked.Token);
@@ -364,10 +362,10 @@ public sealed partial class BridgeHost
                 // A superseding request, a socket death, or the bridge's
                 // own stop: no answer is delivered.
                 return null;
-            return UnavailableAnswer("The recommendation source didn't answer in time.");
+            return FailedAnswer("The recommendation source didn't answer in time.");
         }
         // A provider returning null is treated as an unavailable answer, not passed on.
-        try { return await work.ConfigureAwait(false) ?? UnavailableAnswer("The recommendation source returned nothing."); }
+        try { return await work.ConfigureAwait(false) ?? FailedAnswer("The recommendation source returned nothing."); }
         catch (Exception) when (job.Cancellation.IsCancellationRequested || _stopCts.IsCancellationRequested)
         {
             // A provider woken BY the cancellation may surface its own
@@ -375,7 +373,7 @@ public sealed partial class BridgeHost
             // a source failure.
             return null;
         }
-        catch (Exception) { return UnavailableAnswer("The recommendation source failed."); }
+        catch (Exception) { return FailedAnswer("The recommendation source failed."); }
     }
 
     /// <summary>
@@ -400,13 +398,13 @@ public sealed partial class BridgeHost
                 _lastObservation is not ClientObservation.ChampSelect snapshot ||
                 _draft?.DraftID != job.DraftID) return;
             state = snapshot.State;
-            var candidates = result.Status == CandidateStatus.Recommendations
+            var candidates = result.Status == CandidateStatus.Available
                 ? result.Candidates.Take(6).Select(c => Sanitize(c, state)).ToList()
                 : new();
             // Recommendations promised with nothing deliverable degrade to
             // the honest no-coverage status instead of carrying a message
             // the phone cannot act on.
-            var status = result.Status == CandidateStatus.Recommendations && candidates.Count == 0
+            var status = result.Status == CandidateStatus.Available && candidates.Count == 0
                 ? CandidateStatus.NoCoverage
                 : result.Status;
             var message = new PreparationCandidates(

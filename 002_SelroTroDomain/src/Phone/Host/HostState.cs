@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using SelroTro.Domain.Phone.Common;
 using SelroTro.Domain.Phone.Protocol;
 
 namespace SelroTro.Domain.Phone.Host;

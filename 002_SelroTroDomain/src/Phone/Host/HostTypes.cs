@@ -157,14 +157,6 @@ public enum PresetDeviceSyncState
     ReceiptNotSaved,
 }
 
-public enum ReadyCheckClientState
-{
-    InProgress,
-    EveryoneReady,
-    StrangerNotReady,
-    PartyNotReady,
-}
-
 public enum ReadyCheckContinuity
 {
     Verifying,

@@ -366,9 +366,9 @@ public sealed class LiveWriteAuthority
 
     private static bool CloseUnderLock(LiveWritePermit permit, string reason)
     {
-        // Only a Created permit can be closed. A Begun permit keeps its state, so revoking never
+        // Only an Open permit can be closed. A Begun permit keeps its state, so revoking never
         // cancels a request that was already started.
-        if (permit.StateUnderLock != LiveWritePermitState.Created) return false;
+        if (permit.StateUnderLock != LiveWritePermitState.Open) return false;
         permit.StateUnderLock = LiveWritePermitState.Closed;
         permit.ClosedReasonUnderLock = reason;
         return true;
@@ -430,4 +430,4 @@ public sealed class LiveWriteAuthority
 /// <param name="Text">The bare wording the device shows instead of the original refusal.</param>
 /// <param name="AckedTriple">The target triple this status belongs to.</param>
 public sealed record PresetDeviceSyncStatus(
-    string DeviceID, PresetDeviceSyncState State, string Text, PresetSyncTriple AckedTriple);
+    string DeviceID, PresetDeviceSyncState State, string Text, PresetSyncTriple? AckedTriple);

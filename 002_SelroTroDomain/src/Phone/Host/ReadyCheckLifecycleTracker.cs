@@ -154,8 +154,8 @@ public sealed class ReadyCheckLifecycleTracker
                     || !InRange(Since(start, evidence.ResetAt), 0, MaxGapMs)
                     || Since(observation, evidence.ResetAt) is not { } sinceOutside
                     || sinceOutside < -ReadyCheckLifecycleTracker.JitterMs
-                    || read.State != ReadyCheckClientState.None
-                    || read.PlayerResponse != ReadyCheckResponse.Off)
+                    || read.State != ReadyCheckClientState.InProgress
+                    || read.PlayerResponse != ReadyCheckResponse.None)
                 {
                     return Blocked(NotSeenFromStart);
                 }
@@ -184,7 +184,7 @@ public sealed class ReadyCheckLifecycleTracker
             case PhaseKind.Blocked:
                 // Blocked stays blocked until NoteOutside returns the tracker to idle; the stored
                 // reason is repeated on every read.
-                return new ReadyCheckState(read, null, ReadyCheckContinuity.Blocked, _blockedReason, null);
+                return new ReadyCheckState(read, null, ReadyCheckContinuity.Unverifiable, _blockedReason, null);
         }
 
         // Past the switch the phase is Tracking, which always has a lifecycle set.
@@ -252,17 +252,17 @@ public sealed class ReadyCheckLifecycleTracker
         _blockedReason = reason;
     }
 
-    // Same lifecycle once enough samples advanced and the elapsed time exceeds the jitter
-    // allowance; restart overlap before that.
+    // Stable (the same lifecycle) once enough samples advanced and the elapsed time exceeds the
+    // jitter allowance; Verifying (a restart may still overlap) before that.
     private static ReadyCheckState StateOf(Lifecycle lifecycle, ReadyCheckRead read)
     {
-        // Example: after two advancing samples with last elapsed 900 the result is SameLifecycle;
-        // with elapsed 700 it is still RestartOverlap.
+        // Example: after two advancing samples with last elapsed 900 the result is Stable;
+        // with elapsed 700 it is still Verifying.
         var restartOverlap = lifecycle.StableCount < StableSamples
             || lifecycle.LastElapsedMs <= JitterMs;
         return new ReadyCheckState(
             read, lifecycle.Id,
-            restartOverlap ? ReadyCheckContinuity.RestartOverlap : ReadyCheckContinuity.SameLifecycle,
+            restartOverlap ? ReadyCheckContinuity.Verifying : ReadyCheckContinuity.Stable,
             null, lifecycle.GameID);
     }
 
@@ -290,10 +290,10 @@ public sealed class ReadyCheckLifecycleTracker
 
     // State and response may only move away from their initial value, never change again.
     private static bool Allowed(ReadyCheckClientState old, ReadyCheckClientState @new) =>
-        old == ReadyCheckClientState.None || old == @new;
+        old == ReadyCheckClientState.InProgress || old == @new;
 
     private static bool Allowed(ReadyCheckResponse old, ReadyCheckResponse @new) =>
-        old == ReadyCheckResponse.Off || old == @new;
+        old == ReadyCheckResponse.None || old == @new;
 
     // One lifecycle: its identity, the latest sample, and the run of advancing samples.
     private sealed class Lifecycle

@@ -571,10 +571,10 @@ public static class PresetEditing
 	public static PresetNameLookup EditorLookup(
 		PresetChampionCatalog champions,
 		Func<long, string?>? item = null) => new(
-			Champion: id => champions.Option(id)?.Name ?? BundledChampionCatalog.Name(id),
-			Item: item,
-			Rune: KnownRuneName,
-			Spell: KnownSpellName);
+			champion: id => champions.Option(id)?.Name ?? BundledChampionCatalog.Name(id),
+			item: item,
+			rune: KnownRuneName,
+			spell: KnownSpellName);
 
 	#endregion
 

@@ -147,10 +147,10 @@ public sealed class PresetLibraryController
         return Start(new(
             PresetLibraryOperationKind.Save,
             draftGeneration,
-            Preset: PresetEditing.Prepared(draft.Preset),
-            Base: draft.Base,
-            Id: draft.Preset.Id,
-            Names: names()));
+            preset: PresetEditing.Prepared(draft.Preset),
+            baseLibrary: draft.Base,
+            id: draft.Preset.Id,
+            names: names()));
     }
 
     public PresetLibraryOperation? PrepareDelete(Guid id)
@@ -162,10 +162,10 @@ public sealed class PresetLibraryController
         return Start(new(
             PresetLibraryOperationKind.Delete,
             draftGeneration,
-            Preset: library.Entry(id),
-            Base: library,
-            Id: id,
-            Names: names()));
+            preset: library.Entry(id),
+            baseLibrary: library,
+            id: id,
+            names: names()));
     }
 
     /// <summary>
@@ -261,10 +261,10 @@ public sealed class PresetLibraryController
         {
             case PresetLibraryOperationKind.Save:
                 var entry = library.Entry(operation.Id);
-                // Created vs Saved depends on whether the id was in the base the save started
+                // Created vs Updated depends on whether the id was in the base the save started
                 // from, not in the library that was returned.
                 LastOutcome = new(
-                    operation.Base!.Entry(operation.Id) is null ? PresetSaveOutcomeKind.Created : PresetSaveOutcomeKind.Saved,
+                    operation.Base!.Entry(operation.Id) is null ? PresetSaveOutcomeKind.Created : PresetSaveOutcomeKind.Updated,
                     entry?.Name);
                 LastChangedID = operation.Id;
                 // The draft is closed only if it is the one that was saved; a newer draft opened

@@ -334,7 +334,7 @@ public sealed class PresetLibraryStore
             throw Fail(ex.Error switch
             {
                 { Kind: PresetSyncErrorKind.TooLarge } error => PresetLibraryError.TooLarge(error.Bytes),
-                { Kind: PresetSyncErrorKind.Frame, FrameKind: FrameErrorKind.TooLarge } error =>
+                { Kind: PresetSyncErrorKind.Frame, FrameKind: FrameErrorKind.FrameTooLarge } error =>
                     PresetLibraryError.TooLarge(error.FrameLength),
                 var error => PresetLibraryError.Invalid(new[] { error.Description }),
             });

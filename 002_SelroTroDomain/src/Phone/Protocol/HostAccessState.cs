@@ -140,3 +140,23 @@ public sealed partial record PaidAccessState
         return state.IsConsistent ? state : throw new WireDecodeFailure("Inconsistent paid access state");
     }
 }
+
+public sealed partial record HostAccessState
+{
+    /// <summary>A known version, a minted revision, and a reason exactly when locked.</summary>
+    internal bool IsConsistent =>
+        Version == CurrentVersion
+        && Revision >= 1
+        && (State == HostAccessAvailability.Locked) == (Reason is not null);
+}
+
+public sealed partial record PaidAccessState
+{
+    /// <summary>A known version; a granted state carries a bounded lease and no reason, a locked one a
+    /// reason and no lease.</summary>
+    internal bool IsConsistent =>
+        Version == CurrentVersion
+        && (Status == PaidAccessStatus.Granted
+            ? LeaseMs is >= 1 and <= MaxLeaseMs && Reason is null
+            : LeaseMs is null && Reason is not null);
+}

@@ -345,4 +345,10 @@ public sealed record PresetSyncError
 public sealed class PresetSyncException : Exception
 {
     public PresetSyncError Error { get; }
+
+    public PresetSyncException(PresetSyncError error)
+        : base(error.Description)
+    {
+        Error = error;
+    }
 }

@@ -1,11 +1,5 @@
 namespace SelroTro.Domain.Phone.Protocol;
 
-public enum WireErrorKind
-{
-    UnknownMessageType,
-    Undecodable,
-}
-
 /// <summary>Raised when a wire message cannot be encoded or decoded.</summary>
 public sealed class WireException : Exception
 {
@@ -13,6 +7,13 @@ public sealed class WireException : Exception
     public WireErrorKind Kind { get; }
     /// <summary>Implementation detail.</summary>
     public string Detail { get; }
+
+    public WireException(WireErrorKind kind, string detail)
+        : base($"{kind}: {detail}")
+    {
+        Kind = kind;
+        Detail = detail;
+    }
 }
 
 /// <summary>Deterministically framed encodings and strict decodings.</summary>

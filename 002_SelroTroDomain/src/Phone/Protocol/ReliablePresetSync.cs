@@ -1,5 +1,4 @@
 using System.Text;
-using SelroTro.Domain.Presets;
 
 namespace SelroTro.Domain.Phone.Protocol;
 

@@ -142,7 +142,7 @@ internal static class WireJson
 
     // Control characters as \u00XX, " and \ always escaped; '/' and the short
     // escapes (\n \r \t \b \f) only when escapeSlash is set; no \u007F escaping.
-    internal static void WriteString(StringBuilder output, string value, bool escapeSlash)
+    internal static void WriteString(StringBuilder output, string value, bool escapeSlash = true)
     {
         output.Append('"');
         foreach (var ch in value)
