@@ -115,7 +115,7 @@ public sealed class SelroTroCandidateProvider : IPreparationCandidateProvider
     {
         // Answers are only labelled as op.gg, so advice from any other source abstains instead of
         // being mislabelled.
-        if (advice.Source != MetaBuildSource.OpGg)
+        if (advice.Source != BuildDataSource.Opgg)
         {
             return Abstain(CandidateStatus.Unsupported, "This recommendation source is unavailable for Phone.", true);
         }
