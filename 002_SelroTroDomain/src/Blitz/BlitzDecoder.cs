@@ -95,23 +95,23 @@ public static class BlitzDecoder
             BuildTier: OptStr(el, "build_tier"),
             IsOtp: Str(el, "is_otp"),
             MatchupChampionId: Str(el, "match_up_champion_id"),
-            GamesWithBuild: Games(el, "games"),
+            Games: Games(el, "games"),
             CoreItems: Entries(el, "coreItems", e =>
                 new BlitzCoreEntry(Games(e, "games"), CommaInts(Str(e, "itemIds"), "coreItems.itemIds"))),
-            Starters: Entries(el, "startingItems", e =>
+            StartingItems: Entries(el, "startingItems", e =>
                 new BlitzStarterEntry(Games(e, "games"), StringInts(Prop(e, "itemIds", JsonValueKind.Array), "startingItems.itemIds"))),
-            Spells: Entries(el, "summonerSpells", e =>
+            SummonerSpells: Entries(el, "summonerSpells", e =>
                 new BlitzSpellEntry(Games(e, "games"), Ints(Prop(e, "summonerSpellIds", JsonValueKind.Array), "summonerSpellIds"))),
-            Skills: Entries(el, "skillOrders", e =>
+            SkillOrders: Entries(el, "skillOrders", e =>
                 new BlitzSkillEntry(Games(e, "games"), Ints(Prop(e, "skillOrder", JsonValueKind.Array), "skillOrder"))),
             Keystones: Entries(el, "keystone", e =>
                 new BlitzKeystoneEntry(Games(e, "games"), Int(Prop(e, "keystone_id", JsonValueKind.Number), "keystone_id"), Int(Prop(e, "treeId", JsonValueKind.Number), "keystone.treeId"))),
             Runes: Entries(el, "runes", e =>
                 new BlitzRuneEntry(Games(e, "games"), Int(Prop(e, "index", JsonValueKind.Number), "runes.index"), Int(Prop(e, "runeId", JsonValueKind.Number), "runes.runeId"), Int(Prop(e, "treeId", JsonValueKind.Number), "runes.treeId"))),
             Shards: new BlitzShardEntries(
-                OffenseShards: ShardEntries(shards, "offenseShard"),
-                FlexShards: ShardEntries(shards, "flexShard"),
-                DefenseShards: ShardEntries(shards, "defenseShard")));
+                Offense: ShardEntries(shards, "offenseShard"),
+                Flex: ShardEntries(shards, "flexShard"),
+                Defense: ShardEntries(shards, "defenseShard")));
     }
 
     private static IReadOnlyList<BlitzShardEntry> ShardEntries(JsonElement shards, string name)

@@ -90,18 +90,14 @@ public sealed class BlitzFirstMatchupProvider : IMatchupBuildProvider, ISummoner
             role,
             false,
             items.Starter,
-            Opponent: null,
-            IsSkeleton: false,
-            Runes: runes,
-            Spells: null,
-            IsOverview: true);
+            runePage: runes);
 
         var extras = new MatchupExtras(
             fallbackExtras?.Verdict ?? MatchupVerdict.Even,
             opponentChampion,
-            MyPowerRune: runes.PrimaryRuneNames.FirstOrDefault(),
+            Keystone: runes.PrimaryRuneNames.FirstOrDefault(),
             SkillOrder: skills.Priority,
-            OpponentSpells: spells.Select(sp => sp.Name).ToList(),
+            SummonerSpells: spells.Select(sp => sp.Name).ToList(),
             PlayStyle: fallbackExtras?.PlayStyle,
             OpponentTip: fallbackExtras?.OpponentTip,
             VerdictKnown: fallbackExtras?.VerdictKnown == true);

@@ -78,7 +78,7 @@ public sealed class BlitzFirstMetaBuildProvider : IMetaBuildProvider
         var (counters, status) = opggOutcome switch
         {
             MetaBuildResult.BuildCase { Build.WeakCounters.Count: > 0 } case0
-                => (case0.Build.WeakCounters, SectionStatus.Ok),
+                => (case0.Build.WeakCounters, SectionStatus.Usable),
             // A build without counter data is counters "no coverage" and keeps the Blitz verdict.
             MetaBuildResult.BuildCase => (Array.Empty<CounterEntry>(), SectionStatus.NoCoverage),
             // Request/transport failures are "failed" and keep the Blitz verdict.

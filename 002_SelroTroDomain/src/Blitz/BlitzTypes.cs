@@ -21,13 +21,6 @@ public enum BlitzRole
     Support,
 }
 
-public enum BlitzSkillKit
-{
-    Standard,
-    UltimateIsBasic,
-    StatPoints,
-}
-
 public enum BlitzTransportFailureKind
 {
     Http,

@@ -1,5 +1,3 @@
-using SelroTro.Domain.Combat;
-
 namespace SelroTro.Domain.Builds;
 
 /// <summary>

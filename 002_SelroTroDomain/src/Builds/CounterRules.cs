@@ -1,5 +1,4 @@
 using System.Text.Json.Serialization;
-using SelroTro.Domain.Combat;
 
 namespace SelroTro.Domain.Builds;
 

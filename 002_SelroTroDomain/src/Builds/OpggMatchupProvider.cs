@@ -150,7 +150,7 @@ public sealed class OpggMatchupProvider : IMatchupBuildProvider, ISummonerSpellR
             role, false,
             starterSet is null ? [] : Items(starterSet),
             items,
-            RunePage: primaryRunePage);
+            runePage: primaryRunePage);
         // The lane winner is published (lane_advantage_champion) — absence means even.
         var won = NilIfBlank(data.LaneAdvantageChampion);
         // The published winner is normalised the same way as the two picks so the comparison is
@@ -169,8 +169,8 @@ public sealed class OpggMatchupProvider : IMatchupBuildProvider, ISummonerSpellR
         var extras = new MatchupExtras(
             verdict ?? MatchupVerdict.Even,
             opponentChampion,
-            Verified: verdict is not null,
-            KeystoneRune: StringList(primaryRune.PrimaryRuneNames)?.FirstOrDefault(),
+            VerdictKnown: verdict is not null,
+            Keystone: StringList(primaryRune.PrimaryRuneNames)?.FirstOrDefault(),
             SkillOrder: Top(data.Skills) is { } skill ? SkillPriority(skill.Order) : null,
             SummonerSpells: Top(data.SummonerSpells)?.IdsNames,
             PlayStyle: EditorialSanitizer.Sanitize(data.RecommendedPlayStyle, myChampion, opponentChampion),

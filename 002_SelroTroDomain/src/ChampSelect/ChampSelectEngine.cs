@@ -686,15 +686,15 @@ public sealed class ChampSelectEngine
     {
         var championName = player.ChampionId is { } cid && _idToName.TryGetValue(cid, out var n) ? n : null;
         return new LoadingPlayer(
-            Id: id,
-            ChampionName: championName,
-            ChampionKey: championName is not null && _catalog.ByName.TryGetValue(championName, out var info) ? info.Id : null,
-            Puuid: player.Puuid,
-            SummonerId: player.SummonerId,
-            DisplayName: player.DisplayName,
-            GameName: player.RiotId?.GameName,
-            TagLine: player.RiotId?.TagLine,
-            Rank: player.SummonerId is not null ? RankState.Loading : RankState.Unavailable);
+            id: id,
+            championName: championName,
+            championKey: championName is not null && _catalog.ByName.TryGetValue(championName, out var info) ? info.Id : null,
+            puuid: player.Puuid,
+            summonerId: player.SummonerId,
+            displayName: player.DisplayName,
+            gameName: player.RiotId?.GameName,
+            tagLine: player.RiotId?.TagLine,
+            rank: player.SummonerId is not null ? RankState.Loading : RankState.Unavailable);
     }
 
     private void MarkAllRanks(RankState state)

@@ -39,7 +39,7 @@ public static class MetaRoleExtensions
     public static string OpggPosition(this MetaRole role) => role.RawValue();
 
     /// <summary>LoL role mapping (marksman⇒ADC, support⇒Support, mage/assassin⇒Mid, fighter/tank⇒Top).</summary>
-    public static MetaRole Inferred(IReadOnlyCollection<string> tags)
+    public static MetaRole Inferred(this IReadOnlyCollection<string> tags)
     {
         // Order of checks sets priority: tags ["Fighter","Marksman"] give Adc, and
         // ["Assassin","Mage"] gives Mid. Matching is case-sensitive.
@@ -55,7 +55,7 @@ public static class MetaRoleExtensions
     }
 
     /// <summary>From a live position (TOP/JUNGLE/MIDDLE/BOTTOM/UTILITY).</summary>
-    public static MetaRole FromLivePosition(string? livePosition) =>
+    public static MetaRole FromLivePosition(this string? livePosition) =>
         (livePosition ?? "").ToUpperInvariant() switch
         {
             "TOP" => MetaRole.Top,

@@ -1,18 +1,5 @@
 namespace SelroTro.Domain.ChampSelect;
 
-public enum MetaRole
-{
-    Top,
-    Jungle,
-    Mid,
-    /// <summary>
-    /// The bottom lane is named Adc here but Bot in BlitzRole, so a mapping is needed between them.
-    /// </summary>
-    Adc,
-    Support,
-    Unknown,
-}
-
 public enum Phase
 {
     Connecting,
@@ -20,13 +7,4 @@ public enum Phase
     Idle,
     InSelect,
     LoadingScreen,
-}
-
-public enum TierPosition
-{
-    Top,
-    Jungle,
-    Mid,
-    Adc,
-    Support,
 }

@@ -5,6 +5,10 @@ public enum ChampSelectStage
     Banning,
     Picking,
     Locked,
+    /// <summary>The League client cannot be reached.</summary>
+    ClientOffline,
+    /// <summary>Reachable, with no draft stage read yet (idle or between sessions).</summary>
+    ChampSelect,
 }
 
 public enum CredentialError

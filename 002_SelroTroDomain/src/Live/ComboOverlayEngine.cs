@@ -101,8 +101,7 @@ public sealed class ComboOverlayEngine
         var fetchedFor = self.ChampionName;
         var combos = await _provider.FetchCombosAsync(
                 fetchedFor,
-                MetaQuery.SummonersRift(effectiveRole),
-                CancellationToken.None)
+                MetaQuery.SummonersRift(effectiveRole, roleInferred: effectiveRole != inferredFromPosition))
             .ConfigureAwait(false);
 
         // The game may have ended during the await; a late result must not bring back combos after

@@ -301,10 +301,44 @@ public sealed partial class CooldownPanelEngine : IDisposable
     }
 
     /// <summary>Spell cell state for UI bind.</summary>
-    public sealed record SpellCell(int Id, string SpellKey, double? Remaining, bool Trackable);
+    public sealed record SpellCell(int Id, string SpellKey, double? Remaining, bool Trackable)
+    {
+        /// <summary>The slot <see cref="MarkCell"/> takes: 0 for the first summoner spell, 1 for the second.</summary>
+        public int Slot => Id;
+
+        public CellKind Kind => CellKind.Spell;
+
+        /// <summary>Summoner-spell cells are all "spell"; <see cref="SpellType"/> says which.</summary>
+        public string AbilityId => "spell";
+
+        /// <summary>The summoner spell's key, e.g. "SummonerFlash".</summary>
+        public string SpellType => SpellKey;
+
+        /// <summary>Seconds left; null while the spell is up (or untracked).</summary>
+        public double? CdRemaining => Remaining;
+
+        /// <summary>Full while up, dimmed while on cooldown, faint when it cannot be tracked.</summary>
+        public double Opacity => !Trackable ? UntrackableOpacity : Remaining is null ? 1.0 : CoolingOpacity;
+
+        /// <summary>The spell's Data Dragon icon for the catalog patch; null until a patch is known.</summary>
+        public string? IconUrl { get; init; }
+    }
+
+    public const double CoolingOpacity = 0.55;
+    public const double UntrackableOpacity = 0.35;
+
+    /// <summary>What a cooldown cell tracks.</summary>
+    public enum CellKind
+    {
+        Spell,
+        Ultimate,
+    }
 
     /// <summary>Ult cell state for UI bind.</summary>
-    public sealed record UltCell(string SpellId, double? Remaining, bool Trackable, bool Available);
+    public sealed record UltCell(string SpellId, double? Remaining, bool Trackable, bool Available)
+    {
+        public CellKind Kind => CellKind.Ultimate;
+    }
 
     /// <summary>One enemy row for pill layout.</summary>
     public sealed record EnemyRow(int Id, string ChampKey, UltCell? Ult, IReadOnlyList<SpellCell> Spells);

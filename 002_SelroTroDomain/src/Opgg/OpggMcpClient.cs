@@ -82,7 +82,7 @@ public sealed class OpggMcpClient
             UsageTelemetryHooks.Source(
                 TelemetrySource.Opgg,
                 extracted is not null
-                    ? TelemetryOutcome.Success
+                    ? TelemetryOutcome.Ok
                     : response.IsSuccessStatusCode
                         ? TelemetryOutcome.Unsupported
                         : TelemetryOutcome.Http);

@@ -119,7 +119,7 @@ public static class PublicDraftActions
         context.Mode switch
         {
             MetaModeRoute.UnsupportedRoute => null,
-            _ when context.Provider != RecommendationProvider.OpGG ||
+            _ when context.Provider != ExportProvider.Opgg ||
                    championId <= 0 ||
                    context.Basis is not (RecommendationBasis.Popular or RecommendationBasis.Matchup) ||
                    context.Payload.CandidateId is not null => null,

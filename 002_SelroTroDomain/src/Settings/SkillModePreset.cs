@@ -11,4 +11,6 @@ public enum SkillModePreset
     Beginner,
     Pro,
     Smurf,
+    /// <summary>The chips are set one by one rather than by a preset.</summary>
+    Manual,
 }

@@ -134,7 +134,7 @@ public sealed partial class UpdateCoordinator
             // Safety came free since the download held: finish the hold without
             // waiting out the check interval.
             if (report.Status == UpdateCheckStatus.UpdateDeferred
-                && _options.Safety() == RelaunchDecision.Relaunch)
+                && _options.Safety() == RelaunchDecision.Safe)
             {
                 _ = CheckNowAsync(userInitiated: false);
             }
@@ -330,7 +330,7 @@ public sealed partial class UpdateCoordinator
         try
         {
             // Safety is checked before starting, so no download begins during a match.
-            if (_options.Safety() != RelaunchDecision.Relaunch)
+            if (_options.Safety() != RelaunchDecision.Safe)
                 return UpdateDownloadResult.Deferred;
 
             var result = await _engine.DownloadAsync(candidate, deferral.Token).ConfigureAwait(false);
@@ -633,7 +633,7 @@ public static class UpdateInstallGate
         // lock, then game safety, so GameInProgress shows only when nothing else blocks.
         if (!enabled) return UpdateInstallBlock.Disabled;
         if (!betaActive) return UpdateInstallBlock.BetaInactive;
-        if (safety != RelaunchDecision.Relaunch) return UpdateInstallBlock.GameInProgress;
+        if (safety != RelaunchDecision.Safe) return UpdateInstallBlock.GameInProgress;
         return UpdateInstallBlock.None;
     }
 }

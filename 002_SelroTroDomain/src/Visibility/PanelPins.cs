@@ -9,7 +9,7 @@ public static class PanelPins
     public static readonly IReadOnlySet<PanelId> Default = new HashSet<PanelId>() { PanelId.Cooldowns };
     public static bool OptsOutOfShop(PanelId id) => id switch
     {
-        PanelId.Cooldowns or PanelId.Study or PanelId.Tray => true,
+        PanelId.Cooldowns => true,
         _ => false,
     };
     public static bool WantsShow(PanelId id, bool userEnabled, bool inGame,

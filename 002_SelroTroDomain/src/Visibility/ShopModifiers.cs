@@ -6,7 +6,7 @@ public static class ShopModifiersExtensions
     /// <summary>
     /// Bits above the low four are discarded, so stray high bits cannot produce undefined flags.
     /// </summary>
-    public static ShopModifiers Mask(int raw) => (ShopModifiers)(raw & ValidBits);
+    public static ShopModifiers Mask(this int raw) => (ShopModifiers)(raw & ValidBits);
     public static string Prefix(this ShopModifiers m) =>
         (m.HasFlag(ShopModifiers.Ctrl) ? "Ctrl+" : "")
         + (m.HasFlag(ShopModifiers.Alt) ? "Alt+" : "")

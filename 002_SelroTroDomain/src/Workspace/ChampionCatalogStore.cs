@@ -91,21 +91,21 @@ public sealed class ChampionCatalogStore
             // kept, and the saved file is not overwritten.
             if (catalog == null || catalog.ByName.Count == 0 || string.IsNullOrEmpty(catalog.Patch))
             {
-                return new CatalogRefresh(_current, Attempted: true);
+                return new CatalogRefresh(_current, RefreshFailed: true);
             }
             // The comparison is only against a downloaded snapshot. A saved snapshot with the same
             // patch is still replaced, which refreshes its time stamp and its origin.
             if (_current is { Origin: CatalogOrigin.Downloaded } && _current.Catalog.Patch == catalog.Patch)
             {
                 // Unchanged: report nothing, but it is a refresh, not a failure.
-                return new CatalogRefresh(_current, Attempted: false);
+                return new CatalogRefresh(_current, RefreshFailed: false);
             }
             var at = _now();
             _current = new CatalogSnapshot(catalog, CatalogOrigin.Downloaded, at);
             // Saving happens inside the lock, so two refreshes that finish one after the other
             // write the file in the same order they update _current.
             Save(catalog, at);
-            return new CatalogRefresh(_current, Attempted: false);
+            return new CatalogRefresh(_current, RefreshFailed: false);
         }
     }
 

@@ -1,0 +1,98 @@
+using System.Net.Http;
+using System.Net.Http.Json;
+using System.Text.Json.Serialization;
+
+namespace SelroTro.Domain.Builds;
+
+/// <summary>
+/// Loads the Data Dragon champion list (<c>champion.json</c> of the latest version) into a
+/// <see cref="ChampionCatalog"/> keyed by English display name. Any failure gives
+/// <see cref="ChampionCatalog.Empty"/>.
+/// </summary>
+public sealed class ChampionCatalogLoader : IDisposable
+{
+    private static readonly TimeSpan ResourceTimeout = TimeSpan.FromSeconds(15);
+    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(8);
+
+    private readonly HttpClient _http;
+    private readonly Action<string>? _logError;
+
+    public ChampionCatalogLoader(Action<string>? logError = null)
+        : this(new HttpClientHandler(), logError)
+    {
+    }
+
+    public ChampionCatalogLoader(HttpMessageHandler handler, Action<string>? logError = null)
+    {
+        _http = new HttpClient(handler) { Timeout = ResourceTimeout };
+        _logError = logError;
+    }
+
+    public async Task<ChampionCatalog> LoadAsync(CancellationToken ct = default)
+    {
+        try
+        {
+            var version = await WithRequestTimeoutAsync(token =>
+                DDragonVersion.FetchLatestAsync(_http, token), ct).ConfigureAwait(false);
+            var dto = await WithRequestTimeoutAsync(token =>
+                FetchChampionsAsync(version, token), ct).ConfigureAwait(false);
+
+            var byName = new Dictionary<string, ChampionInfo>();
+            foreach (var (key, entry) in dto.Data)
+            {
+                // The display name is the Live Client's key; an entry without one falls back to its id.
+                var name = string.IsNullOrEmpty(entry.Name) ? key : entry.Name!;
+                int? numeric = int.TryParse(entry.Key, out var n) ? n : null;
+                byName[name] = new ChampionInfo(
+                    entry.Tags ?? [],
+                    entry.Info?.Attack ?? 0,
+                    entry.Info?.Magic ?? 0,
+                    string.IsNullOrEmpty(entry.Id) ? key : entry.Id!,
+                    numeric);
+            }
+
+            return new ChampionCatalog(byName, version);
+        }
+        catch (Exception ex)
+        {
+            _logError?.Invoke($"Champion catalog load failed: {ex}");
+            return ChampionCatalog.Empty;
+        }
+    }
+
+    private async Task<DDChampionsDto> FetchChampionsAsync(string version, CancellationToken ct)
+    {
+        var url = $"https://ddragon.leagueoflegends.com/cdn/{version}/data/en_US/champion.json";
+        using var response = await _http.GetAsync(url, ct).ConfigureAwait(false);
+        response.EnsureSuccessStatusCode();
+        var champions = await response.Content.ReadFromJsonAsync<DDChampionsDto>(ct).ConfigureAwait(false);
+        if (champions?.Data == null)
+            throw new InvalidOperationException("champion.json decoded to null/missing data");
+        return champions;
+    }
+
+    private async Task<T> WithRequestTimeoutAsync<T>(
+        Func<CancellationToken, Task<T>> fetch,
+        CancellationToken ct)
+    {
+        using var requestCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        requestCts.CancelAfter(RequestTimeout);
+        return await fetch(requestCts.Token).ConfigureAwait(false);
+    }
+
+    public void Dispose() => _http.Dispose();
+
+    private sealed record DDChampionsDto([property: JsonPropertyName("data")]
+        Dictionary<string, DDChampionDto> Data);
+
+    private sealed record DDChampionDto(
+        [property: JsonPropertyName("id")] string? Id,
+        [property: JsonPropertyName("key")] string? Key,
+        [property: JsonPropertyName("name")] string? Name,
+        [property: JsonPropertyName("tags")] List<string>? Tags,
+        [property: JsonPropertyName("info")] DDInfoDto? Info);
+
+    private sealed record DDInfoDto(
+        [property: JsonPropertyName("attack")] int Attack,
+        [property: JsonPropertyName("magic")] int Magic);
+}
