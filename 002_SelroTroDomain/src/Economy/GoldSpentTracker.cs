@@ -195,5 +195,8 @@ public sealed partial class GoldSpentTracker
         /// Positive means you spent more; null when there is no laner.
         /// </summary>
         public int? Delta => LanerGold is { } l ? YouGold - l : null;
+
+        /// <summary>True when a lane opponent and its gold are known.</summary>
+        public bool HasLaner => LanerChampion is not null && LanerGold is not null;
     }
 }

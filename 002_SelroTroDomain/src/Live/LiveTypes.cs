@@ -9,6 +9,8 @@ public enum ChampSelectCard
     Spells,
     Synergy,
     Enemy,
+    /// <summary>The loading-screen teams, shown once the pick is locked.</summary>
+    LoadingTeams,
 }
 
 public enum LiveTabState

@@ -1,0 +1,34 @@
+using SelroTro.Domain.League;
+
+namespace SelroTro.Domain.Live;
+
+/// <summary>
+/// The champ-select dashboard's card order for each draft stage, putting first what the player
+/// decides next: bans while banning, counters while picking, the build once locked.
+/// </summary>
+public static class ChampSelectCardOrder
+{
+    public static IReadOnlyList<ChampSelectCard> Order(ChampSelectStage stage) => stage switch
+    {
+        ChampSelectStage.Banning =>
+        [
+            ChampSelectCard.TierList, ChampSelectCard.Enemy, ChampSelectCard.Counters,
+            ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells, ChampSelectCard.Synergy,
+        ],
+        ChampSelectStage.Picking =>
+        [
+            ChampSelectCard.Counters, ChampSelectCard.TierList, ChampSelectCard.Enemy,
+            ChampSelectCard.Synergy, ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells,
+        ],
+        ChampSelectStage.Locked =>
+        [
+            ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells, ChampSelectCard.Synergy,
+            ChampSelectCard.Enemy, ChampSelectCard.Counters, ChampSelectCard.TierList, ChampSelectCard.LoadingTeams,
+        ],
+        _ =>
+        [
+            ChampSelectCard.TierList, ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Counters,
+            ChampSelectCard.Spells, ChampSelectCard.Synergy, ChampSelectCard.Enemy,
+        ],
+    };
+}
