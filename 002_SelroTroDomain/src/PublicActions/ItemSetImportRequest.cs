@@ -71,7 +71,7 @@ public sealed record ItemSetImportRequest
         get
         {
             var invalid = new HashSet<char>("<>:\"/\\|?*");
-            var safe = new string(Title.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray()).Replace("'", "");
+            var safe = new string(Title.Select(c => invalid.Contains(c) || char.IsControl(c) ? '_' : c).ToArray());
             return safe + ".json";
         }
     }
