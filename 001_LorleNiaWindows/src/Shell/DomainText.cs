@@ -316,4 +316,12 @@ public static class DomainText
     /// the engine owns that answer.</summary>
     public static string? SpellSourceLabel(IReadOnlyList<SpellRec>? spells) =>
         BuildSourceLabels.SpellSourceLabel(spells);
+
+    /// <summary>A summoner spell's name in the active language, from its canonical English name.</summary>
+    public static string SummonerSpell(string? spellType) =>
+        string.IsNullOrEmpty(spellType) ? RiftLocalization.T("Spell") : GameText.Spell(spellType);
+
+    /// <summary>An ability cell's label: the ability key (Q, W, E, R) in upper case.</summary>
+    public static string CooldownAbility(string? abilityId) =>
+        string.IsNullOrEmpty(abilityId) ? RiftLocalization.T("?") : abilityId.ToUpperInvariant();
 }
