@@ -1,14 +1,11 @@
-using SelroTro.Domain.Automation;
 using SelroTro.Domain.Opgg;
 using SelroTro.Domain.Builds;
 using SelroTro.Domain.ChampSelect;
 using SelroTro.Domain.League;
 using SelroTro.Domain.Relaunch;
-using SelroTro.Domain.Sounds;
 using SelroTro.Domain.Synergy;
 using SelroTro.Domain.Workspace;
 using LorleNia.Windows.Integration;
-using LorleNia.Windows.Phone.Runes;
 using LorleNia.Windows.Shell;
 
 namespace LorleNia.Windows.ChampSelect;
@@ -42,7 +39,7 @@ public sealed class ChampSelectPollLoop : IDisposable
         // The volatile field is read once, so every check below tests the same observation even
         // while the loop replaces it.
         var observation = _observation;
-        if (Engine.Phase != SelroTro.Domain.ChampSelect.Phase.ChampSelect ||
+        if (Engine.Phase != SelroTro.Domain.ChampSelect.Phase.InSelect ||
             observation is null ||
             !observation.ModeConfirmed ||
             !Engine.ModeConfirmed ||
@@ -61,7 +58,7 @@ public sealed class ChampSelectPollLoop : IDisposable
             .ToArray();
 
         return new TeamSnapshot(
-            Engine.GameMode == MetaModeRoute.Aram ? StudyMode.Aram : StudyMode.Ranked,
+            Engine.GameMode == MetaModeRoute.Aram ? StudyMode.Aram : StudyMode.SummonersRift,
             teammates);
     }
 
@@ -98,7 +95,7 @@ public sealed class ChampSelectPollLoop : IDisposable
         _championCatalogLoader = new ChampionCatalogLoader(_logError);
         var opggClient = new OpggMcpClient(logError: null);
         var provider = BlitzComposition.ChampSelectMetaProvider(opggClient);
-        var sourceOnlyProvider = BlitzComposition.MatchupProviders(opggClient).SummonerSpells;
+        var sourceOnlyProvider = BlitzComposition.MatchupProviders(opggClient).Spells;
         var summoner = OpggProviderFactory.CreateSummonerProfileFetcher(opggClient);
         var profiles = OpggProviderFactory.CreatePlayerTagFetcher(opggClient);
         Engine = new ChampSelectEngine(
@@ -108,8 +105,7 @@ public sealed class ChampSelectPollLoop : IDisposable
             (gameName, tagLine, region) => profiles.FetchChampPoolAsync(
                 gameName,
                 tagLine,
-                region),
-            auditWrite: null);
+                region));
         // The synergy catalog loads synchronously in the constructor, and the champion catalog
         // starts empty until Start loads it.
         _synergyCatalog = new SynergyCatalogLoader().Load();

@@ -285,7 +285,7 @@ public sealed class PublicDraftActionController : IDisposable
                 new LcuRuneWriter.ContextValidity(() => ValidateContextAsync(shown, current, ct)), ct);
             // Telemetry is recorded only for a real write, never for refusals or failures.
             if (outcome is RuneApplyOutcome.Created or RuneApplyOutcome.Updated)
-                UsageTelemetryHooks.Feature(TelemetryFeature.RunePagesApplied);
+                UsageTelemetryHooks.Feature(TelemetryFeature.RuneApply);
             return outcome switch
             {
                 RuneApplyOutcome.Created => new ActionMessage(TExtension.Translate("Runes applied"),
@@ -390,7 +390,7 @@ public sealed class PublicDraftActionController : IDisposable
         // since the fetch therefore counts against the remaining phase time, and only an Apply
         // decision passes.
         if (DraftContextBuilder.AgedTiming(timer.Phase, timer.AdjustedTimeLeftInPhase, timer.IsInfinite,
-                timer.InternalNowInEpochMs, read.At, DateTimeOffset.UtcNow) != RuneApplyTiming.Decision.Apply)
+                timer.InternalNowInEpochMs, read.At, DateTimeOffset.UtcNow) != RuneApplyTiming.Decision.Allowed)
             return false;
 
         // A different visible opponent, or one becoming known after being unknown, fails the match
@@ -486,7 +486,7 @@ public sealed class PublicDraftActionController : IDisposable
             };
             var result = await PublicExport.RunExportAsync(request, context, effects);
             if (result is ExportResult.Saved)
-                UsageTelemetryHooks.Feature(TelemetryFeature.ItemSetsExported);
+                UsageTelemetryHooks.Feature(TelemetryFeature.ItemExport);
             return ExportMessage(result);
         }
         finally { SetBusy(false); }
@@ -541,8 +541,8 @@ public sealed class PublicDraftActionController : IDisposable
             : TExtension.Translate("This build has no rune page."),
         RuneApplyBlock.Timing t => t.Decision switch
         {
-            RuneApplyTiming.Decision.TooLate => TExtension.Translate("Too little time left in champion select to apply runes."),
-            RuneApplyTiming.Decision.SessionEnding => TExtension.Translate("The game is starting."),
+            RuneApplyTiming.Decision.FinalizationTooShort => TExtension.Translate("Too little time left in champion select to apply runes."),
+            RuneApplyTiming.Decision.GameStarting => TExtension.Translate("The game is starting."),
             _ => TExtension.Translate("The champion-select stage is unknown right now.")
         },
         _ => TExtension.Translate("Not available right now.")
@@ -550,20 +550,20 @@ public sealed class PublicDraftActionController : IDisposable
 
     internal static string RefusalCopy(RuneRefusalReason reason) => reason switch
     {
-        RuneRefusalReason.AppUnavailable => TExtension.Translate("LorleNia is currently unavailable."),
-        RuneRefusalReason.AvailabilityUnconfirmed => TExtension.Translate("Couldn't confirm LorleNia is available. Nothing was written."),
-        RuneRefusalReason.LcuUnreachable => TExtension.Translate("Couldn't reach the League client."),
-        RuneRefusalReason.PageLimitReached => TExtension.Translate("Your rune pages are full. Delete one in League, then try again."),
+        RuneRefusalReason.AppDisabled => TExtension.Translate("LorleNia is currently unavailable."),
+        RuneRefusalReason.AvailabilityUnknown => TExtension.Translate("Couldn't confirm LorleNia is available. Nothing was written."),
+        RuneRefusalReason.ClientUnreachable => TExtension.Translate("Couldn't reach the League client."),
+        RuneRefusalReason.CapFullNoOwnedPage => TExtension.Translate("Your rune pages are full. Delete one in League, then try again."),
         RuneRefusalReason.CustomPagesLocked => TExtension.Translate("Custom rune pages aren't unlocked on this account."),
-        RuneRefusalReason.AmbiguousOwnership => TExtension.Translate("More than one page is named “LorleNia”. Rename or delete extras in League."),
-        RuneRefusalReason.OwnedPageNotEditable => TExtension.Translate("The “LorleNia” page can't be edited right now."),
-        RuneRefusalReason.IncompletePage => TExtension.Translate("This rune recommendation is incomplete. Nothing was written."),
-        RuneRefusalReason.UncatalogedRunes => TExtension.Translate("The rune trees couldn't be matched to this League version."),
-        RuneRefusalReason.DisabledRuneSelected => TExtension.Translate("A recommended rune is currently disabled."),
+        RuneRefusalReason.AmbiguousOwnedPage => TExtension.Translate("More than one page is named “LorleNia”. Rename or delete extras in League."),
+        RuneRefusalReason.PageNotEditable => TExtension.Translate("The “LorleNia” page can't be edited right now."),
+        RuneRefusalReason.MalformedRecommendation => TExtension.Translate("This rune recommendation is incomplete. Nothing was written."),
+        RuneRefusalReason.StyleIdUnresolved => TExtension.Translate("The rune trees couldn't be matched to this League version."),
+        RuneRefusalReason.DisabledPerkInRecommendation => TExtension.Translate("A recommended rune is currently disabled."),
         RuneRefusalReason.AccountChanged => TExtension.Translate("The signed-in account changed. Nothing was written."),
-        RuneRefusalReason.ConfirmationExpired => TExtension.Translate("The confirmation expired. Nothing was written; try again."),
-        RuneRefusalReason.DraftNoLongerValid => TExtension.Translate("The draft changed. Nothing was written; try again."),
-        RuneRefusalReason.GameModeUnknown => TExtension.Translate("Waiting for League to confirm the game mode."),
+        RuneRefusalReason.ConfirmationStale => TExtension.Translate("The confirmation expired. Nothing was written; try again."),
+        RuneRefusalReason.DraftChanged => TExtension.Translate("The draft changed. Nothing was written; try again."),
+        RuneRefusalReason.ModeUnconfirmed => TExtension.Translate("Waiting for League to confirm the game mode."),
         RuneRefusalReason.PhoneRuneChangeUnconfirmed =>
             TExtension.Translate("This change wasn't sent: the iPhone companion can't yet confirm there's no pending iPhone rune change. Open the iPhone page to check."),
         _ => TExtension.Translate("Nothing was written.")
@@ -571,10 +571,10 @@ public sealed class PublicDraftActionController : IDisposable
 
     internal static string FailureCopy(RuneApplyFailure failure) => failure.Kind switch
     {
-        RuneFailureKind.CreateCountNotConfirmed => TExtension.Translate("League didn't confirm the new page. Check your rune pages before trying again."),
-        RuneFailureKind.RenameAfterCreateRejected => TExtension.Translate("The page was created but couldn't be named “LorleNia”. Check your rune pages."),
-        RuneFailureKind.ReadBackMismatch => TExtension.Translate("League's page doesn't match the recommendation. Check your rune pages."),
-        RuneFailureKind.SelectAfterWriteRejected => TExtension.Translate("The page was saved but League didn't select it. Pick it in the rune screen."),
+        RuneFailureKind.CreationOutcomeUnknown => TExtension.Translate("League didn't confirm the new page. Check your rune pages before trying again."),
+        RuneFailureKind.PageNameFinalizationFailed => TExtension.Translate("The page was created but couldn't be named “LorleNia”. Check your rune pages."),
+        RuneFailureKind.PageReadBackMismatch => TExtension.Translate("League's page doesn't match the recommendation. Check your rune pages."),
+        RuneFailureKind.CurrentSelectionMismatch => TExtension.Translate("The page was saved but League didn't select it. Pick it in the rune screen."),
         _ => TExtension.Translate("League rejected the change.") + (string.IsNullOrWhiteSpace(failure.Message) ? "" : " " + failure.Message)
     };
 

@@ -170,7 +170,7 @@ public sealed class PublicRuneTransport : IRuneLcuTransport, IDisposable
         resource.CancelAfter(ResourceTimeout);
         // Refuse a blocked mutation before any request leaves.
         if (MutationRefused(request.Method, _mutationBlocked))
-            throw new RuneLcuMutationRefusedException(RuneRefusalReason.CredentialDrift);
+            throw new RuneLcuMutationRefusedException(RuneRefusalReason.PhoneRuneChangeUnconfirmed);
         // ResponseContentRead buffers the whole body under resource.Token, so the 6 second
         // deadline also bounds the read.
         using var response = await client.SendAsync(

@@ -31,7 +31,7 @@ public static class BuildPresentation
         }
 
         Section(RiftLocalization.T("Starting items"),
-            order.Where(s => s.Kind == BuildSlotKind.Starting), _ => "");
+            order.Where(s => s.Kind == BuildSlotKind.Starter), _ => "");
         Section(RiftLocalization.T("Boots"),
             order.Where(s => s.Kind == BuildSlotKind.Boots), _ => "");
         // Only core items get badges, numbered from 1 in the current culture, e.g. the third core
@@ -39,7 +39,7 @@ public static class BuildPresentation
         Section(RiftLocalization.T("Core build"),
             order.Where(s => s.Kind == BuildSlotKind.Core), i => (i + 1).ToString("N0", culture));
 
-        var late = order.Where(s => s.Kind == BuildSlotKind.Late).ToList();
+        var late = order.Where(s => s.Kind == BuildSlotKind.Situational).ToList();
         // The heading signals when late items came without a reliable source order.
         Section(build.LateItemsOmitted ? RiftLocalization.T("Late items (source order unknown)") : RiftLocalization.T("Situational"),
             late, _ => "");

@@ -242,7 +242,7 @@ public static class DomainText
         // Null advice or any result other than a build case shows no pill.
         if (advice?.Result is not MetaBuildResult.BuildCase)
             return null;
-        if (advice.Source != BuildDataSource.OpGg)
+        if (advice.Source != BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg popular · not enemy-specific");
         return RiftLocalization.T("Blitz popular · {0} · not enemy-specific", Scope(advice.ScopeLabel));
     }
@@ -250,7 +250,7 @@ public static class DomainText
     /// <summary>The build panel's own source label.</summary>
     public static string PopularPanelCaption(MetaBuildAdvice advice)
     {
-        if (advice.Source != BuildDataSource.OpGg)
+        if (advice.Source != BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg popular · unverified");
         return RiftLocalization.T("Blitz popular · {0}", Scope(advice.ScopeLabel));
     }
@@ -291,7 +291,7 @@ public static class DomainText
 
     public static string MatchupBuildCaption(MatchupAdvice advice)
     {
-        if (advice.Source != BuildDataSource.OpGg)
+        if (advice.Source != BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg matchup · all ranks · unverified");
 
         return RiftLocalization.T("Blitz matchup · {0}", Scope(advice.ScopeLabel));
@@ -301,12 +301,12 @@ public static class DomainText
     {
         // A Blitz matchup's editorial provenance is already its scope label,
         // and the panel appends that scope to every section.
-        if (advice.Source != BuildDataSource.OpGg) return null;
+        if (advice.Source != BuildDataSource.Opgg) return null;
         // Statuses other than the three listed give no caption.
         return advice.EditorialStatus switch
         {
-            SectionStatus.Loaded => RiftLocalization.T("verdict & tip: op.gg · all ranks · unverified"),
-            SectionStatus.Absent => RiftLocalization.T("no op.gg verdict or tip for this pair"),
+            SectionStatus.Usable => RiftLocalization.T("verdict & tip: op.gg · all ranks · unverified"),
+            SectionStatus.NoCoverage => RiftLocalization.T("no op.gg verdict or tip for this pair"),
             SectionStatus.Failed => RiftLocalization.T("op.gg verdict & tip unavailable · retrying"),
             _ => null,
         };

@@ -89,7 +89,7 @@ public sealed class DraftActionsViewModel : ObservableObject, IDisposable
     /// other modes have no matchup build to reconcile with.</summary>
     public bool CanChooseOpponent =>
         _opponentChoices.Count > 0 && _engine.GameMode is MetaModeRoute.SummonersRiftRoute &&
-        _engine.AssignedRole != MetaRole.Fill;
+        _engine.AssignedRole != MetaRole.Unknown;
 
     private string? _sourceNotice;
     public string? SourceNotice { get => _sourceNotice; private set => SetProperty(ref _sourceNotice, value); }
@@ -156,22 +156,22 @@ public sealed class DraftActionsViewModel : ObservableObject, IDisposable
     private DraftInputs Inputs()
     {
         var observation = _observation();
-        var timing = RuneApplyTiming.Decision.NotLive;
+        var timing = RuneApplyTiming.Decision.StageUnknown;
         // Rune timing is taken from the observed timer, aged from the observation time to now.
-        // Without a timer it stays NotLive.
+        // Without a timer it stays StageUnknown.
         if (observation is { Session.Timer: { } timer })
             timing = DraftContextBuilder.AgedTiming(
                 timer.Phase, timer.AdjustedTimeLeftInPhase, timer.IsInfinite,
                 timer.InternalNowInEpochMs, observation.At, DateTimeOffset.UtcNow);
 
         return new DraftInputs(
-            InSelect: _engine.Phase == Phase.Select && observation != null,
+            InSelect: _engine.Phase == Phase.InSelect && observation != null,
             ModeConfirmed: observation?.ModeConfirmed == true && _engine.ModeConfirmed,
             Mode: _engine.GameMode, Generation: _engine.DraftGeneration,
-            MyChampionId: ChampionId(), MyChampionName: _engine.MyChampionName,
-            Role: _engine.AssignedRole, Advice: _engine.Advice,
-            EnemyChampionName: _opponent,
-            MatchupState: _matchupState, Matchup: _matchupAdvice,
+            ChampionId: ChampionId(), ChampionName: _engine.MyChampionName,
+            Role: _engine.AssignedRole, Popular: _engine.Advice,
+            Opponent: _opponent,
+            Matchup: _matchupState, MatchupAdvice: _matchupAdvice,
             Timing: timing);
     }
 
@@ -375,7 +375,7 @@ public sealed class DraftActionsViewModel : ObservableObject, IDisposable
 
         // Without a provider, or with a Fill role, there is no matchup to fetch. The state goes
         // straight to NoData instead of staying at Loading.
-        if (_coordinator == null || role == MetaRole.Fill)
+        if (_coordinator == null || role == MetaRole.Unknown)
         {
             _matchupState = MatchupLoadState.NoData;
             Refresh();
@@ -449,7 +449,7 @@ public sealed class DraftActionsViewModel : ObservableObject, IDisposable
         if (display is null)
         {
             Message = new ActionMessage(TExtension.Translate("Not exported"),
-                TExtension.Translate("Not in champ select."), error: false);
+                TExtension.Translate("Not in champ select."), false);
             return;
         }
         var token = display.ChoiceToken;

@@ -45,8 +45,8 @@ public static class DraftContextBuilder
     /// </summary>
     public static ExportProvider ProviderOf(BuildDataSource source) => source switch
     {
-        BuildDataSource.OpGg => ExportProvider.OpGg,
-        _ => ExportProvider.CommunityDragon,
+        BuildDataSource.Opgg => ExportProvider.Opgg,
+        _ => ExportProvider.Other,
     };
 
     // "draft:" + generation, used as the draft-action session id.
@@ -60,7 +60,7 @@ public static class DraftContextBuilder
 
     // Ages the observed time left in the phase by the time elapsed since the observation and
     // hands it to RuneApplyTiming.Decide. A missing or inconsistent observation moment yields
-    // SampleUnavailable.
+    // StageUnknown.
     public static RuneApplyTiming.Decision AgedTiming(
         string? timerPhase,
         int? adjustedTimeLeftInPhaseMs,
@@ -73,7 +73,7 @@ public static class DraftContextBuilder
         // so no sample is reported.
         if (observedAt == default || now == default || observedAt > now)
         {
-            return RuneApplyTiming.Decision.SampleUnavailable;
+            return RuneApplyTiming.Decision.StageUnknown;
         }
         // Anything but a finite FINALIZATION reading is aged from the observation moment alone.
         if (timerPhase != "FINALIZATION" || isInfinite == true || adjustedTimeLeftInPhaseMs is null)
@@ -92,7 +92,7 @@ public static class DraftContextBuilder
         // the readout, so it is treated as no sample.
         if (serverNow is not { } stampedNow || stampedNow > now)
         {
-            return RuneApplyTiming.Decision.SampleUnavailable;
+            return RuneApplyTiming.Decision.StageUnknown;
         }
         // Aging from the earlier moment never shortens the elapsed time. With 20000 ms left, a
         // stamp 1 s before the observation and now 3 s after it, the reading is 20 - 4 = 16 s.
@@ -135,11 +135,10 @@ public static class DraftContextBuilder
             InSelect: i.InSelect,
             ModeConfirmed: i.ModeConfirmed,
             Timing: i.Timing,
-            MatchupInProgressFor: matchupInProgress,
-            MatchupLookupTransient: matchupTransient,
+            LoadingOpponent: matchupInProgress,
+            Retrying: matchupTransient,
             Context: Context(i),
-            RefreshAll: true,
-            PhaseEnteredMode: i.Mode);
+            Route: i.Mode);
     }
 
     // Derives the draft-action context from the champ-select inputs, or null when no action
@@ -180,7 +179,7 @@ public static class DraftContextBuilder
         switch (i.Matchup)
         {
             case MatchupLoadState.NoData:
-                basis = RecommendationBasis.PopularMatchupFallback;
+                basis = RecommendationBasis.PopularFallback;
                 // DisplayedBuild returned a popular build for NoData, so Popular is non-null here.
                 source = i.Popular.Source;
                 matchupFell = true;
@@ -188,7 +187,7 @@ public static class DraftContextBuilder
             // Served with null advice never gets here, because DisplayedBuild returns null in that
             // case. The guard only binds the advice.
             case MatchupLoadState.Served when i.MatchupAdvice is { } matchup:
-                basis = RecommendationBasis.ChampionAwareMatchup;
+                basis = RecommendationBasis.Matchup;
                 source = matchup.Source;
                 break;
             // None lands here. The opponent is dropped so that a plain popular context carries no
@@ -239,8 +238,8 @@ public static class DraftContextBuilder
     /// </summary>
     public static string ConfirmationTitleSuffix(DraftActionContext c) => c.Basis switch
     {
-        RecommendationBasis.PopularMatchupFallback => RiftLocalization.T("(Popular Fallback)"),
-        RecommendationBasis.ChampionAwareMatchup when c.Opponent is { } o => RiftLocalization.T("vs {0}", Champ(o)),
+        RecommendationBasis.PopularFallback => RiftLocalization.T("(Popular Fallback)"),
+        RecommendationBasis.Matchup when c.Opponent is { } o => RiftLocalization.T("vs {0}", Champ(o)),
         _ => "",
     };
 
@@ -270,7 +269,7 @@ public static class DraftContextBuilder
     /// </summary>
     public static string? SourceName(BuildDataSource? source) => source switch
     {
-        BuildDataSource.OpGg => "op.gg",
+        BuildDataSource.Opgg => "op.gg",
         BuildDataSource.Blitz => "Blitz",
         _ => null,
     };
@@ -283,8 +282,8 @@ public static class DraftContextBuilder
     {
         string what = c.Basis switch
         {
-            RecommendationBasis.PopularMatchupFallback => RiftLocalization.T("the popular fallback runes"),
-            RecommendationBasis.ChampionAwareMatchup when c.Opponent is { } o => RiftLocalization.T("the runes vs {0}", Champ(o)),
+            RecommendationBasis.PopularFallback => RiftLocalization.T("the popular fallback runes"),
+            RecommendationBasis.Matchup when c.Opponent is { } o => RiftLocalization.T("the runes vs {0}", Champ(o)),
             _ => RiftLocalization.T("the popular runes"),
         };
         return create
@@ -299,10 +298,10 @@ public static class DraftContextBuilder
         // A popular basis with no source name yields null, and the whole basis line is omitted.
         var baseLine = c.Basis switch
         {
-            RecommendationBasis.PopularMatchupFallback when c.Opponent is { } o =>
+            RecommendationBasis.PopularFallback when c.Opponent is { } o =>
                 RiftLocalization.T("There is no matchup data for {0}, so this is the popular build for {1}.", Champ(o), ChampOf(c)),
-            RecommendationBasis.PopularMatchupFallback => RiftLocalization.T("There is no matchup data, so this is the popular build for {0}.", ChampOf(c)),
-            RecommendationBasis.ChampionAwareMatchup when c.Opponent is { } o =>
+            RecommendationBasis.PopularFallback => RiftLocalization.T("There is no matchup data, so this is the popular build for {0}.", ChampOf(c)),
+            RecommendationBasis.Matchup when c.Opponent is { } o =>
                 RiftLocalization.T("Based on {0} vs {1}, your chosen lane opponent.", ChampOf(c), Champ(o)),
             _ when sourceName is not null => RiftLocalization.T("Popular build for {0}.", ChampOf(c)),
             _ => null,
@@ -324,7 +323,7 @@ public static class DraftContextBuilder
         bool freshEnemyKnown)
     {
         // A plain popular context without an opponent has nothing to check.
-        if (c.Basis is not (RecommendationBasis.PopularMatchupFallback or RecommendationBasis.ChampionAwareMatchup)
+        if (c.Basis is not (RecommendationBasis.PopularFallback or RecommendationBasis.Matchup)
             && c.Opponent is null)
         {
             return true;

@@ -6,7 +6,7 @@ namespace LorleNia.Windows.Shell;
 /// What the champ-select readout shows for its timer card: the kind of reading and its
 /// seconds, with the displayed text and the accessible caption derived from them.
 /// </summary>
-public readonly record struct DraftTimerReading(DraftTimerKind Kind, int Seconds)
+public readonly record struct DraftTimerReading(DraftTimerKind Kind, int Seconds = 0)
 {
     public static DraftTimerReading Unknown => new(DraftTimerKind.Unknown, 0);
 

@@ -7,7 +7,7 @@ namespace LorleNia.Windows.Shell;
 public sealed record InGameSnapshot(
     InGameGuideState State,
     string? Champion = null,
-    StudyMode Mode = StudyMode.ChampSelect,
+    StudyMode Mode = StudyMode.SummonersRift,
     MetaRole Role = MetaRole.Unknown,
     MetaBuildAdvice? Advice = null,
     ItemCatalog? Items = null,

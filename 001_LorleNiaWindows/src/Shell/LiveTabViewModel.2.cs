@@ -429,9 +429,9 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
                         break;
                     }
             }
-            // Lanes are shown only in ranked. In other modes the role text is empty, which lets
+            // Lanes are shown only on Summoner's Rift. In other modes the role text is empty, which lets
             // SlotFor fall back to the cell's assigned lane.
-            var role = team.Mode == StudyMode.Ranked
+            var role = team.Mode == StudyMode.SummonersRift
                 ? pick.Role == MetaRole.Unknown ? RiftLocalization.T("Position unknown") : DomainText.Role(pick.Role)
                 : "";
             lookup[pick.CellId] = name is null
@@ -759,11 +759,11 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
         }
     }
 
-    /// <summary>The dashboard is one live page, so it stays up in game too, where the
-    /// roster sides show.</summary>
-    public bool ShowChampSelectDashboard => State is LiveTabState.ChampSelect or LiveTabState.InGame;
-    public bool ShowLoadingReview => State == LiveTabState.LoadingScreen;
-    public bool ShowInGameWaiting => State == LiveTabState.InGameUnresolved;
+    /// <summary>The dashboard is one live page, so it stays up after champ select too, from the
+    /// persisted draft.</summary>
+    public bool ShowChampSelectDashboard => State is LiveTabState.ChampSelect or LiveTabState.PersistedChampSelect;
+    public bool ShowLoadingReview => State == LiveTabState.LoadingReview;
+    public bool ShowInGameWaiting => State == LiveTabState.InGameWaiting;
     public bool ShowIdle => State == LiveTabState.Idle;
 
     private Phase _phase;
@@ -782,15 +782,15 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
 
     public string ConnectionTitle => Phase switch
     {
-        Phase.Reconnecting => RiftLocalization.T("Connecting…"),
-        Phase.NotRunning => RiftLocalization.T("League not running"),
+        Phase.Connecting => RiftLocalization.T("Connecting…"),
+        Phase.ClientOffline => RiftLocalization.T("League not running"),
         _ => RiftLocalization.T("Connected — waiting"),
     };
 
     public string ConnectionSubtitle => Phase switch
     {
-        Phase.Reconnecting => RiftLocalization.T("Looking for the League client…"),
-        Phase.NotRunning => RiftLocalization.T("Open the League client to see live runes and builds here."),
+        Phase.Connecting => RiftLocalization.T("Looking for the League client…"),
+        Phase.ClientOffline => RiftLocalization.T("Open the League client to see live runes and builds here."),
         _ => RiftLocalization.T("Your runes and build will appear here in champ select and in-game."),
     };
 
@@ -1024,7 +1024,7 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
 
     private static string BuildSummaryLine(MetaBuild build)
     {
-        var slots = build.BuildOrder();
+        var slots = build.BuildOrder(new HashSet<int>());
         var starter = slots.Where(s => s.Kind == BuildSlotKind.Starter).Select(s => GameText.Item(s.Item.Id, s.Item.Name));
         var core = slots.Where(s => s.Kind == BuildSlotKind.Core).Select(s => GameText.Item(s.Item.Id, s.Item.Name));
         var boots = slots.Where(s => s.Kind == BuildSlotKind.Boots).Select(s => GameText.Item(s.Item.Id, s.Item.Name));

@@ -145,15 +145,15 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public string HeaderStatusText => Live.Phase switch
     {
-        SelroTro.Domain.ChampSelect.Phase.Polling => "Checking League…".Translate(),
-        SelroTro.Domain.ChampSelect.Phase.LeagueClosed => "League not running".Translate(),
+        SelroTro.Domain.ChampSelect.Phase.Connecting => "Checking League…".Translate(),
+        SelroTro.Domain.ChampSelect.Phase.ClientOffline => "League not running".Translate(),
         _ => "League connected".Translate(),
     };
 
     public string HeaderStatusTone => Live.Phase switch
     {
-        SelroTro.Domain.ChampSelect.Phase.Polling => "warn",
-        SelroTro.Domain.ChampSelect.Phase.LeagueClosed => "off",
+        SelroTro.Domain.ChampSelect.Phase.Connecting => "warn",
+        SelroTro.Domain.ChampSelect.Phase.ClientOffline => "off",
         _ => "ok",
     };
 

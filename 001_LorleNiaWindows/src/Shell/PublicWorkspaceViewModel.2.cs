@@ -6,12 +6,10 @@ using System.Threading;
 using System.Threading.Tasks;
 using LorleNia.Windows.Integration;
 using LorleNia.Windows.Localization;
-using LorleNia.Windows.Settings;
 using SelroTro.Domain.Builds;
 using SelroTro.Domain.ChampSelect;
 using SelroTro.Domain.Localization;
 using SelroTro.Domain.PublicActions;
-using SelroTro.Domain.Superpowers;
 using SelroTro.Domain.Telemetry;
 using SelroTro.Domain.Workspace;
 
@@ -179,13 +177,13 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
     private LaneIndexState _laneState = LaneIndexState.NotLoaded;
     public string LaneStatusText => _laneState.Status switch
     {
-        LaneIndexStatus.Loaded => TExtension.Translate("Roles from {0}", SourceNameText("OP.GG lane list")),
+        LaneIndexStatus.Available => TExtension.Translate("Roles from {0}", SourceNameText("OP.GG lane list")),
         LaneIndexStatus.Loading => TExtension.Translate("Loading roles…"),
         LaneIndexStatus.Unavailable => TExtension.Translate("Role filter unavailable: {0}", DomainText.Reason(_laneState.Reason ?? "")),
         _ => TExtension.Translate("Roles not loaded"),
     };
     public bool CanRetryLanes => _laneState.Status == LaneIndexStatus.Unavailable;
-    public bool LaneFilterEnabled => _laneState.Status == LaneIndexStatus.Loaded;
+    public bool LaneFilterEnabled => _laneState.Status == LaneIndexStatus.Available;
 
     private static string SourceNameText(string source)
         => source == "OP.GG lane list" ? TExtension.Translate("OP.GG lane list") : source;
@@ -386,7 +384,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
         return new DraftActionContext(
             "study:" + key.Champion + ":" + key.Mode + ":" + key.Role,
             champion, _selection.Champion!.Name, key.Role.ToString(), kind,
-            DraftContextBuilder.PayloadOf(cohort.Build), RecommendationBasis.NoMatchingContext,
+            DraftContextBuilder.PayloadOf(cohort.Build), RecommendationBasis.Popular,
             null, DraftContextBuilder.ProviderOf(advice.Source), false);
     }
 
@@ -574,7 +572,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
         var ct = _lifetime.Token;
         // An already loaded index stays visible during a reload instead of flashing back to
         // "Loading".
-        if (_laneState.Status != LaneIndexStatus.Loaded) SetLaneState(LaneIndexState.Loading);
+        if (_laneState.Status != LaneIndexStatus.Available) SetLaneState(LaneIndexState.Loading);
         try
         {
             var state = retry
@@ -594,7 +592,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
         UpdateLaneLabels();
         // Clearing the filter goes through the LaneFilter setter, which runs its own Refilter and
         // keeps _selection.LaneFilter in step.
-        if (state.Status != LaneIndexStatus.Loaded && LaneFilter is not null)
+        if (state.Status != LaneIndexStatus.Available && LaneFilter is not null)
         {
             // Never keep a stale role filter (or enabled state) over a failure.
             LaneFilter = null;
@@ -623,7 +621,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
         {
         // The index is used only when fully loaded, so a partial or failed index never narrows the
         // library.
-        var index = _laneState.Status == LaneIndexStatus.Loaded ? _laneState.Index : null;
+        var index = _laneState.Status == LaneIndexStatus.Available ? _laneState.Index : null;
         var results = SearchResults(_searchText, LaneFilter, index);
         var visible = results.ToHashSet();
         // Tiles outside the result keep existing but are flagged, so views bound to AllTiles can
@@ -685,11 +683,11 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
     /// <summary>Open a champion: switch into Study, ready for a role.</summary>
     public void OpenChampion(BrowserChampion champion)
     {
-        var index = _laneState.Status == LaneIndexStatus.Loaded ? _laneState.Index : null;
+        var index = _laneState.Status == LaneIndexStatus.Available ? _laneState.Index : null;
         // The lane index is passed only when loaded, so the role suggested by Choose is not based
         // on a partial index.
         _selection.Choose(champion, index);
-        UsageTelemetryHooks.Feature(TelemetryFeature.Study);
+        UsageTelemetryHooks.Feature(TelemetryFeature.ChampionStudy);
         ResetStudy();
         RaiseSelection();
         _ = LoadStudyAsync(force: false);
@@ -706,7 +704,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
         var champion = _all.FirstOrDefault(c => c.Name.Equals(championName, StringComparison.OrdinalIgnoreCase));
         if (champion is null) return;
         _selection.Choose(champion, mode, role);
-        UsageTelemetryHooks.Feature(TelemetryFeature.Study);
+        UsageTelemetryHooks.Feature(TelemetryFeature.ChampionStudy);
         ResetStudy();
         RaiseSelection();
         _ = LoadStudyAsync(force: false);

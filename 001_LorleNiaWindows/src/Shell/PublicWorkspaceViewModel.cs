@@ -65,10 +65,10 @@ public sealed class WorkspaceServices : IDisposable
         var services = new WorkspaceServices(
             new ChampionCatalogStore(
                 new LoaderChampionCatalogFetcher(championLoader),
-                cacheFilePath: Path.Combine(cacheDir, "champions.json")),
+                filePath: Path.Combine(cacheDir, "champions.json")),
             new ItemCatalogStore(
                 ct => itemLoader.LoadAsync(ct),
-                cacheFilePath: Path.Combine(cacheDir, "items.json")),
+                filePath: Path.Combine(cacheDir, "items.json")),
             new RuneCatalogStore(
                 async ct =>
                 {
@@ -77,7 +77,7 @@ public sealed class WorkspaceServices : IDisposable
                     using var loader = new RuneCatalogLoader();
                     return await loader.LoadAsync(ct).ConfigureAwait(false);
                 },
-                cacheFilePath: Path.Combine(cacheDir, "runes.json")),
+                filePath: Path.Combine(cacheDir, "runes.json")),
             new LaneIndexStore(new OpggLaneIndexFetcher(mcp)),
             OpggProviderFactory.CreateMetaBuildProvider(mcp),
             OpggProviderFactory.CreateMatchupProvider(mcp));

@@ -133,11 +133,11 @@ public sealed class SettingsViewModel : ObservableObject
 
     // ── Always-visible panels (override triggers per panel) — boolean view over the store set ──
 
-    public bool PinPopular { get => IsPinned(PanelId.Popular); set => SetPinned(PanelId.Popular, value); }
+    public bool PinPopular { get => IsPinned(PanelId.PopularBuild); set => SetPinned(PanelId.PopularBuild, value); }
     public bool PinMatchup { get => IsPinned(PanelId.Matchup); set => SetPinned(PanelId.Matchup, value); }
-    public bool PinGold { get => IsPinned(PanelId.Gold); set => SetPinned(PanelId.Gold, value); }
+    public bool PinGold { get => IsPinned(PanelId.GoldTracker); set => SetPinned(PanelId.GoldTracker, value); }
     public bool PinCooldowns { get => IsPinned(PanelId.Cooldowns); set => SetPinned(PanelId.Cooldowns, value); }
-    public bool PinFarm { get => IsPinned(PanelId.Farm); set => SetPinned(PanelId.Farm, value); }
+    public bool PinFarm { get => IsPinned(PanelId.FarmBenchmark); set => SetPinned(PanelId.FarmBenchmark, value); }
     public bool PinCombos { get => IsPinned(PanelId.Combos); set => SetPinned(PanelId.Combos, value); }
 
     public bool IsPinned(PanelId id) => _pins.Contains(id);
@@ -159,11 +159,11 @@ public sealed class SettingsViewModel : ObservableObject
     /// </summary>
     private static string PinPropertyName(PanelId id) => id switch
     {
-        PanelId.Popular => nameof(PinPopular),
+        PanelId.PopularBuild => nameof(PinPopular),
         PanelId.Matchup => nameof(PinMatchup),
-        PanelId.Gold => nameof(PinGold),
+        PanelId.GoldTracker => nameof(PinGold),
         PanelId.Cooldowns => nameof(PinCooldowns),
-        PanelId.Farm => nameof(PinFarm),
+        PanelId.FarmBenchmark => nameof(PinFarm),
         _ => nameof(PinCombos),
     };
 
@@ -381,7 +381,7 @@ public sealed class SettingsViewModel : ObservableObject
         // ShopKey. With neither, it gets None.
         var triggers = VisibilityTriggers.None;
         if (Tab) triggers |= VisibilityTriggers.Tab;
-        if (Shop) triggers |= VisibilityTriggers.ShopKey;
+        if (Shop) triggers |= VisibilityTriggers.Shop;
         _store.Triggers = triggers;
     }
 
@@ -396,7 +396,7 @@ public sealed class SettingsViewModel : ObservableObject
         // the store and never raises one notification per property.
         var triggers = _store.Triggers;
         _tab = triggers.Contains(VisibilityTriggers.Tab);
-        _shop = triggers.Contains(VisibilityTriggers.ShopKey);
+        _shop = triggers.Contains(VisibilityTriggers.Shop);
         // The pins are copied so the working set is not the store's instance. SetPinned hands the
         // store a new set on every change.
         _pins = new HashSet<PanelId>(_store.AlwaysVisiblePanels);
@@ -415,7 +415,7 @@ public sealed class SettingsViewModel : ObservableObject
         _shopKeyCode = _store.ShopKeyCode;
         _shopModifiers = (ShopModifiers)_store.ShopKeyModifiers;
         // A store with no saved cooldown format falls back to MmSs.
-        _cooldownFormat = _store.CooldownFormat ?? CdTimeFormat.MmSs;
+        _cooldownFormat = _store.CooldownFormat ?? CdTimeFormat.MinutesSeconds;
         _textSizeIndex = _store.WindowTextSizeIndex;
         _cdOpacity = _store.CdPanelOpacity;
         _usagePing = _store.UsagePingEnabled;
