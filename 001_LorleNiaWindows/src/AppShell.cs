@@ -217,8 +217,8 @@ public sealed class AppShell : IDisposable
             _champSelectPollLoop,
             publicWorkspace.Items.LiveSnapshot,
             LogError,
-            runeReviewRequiredProvider: () => _phone?.HasUnconfirmedRuneChange ?? false,
-            onPhonePageProvider: () => _phone?.RuneReviewShownOnPhonePage ?? true);
+            phoneRuneChangeUnconfirmed: () => _phone.HasUnconfirmedRuneChange,
+            phoneRuneReviewShown: () => _phone.RuneReviewShownOnPhonePage);
         var publicWorkspaceVm = new PublicWorkspaceViewModel(publicWorkspace, _publicActions);
         var draftActions = new DraftActionsViewModel(
             _champSelectPollLoop.Engine,

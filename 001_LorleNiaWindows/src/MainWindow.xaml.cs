@@ -190,11 +190,9 @@ namespace LorleNia.Windows
 
             ShopModifiers shop = default;
             if ((mods & ModifierKeys.Control) != 0) shop |= ShopModifiers.Ctrl;
-            // Alt is stored as Cmd and the Windows key as Opt; these are the stored modifier
-            // names, so the mapping has to stay as it is to match existing bindings.
-            if ((mods & ModifierKeys.Alt) != 0) shop |= ShopModifiers.Cmd;
+            if ((mods & ModifierKeys.Alt) != 0) shop |= ShopModifiers.Alt;
             if ((mods & ModifierKeys.Shift) != 0) shop |= ShopModifiers.Shift;
-            if ((mods & ModifierKeys.Windows) != 0) shop |= ShopModifiers.Opt;
+            if ((mods & ModifierKeys.Windows) != 0) shop |= ShopModifiers.Win;
             s.ApplyCapturedKey(vk, shop);
         }
     }

@@ -75,8 +75,9 @@ public sealed class MainViewModel : ObservableObject, IDisposable
 
     public PhoneViewModel? Phone { get; }
 
-    // Phone features are switched off for now; every phone-related visibility hangs on this flag.
-    public static bool PhoneFeaturesAvailable => false;
+    // Phone features are there once the shell has handed in the Phone tab's view model; every
+    // phone-related visibility hangs on this flag.
+    public bool PhoneFeaturesAvailable => Phone is not null;
 
     public Visibility PhoneFeaturesVisibility => PhoneFeaturesAvailable
         ? Visibility.Visible
