@@ -277,6 +277,10 @@ public sealed class AppShell : IDisposable
                     System.Environment.GetFolderPath(System.Environment.SpecialFolder.LocalApplicationData),
                     "LorleNia.Windows.PublicBeta", "Updates"),
                 PublicKey = UpdateBuildConfiguration.PublicKey,
+                // The phone companion drains its work before an installer runs and resumes when
+                // the install does not go ahead.
+                PrepareForInstall = ct => _phone.PrepareForUpdateAsync(PhoneQuitBound, ct),
+                CancelPreparation = _phone.EndUpdateHold,
                 Log = FileLog.Write,
             },
             OnUpdateStateChanged);
