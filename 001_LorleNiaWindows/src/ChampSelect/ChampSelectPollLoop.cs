@@ -19,6 +19,7 @@ public sealed class ChampSelectPollLoop : IDisposable
     private readonly Action<string>? _logError;
     private readonly ChampionCatalogLoader _championCatalogLoader;
     private readonly SelroTro.Domain.Synergy.SynergyCatalog _synergyCatalog;
+    private readonly Func<LCUClient?>? _discover;
     private Task? _championCatalogLoad;
     private LCUClient? _client;
     private CancellationTokenSource? _loopCts;
@@ -89,11 +90,24 @@ public sealed class ChampSelectPollLoop : IDisposable
     }
 
     public ChampSelectPollLoop(Action<string>? logError = null)
+        : this(logError, webHandler: null, discover: null)
+    {
+    }
+
+    /// <summary>
+    /// With a <paramref name="webHandler"/>, the champion catalog and op.gg requests go through it;
+    /// with <paramref name="discover"/>, that finds the League client instead of
+    /// <see cref="LcuDiscovery"/>.
+    /// </summary>
+    internal ChampSelectPollLoop(Action<string>? logError, HttpMessageHandler? webHandler, Func<LCUClient?>? discover)
     {
         _logError = logError;
+        _discover = discover;
 
-        _championCatalogLoader = new ChampionCatalogLoader(_logError);
-        var opggClient = new OpggMcpClient(logError: null);
+        _championCatalogLoader = webHandler is null
+            ? new ChampionCatalogLoader(_logError)
+            : new ChampionCatalogLoader(webHandler, _logError);
+        var opggClient = new OpggMcpClient(webHandler, logError: null);
         var provider = BlitzComposition.ChampSelectMetaProvider(opggClient);
         var sourceOnlyProvider = BlitzComposition.MatchupProviders(opggClient).Spells;
         var summoner = OpggProviderFactory.CreateSummonerProfileFetcher(opggClient);
@@ -248,7 +262,7 @@ public sealed class ChampSelectPollLoop : IDisposable
         var token = StartupTrace.Start();
         try
         {
-            return DiscoverCore();
+            return _discover is null ? DiscoverCore() : _discover();
         }
         finally
         {

@@ -80,7 +80,7 @@ public static class LcuDiscovery
         return candidates;
     }
 
-    private static ClientCredentials? TryReadLockfile(string path, Action<string>? logError)
+    internal static ClientCredentials? TryReadLockfile(string path, Action<string>? logError)
     {
         try
         {

@@ -60,6 +60,7 @@ public sealed class PublicRuneTransport : IRuneLcuTransport, IDisposable
     /// Queried on every SendAsync, so a block raised after discovery still stops the next mutation.
     /// </summary>
     private readonly Func<bool> _mutationBlocked;
+    private readonly Func<HttpMessageHandler>? _handler;
     private readonly object _sync = new();
     // Credentials are captured at Discover time and cached because DiscoverAsync returns a boolean.
     private ClientCredentials? _credentials;
@@ -73,12 +74,16 @@ public sealed class PublicRuneTransport : IRuneLcuTransport, IDisposable
     {
     }
 
+    /// <param name="handler">Builds the handler for each discovered client; by default a
+    /// <see cref="RiotPinnedHandler"/>.</param>
     internal PublicRuneTransport(
         Func<Task<ClientCredentials?>> discover,
         Action<string>? logError,
-        Func<bool>? mutationBlocked = null)
+        Func<bool>? mutationBlocked = null,
+        Func<HttpMessageHandler>? handler = null)
     {
         _discover = discover;
+        _handler = handler;
         _logError = logError;
         // A null predicate means mutations are never blocked.
         _mutationBlocked = mutationBlocked ?? (() => false);
@@ -122,7 +127,7 @@ public sealed class PublicRuneTransport : IRuneLcuTransport, IDisposable
             // together.
             if (credentials is null) return false;
             // Host guard + certificate pinning against the bundled Riot root (RiotPinnedHandler).
-            var client = new HttpClient(new RiotPinnedHandler(_logError)
+            var client = new HttpClient(_handler?.Invoke() ?? new RiotPinnedHandler(_logError)
             {
                 AllowAutoRedirect = false,
                 UseProxy = false,
