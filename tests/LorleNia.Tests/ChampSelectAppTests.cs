@@ -1,9 +1,15 @@
 using System.Net;
 using LorleNia.Windows.ChampSelect;
 using LorleNia.Windows.Integration;
+using LorleNia.Windows.Shell;
+using SelroTro.Domain.Availability;
 using SelroTro.Domain.Builds;
 using SelroTro.Domain.ChampSelect;
 using SelroTro.Domain.League;
+using SelroTro.Domain.Opgg;
+using SelroTro.Domain.PublicActions;
+using SelroTro.Domain.Synergy;
+using SelroTro.Domain.Workspace;
 using Xunit;
 
 namespace LorleNia.Tests;
@@ -56,9 +62,38 @@ public static class DraftData
         };
     }
 
+    /// <summary>Data Dragon's item.json: the items of the Jinx builds.</summary>
+    public const string Items = """
+    {"data":{
+      "1055":{"name":"Doran's Blade","gold":{"total":450}},
+      "2003":{"name":"Health Potion","gold":{"total":50}},
+      "3006":{"name":"Berserker's Greaves","gold":{"total":1100}},
+      "3047":{"name":"Plated Steelcaps","gold":{"total":1200}},
+      "3153":{"name":"Blade of the Ruined King","gold":{"total":3200}},
+      "6672":{"name":"Kraken Slayer","gold":{"total":3100}},
+      "3031":{"name":"Infinity Edge","gold":{"total":3400}},
+      "3094":{"name":"Rapid Firecannon","gold":{"total":2650}}
+    }}
+    """;
+
     /// <summary>The web: op.gg's MCP endpoint, else Data Dragon.</summary>
     public static RouteHandler Web() => new((request, body) =>
-        request.RequestUri!.Host.EndsWith("op.gg", StringComparison.Ordinal) ? Opgg(body) : GameData.DataDragon(request));
+        request.RequestUri!.Host.EndsWith("op.gg", StringComparison.Ordinal) ? Opgg(body)
+        : request.RequestUri.AbsolutePath.EndsWith("/item.json", StringComparison.Ordinal) ? RouteHandler.Json(Items)
+        : GameData.DataDragon(request));
+
+    /// <summary>The study workspace's services, every request answered by <paramref name="web"/>.</summary>
+    public static WorkspaceServices Workspace(string dir, RouteHandler web)
+    {
+        var opgg = new OpggMcpClient(web);
+        return new WorkspaceServices(
+            new ChampionCatalogStore(new LoaderChampionCatalogFetcher(new ChampionCatalogLoader(web)), Path.Combine(dir, "champions.json")),
+            new ItemCatalogStore(new ItemCatalogLoader(web).LoadAsync, Path.Combine(dir, "items.json")),
+            new RuneCatalogStore(new RuneCatalogLoader(web).LoadAsync, Path.Combine(dir, "runes.json")),
+            new LaneIndexStore(new OpggLaneIndexFetcher(opgg)),
+            OpggProviderFactory.CreateMetaBuildProvider(opgg),
+            OpggProviderFactory.CreateMatchupProvider(opgg));
+    }
 
     public static async Task Until(Func<bool> condition, string what)
     {
@@ -136,5 +171,147 @@ public class LcuDiscoveryTests
         {
             dir.Delete(recursive: true);
         }
+    }
+}
+
+public class DraftActionsTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("draft-actions").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task ChoosingTheLaneOpponentLoadsTheMatchupBuildAndExportsIt()
+    {
+        var web = DraftData.Web();
+        using var workspace = new PublicWorkspaceViewModel(DraftData.Workspace(_dir, web));
+        await workspace.RefreshAsync();
+        var engine = new ChampSelectEngine(
+            OpggProviderFactory.CreateMetaBuildProvider(new OpggMcpClient(web)),
+            OpggProviderFactory.CreateMatchupProvider(new OpggMcpClient(web)));
+        engine.LoadCatalogs(workspace.Catalog, new SynergyCatalogLoader().Load());
+        var league = new RouteHandler((request, _) => request.RequestUri!.AbsolutePath == "/lol-champ-select/v1/session"
+            ? RouteHandler.Json(DraftData.Session)
+            : RouteHandler.Json("""{"phase":"ChampSelect","map":{"id":11}}"""));
+        using var client = DraftData.Lcu(league);
+        var session = Assert.IsType<ChampSelectFetch.SessionFetch>(await client.ChampSelectFetchAsync()).Session;
+        await engine.HandleSessionAsync(session, client.GameflowFetchAsync);
+        var observation = new DraftObservation(session, DateTimeOffset.UtcNow, engine.DraftGeneration, engine.ModeConfirmed);
+        using var actions = new DraftActionsViewModel(engine, workspace, null, () => observation,
+            OpggProviderFactory.CreateMatchupProvider(new OpggMcpClient(web)));
+        actions.Refresh();
+        Assert.Equal(["Caitlyn"], actions.OpponentChoices);
+        Assert.Equal(RecommendationBasis.Popular, actions.CurrentContext()!.Basis);
+
+        actions.ChooseOpponentCommand.Execute("Caitlyn");
+        await DraftData.Until(() => actions.Groups.SelectMany(g => g.Items).Any(i => i.ItemId == 3153), "matchup build");
+        var context = actions.CurrentContext()!;
+        Assert.Equal((RecommendationBasis.Matchup, "Caitlyn"), (context.Basis, context.Opponent));
+        Assert.Equal([3153, 3031], context.Payload.CoreItemIds);
+
+        var request = PublicExport.TryCreateRequest(context, context.ChampionId)!;
+        var path = Path.Combine(_dir, request.ExportFileName);
+        var result = await PublicExport.RunExportAsync(request, context, new ExportEffects
+        {
+            CurrentContext = actions.CurrentContext,
+            RequestFor = c => PublicExport.TryCreateRequest(c, c.ChampionId),
+            Legality = r => Task.FromResult(r.IsLegal(workspace.LiveItemSnapshot())),
+            ChooseDestination = _ => Task.FromResult<string?>(path),
+            Write = (bytes, destination) => File.WriteAllBytes(destination, bytes),
+        });
+        Assert.Equal(path, Assert.IsType<ExportResult.Saved>(result).Path);
+        var blocks = System.Text.Json.JsonDocument.Parse(File.ReadAllBytes(path)).RootElement.GetProperty("blocks");
+        Assert.Contains(blocks.EnumerateArray().SelectMany(b => b.GetProperty("items").EnumerateArray()),
+            item => item.GetProperty("id").GetString() == "3153");
+    }
+}
+
+public class StudyTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("study").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    [Fact]
+    public async Task ChampionStudyLoadsTheBuildForTheChosenRole()
+    {
+        using var workspace = new PublicWorkspaceViewModel(DraftData.Workspace(_dir, DraftData.Web()));
+        await workspace.RefreshAsync();
+        workspace.OpenChampion(workspace.AllTiles.Single(t => t.CanonicalName == "Jinx").Champion);
+        Assert.Equal(StudyPhase.NeedsRole, workspace.Phase);
+        Assert.Null(workspace.StudyExportContext());
+
+        workspace.ChooseRoleCommand.Execute(LanePosition.Adc);
+        await DraftData.Until(() => workspace.Phase == StudyPhase.Ready, "study build");
+        Assert.Equal([1055, 2003], workspace.ItemGroups[0].Items.Select(i => i.ItemId));
+        Assert.Contains(workspace.ItemGroups.SelectMany(g => g.Items), i => i.ItemId == 6672);
+        var context = workspace.StudyExportContext()!;
+        Assert.Equal((222, "Adc"), (context.ChampionId, context.Role));
+        Assert.NotNull(PublicExport.TryCreateRequest(context, context.ChampionId));
+    }
+}
+
+public class RuneApplyTests : IDisposable
+{
+    private readonly string _dir = Directory.CreateTempSubdirectory("rune-apply").FullName;
+
+    public void Dispose() => Directory.Delete(_dir, recursive: true);
+
+    private static readonly RuneRecommendation Tempo = new([8008, 9111, 9104, 8014], [8304, 8345], [5008, 5008, 5011]);
+
+    /// <summary>The client's rune endpoints over HTTP, answered by the in-memory rune client.</summary>
+    private static PublicRuneTransport Transport(FakeRuneClient runes, Func<bool>? mutationBlocked = null)
+    {
+        var handler = new RouteHandler((request, body) =>
+        {
+            Assert.Equal(Convert.ToBase64String("riot:secret"u8.ToArray()), request.Headers.Authorization?.Parameter);
+            var reply = runes.SendAsync(new RuneLcuRequest(request.Method.Method, request.RequestUri!.AbsolutePath, body ?? ""), default).Result;
+            return new HttpResponseMessage((HttpStatusCode)reply.Status) { Content = new StringContent(reply.Body) };
+        });
+        return new PublicRuneTransport(
+            () => Task.FromResult<ClientCredentials?>(ClientCredentials.FromLockfile("LeagueClient:1:50123:secret:https")),
+            null, mutationBlocked, () => handler);
+    }
+
+    private LcuRuneWriter Writer(PublicRuneTransport transport) => new(
+        _ => Task.FromResult(AppAvailability.StrictStatus.Available),
+        transport,
+        new FileRunePageOwnershipStore(Path.Combine(_dir, "ownership.json")));
+
+    [Fact]
+    public async Task ApplyIsRefusedWhenTheDraftChangedAndDoneWhenItStands()
+    {
+        var runes = new FakeRuneClient();
+        using var transport = Transport(runes);
+        var writer = Writer(transport);
+        var draftStands = false;
+
+        var ticket = Assert.IsType<RuneApplyPreview.Create>(await writer.PreviewAsync(modeConfirmed: true)).Ticket;
+        Assert.Equal(new RuneApplyOutcome.Refused(RuneRefusalReason.DraftChanged),
+            await writer.ApplyAsync(Tempo, true, ticket, () => Task.FromResult(draftStands)));
+        Assert.Single(runes.Pages);
+
+        draftStands = true;
+        ticket = Assert.IsType<RuneApplyPreview.Create>(await writer.PreviewAsync(modeConfirmed: true)).Ticket;
+        var created = Assert.IsType<RuneApplyOutcome.Created>(
+            await writer.ApplyAsync(Tempo, true, ticket, () => Task.FromResult(draftStands)));
+        Assert.Equal(LcuRuneWriter.PageName, (string)runes.Pages[created.PageId]["name"]!);
+        Assert.Equal(created.PageId, runes.CurrentPage);
+    }
+
+    [Fact]
+    public async Task AnUnconfirmedPhoneRuneChangeStopsEveryWrite()
+    {
+        var runes = new FakeRuneClient();
+        using var transport = Transport(runes, mutationBlocked: () => true);
+        var writer = Writer(transport);
+
+        var ticket = Assert.IsType<RuneApplyPreview.Create>(await writer.PreviewAsync(modeConfirmed: true)).Ticket;
+        Assert.Equal(new RuneApplyOutcome.Refused(RuneRefusalReason.PhoneRuneChangeUnconfirmed),
+            await writer.ApplyAsync(Tempo, true, ticket, () => Task.FromResult(true)));
+        Assert.Single(runes.Pages);
+        Assert.Equal(10, runes.CurrentPage);
+        await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            transport.SendAsync(new RuneLcuRequest("DELETE", "/lol-perks/v1/pages/10", ""), default));
     }
 }
