@@ -373,7 +373,7 @@ public sealed class DraftActionsViewModel : ObservableObject, IDisposable
         var role = _engine.AssignedRole;
         if (opponent == null || subject == null) return;
 
-        // Without a provider, or with a Fill role, there is no matchup to fetch. The state goes
+        // Without a provider, or with no assigned role (fill or blind), there is no matchup to fetch. The state goes
         // straight to NoData instead of staying at Loading.
         if (_coordinator == null || role == MetaRole.Unknown)
         {

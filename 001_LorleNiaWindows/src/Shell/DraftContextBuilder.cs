@@ -41,7 +41,7 @@ public static class DraftContextBuilder
         RunePage: build.RunePage is { } page ? RuneRecommendation.From(page) : null);
 
     /// <summary>
-    /// Every source other than OpGg, Blitz included, is exported as CommunityDragon.
+    /// Every source other than op.gg, Blitz included, is exported as Other.
     /// </summary>
     public static ExportProvider ProviderOf(BuildDataSource source) => source switch
     {

@@ -378,7 +378,7 @@ public sealed class SettingsViewModel : ObservableObject
         // state.
         _store.MigrateLegacyAlways();
         // Each checked toggle adds its flag. With both Tab and Shop on, the store gets Tab |
-        // ShopKey. With neither, it gets None.
+        // Shop. With neither, it gets None.
         var triggers = VisibilityTriggers.None;
         if (Tab) triggers |= VisibilityTriggers.Tab;
         if (Shop) triggers |= VisibilityTriggers.Shop;
@@ -414,7 +414,7 @@ public sealed class SettingsViewModel : ObservableObject
 
         _shopKeyCode = _store.ShopKeyCode;
         _shopModifiers = (ShopModifiers)_store.ShopKeyModifiers;
-        // A store with no saved cooldown format falls back to MmSs.
+        // A store with no saved cooldown format falls back to MinutesSeconds.
         _cooldownFormat = _store.CooldownFormat ?? CdTimeFormat.MinutesSeconds;
         _textSizeIndex = _store.WindowTextSizeIndex;
         _cdOpacity = _store.CdPanelOpacity;

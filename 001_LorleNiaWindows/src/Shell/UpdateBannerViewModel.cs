@@ -90,7 +90,7 @@ public sealed class UpdateBannerViewModel : ObservableObject
         {
             UpdateCheckStatus.UpdateReady when !string.IsNullOrEmpty(version)
                 => Localized("Version {0} is downloaded. It installs automatically when you're not in a game.", version),
-            UpdateCheckStatus.UpdateReady when !string.IsNullOrEmpty(version)
+            UpdateCheckStatus.UpdateDeferred when !string.IsNullOrEmpty(version)
                 => Localized("Version {0} is available. It downloads and installs automatically when you're not in a game.", version),
             UpdateCheckStatus.Installing => string.IsNullOrEmpty(version)
                 ? Localized("Installing the update. LorleNia will close and reopen.")
