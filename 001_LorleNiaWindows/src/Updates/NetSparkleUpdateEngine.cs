@@ -82,7 +82,7 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
         // An unparsable installed version would make every newer-version comparison meaningless,
         // so the check stops before touching the network.
         if (!IsConfigured || !UpdateVersion.TryParse(installed, out _))
-            return UpdateCheckResult.Failed(UpdateFailureKind.StructurallyInvalidMetadata);
+            return UpdateCheckResult.Failed(UpdateFailureKind.Configuration);
 
         // LastFailure is cleared so that an UpdateNotAvailable below can tell a clean empty feed
         // from one that failed to load.
@@ -122,11 +122,11 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
     public async Task<UpdateDownloadResult> DownloadAsync(UpdateCandidate candidate, CancellationToken deferral)
     {
         ArgumentNullException.ThrowIfNull(candidate);
-        if (!IsConfigured) return UpdateDownloadResult.Failed(UpdateFailureKind.StructurallyInvalidMetadata);
+        if (!IsConfigured) return UpdateDownloadResult.Failed(UpdateFailureKind.Configuration);
         // The candidate is re-evaluated here because the installed version may have changed since
         // the check that produced it.
-        if (_profile.Evaluate(candidate, SafeInstalledVersion()) is not UpdateRejection.Acceptable)
-            return UpdateDownloadResult.Failed(UpdateFailureKind.VersionMismatch);
+        if (_profile.Evaluate(candidate, SafeInstalledVersion()) is not UpdateRejection.None)
+            return UpdateDownloadResult.Failed(UpdateFailureKind.InvalidFeed);
 
         UpdateDownloadResult FailedUnlessDeferred(UpdateFailureKind otherwise)
         {
@@ -142,7 +142,7 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
         {
             // Transport cancellation is tested before deferral so that Cancel outranks a deferral
             // requested at the same time.
-            if (_transport.IsCancelled) return UpdateDownloadResult.Failed(UpdateFailureKind.Interrupted);
+            if (_transport.IsCancelled) return UpdateDownloadResult.Failed(UpdateFailureKind.Download);
             if (deferral.IsCancellationRequested) return UpdateDownloadResult.Deferred;
 
             var fileName = _profile.InstallerFileName(candidate.Version);
@@ -164,7 +164,7 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
             // follows it, which also deletes the file.
             void Corrupt(AppCastItem a, string _) => Volatile.Write(ref corrupt, 1);
 
-            void Canceled(AppCastItem a, string _) => completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Interrupted));
+            void Canceled(AppCastItem a, string _) => completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Download));
 
             void Errored(AppCastItem a, string path, Exception exception)
             {
@@ -174,10 +174,10 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
                 {
                     // The file failed verification: it is removed and never presented.
                     if (!string.IsNullOrEmpty(path)) UpdateTransport.TryDelete(path);
-                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.SignatureMismatch));
+                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.InvalidInstaller));
                 }
                 else
-                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Interrupted));
+                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Download));
             }
 
             _sparkle.DownloadFinished += Finished;
@@ -201,14 +201,14 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
                 catch (Exception ex)
                 {
                     _log($"[Updates] download start threw {ex.GetType().Name}");
-                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Interrupted));
+                    completion.TrySetResult(FailedUnlessDeferred(UpdateFailureKind.Download));
                 }
 
                 // Some failures (cancellation during the verification of a file
                 // that already exists from a deferred earlier version) never
                 // reach NetSparkle's download task at all.
                 if (!completion.Task.IsCompleted && !_downloader.WasInvoked)
-                    completion.TrySetResult(UpdateDownloadResult.Failed(UpdateFailureKind.Interrupted));
+                    completion.TrySetResult(UpdateDownloadResult.Failed(UpdateFailureKind.Download));
 
                 // The downloader's own task is also awaited, so no write to the file is still
                 // running when the result is returned.
@@ -250,18 +250,18 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
         ArgumentNullException.ThrowIfNull(candidate);
         ArgumentNullException.ThrowIfNull(finalGate);
         if (!IsConfigured || string.IsNullOrEmpty(installerPath))
-            return UpdateLaunchResult.VerificationFailed;
-        if (_profile.Evaluate(candidate, SafeInstalledVersion()) is not UpdateRejection.Acceptable)
-            return UpdateLaunchResult.VerificationFailed;
+            return UpdateLaunchResult.InvalidInstaller;
+        if (_profile.Evaluate(candidate, SafeInstalledVersion()) is not UpdateRejection.None)
+            return UpdateLaunchResult.InvalidInstaller;
 
         await _launchLock.WaitAsync().ConfigureAwait(false);
         // The handler records a result and returns false; a missing file or bad signature counts
         // as a verification failure.
         bool OnFailed(InstallUpdateFailureReason reason, string _)
         {
-            _sparkle.Record(reason is InstallUpdateFailureReason.CouldNotFindDownload or InstallUpdateFailureReason.InvalidSignature
-                ? UpdateLaunchResult.VerificationFailed
-                : UpdateLaunchResult.InstallerExitedUnexpectedly);
+            _sparkle.Record(reason is InstallUpdateFailureReason.FileNotFound or InstallUpdateFailureReason.InvalidSignature
+                ? UpdateLaunchResult.InvalidInstaller
+                : UpdateLaunchResult.Failed);
             return false;
         }
         _sparkle.InstallUpdateFailed += OnFailed;
@@ -277,13 +277,13 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
             var result = _sparkle.LastLaunchResult;
             // A verification refusal removes the file rather than leave it on
             // disk under a name that says it is the product.
-            if (result == UpdateLaunchResult.VerificationFailed) UpdateTransport.TryDelete(installerPath);
+            if (result == UpdateLaunchResult.InvalidInstaller) UpdateTransport.TryDelete(installerPath);
             return result;
         }
         catch (Exception ex)
         {
             _log($"[Updates] installer hand-off threw {ex.GetType().Name}");
-            return UpdateLaunchResult.InstallerExitedUnexpectedly;
+            return UpdateLaunchResult.Failed;
         }
         finally
         {
@@ -299,8 +299,8 @@ public sealed class NetSparkleUpdateEngine : IUpdateEngine, IDisposable
     private UpdateCheckResult FeedFailure()
     {
         var failure = _transport.LastFailure;
-        // Without a recorded transport failure, a failed check is reported as VersionMismatch.
-        return UpdateCheckResult.Failed(failure?.Kind ?? UpdateFailureKind.VersionMismatch, failure?.RetryAfter);
+        // Without a recorded transport failure, a failed check is reported as InvalidFeed.
+        return UpdateCheckResult.Failed(failure?.Kind ?? UpdateFailureKind.InvalidFeed, failure?.RetryAfter);
     }
 
     /// <summary>

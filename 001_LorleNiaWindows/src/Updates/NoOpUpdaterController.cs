@@ -35,7 +35,7 @@ public sealed class NoOpUpdaterController : IUpdaterController
 
     public Task<UpdateCheckReport> CheckForUpdatesAsync() =>
         Task.FromResult(new UpdateCheckReport(
-            UpdateCheckStatus.NotConfigured, "Updates aren't available right now.", null));
+            UpdateCheckStatus.Unavailable, "Updates aren't available right now.", null));
 
     public void SetEnabled(bool enabled)
     {

@@ -45,7 +45,7 @@ public sealed class RiftAppCastFilter(Func<string> installedVersion, UpdateFeedP
         {
             if (item is null) continue;
             var candidate = ToCandidate(item);
-            if (profile.Evaluate(candidate, installedVersion) == UpdateRejection.Acceptable
+            if (profile.Evaluate(candidate, installedVersion) == UpdateRejection.None
                 && UpdateVersion.TryParse(candidate.Version, out var parsed))
                 kept.Add((parsed, item));
         }

@@ -89,13 +89,13 @@ public sealed class UpdateTransport : IDisposable
                 .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
                 .ConfigureAwait(false);
 
-            UpdateTransportFailure? classification = Classify(response, UpdateFailureKind.Transport);
+            UpdateTransportFailure? classification = Classify(response, UpdateFailureKind.Network);
             if (classification is not null) { RecordFailure(classification); return null; }
             // A declared length is only a hint checked early; the byte count read below is still
             // enforced, since the header may be absent.
             if (response.Content.Headers.ContentLength is { } declared && (declared <= 0 || declared > maxBytes))
             {
-                RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Malformed, null));
+                RecordFailure(new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null));
                 return null;
             }
 
@@ -115,14 +115,14 @@ public sealed class UpdateTransport : IDisposable
 
             if (total is 0 || total > maxBytes)
             {
-                RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Malformed, null));
+                RecordFailure(new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null));
                 return null;
             }
             return buffer[..total];
         }
         catch (Exception e) when (IsTransportError(e))
         {
-            RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Transport, null));
+            RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Network, null));
             return null;
         }
     }
@@ -138,7 +138,7 @@ public sealed class UpdateTransport : IDisposable
         // positive advertised length.
         if (!_profile.IsAllowedInstallerUrl(url) || expectedLength <= 0
             || expectedLength > 419430400L)
-            return new UpdateTransportFailure(UpdateFailureKind.Malformed, null);
+            return new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null);
         // A deferral already requested returns before any request is built or file is touched.
         if (IsDeferred(deferral)) return DeferredFailure();
         using HttpRequestMessage? request = BuildRequest(url, out var refused);
@@ -152,10 +152,10 @@ public sealed class UpdateTransport : IDisposable
             using var response = await _http
                 .SendAsync(request, HttpCompletionOption.ResponseHeadersRead, timeout.Token)
                 .ConfigureAwait(false);
-            UpdateTransportFailure? classification = Classify(response, UpdateFailureKind.Disk);
+            UpdateTransportFailure? classification = Classify(response, UpdateFailureKind.Download);
             if (classification is not null) return classification;
             if (response.Content.Headers.ContentLength is { } declared && declared != expectedLength)
-                return new UpdateTransportFailure(UpdateFailureKind.Verification, null);
+                return new UpdateTransportFailure(UpdateFailureKind.InvalidInstaller, null);
 
             await using Stream body = await response.Content.ReadAsStreamAsync(timeout.Token)
                 .ConfigureAwait(false);
@@ -172,13 +172,13 @@ public sealed class UpdateTransport : IDisposable
                     // Stop as soon as the running total passes the advertised length, before
                     // writing the surplus chunk.
                     if (total > expectedLength)
-                        return new UpdateTransportFailure(UpdateFailureKind.Verification, null);
+                        return new UpdateTransportFailure(UpdateFailureKind.InvalidInstaller, null);
                     await file.WriteAsync(buffer.AsMemory(0, read), timeout.Token).ConfigureAwait(false);
                 }
                 // A body that ends short is reported as a disk failure rather than a verification
                 // failure.
                 if (total != expectedLength)
-                    return new UpdateTransportFailure(UpdateFailureKind.Disk, null);
+                    return new UpdateTransportFailure(UpdateFailureKind.Download, null);
                 await file.FlushAsync(timeout.Token).ConfigureAwait(false);
             }
             completed = true;
@@ -187,7 +187,7 @@ public sealed class UpdateTransport : IDisposable
         catch (Exception e) when (IsTransportError(e) || e is UnauthorizedAccessException)
         {
             return IsDeferred(deferral) ? DeferredFailure()
-                : new UpdateTransportFailure(UpdateFailureKind.Disk, null);
+                : new UpdateTransportFailure(UpdateFailureKind.Download, null);
         }
         finally
         {
@@ -205,19 +205,19 @@ public sealed class UpdateTransport : IDisposable
         deferral.IsCancellationRequested && !_cts.IsCancellationRequested;
 
     private static UpdateTransportFailure DeferredFailure() =>
-        new(UpdateFailureKind.Disk, null, RequiresDiscoveredReleaseReapproval: true);
+        new(UpdateFailureKind.Download, null, Deferred: true);
 
     private HttpRequestMessage? BuildRequest(string url, out UpdateTransportFailure? refused)
     {
         refused = null;
         if (_cts.IsCancellationRequested)
         {
-            refused = new UpdateTransportFailure(UpdateFailureKind.Transport, null);
+            refused = new UpdateTransportFailure(UpdateFailureKind.Network, null);
             return null;
         }
         if (!_profile.IsAllowedRequestUrl(url))
         {
-            refused = new UpdateTransportFailure(UpdateFailureKind.Malformed, null);
+            refused = new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null);
             return null;
         }
 
@@ -230,7 +230,7 @@ public sealed class UpdateTransport : IDisposable
             catch (Exception) { credential = null; }
             if (!UpdateFeedPolicy.IsWellFormedCredential(credential))
             {
-                refused = new UpdateTransportFailure(UpdateFailureKind.Credential, null);
+                refused = new UpdateTransportFailure(UpdateFailureKind.Unauthorized, null);
                 return null;
             }
         }
@@ -240,7 +240,7 @@ public sealed class UpdateTransport : IDisposable
         var uri = new Uri(url, UriKind.Absolute);
         if (!string.Equals(uri.AbsoluteUri, url, StringComparison.Ordinal))
         {
-            refused = new UpdateTransportFailure(UpdateFailureKind.Malformed, null);
+            refused = new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null);
             return null;
         }
         var request = new HttpRequestMessage(HttpMethod.Get, uri);
@@ -263,9 +263,9 @@ public sealed class UpdateTransport : IDisposable
             // Gone is grouped with the authorization codes, so it is reported as a credential
             // failure.
             case HttpStatusCode.Gone:
-                return new UpdateTransportFailure(UpdateFailureKind.Credential, null);
+                return new UpdateTransportFailure(UpdateFailureKind.Unauthorized, null);
             case HttpStatusCode.TooManyRequests:
-                return new UpdateTransportFailure(UpdateFailureKind.Backpressure, RetryAfter(response));
+                return new UpdateTransportFailure(UpdateFailureKind.RateLimited, RetryAfter(response));
             // Every other status, including redirects that are never followed, becomes the
             // caller's fallback kind.
             default:
@@ -350,7 +350,7 @@ public sealed class AuthenticatedAppCastDownloader(UpdateTransport transport) : 
             if (bytes is null) return string.Empty;
             string? signature = Decode(bytes)?.Trim();
             if (UpdateFeedPolicy.IsWellFormedSignature(signature)) return signature!;
-            transport.RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Malformed, null));
+            transport.RecordFailure(new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null));
             return string.Empty;
         }
         return string.Empty;
@@ -363,7 +363,7 @@ public sealed class AuthenticatedAppCastDownloader(UpdateTransport transport) : 
         try { return UpdateTransport.StrictUtf8.GetString(bytes); }
         catch (DecoderFallbackException)
         {
-            transport.RecordFailure(new UpdateTransportFailure(UpdateFailureKind.Malformed, null));
+            transport.RecordFailure(new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null));
             return null;
         }
     }

@@ -13,7 +13,8 @@ public sealed record UpdateTransportFailure(
 /// <summary>
 /// Carries a typed failure description instead of relying on the message text.
 /// </summary>
-public sealed class UpdateTransportException : Exception
+public sealed class UpdateTransportException(UpdateTransportFailure failure)
+    : Exception($"Update transfer failed: {failure.Kind}")
 {
-    public UpdateTransportFailure Failure { get; }
+    public UpdateTransportFailure Failure { get; } = failure;
 }

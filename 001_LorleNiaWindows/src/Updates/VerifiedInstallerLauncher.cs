@@ -54,7 +54,7 @@ public sealed class VerifiedInstallerLauncher
             // before the file is touched.
             if (string.IsNullOrEmpty(installerPath) || !_verifier.HasValidKeyInformation())
             {
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             string full = Path.GetFullPath(installerPath);
@@ -65,7 +65,7 @@ public sealed class VerifiedInstallerLauncher
                 || _profile.VersionFromInstallerFileName(Path.GetFileName(full)) == null
                 || candidate.Length <= 0 || candidate.Length > 419_430_400)
             {
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             byte[] bytes;
@@ -77,14 +77,14 @@ public sealed class VerifiedInstallerLauncher
             catch (Exception ex) when (ex is IOException || ex is UnauthorizedAccessException)
             {
                 // Local read problem (file in use or access denied): treated as an integrity failure, not a crash.
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             // The length is compared on the opened handle, so the file checked is the one whose
             // bytes are read.
             if (verified.Length != candidate.Length)
             {
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             // The whole file goes into one array because the signature and SHA-256 are both
@@ -95,13 +95,13 @@ public sealed class VerifiedInstallerLauncher
             {
                 // A byte beyond the promised length appeared between the Length read and now: refuse rather than
                 // verify a path that no longer contains the candidate's promised bytes.
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             var validation = _verifier.VerifySignature(candidate.Signature, bytes);
             if (validation != ValidationResult.Valid)
             {
-                return UpdateLaunchResult.IntegrityFailed;
+                return UpdateLaunchResult.InvalidInstaller;
             }
 
             // The hash is recorded only after the signature passed, so LastVerifiedSha256 never
@@ -112,26 +112,26 @@ public sealed class VerifiedInstallerLauncher
             // The app's final gate is checked only after verification succeeded.
             if (!finalGate())
             {
-                return UpdateLaunchResult.GateRefused;
+                return UpdateLaunchResult.GateClosed;
             }
             // The started path is the full path checked above, and the working directory is the
             // installer's own folder.
             bool started = _start(new InstallerStartRequest(full, directory, SilentArguments));
             if (!started)
             {
-                return UpdateLaunchResult.LaunchFailed;
+                return UpdateLaunchResult.Failed;
             }
 
             // Keep the read-shared handle open so the verified file cannot be overwritten or deleted while the
             // installer runs.
             _held = verified;
             verified = null;
-            return UpdateLaunchResult.StartRequested;
+            return UpdateLaunchResult.Launched;
         }
         catch (Exception)
         {
             // Any unexpected failure is reported as a launch failure, never thrown.
-            return UpdateLaunchResult.LaunchFailed;
+            return UpdateLaunchResult.Failed;
         }
         finally
         {
