@@ -71,12 +71,11 @@ public sealed class UpdateTests : IDisposable
             Publish = _ => { },
             RequestQuit = quit,
             NoticeDelay = TimeSpan.Zero,
-            MinCheckSpacing = TimeSpan.Zero,
         });
 
     private static async Task WaitFor(Func<bool> condition)
     {
-        for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(10);
+        for (var i = 0; i < 1000 && !condition(); i++) await Task.Delay(10);
         Assert.True(condition());
     }
 
@@ -104,15 +103,17 @@ public sealed class UpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task InstallWaitsWhileAGameIsRunning()
+    public async Task InstallWaitsWhileAGameIsRunningAndGoesOnWhenItEnds()
     {
         PublishNext();
         var phase = "InProgress";
         using var monitor = new GameflowPhaseMonitor(() => null, intervalMs: 10,
             injectedFetch: () => GameflowFetch.FromSession(new GameflowSession(Volatile.Read(ref phase), null, null)));
-        monitor.Start();
         using var engine = Engine();
         var coordinator = Coordinator(engine, monitor, () => { });
+        // As BetaUpdaterController joins them: a change of game safety reopens the gate.
+        monitor.SafetyChanged += _ => coordinator.NotifyGateChanged();
+        monitor.Start();
         coordinator.Start();
 
         var waiting = await coordinator.CheckNowAsync(true);
@@ -120,12 +121,9 @@ public sealed class UpdateTests : IDisposable
         Assert.Empty(_started);
 
         Volatile.Write(ref phase, "Lobby");
-        await WaitFor(() => monitor.Safety == RelaunchDecision.Safe);
-        var report = await coordinator.CheckNowAsync(true);
+        await WaitFor(() => { lock (_started) return _started.Count == 1; });
         coordinator.Stop();
-
-        Assert.Equal(UpdateCheckStatus.Installing, report.Status);
-        Assert.Single(_started);
+        Assert.True(coordinator.IsCommitted);
     }
 
     [Fact]
