@@ -80,7 +80,7 @@ public sealed class OverlayDragController
     {
         if (_session.IsActive)
         {
-            _session.Cancel(OverlayDragCancelReason.Aborted);
+            _session.Cancel(OverlayDragCancelReason.Requested);
         }
 
         foreach (var window in _windows.Values)
@@ -118,7 +118,7 @@ public sealed class OverlayDragController
     {
         if (_session.IsActive)
         {
-            _session.Cancel(OverlayDragCancelReason.Aborted);
+            _session.Cancel(OverlayDragCancelReason.Requested);
         }
 
         if (!_windows.TryGetValue(id, out var window))
@@ -201,7 +201,7 @@ public sealed class OverlayDragController
     {
         if (_session.IsActive && _session.Panel == id)
         {
-            _session.Cancel(OverlayDragCancelReason.Aborted);
+            _session.Cancel(OverlayDragCancelReason.Requested);
             FinishVisuals();
         }
     }

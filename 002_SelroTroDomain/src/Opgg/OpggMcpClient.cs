@@ -8,6 +8,7 @@ using System.Text.Json;
 using System.Threading;
 using System.Threading.Tasks;
 using SelroTro.Domain.Builds;
+using SelroTro.Domain.Combos;
 using SelroTro.Domain.PlayerTags;
 using SelroTro.Domain.Ranked;
 using SelroTro.Domain.Telemetry;
@@ -184,6 +185,22 @@ public static class OpggProviderFactory
             };
             // No token here either; the call ends only on completion or the client timeout.
             return await client.CallToolAsync("lol_get_summoner_profile", args)
+                .ConfigureAwait(false);
+        });
+
+    /// `lol_get_champion_analysis` without a field projection: the full
+    /// analysis script carries the champion's `SkillCombo(...)` entries.
+    /// Builds a typed `OpggComboProvider` over the client.
+    public static OpggComboProvider CreateComboProvider(OpggMcpClient client) =>
+        new(async (gameMode, championKey, position) =>
+        {
+            var args = new Dictionary<string, object?>
+            {
+                ["game_mode"] = gameMode,
+                ["champion"] = championKey,
+                ["position"] = position,
+            };
+            return await client.CallToolAsync("lol_get_champion_analysis", args)
                 .ConfigureAwait(false);
         });
 

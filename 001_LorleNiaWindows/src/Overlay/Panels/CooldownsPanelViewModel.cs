@@ -84,7 +84,7 @@ public sealed class CooldownsPanelViewModel : ObservableObject, IDisposable
     private void Refresh()
     {
         // A null setting falls back to minutes:seconds.
-        var format = _settings.CooldownFormat ?? CdTimeFormat.MmSs;
+        var format = _settings.CooldownFormat ?? CdTimeFormat.MinutesSeconds;
         // Opacity is reread every tick, so settings changes apply within half a second.
         PanelOpacity = _settings.CdPanelOpacity;
         InGame = _engine.InGame;
@@ -103,7 +103,7 @@ public sealed class CooldownsPanelViewModel : ObservableObject, IDisposable
                 : LorleNia.Windows.Shell.DomainText.CooldownAbility(s.AbilityId),
             RemainingLabel: CdFormat.FormatRemaining(s.CdRemaining, format),
             Opacity: s.Opacity,
-            TapCommand: new ActionCommand(() => { _engine.MarkCell(row.Id, s.Slot); Refresh(); }),
+            TapCommand: new RelayCommand(() => { _engine.MarkCell(row.Id, s.Slot); Refresh(); }),
             IconUrl: s.IconUrl,
             SpellKey: s.Kind switch { CooldownPanelEngine.CellKind.Ultimate => "r",
                 CooldownPanelEngine.CellKind.Spell => "s" + (s.Slot - 3),

@@ -183,8 +183,8 @@ public sealed class GoldTrackerPanelViewModel : ObservableObject, IDisposable
                 : isOpp && myGold is not null
                     ? GoldSpentTracker.Standing(myGold.Value, p.Gold) switch
                     {
-                        GoldSpentTracker.GoldStanding.Ahead => "ahead",
-                        GoldSpentTracker.GoldStanding.Behind => "behind",
+                        GoldSpentTracker.GoldStanding.YouAhead => "ahead",
+                        GoldSpentTracker.GoldStanding.YouBehind => "behind",
                         _ => "even",
                     }
                     : "neutral";

@@ -1,7 +1,6 @@
 using System.Windows;
 using System.Windows.Controls;
 using LorleNia.Windows.Shell;
-using SelroTro.Domain.ContentPacks;
 using static LorleNia.Windows.Shell.DomainText;
 
 namespace LorleNia.Windows.Overlay.Panels;

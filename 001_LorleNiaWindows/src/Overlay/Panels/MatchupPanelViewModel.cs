@@ -254,9 +254,9 @@ public sealed class MatchupPanelViewModel : ObservableObject, IDisposable
         // Ordering depends on currently owned items, so slot kinds and the IsNext marker can
         // change between ticks as items are bought.
         var ordered = build.BuildOrder(_engine.Owned, _engine.ItemCatalog);
-        var lane = ordered.Where(s => s.Kind == BuildSlotKind.Laning).ToList();
+        var lane = ordered.Where(s => s.Kind == BuildSlotKind.Starter).ToList();
         // Starter and boots slots are excluded so the path strip holds only core items.
-        var path = ordered.Where(s => s.Kind != BuildSlotKind.Laning && s.Kind != BuildSlotKind.Boots).ToList();
+        var path = ordered.Where(s => s.Kind != BuildSlotKind.Starter && s.Kind != BuildSlotKind.Boots).ToList();
         // Only the first boots slot is shown; further boots entries are ignored.
         var boots = ordered.FirstOrDefault(s => s.Kind == BuildSlotKind.Boots);
         // The next item is looked for only in the path, never among starters or boots.

@@ -21,7 +21,7 @@ public sealed class RepositionOverlayController
         var chipSizes = RepositionMath.ComputeChipSizes(liveSizes, gameFrame.Height);
         var session = new RepositionSession(
             positionStore, new Size2D(gameFrame.Width, gameFrame.Height), chipSizes,
-            settings.TwoBuildLinked, RepositionMode.FixedSlots);
+            settings.TwoBuildLinked, RepositionMode.SummonersRift);
         _window = new RepositionOverlayWindow(session, gameFrame, gameFramePhysical, settings, (positions, mode) =>
         {
             // The reference is cleared before the callback so a Dismiss made from inside the

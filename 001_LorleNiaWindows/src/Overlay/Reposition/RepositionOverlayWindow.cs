@@ -43,7 +43,7 @@ public sealed partial class RepositionOverlayWindow : Window
         (PanelId.Combos, "Combos", Color.FromRgb(120, 56, 240)),
         (PanelId.Cooldowns, "Cooldowns", Colors.Gray),
         (PanelId.GoldTracker, "Gold tracker", Colors.Yellow),
-        (PanelId.Benchmark, "Farm benchmark", Color.FromRgb(0, 199, 100)),
+        (PanelId.FarmBenchmark, "Farm benchmark", Color.FromRgb(0, 199, 100)),
     ];
 
     /// <summary>
@@ -67,7 +67,7 @@ public sealed partial class RepositionOverlayWindow : Window
         PanelId.Combos        => RiftLocalization.T("Combos"),
         PanelId.Cooldowns     => RiftLocalization.T("Cooldowns"),
         PanelId.GoldTracker   => RiftLocalization.T("Gold tracker"),
-        PanelId.Benchmark     => RiftLocalization.T("Farm benchmark"),
+        PanelId.FarmBenchmark     => RiftLocalization.T("Farm benchmark"),
         _ => id.ToString(),
     };
 
@@ -128,6 +128,34 @@ public sealed partial class RepositionOverlayWindow : Window
         RefreshChipPositions();
         RefreshUndoButton();
         RefreshLinkButton();
+    }
+
+    private const int GwlExStyle = -20;
+    private const long WsExToolWindow = 0x00000080L;
+    private const uint SwpNoSize = 0x0001;
+    private const uint SwpNoMove = 0x0002;
+
+    /// <summary>
+    /// As in <see cref="OverlayPanelWindow"/>: once the native window exists it is kept out of the
+    /// task switcher and raised above the game. Unlike the panels it stays activatable and takes the
+    /// mouse, since the chips are dragged here; Escape leaves the mode without saving.
+    /// </summary>
+    private void OnSourceInitialized(object? sender, EventArgs e)
+    {
+        var hwnd = new System.Windows.Interop.WindowInteropHelper(this).Handle;
+        long exStyle = LorleNia.Windows.Interop.Win32Ex.GetWindowLongPtr(hwnd, GwlExStyle);
+        LorleNia.Windows.Interop.Win32Ex.SetWindowLongPtr(hwnd, GwlExStyle, new IntPtr(exStyle | WsExToolWindow));
+        LorleNia.Windows.Interop.Win32Ex.SetWindowPos(hwnd, LorleNia.Windows.Interop.Win32Ex.HWND_TOPMOST, 0, 0, 0, 0, SwpNoSize | SwpNoMove);
+        PreviewKeyDown += (_, args) =>
+        {
+            if (args.Key != Key.Escape || _completed) return;
+            // Escape reports an abort: nothing is saved, and the flag keeps the Closed backstop from
+            // reporting a second time.
+            args.Handled = true;
+            _completed = true;
+            Close();
+            _onAborted();
+        };
     }
 
     private void OnClosedInternal(object? sender, EventArgs e)
@@ -406,7 +434,7 @@ public sealed partial class RepositionOverlayWindow : Window
             // after the window has closed.
             _completed = true;
             var (finalPositions, finalMode) = _session.Done();
-            UsageTelemetryHooks.Feature(TelemetryFeature.OverlayRepositioned);
+            UsageTelemetryHooks.Feature(TelemetryFeature.PanelDrag);
             Close();
             _onDone(finalPositions, finalMode);
         };
