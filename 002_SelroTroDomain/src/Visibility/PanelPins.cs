@@ -22,7 +22,7 @@ public static class PanelPins
         // Panels that opt out of the shop ignore the latch even when Shop is a trigger.
         var shop = OptsOutOfShop(id) ? false : shopLatched;
         return OverlayVisibility.ShouldShow(userEnabled, inGame,
-            triggers & ~VisibilityTriggers.Shop, tabHeld, shop);
+            triggers, tabHeld, shop);
     }
     public static string Serialize(IEnumerable<PanelId> pins) =>
         string.Join(",", pins.Distinct().Select(p => p.RawValue()).OrderBy(s => s, System.StringComparer.Ordinal));
