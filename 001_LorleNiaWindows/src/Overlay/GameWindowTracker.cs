@@ -1,5 +1,4 @@
 using System;
-using System.Runtime.InteropServices;
 using LorleNia.Windows.Interop;
 
 namespace LorleNia.Windows.Overlay;
@@ -22,13 +21,13 @@ public static class GameWindowTracker
     /// </summary>
     public static GameWindow? Locate()
     {
-        var hwnd = FindWindowW(GameWindowClass, null);
-        if (hwnd == IntPtr.Zero || !IsWindowVisible(hwnd) || IsIconic(hwnd)) return null;
-        if (!GetClientRect(hwnd, out var client)) return null;
+        var hwnd = Win32Ex.FindWindow(GameWindowClass, null);
+        if (hwnd == IntPtr.Zero || !Win32Ex.IsWindowVisible(hwnd) || Win32Ex.IsIconic(hwnd)) return null;
+        if (!Win32Ex.GetClientRect(hwnd, out var client)) return null;
         // The client rectangle starts at (0, 0); its origin is mapped to the screen, so borders and
         // the title bar of a windowed game are left out of the frame.
         var origin = new Win32Ex.POINT { X = 0, Y = 0 };
-        if (!ClientToScreen(hwnd, ref origin)) return null;
+        if (!Win32Ex.ClientToScreen(hwnd, ref origin)) return null;
         var width = client.Right - client.Left;
         var height = client.Bottom - client.Top;
         if (width <= 0 || height <= 0) return null;
@@ -47,30 +46,8 @@ public static class GameWindowTracker
     /// </summary>
     public static bool IsGameForeground(GameWindow game, Func<IntPtr, bool> isOwnOverlayWindow)
     {
-        var foreground = GetForegroundWindow();
+        var foreground = Win32Ex.GetForegroundWindow();
         if (foreground == IntPtr.Zero) return false;
         return foreground == game.Handle || isOwnOverlayWindow(foreground);
     }
-
-    [DllImport("user32.dll", CharSet = CharSet.Unicode)]
-    private static extern IntPtr FindWindowW(string? lpClassName, string? lpWindowName);
-
-    [DllImport("user32.dll")]
-    private static extern IntPtr GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsWindowVisible(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool IsIconic(IntPtr hWnd);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool GetClientRect(IntPtr hWnd, out Win32Ex.RECT lpRect);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    private static extern bool ClientToScreen(IntPtr hWnd, ref Win32Ex.POINT lpPoint);
 }

@@ -16,7 +16,6 @@ public sealed class ShopKeyLatchPoller
     private const int VkShift = 0x10;
     private const int VkControl = 0x11;
     private const int VkMenu = 0x12;
-    private const int VkEscape = 0x1B;
     private const int VkLWin = 0x5B;
     private const int VkRWin = 0x5C;
 
@@ -66,7 +65,7 @@ public sealed class ShopKeyLatchPoller
         if (IsDown(VkLWin) || IsDown(VkRWin)) held |= ShopModifiers.Win;
         // canDispatch is asked only on a key edge, so the window lookup behind it does not run on
         // every 20 ms poll.
-        _poller.Poll(true, IsDown(binding.KeyCode), binding.ChordMatches(held), IsDown(VkEscape), _canDispatch);
+        _poller.Poll(true, IsDown(binding.KeyCode), binding.ChordMatches(held), IsDown(Win32Ex.VK_ESCAPE), _canDispatch);
 
         var now = DateTime.UtcNow;
         if (now - _elevationCheckedAt >= ElevationRecheck)
