@@ -106,7 +106,7 @@ public sealed class CooldownsPanelViewModel : ObservableObject, IDisposable
             TapCommand: new RelayCommand(() => { _engine.MarkCell(row.Id, s.Slot); Refresh(); }),
             IconUrl: s.IconUrl,
             SpellKey: s.Kind switch { CooldownPanelEngine.CellKind.Ultimate => "r",
-                CooldownPanelEngine.CellKind.Spell => "s" + (s.Slot - 3),
+                CooldownPanelEngine.CellKind.Spell => "s" + (s.Slot + 1),
                 var k => (s.AbilityId ?? "").ToLowerInvariant() })).ToList();
         // The header shows the localized champion name and portrait (champ ids are catalog alias keys, not display).
         var champ = string.IsNullOrEmpty(row.ChampKey) ? RiftLocalization.T("?") : ChampionLabel(row.ChampKey);
