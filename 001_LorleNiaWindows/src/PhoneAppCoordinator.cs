@@ -248,9 +248,8 @@ public sealed class PhoneAppCoordinator
             // false.
             await idle.ConfigureAwait(false);
             return runtime.Snapshot.Phase is not (
-                LorleNia.Windows.Phone.Runtime.PhoneRuntimePhase.ShuttingDown
-                or LorleNia.Windows.Phone.Runtime.PhoneRuntimePhase.TerminalStopped
-                or LorleNia.Windows.Phone.Runtime.PhoneRuntimePhase.Faulted);
+                LorleNia.Windows.Phone.Runtime.PhoneRuntimePhase.ShutDown
+                or LorleNia.Windows.Phone.Runtime.PhoneRuntimePhase.StopIncomplete);
         }
         catch (Exception)
         {

@@ -335,7 +335,7 @@ public static class AccountActivationPipeClient
             int count = await pipe.ReadAsync(reply, deadline.Token).ConfigureAwait(false);
             // An empty read, meaning the server closed without a reply, counts as Refused.
             return count == 1 && reply[0] == AccountActivationFrame.Accepted
-                ? AccountActivationSendResult.Accepted
+                ? AccountActivationSendResult.Delivered
                 : AccountActivationSendResult.Refused;
         }
         catch (Exception)

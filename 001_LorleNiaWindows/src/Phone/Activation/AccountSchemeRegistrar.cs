@@ -257,7 +257,7 @@ public sealed class AccountSchemeRegistrar
             // Reports success only when a fresh read shows the user key gone.
             return InspectUserKey().KeyExists
                 ? AccountSchemeRemovalStatus.Failed
-                : AccountSchemeRemovalStatus.Unregistered;
+                : AccountSchemeRemovalStatus.Removed;
         }
         catch (Exception e) when (IsRegistryError(e))
         {

@@ -34,6 +34,9 @@ internal sealed class PhoneLcuLeagueClient(
     internal const string AccountChangedReadText =
         "The League account changed during the read.";
 
+    /// <summary>No champion is eligible until the eligibility read for the own action fills one in.</summary>
+    private static readonly IReadOnlySet<long> NoChampionIDs = new HashSet<long>();
+
     internal const string HoverOffText =
         "Remote hover is off: the client's timeout finalization of a hovered " +
         "champion isn't characterized.";
@@ -402,7 +405,7 @@ internal sealed class PhoneLcuLeagueClient(
         if (!TryDecode(() => PhoneLcuDecoding.Queue(gameflow.Body), out var queue))
             return new ClientObservation.Invalid("gameflow session");
         if (!TryDecode(() => PhoneLcuDecoding.ChampSelect(
-                    sessionBody, queue.QueueId, queue.GameID, readWallMs: readWallMs),
+                    sessionBody, queue.QueueId, queue.GameId, NoChampionIDs, NoChampionIDs, readWallMs: readWallMs),
                 out var state0))
         {
             return new ClientObservation.Invalid(
@@ -508,7 +511,7 @@ internal sealed class PhoneLcuLeagueClient(
         if (response is not PhoneLcuResponse.Status { Code: 200 } ok) return null;
         if (!TryDecode(() => PhoneLcuDecoding.Queue(ok.Body), out var queue)) return null;
         // Zero or negative ids are treated as unknown.
-        return queue.GameID is > 0 ? queue.GameID : null;
+        return queue.GameId is > 0 ? queue.GameId : null;
     }
 
     /// <summary>What this adapter can attempt for an action; never invite
@@ -519,20 +522,20 @@ internal sealed class PhoneLcuLeagueClient(
         // Hover is refused before any authority check, whatever host is configured.
         if (kind == CommandKind.HoverChampion)
             return Task.FromResult(
-                new AdapterContract(SupportsAction: false, SupportsInviteResponse: false, HoverOffText));
+                new AdapterContract(ApprovedForWrites: false, RefusalsAreDefinitive: false, HoverOffText));
         if (_authority is null)
             return Task.FromResult(
-                new AdapterContract(SupportsAction: false, SupportsInviteResponse: false,
+                new AdapterContract(ApprovedForWrites: false, RefusalsAreDefinitive: false,
                     NoAuthorityText));
         if (!IsRunning)
             return Task.FromResult(
-                new AdapterContract(SupportsAction: false, SupportsInviteResponse: false,
+                new AdapterContract(ApprovedForWrites: false, RefusalsAreDefinitive: false,
                     NotStartedText));
         // With an authority present and running, its own availability decides, and its message is
         // passed through.
         var refusal = _authority.AvailabilityRefusal(kind);
-        return Task.FromResult(new AdapterContract(refusal is null, SupportsInviteResponse: false,
-            refusal?.Message));
+        return Task.FromResult(new AdapterContract(refusal is null, RefusalsAreDefinitive: false,
+            refusal?.Message ?? ""));
     }
 
     public async Task<IReadOnlyDictionary<long, string>> ChampionLabelsAsync(

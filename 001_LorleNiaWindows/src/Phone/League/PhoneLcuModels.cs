@@ -167,3 +167,32 @@ internal abstract record PhoneLcuResponse
     public sealed record TimedOut : PhoneLcuResponse;
     public sealed record Failed(string Detail) : PhoneLcuResponse;
 }
+
+/// <summary>The HTTP methods the League client may use; Unknown is never allowed.</summary>
+internal enum PhoneLcuMethod
+{
+    Unknown,
+    Get,
+    Post,
+    Put,
+    Patch,
+}
+
+/// <summary>The League client routes the phone part reads and writes (paths in <see cref="PhoneLcuEndpoint.Path"/>).</summary>
+internal enum PhoneLcuRoute
+{
+    GameflowPhase,
+    GameflowSession,
+    CurrentSummoner,
+    ChampSelectSession,
+    ChampSelectAction,
+    MySelection,
+    PickableChampionIDs,
+    BannableChampionIDs,
+    ChampionSummary,
+    PerkInventory,
+    PerkPages,
+    PerkPage,
+    ReadyCheck,
+    ReadyCheckAccept,
+}

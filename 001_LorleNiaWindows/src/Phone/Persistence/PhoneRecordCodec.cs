@@ -1,6 +1,5 @@
 using System.IO.Compression;
 using SelroTro.Domain.Phone.Host;
-using SelroTro.Domain.Phone.Sync;
 
 namespace LorleNia.Windows.Phone.Persistence;
 

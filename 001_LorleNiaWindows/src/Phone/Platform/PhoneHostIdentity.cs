@@ -22,11 +22,11 @@ public sealed class PhoneHostIdentity : IDisposable
     /// Held so the private key lives as long as the certificate that uses it, and is disposed with
     /// it.
     /// </summary>
-    private readonly ECDsaCng key;
+    private readonly ECDsa key;
 
     internal PhoneHostIdentity(
         X509Certificate2 certificate,
-        ECDsaCng key,
+        ECDsa key,
         SslStreamCertificateContext context,
         string pinSha256Hex,
         string keyName)

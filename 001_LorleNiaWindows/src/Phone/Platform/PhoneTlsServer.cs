@@ -20,6 +20,9 @@ public sealed class PhoneTlsServerOptions
 
     /// <summary>Zero requests an ephemeral port.</summary>
     public int Port { get; init; }
+
+    /// <summary>The Windows release the TLS policy is chosen for; this machine's when unset.</summary>
+    public Version? OsVersion { get; init; }
 }
 
 /// <summary>
@@ -45,7 +48,7 @@ public sealed class PhoneTlsServer
     /// Computed once per server; null means this release cannot host, and that value is passed to
     /// every connection unchanged.
     /// </summary>
-    private readonly SslProtocols? serverProtocol = PhoneTlsPolicy.ServerProtocol(Environment.OSVersion.Version);
+    private readonly SslProtocols? serverProtocol;
 
     private ServerState state = ServerState.NotStarted;
     private TcpListener? listener;
@@ -63,6 +66,7 @@ public sealed class PhoneTlsServer
         this.options = options ?? new();
         // Zero is allowed and asks the system for an ephemeral port.
         if (this.options.Port is < 0 or > 65535) throw new ArgumentOutOfRangeException(nameof(options));
+        serverProtocol = PhoneTlsPolicy.ServerProtocol(this.options.OsVersion ?? Environment.OSVersion.Version);
     }
 
     /// <summary>Populated after Start, including a system-assigned ephemeral port.</summary>
@@ -247,7 +251,7 @@ public sealed class PhoneTlsServer
             }
 
             // Ids increase and are never reused, so a stale id cannot reach a newer connection.
-            var connection = new PhoneServerConnection(new PhoneConnectionId(Interlocked.Increment(ref nextId)), this);
+            var connection = new PhoneServerConnection(this, new PhoneConnectionId(Interlocked.Increment(ref nextId)), socket);
             lock (gate)
             {
                 // The state is checked under the lock so no connection is added after
@@ -269,7 +273,7 @@ public sealed class PhoneTlsServer
             }
 
             // Not awaited; the connection removes itself and reports through Completion.
-            _ = connection.RunAsync(socket, serverProtocol);
+            connection.Start(identity.CertificateContext, serverProtocol);
         }
     }
 

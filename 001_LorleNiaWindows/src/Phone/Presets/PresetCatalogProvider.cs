@@ -68,10 +68,10 @@ public sealed class PresetCatalogProvider : IDisposable
         // The saved time is shown in the injected zone and culture, so the label changes with
         // those settings but the catalog data does not.
         var saved = TimeZoneInfo.ConvertTime(snapshot.At, zone);
-        string source = snapshot.Origin == CatalogOrigin.Fetched
+        string source = snapshot.Origin == CatalogOrigin.Downloaded
             ? $"Data Dragon {snapshot.Catalog.Patch} · downloaded {saved.ToString("d", culture)} {saved.ToString("t", culture)}"
             : $"Data Dragon {snapshot.Catalog.Patch} · saved on this PC {saved.ToString("d", culture)}";
-        return new PresetChampionCatalog(champions, source, snapshot.Catalog.Patch);
+        return new PresetChampionCatalog(champions, source, snapshot.Catalog.Patch, isBundledFallback: false);
     }
 
     /// <summary>Loads cached item state first. A first/forced refresh is attempted at most once per load.</summary>

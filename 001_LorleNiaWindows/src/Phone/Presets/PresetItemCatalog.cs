@@ -42,6 +42,9 @@ public sealed record PresetItemCatalogError(PresetItemCatalogErrorKind Kind, str
 
 public sealed class PresetItemCatalogException : Exception
 {
+    public PresetItemCatalogException(PresetItemCatalogError error)
+        : base(error?.Message) => Error = error ?? throw new ArgumentNullException(nameof(error));
+
     public PresetItemCatalogError Error { get; }
 }
 

@@ -17,8 +17,6 @@ using SelroTro.Domain.Phone.Host;
 using SelroTro.Domain.Phone.Presets;
 using SelroTro.Domain.Phone.Recommendations;
 using SelroTro.Domain.Phone.Protocol;
-using SelroTro.Domain.Phone.Status;
-using SelroTro.Domain.Phone.Transport;
 using SelroTro.Domain.Storage;
 using SelroTro.Domain.Workspace;
 
@@ -93,7 +91,7 @@ namespace LorleNia.Windows.Phone.Runtime
             // Statuses without their own mapping are reported as IoError.
             return persistence.Initialize() switch
             {
-                PhoneHostPersistenceStatus.Ready => PhoneStoreOpen.Ready,
+                PhoneHostPersistenceStatus.Ready => PhoneStoreOpen.Opened,
                 PhoneHostPersistenceStatus.LeaseHeld => PhoneStoreOpen.Busy,
                 PhoneHostPersistenceStatus.ForeignOrUnsafe => PhoneStoreOpen.ForeignOrUnsafe,
                 _ => PhoneStoreOpen.IoError
@@ -115,7 +113,7 @@ namespace LorleNia.Windows.Phone.Runtime
 
             return accountStore.Initialize() switch
             {
-                NativeAccountStoreStatus.Ready => PhoneStoreOpen.Ready,
+                NativeAccountStoreStatus.Ready => PhoneStoreOpen.Opened,
                 NativeAccountStoreStatus.LeaseHeld => PhoneStoreOpen.Busy,
                 NativeAccountStoreStatus.ForeignOrUnsafe => PhoneStoreOpen.ForeignOrUnsafe,
                 _ => PhoneStoreOpen.IoError
@@ -215,7 +213,7 @@ namespace LorleNia.Windows.Phone.Runtime
             var foundation = new PhonePrivateStore(PhonePrivateStoreOptions.ForThisBuild());
             // False means the private store could not be opened. In that case no reset is
             // attempted.
-            if (foundation.Initialize() != PhonePrivateStoreStatus.Ready) return false;
+            if (foundation.Initialize() != PhoneStoreStatus.Ok) return false;
             // A reset counts as successful only if the identity reads as not provisioned
             // afterwards.
             return new PhoneHostIdentityStore(foundation).ResetOwnedIdentity()
@@ -236,8 +234,8 @@ namespace LorleNia.Windows.Phone.Runtime
 
         public PhoneCallbackScheme RegisterCallbackScheme() => AccountSchemeRegistrar.ForThisProcess().Register() switch
         {
-            AccountSchemeRegistrationStatus.Registered or AccountSchemeRegistrationStatus.AlreadyCurrent
-                or AccountSchemeRegistrationStatus.UpdatedOwned => PhoneCallbackScheme.Registered,
+            AccountSchemeRegistrationStatus.Registered or AccountSchemeRegistrationStatus.AlreadyRegistered
+                or AccountSchemeRegistrationStatus.Updated => PhoneCallbackScheme.Registered,
             AccountSchemeRegistrationStatus.Foreign => PhoneCallbackScheme.Foreign,
             _ => PhoneCallbackScheme.Failed
         };

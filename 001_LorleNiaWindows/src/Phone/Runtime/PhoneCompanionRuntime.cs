@@ -1,6 +1,5 @@
 using SelroTro.Domain.Account;
 using SelroTro.Domain.Phone.Host;
-using SelroTro.Domain.Phone.Transport;
 
 namespace LorleNia.Windows.Phone.Runtime;
 
@@ -15,7 +14,11 @@ public enum PhoneRuntimeErrorKind
     Device,
     Recovery,
     ShutDown,
-    Unexpected
+    Unexpected,
+    PreferencesUnavailable,
+    PreferenceSaveFailed,
+    IdentityResetNotAllowed,
+    IdentityResetFailed
 }
 
 /// <summary>

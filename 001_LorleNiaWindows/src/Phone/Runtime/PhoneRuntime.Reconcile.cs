@@ -173,10 +173,10 @@ public sealed partial class PhoneRuntime
         {
             await ReplaceHostCoreAsync().ConfigureAwait(false);
         }
-        // Paired only when the current run started and has a transport; anything else shows as
+        // Hosting only when the current run started and has a transport; anything else shows as
         // Idle.
         SetPhase(_current is { } active && active.Started && active.Transport is not null
-            ? PhoneRuntimePhase.Paired
+            ? PhoneRuntimePhase.Hosting
             : PhoneRuntimePhase.Idle);
     }
 
@@ -719,7 +719,7 @@ public sealed partial class PhoneRuntime
         {
             // The host preserves its ledger and journal itself; every other record goes through
             // the ports.
-            if (record is PhoneRuntimeRecord.Ledger or PhoneRuntimeRecord.ApplyJournal)
+            if (record is PhoneRuntimeRecord.Ledger or PhoneRuntimeRecord.Journal)
             {
                 Func<RecoveryAdministrationError?> preserve = record == PhoneRuntimeRecord.Ledger
                     ? run.Host.PreserveUnreadableLedgerAndReload

@@ -201,10 +201,10 @@ public sealed partial class PhoneRuntime
                 TransportProblem: _transportProblemBox,
                 Preferences: EffectivePreferences(),
                 PreferencesProblem: _preferencesProblem,
-                LibraryProblem: _libraryProblem,
+                PresetLibraryProblem: _libraryProblem,
                 CallbackScheme: _scheme,
                 LastError: _lastError,
-                RevisionIssued: Interlocked.Read(ref _revision));
+                Revision: Interlocked.Read(ref _revision));
         }
     }
 

@@ -1189,6 +1189,13 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
 
     public bool IsHostRunning => snapshot?.Phase == PhoneRuntimePhase.Hosting && snapshot.Transport.Listening;
 
+    /// <summary>The listener failed, or the last start found the network unusable or blocked.</summary>
+    public bool HasListenerProblem => snapshot?.Transport.ListenerFailed == true
+        || snapshot?.TransportProblem is PhoneTransportProblem.NetworkUnavailable or PhoneTransportProblem.ListenerBlocked;
+
+    /// <summary>A checkout or portal page was opened in the browser and this PC is waiting for it.</summary>
+    public bool HasBillingHandoff => Account?.BillingHandoff is not null;
+
     public bool CanPair => IsHostRunning && SignedInHostAllowed && !HasListenerProblem;
 
     public string PairTooltip => CanPair ? "Show a one-time pairing code." : HostStateText;
@@ -2073,7 +2080,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
         }
 
         if (snapshot?.TransportProblem is { } transportProblem
-            && transportProblem is PhoneTransportProblem.IdentityUnreadable or PhoneTransportProblem.IdentityRejected)
+            && transportProblem is PhoneTransportProblem.Certificate or PhoneTransportProblem.Tls)
         {
             rows.Add(new PhoneRecoveryRow(
                 ("reset", ""),
