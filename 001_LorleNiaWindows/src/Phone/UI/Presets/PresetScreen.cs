@@ -364,7 +364,7 @@ public sealed class PresetLibraryViewModel : IDisposable
     {
         try
         {
-            await this.catalogs.PrepareItemCatalogAsync(cancellationToken: this.cancellationToken);
+            await this.catalogs.PrepareItemCatalogAsync(ct: this.cancellationToken);
         }
         catch (OperationCanceledException) when (this.cancellationToken.IsCancellationRequested)
         {
