@@ -221,7 +221,7 @@ internal sealed class PhoneLcuHttp : IDisposable
         if (method == PhoneLcuMethod.Unknown ||
             !PhoneLcuEndpoint.IsAllowed(method, endpoint))
         {
-            return new PhoneLcuStart.NotStarted(RefusalCode.LcuBlocked,
+            return new PhoneLcuStart.NotStarted(RefusalCode.CapabilityUnavailable,
                 "This League request isn't allowed; nothing was sent.");
         }
 
@@ -266,7 +266,7 @@ internal sealed class PhoneLcuHttp : IDisposable
             default:
                 request.Dispose();
                 timers.Dispose();
-                return new PhoneLcuStart.NotStarted(RefusalCode.LiveWriteUnavailable,
+                return new PhoneLcuStart.NotStarted(RefusalCode.RevokedBeforeSubmission,
                     "Authorization ended; nothing was sent.");
         }
     }

@@ -332,11 +332,11 @@ internal static class PhoneLcuDecoding
         {
             // Unknown action types are kept rather than rejected, and their raw text is carried so
             // it is not lost.
-            var kind = a.Type switch { "pick" => ClientActionKind.Pick, "ban" => ClientActionKind.Ban, _ => ClientActionKind.Unknown };
+            var kind = a.Type switch { "pick" => ClientActionKind.Pick, "ban" => ClientActionKind.Ban, _ => ClientActionKind.Other };
             // When the client omits isAllyAction, the flag is inferred from whether the actor's
             // cell is on the local team.
             return new ClientAction(a.Id, a.ActorCellID, a.ChampionID, a.Completed, a.IsInProgress,
-                a.IsAllyAction ?? myTeam.Any(m => m.CellID == a.ActorCellID), kind, kind == ClientActionKind.Unknown ? a.Type : null);
+                a.IsAllyAction ?? myTeam.Any(m => m.CellID == a.ActorCellID), kind, kind == ClientActionKind.Other ? a.Type : null);
         }).ToArray();
         return new ChampSelectState(
             gameId,

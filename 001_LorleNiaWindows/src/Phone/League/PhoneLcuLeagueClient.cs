@@ -102,7 +102,7 @@ internal sealed class PhoneLcuLeagueClient(
     internal const long EligibilityCacheMs = 2000;
     private EligibilityEntry? _eligibility;
 
-    public SnapshotSource Source => SnapshotSource.Certified;
+    public SnapshotSource Source => SnapshotSource.Live;
 
     /// <summary>Test seam: runs before a live action starts.</summary>
     internal Func<PhoneLcuMethod, PhoneLcuEndpoint, Task>? BeforeStartHook { get; set; }
@@ -520,7 +520,7 @@ internal sealed class PhoneLcuLeagueClient(
     {
         cancellationToken.ThrowIfCancellationRequested();
         // Hover is refused before any authority check, whatever host is configured.
-        if (kind == CommandKind.HoverChampion)
+        if (kind == CommandKind.DeclareChampion)
             return Task.FromResult(
                 new AdapterContract(ApprovedForWrites: false, RefusalsAreDefinitive: false, HoverOffText));
         if (_authority is null)
@@ -655,7 +655,7 @@ internal sealed class PhoneLcuLeagueClient(
     {
         ArgumentNullException.ThrowIfNull(permit);
         if (_authority is null)
-            return new WriteAttempt.NotSubmitted(RefusalCode.PermitMissing, NoAuthorityText);
+            return new WriteAttempt.NotSubmitted(RefusalCode.RevokedBeforeSubmission, NoAuthorityText);
         // Ownership is checked before anything else. A foreign permit is closed and nothing is
         // sent.
         if (!permit.BelongsTo(_authority))
@@ -665,7 +665,7 @@ internal sealed class PhoneLcuLeagueClient(
             // The permit is closed on every refusal from here on, so it can't be reused for
             // another attempt.
             permit.Close(InvalidRequestText);
-            return new WriteAttempt.NotSubmitted(RefusalCode.Invalid, InvalidRequestText);
+            return new WriteAttempt.NotSubmitted(RefusalCode.Malformed, InvalidRequestText);
         }
 
         // The hook runs before the connection is read, so it can change state that the following
@@ -678,7 +678,7 @@ internal sealed class PhoneLcuLeagueClient(
         if (!IsRunning || connection is null || connection.Http.IsDisposed)
         {
             permit.Close(UnreachableWriteText);
-            return new WriteAttempt.NotSubmitted(RefusalCode.Unreachable, UnreachableWriteText);
+            return new WriteAttempt.NotSubmitted(RefusalCode.SourceUnavailable, UnreachableWriteText);
         }
 
         var expected = permit.ClientGeneration;
@@ -686,7 +686,7 @@ internal sealed class PhoneLcuLeagueClient(
         if (expected is null || !string.Equals(expected, connection.Generation, StringComparison.Ordinal))
         {
             permit.Close(RestartedWriteText);
-            return new WriteAttempt.NotSubmitted(RefusalCode.TargetChanged, RestartedWriteText);
+            return new WriteAttempt.NotSubmitted(RefusalCode.ContextChanged, RestartedWriteText);
         }
 
         // AdapterCheck runs again inside the gated start, so a restart or stop after the checks
@@ -706,13 +706,13 @@ internal sealed class PhoneLcuLeagueClient(
         string expectedGeneration)
     {
         if (!permit.BelongsTo(_authority))
-            return new LiveWriteRefusal(RefusalCode.ForeignAuthority, ForeignPermitText);
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked, ForeignPermitText);
         if (!ReferenceEquals(Volatile.Read(ref _connection), connection)
             || !IsRunning
             || !string.Equals(connection.Generation, expectedGeneration, StringComparison.Ordinal)
             || connection.Http.IsDisposed)
         {
-            return new LiveWriteRefusal(RefusalCode.TargetChanged, RestartedWriteText);
+            return new LiveWriteRefusal(RefusalCode.ContextChanged, RestartedWriteText);
         }
 
         return null;
@@ -721,7 +721,7 @@ internal sealed class PhoneLcuLeagueClient(
     private static WriteAttempt.NotSubmitted RefuseForeign(LiveWritePermit permit)
     {
         permit.Close(ForeignPermitText);
-        return new WriteAttempt.NotSubmitted(RefusalCode.ForeignAuthority, ForeignPermitText);
+        return new WriteAttempt.NotSubmitted(RefusalCode.AuthorizationRevoked, ForeignPermitText);
     }
 
     private static WriteAttempt.NotSubmitted NotStartedAttempt(
@@ -730,7 +730,7 @@ internal sealed class PhoneLcuLeagueClient(
         // A missing-permit refusal from the start closes our permit while it
         // is still open and reports that refusal as is.
         if (start is PhoneLcuStart.NotStarted missing
-            && missing.Code == RefusalCode.PermitMissing
+            && missing.Code == RefusalCode.RevokedBeforeSubmission
             && permit.State == LiveWritePermitState.Open)
         {
             permit.Close(missing.Message);
@@ -767,7 +767,7 @@ internal sealed class PhoneLcuLeagueClient(
         ArgumentNullException.ThrowIfNull(expected);
         ArgumentNullException.ThrowIfNull(gate);
         if (_authority is null)
-            return new WriteAttempt.NotSubmitted(RefusalCode.PermitMissing, NoAuthorityText);
+            return new WriteAttempt.NotSubmitted(RefusalCode.RevokedBeforeSubmission, NoAuthorityText);
         if (!gate.BelongsTo(_authority))
             return RefuseForeign(gate);
         var refusal = _authority.AvailabilityRefusal(CommandKind.AcceptReadyCheck);
@@ -783,13 +783,13 @@ internal sealed class PhoneLcuLeagueClient(
         if (credentialGeneration is not null &&
             !string.Equals(credentialGeneration, expected.ClientGeneration, StringComparison.Ordinal))
         {
-            return Refuse(gate, RefusalCode.TargetChanged, "League restarted; nothing was sent.");
+            return Refuse(gate, RefusalCode.ContextChanged, "League restarted; nothing was sent.");
         }
 
         // Bounded by AcceptGateWait with no cancellation. A timeout refuses and closes the gate
         // before anything is sent.
         if (!await _ops.WaitAsync(AcceptGateWait).ConfigureAwait(false))
-            return Refuse(gate, RefusalCode.Unreachable, AcceptBusyText);
+            return Refuse(gate, RefusalCode.SourceUnavailable, AcceptBusyText);
         Task<PhoneLcuResponse> response;
         try
         {
@@ -816,9 +816,9 @@ internal sealed class PhoneLcuLeagueClient(
         var cancellationToken = CancellationToken.None;
         var connection = IsRunning ? Volatile.Read(ref _connection) : null;
         if (connection is null || connection.Http.IsDisposed)
-            return (Refuse(gate, RefusalCode.Unreachable, UnreachableWriteText), null);
+            return (Refuse(gate, RefusalCode.SourceUnavailable, UnreachableWriteText), null);
         if (!string.Equals(connection.Generation, expected.ClientGeneration, StringComparison.Ordinal))
-            return (Refuse(gate, RefusalCode.TargetChanged, "League restarted; nothing was sent."), null);
+            return (Refuse(gate, RefusalCode.ContextChanged, "League restarted; nothing was sent."), null);
 
         var startedAt = _monotonicMs();
         var gameflow = await connection.Http.GetAsync(PhoneLcuEndpoint.GameflowPhase,
@@ -833,12 +833,12 @@ internal sealed class PhoneLcuLeagueClient(
             default:
                 // A failed phase read counts as a failed read for the tracker, as in ObserveAsync.
                 _tracker.NoteFailure(startedAt);
-                return (Refuse(gate, RefusalCode.Unreachable,
+                return (Refuse(gate, RefusalCode.SourceUnavailable,
                     "The PC couldn't read League; nothing was sent."), null);
         }
 
         if (!string.Equals(phase, "ReadyCheck", StringComparison.Ordinal))
-            return (Refuse(gate, RefusalCode.TargetChanged, "The ready check ended; nothing was sent."), null);
+            return (Refuse(gate, RefusalCode.ContextChanged, "The ready check ended; nothing was sent."), null);
 
         var (account, _) = await ReadAccountAsync(connection, cancellationToken).ConfigureAwait(false);
         // SameClient is checked after the await, so a reconnect during the account read is
@@ -847,7 +847,7 @@ internal sealed class PhoneLcuLeagueClient(
             !SameClient(connection, expected.ClientGeneration))
         {
             _tracker.NoteFailure(startedAt);
-            return (Refuse(gate, RefusalCode.CompetingAcquisition,
+            return (Refuse(gate, RefusalCode.AccountChanged,
                 "The League account changed or couldn't be read; nothing was sent."), null);
         }
 
@@ -857,7 +857,7 @@ internal sealed class PhoneLcuLeagueClient(
         // refused.
         if (expected.GameID is { } expectedGameID && gameID != expectedGameID)
         {
-            return (Refuse(gate, RefusalCode.TargetChanged,
+            return (Refuse(gate, RefusalCode.ContextChanged,
                 gameID is null
                     ? "The PC couldn't confirm this is still the same match; nothing was sent."
                     : "This is a different match now; nothing was sent."), null);
@@ -871,7 +871,7 @@ internal sealed class PhoneLcuLeagueClient(
             !TryDecode(() => PhoneLcuDecoding.ReadyCheck(readOk.Body, gameID), out var rawRead))
         {
             _tracker.NoteFailure(readStartedAt);
-            return (Refuse(gate, RefusalCode.Unreachable,
+            return (Refuse(gate, RefusalCode.SourceUnavailable,
                 "The PC couldn't read the ready check; nothing was sent."), null);
         }
 
@@ -884,14 +884,14 @@ internal sealed class PhoneLcuLeagueClient(
             !string.Equals(state.LifecycleID, expected.LifecycleID, StringComparison.Ordinal) ||
             !state.IsActionable)
         {
-            return (Refuse(gate, RefusalCode.TargetChanged,
+            return (Refuse(gate, RefusalCode.ContextChanged,
                 "This match changed or was already answered; nothing was sent."), null);
         }
 
         // The tracked lifecycle must belong to the same match.
         if (state.LifecycleGameID is { } snapshotGameID && snapshotGameID != gameID)
         {
-            return (Refuse(gate, RefusalCode.TargetChanged,
+            return (Refuse(gate, RefusalCode.ContextChanged,
                 "The PC couldn't confirm this is still the same match; nothing was sent."), null);
         }
 

@@ -1235,7 +1235,7 @@ public static class PhoneHostRecordCodec
         CommandKind.CommitAction => "commitAction",
         CommandKind.SetSpells => "setSpells",
         CommandKind.ApplyRunes => "applyRunes",
-        CommandKind.AcceptReadyChecks => "acceptReadyCheck",
+        CommandKind.AcceptReadyCheck => "acceptReadyCheck",
         CommandKind.DeclareChampion => "declareChampion",
         _ => throw new PhoneRecordCodecException(PhoneRecordError.UnknownKind),
     };
@@ -1245,7 +1245,7 @@ public static class PhoneHostRecordCodec
         "commitAction" => CommandKind.CommitAction,
         "setSpells" => CommandKind.SetSpells,
         "applyRunes" => CommandKind.ApplyRunes,
-        "acceptReadyCheck" => CommandKind.AcceptReadyChecks,
+        "acceptReadyCheck" => CommandKind.AcceptReadyCheck,
         "declareChampion" => CommandKind.DeclareChampion,
         _ => throw new Refusal(PhoneRecordError.UnknownKind),
     };

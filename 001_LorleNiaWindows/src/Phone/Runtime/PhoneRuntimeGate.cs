@@ -112,7 +112,7 @@ public sealed class PhoneRuntimeGate
         // Suspended and session absence win over anything decided below.
         if (state.Suspended)
         {
-            return new LiveWriteRefusal(RefusalCode.AppLocked,
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "This PC is asleep or locked; nothing was sent.");
         }
 
@@ -120,14 +120,14 @@ public sealed class PhoneRuntimeGate
         // still in progress.
         if (!state.HasSession || state.SigningOut)
         {
-            return new LiveWriteRefusal(RefusalCode.AppLocked,
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "You signed out on this PC; nothing was sent.");
         }
 
         // A session with no recorded deadline is treated as unconfirmed, not as unlimited access.
         if (state.GrantDeadlineMs is not { } deadline)
         {
-            return new LiveWriteRefusal(RefusalCode.AppLocked,
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "iPhone access on this PC isn't confirmed right now; " +
                 "nothing was sent.");
         }
@@ -141,7 +141,7 @@ public sealed class PhoneRuntimeGate
         }
         catch (Exception)
         {
-            return new LiveWriteRefusal(RefusalCode.AppLocked,
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "iPhone access on this PC isn't confirmed right now; " +
                 "nothing was sent.");
         }
@@ -149,7 +149,7 @@ public sealed class PhoneRuntimeGate
         // expired, so a deadline of 5000 refuses at now = 5000.
         if (now >= deadline)
         {
-            return new LiveWriteRefusal(RefusalCode.AppLocked,
+            return new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "iPhone access on this PC isn't confirmed right now; " +
                 "nothing was sent.");
         }
@@ -180,7 +180,7 @@ public sealed class PhoneRuntimeGate
             && state.GrantSerial == authority.Serial
             && now < remaining
             ? null
-            : new LiveWriteRefusal(RefusalCode.AppLocked,
+            : new LiveWriteRefusal(RefusalCode.AuthorizationRevoked,
                 "iPhone access on this PC isn't confirmed right now; " +
                 "nothing was sent.");
     }
@@ -208,7 +208,7 @@ public sealed class PhoneRuntimeGate
         if (gate.PhoneDisabledRemotely || !gate.HostingSupported)
         {
             return new HostAccessDecision.Denied(generation,
-                HostAccessReason.Unsupported);
+                HostAccessReason.Unavailable);
         }
 
         if (!gate.HasSession || gate.SigningOut)
@@ -222,7 +222,7 @@ public sealed class PhoneRuntimeGate
         if (gate.Suspended)
         {
             return new HostAccessDecision.Denied(generation,
-                HostAccessReason.Locked);
+                HostAccessReason.Unavailable);
         }
 
         // Granted carries the account's own deadline forward; a Locked reason is translated by
@@ -235,20 +235,20 @@ public sealed class PhoneRuntimeGate
                 generation, Map(l.Reason)),
             // A closed failure union the switch must be total over.
             _ => new HostAccessDecision.Denied(generation,
-                HostAccessReason.Unsupported),
+                HostAccessReason.Unavailable),
         };
     }
 
     /// <summary>
-    /// Any lock reason not listed falls back to Unsupported rather than throwing.
+    /// Any lock reason not listed falls back to Unavailable rather than throwing.
     /// </summary>
     public static HostAccessReason Map(RcPhoneLockReason reason) => reason switch
     {
-        RcPhoneLockReason.NotSignedIn => HostAccessReason.SignedOut,
-        RcPhoneLockReason.CredentialExpired => HostAccessReason.Locked,
-        RcPhoneLockReason.NoFeature => HostAccessReason.NoPhoneAccess,
-        RcPhoneLockReason.PhoneLimit => HostAccessReason.DeviceLimit,
-        _ => HostAccessReason.Unsupported,
+        RcPhoneLockReason.SignedOut => HostAccessReason.SignedOut,
+        RcPhoneLockReason.Checking => HostAccessReason.Checking,
+        RcPhoneLockReason.NotSubscribed => HostAccessReason.NotSubscribed,
+        RcPhoneLockReason.Expired => HostAccessReason.Expired,
+        _ => HostAccessReason.Unavailable,
     };
 
     // The state captured at one edge of a transition, published whole so no

@@ -30,9 +30,9 @@ public sealed class PhoneActionRow : ObservableObject
 
     public string Detail => Kind switch
     {
-        CommandKind.ChampionSelectChampion => "Lock in a champion or confirm a ban from iPhone.",
-        CommandKind.SummonerSpells => "Apply the selected summoner spells from iPhone.",
-        CommandKind.Runes => "Apply runes to the page LorleNia owns.",
+        CommandKind.CommitAction => "Lock in a champion or confirm a ban from iPhone.",
+        CommandKind.SetSpells => "Apply the selected summoner spells from iPhone.",
+        CommandKind.ApplyRunes => "Apply runes to the page LorleNia owns.",
         _ => "Accept a verified ready check from iPhone."
     };
 

@@ -262,15 +262,15 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
 
     public string? SessionNoticeText => Account?.SessionNotice switch
     {
-        RcSessionNotice.Expired => "Your session ended. Sign in again to continue.",
-        RcSessionNotice.Unconfirmed => "This PC couldn't confirm your saved session. Try again.",
+        RcSessionNotice.SessionEnded => "Your session ended. Sign in again to continue.",
+        RcSessionNotice.CouldNotConfirm => "This PC couldn't confirm your saved session. Try again.",
         _ => null,
     };
 
     public string? StorageProblemText => Account?.StorageProblem switch
     {
-        RcStorageProblem.ReadFailed => "This PC couldn't read the saved sign-in. Sign in again to continue.",
-        RcStorageProblem.WriteFailed => "This PC couldn't save your sign-in. Sign in again to continue.",
+        RcStorageProblem.Unreadable => "This PC couldn't read the saved sign-in. Sign in again to continue.",
+        RcStorageProblem.SaveFailed => "This PC couldn't save your sign-in. Sign in again to continue.",
         RcStorageProblem.ClearFailed => "You signed out. This PC couldn't clear its saved session, so it will not use it.",
         _ => null,
     };
@@ -340,27 +340,27 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
                         return notice.Value is { } attemptsLeft
                             ? $"That code didn't match. Attempts left: {attemptsLeft}."
                             : "That code didn't match. Check your email and try again.";
-                    case RcSignInNoticeKind.RateLimited:
+                    case RcSignInNoticeKind.Wait:
                         return notice.Value is { } waitSeconds
                             ? $"Wait {waitSeconds} seconds before trying again."
                             : "Wait a moment before trying again.";
                     case RcSignInNoticeKind.InvalidEmail:
                         return "Enter a valid email address.";
-                    case RcSignInNoticeKind.InvalidCode:
+                    case RcSignInNoticeKind.InvalidCodeFormat:
                         return "Enter the six-digit code from your email.";
-                    case RcSignInNoticeKind.CodeExpired:
+                    case RcSignInNoticeKind.ExpiredCode:
                         return "That code expired. Request a new code.";
                     case RcSignInNoticeKind.TooManyAttempts:
                         return "Too many attempts. Wait before requesting another code.";
-                    case RcSignInNoticeKind.CodeUnusable:
+                    case RcSignInNoticeKind.FlowRejected:
                         return "This code can no longer be used. Start sign-in again.";
-                    case RcSignInNoticeKind.Network:
+                    case RcSignInNoticeKind.Offline:
                         return "This PC couldn't reach the sign-in service. Check your connection.";
                     case RcSignInNoticeKind.ServiceUnavailable:
                         return "Sign-in is unavailable right now. Try again shortly.";
-                    case RcSignInNoticeKind.WrongAttempt:
+                    case RcSignInNoticeKind.LinkNotForThisMac:
                         return "That link is for a different sign-in attempt. Use the code from the email you requested on this PC.";
-                    case RcSignInNoticeKind.SessionSaveFailed:
+                    case RcSignInNoticeKind.SaveFailed:
                         return "This PC couldn't save your session, so it signed you out. Try again.";
                     case RcSignInNoticeKind.Unexpected:
                         return "This PC couldn't complete sign-in. Try again.";
@@ -658,7 +658,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
     {
         RcSubscriptionStatus.None => "No active iPhone subscription",
         RcSubscriptionStatus.Active => "iPhone subscription active",
-        RcSubscriptionStatus.Canceling => "iPhone subscription ends at the end of the current period",
+        RcSubscriptionStatus.ActiveEnding => "iPhone subscription ends at the end of the current period",
         RcSubscriptionStatus.PastDue => "Subscription payment past due",
         RcSubscriptionStatus.Unpaid => "Subscription unpaid",
         RcSubscriptionStatus.Canceled => "Subscription canceled",
@@ -666,8 +666,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
         RcSubscriptionStatus.IncompleteExpired => "Subscription setup expired",
         RcSubscriptionStatus.Paused => "Subscription paused",
         RcSubscriptionStatus.Trialing => "Subscription trial",
-        RcSubscriptionStatus.Unavailable => "Subscription unavailable for this account",
-        RcSubscriptionStatus.NeedsAttention => "Subscription needs attention",
+        RcSubscriptionStatus.NotEligible => "Subscription unavailable for this account",
         RcSubscriptionStatus.Unknown => "Subscription status unknown",
         _ => null,
     };
@@ -709,19 +708,19 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
 
             return notice.Kind switch
             {
-                RcBillingNoticeKind.RateLimited => notice.Value is { } waitSeconds
+                RcBillingNoticeKind.Wait => notice.Value is { } waitSeconds
                     ? $"Wait {waitSeconds} seconds before trying billing again."
                     : null,
-                RcBillingNoticeKind.CheckoutNotAllowed => "This account can't start checkout right now.",
-                RcBillingNoticeKind.CheckoutInProgress => "A checkout is already in progress.",
-                RcBillingNoticeKind.AlreadySubscribed => "This account already has a subscription.",
+                RcBillingNoticeKind.NotEligible => "This account can't start checkout right now.",
+                RcBillingNoticeKind.CheckoutPending => "A checkout is already in progress.",
+                RcBillingNoticeKind.SubscriptionExists => "This account already has a subscription.",
                 RcBillingNoticeKind.Busy => "Billing is busy. Try again shortly.",
                 RcBillingNoticeKind.NoBillingAccount => "There is no billing account to manage yet.",
                 RcBillingNoticeKind.Unavailable => "Billing is unavailable right now. Try again shortly.",
-                RcBillingNoticeKind.Network => "This PC couldn't reach billing. Check your connection.",
-                RcBillingNoticeKind.Reauthenticate => "Confirm your account again before opening billing.",
+                RcBillingNoticeKind.Offline => "This PC couldn't reach billing. Check your connection.",
+                RcBillingNoticeKind.SessionRejected => "Confirm your account again before opening billing.",
                 RcBillingNoticeKind.Unexpected => "This PC couldn't finish the billing request. Try again.",
-                RcBillingNoticeKind.BrowserFailed => "This PC couldn't open the billing page in your browser.",
+                RcBillingNoticeKind.CouldNotOpen => "This PC couldn't open the billing page in your browser.",
                 _ => null,
             };
         }
@@ -738,7 +737,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
     public bool IsAccessGranted =>
         Account?.PhoneAccess is RcPhoneAccess.Granted grant
         && SecondsUntil(grant.DeadlineMs) > 0
-        && runtime?.LiveGateRefusal(CommandKind.HoverChampion) is null;
+        && runtime?.LiveGateRefusal(CommandKind.DeclareChampion) is null;
 
     public string AccessDetail
     {
@@ -762,7 +761,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
                 return locked.Explanation;
             }
 
-            return runtime?.LiveGateRefusal(CommandKind.HoverChampion)?.Message
+            return runtime?.LiveGateRefusal(CommandKind.DeclareChampion)?.Message
                 ?? "iPhone access isn't confirmed right now.";
         }
     }
@@ -1585,7 +1584,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
         var currentTriple = sync?.CurrentTriple;
         // Up to date is believed only when the phone acknowledged the library that is current now.
         // Otherwise, or when there is no current library, the row shows Unavailable.
-        if (state == PresetDeviceSyncState.UpToDate
+        if (state == PresetDeviceSyncState.Synced
             && (currentTriple is null || deviceSync?.AckedTriple != currentTriple))
         {
             state = PresetDeviceSyncState.Unavailable;
@@ -1597,11 +1596,11 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
             PresetDeviceSyncState.UpdateRequired => ("Update iPhone", "warn"),
             PresetDeviceSyncState.Unavailable => ("Unavailable", "off"),
             PresetDeviceSyncState.Sending => ("Sending", "progress"),
-            PresetDeviceSyncState.UpToDate => ("Up to date", "ok"),
-            PresetDeviceSyncState.Refused => ("Refused", "warn"),
-            PresetDeviceSyncState.SaveFailed => ("Couldn't save", "warn"),
-            PresetDeviceSyncState.NoReceipt => ("No receipt", "warn"),
-            PresetDeviceSyncState.ReceiptUnsaved => ("Receipt unsaved", "warn"),
+            PresetDeviceSyncState.Synced => ("Up to date", "ok"),
+            PresetDeviceSyncState.Rejected => ("Refused", "warn"),
+            PresetDeviceSyncState.PhoneStorageFailed => ("Couldn't save", "warn"),
+            PresetDeviceSyncState.TimedOut => ("No receipt", "warn"),
+            PresetDeviceSyncState.ReceiptNotSaved => ("Receipt unsaved", "warn"),
             _ => ("", "off"),
         };
 
@@ -1616,10 +1615,10 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
         // Retry is offered only for failed deliveries, and never for a device whose removal is
         // pending.
         var canRetry = !device.RemovalPending
-            && state is PresetDeviceSyncState.Refused
-                or PresetDeviceSyncState.SaveFailed
-                or PresetDeviceSyncState.NoReceipt
-                or PresetDeviceSyncState.ReceiptUnsaved;
+            && state is PresetDeviceSyncState.Rejected
+                or PresetDeviceSyncState.PhoneStorageFailed
+                or PresetDeviceSyncState.TimedOut
+                or PresetDeviceSyncState.ReceiptNotSaved;
 
         var connectionText = device.RemovalPending
             ? "Blocked until removal is saved on this PC."

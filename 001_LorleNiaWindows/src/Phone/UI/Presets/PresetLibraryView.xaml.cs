@@ -289,7 +289,7 @@ public partial class PresetLibraryView : UserControl
     private void RenderLibrary()
     {
         var header = Wrap();
-        if (Model.LoadState == PresetLibraryLoadState.Loaded)
+        if (Model.LoadState == PresetLibraryLoadState.Ready)
         {
             // New is disabled once the library is full.
             AddButton(header, "+ New Preset", () => OpenDraft(Model.BeginNew),
@@ -309,7 +309,7 @@ public partial class PresetLibraryView : UserControl
 
         // The header is drawn in every state so the page title stays. The list itself needs a
         // loaded library.
-        if (Model.LoadState != PresetLibraryLoadState.Loaded)
+        if (Model.LoadState != PresetLibraryLoadState.Ready)
         {
             RenderLibraryState();
             return;
@@ -319,7 +319,7 @@ public partial class PresetLibraryView : UserControl
         {
             var label = outcome.Kind switch
             {
-                PresetSaveOutcomeKind.Saved => $"“{outcome.Name}” saved",
+                PresetSaveOutcomeKind.Created => $"“{outcome.Name}” saved",
                 PresetSaveOutcomeKind.Updated => $"“{outcome.Name}” updated",
                 PresetSaveOutcomeKind.Deleted => $"“{outcome.Name}” deleted",
                 _ => "New preset library started",
@@ -374,12 +374,12 @@ public partial class PresetLibraryView : UserControl
 
     private void RenderLibraryState()
     {
-        if (Model.LoadState is PresetLibraryLoadState.Idle or PresetLibraryLoadState.Loading)
+        if (Model.LoadState is PresetLibraryLoadState.NotLoaded or PresetLibraryLoadState.Loading)
         {
             Page.Children.Add(Text("Reading the preset library…", "PhoneReading"));
             return;
         }
-        var fatal = Model.LoadState == PresetLibraryLoadState.Unrecoverable;
+        var fatal = Model.LoadState == PresetLibraryLoadState.Unreadable;
         var card = AddCard(Page, fatal
             ? "The preset library can’t be read"
             : "The preset library isn’t available", "FgAmberBrush");
@@ -438,7 +438,7 @@ public partial class PresetLibraryView : UserControl
         string? status = Model.LastChangedID == preset.Id
             ? Model.Outcome?.Kind switch
             {
-                PresetSaveOutcomeKind.Saved => "Just saved",
+                PresetSaveOutcomeKind.Created => "Just saved",
                 PresetSaveOutcomeKind.Updated => "Updated",
                 _ => null,
             }
@@ -861,7 +861,7 @@ public partial class PresetLibraryView : UserControl
         // A new draft has nothing stored to delete.
         if (!draft.IsNew)
             AddAsyncButton(actions, "Delete…", () => DeleteConfirmedAsync(preset), "DeletePreset",
-                !Model.IsWorking && Model.LoadState == PresetLibraryLoadState.Loaded);
+                !Model.IsWorking && Model.LoadState == PresetLibraryLoadState.Ready);
         AddButton(actions, "Cancel", Model.Cancel, "CancelDraft", !Model.IsWorking);
         // Kept in a field so RefreshEditorFeedback can enable or disable Save without rebuilding
         // the editor.
@@ -915,7 +915,7 @@ public partial class PresetLibraryView : UserControl
             card.Children.Add(Text(error, "PhoneReading"));
             // Reload is offered here only when there is no conflict. The conflict card adds its
             // own Reload, and showing both would register the same id twice.
-            if (Model.LoadState != PresetLibraryLoadState.Loaded && !Model.HasConflict)
+            if (Model.LoadState != PresetLibraryLoadState.Ready && !Model.HasConflict)
                 AddAsyncButton(Wrap(card), "Reload Library", Model.LoadAsync, "ReloadLibrary", !Model.IsWorking);
         }
         if (Model.HasConflict)

@@ -95,7 +95,7 @@ public sealed class PresetLibraryViewModel : IDisposable
 
     internal bool CanSave
         => !this.IsWorking
-            && this.LoadState == PresetLibraryLoadState.Loaded
+            && this.LoadState == PresetLibraryLoadState.Ready
             && this.Draft?.Issues?.Count == 0;
 
     internal bool CanRetrySync
