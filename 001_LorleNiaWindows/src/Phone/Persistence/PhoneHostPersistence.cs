@@ -294,7 +294,7 @@ namespace LorleNia.Windows.Phone.Persistence
         }
 
         /// <summary>Null when the record doesn't exist yet; throws when it exists and can't be read.</summary>
-        private T? Load<T>(string name, int maxBytes, Func<byte[], PhoneRecordResult<T>> decode, string label) where T : class
+        private T? Load<T>(string name, int maxBytes, Func<byte[], PhoneRecordResult<T>> decode, string label) where T : class?
         {
             RequireReady();
             var read = store.Read(name, maxBytes);

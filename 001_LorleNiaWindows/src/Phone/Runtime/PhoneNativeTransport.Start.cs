@@ -17,10 +17,19 @@ internal sealed partial class PhoneNativeTransport
     {
         var loaded = await Task.Run(() =>
         {
-            var store = new PhonePrivateStore(_storeOptions);
-            return store.Initialize() == PhoneStoreStatus.Ok
-                ? new PhoneHostIdentityStore(store).LoadOrProvision()
-                : new PhoneHostIdentityResult(PhoneHostIdentityStatus.StoreUnavailable, null);
+            try
+            {
+                var store = new PhonePrivateStore(_storeOptions);
+                return store.Initialize() == PhoneStoreStatus.Ok
+                    ? new PhoneHostIdentityStore(store).LoadOrProvision()
+                    : new PhoneHostIdentityResult(PhoneHostIdentityStatus.StoreUnavailable, null);
+            }
+            catch (Exception)
+            {
+                // The key store or the sealed record failed in a way the identity store doesn't
+                // classify; it is still an identity that can't be used.
+                return new PhoneHostIdentityResult(PhoneHostIdentityStatus.KeyMissing, null);
+            }
         }, CancellationToken.None).ConfigureAwait(false);
         if (!loaded.IsOk)
         {
