@@ -257,38 +257,21 @@ public sealed class OverlayTests
     }
 
     [Fact]
-    public void A_dragged_panel_saves_its_position_per_mode_and_a_click_or_lost_game_saves_nothing()
+    public void A_click_on_the_grip_saves_no_position()
     {
-        var store = new PanelPositionStore(new InMemoryKeyValueStore());
+        // Saving a dragged panel and the gates that cancel a drag are in PanelPositionTests.
         var frame = new Rect2D(0, 0, 1920, 1080);
-        var live = new OverlayDragSnapshot(frame, RepositionMode.SummonersRift, GameForeground: true, GameId: 7);
         var session = new OverlayDragSession();
-
-        session.Begin(PanelId.Matchup, RepositionMode.SummonersRift, new Point2D(110, 110),
-            new Point2D(100, 100), new Size2D(200, 100), frame, gameId: 7);
-        Assert.True(session.Move(new Point2D(1010, 510), frame, RepositionMode.SummonersRift).Moved);
-        var release = session.Release(new Point2D(1010, 510), live);
-        OverlayDragPersistence.Save(store, release.Commit!.Value);
-
-        // Origin (1000, 500) with a 200x100 panel: centre (1100, 550) of the 1920x1080 frame.
-        var saved = store.Fraction(PanelId.Matchup, RepositionMode.SummonersRift)!.Value;
-        Assert.Equal(1100 / 1920d, saved.X, 6);
-        Assert.Equal(550 / 1080d, saved.Y, 6);
-        Assert.Null(store.Fraction(PanelId.Matchup, RepositionMode.Aram));
-
-        // A click (under 3px) commits nothing.
         session.Begin(PanelId.GoldTracker, RepositionMode.SummonersRift, new Point2D(10, 10),
             new Point2D(0, 0), new Size2D(100, 100), frame, gameId: 7);
-        Assert.Null(session.Release(new Point2D(11, 11), live).Commit);
 
-        // The game ending mid-drag cancels the commit.
-        session.Begin(PanelId.GoldTracker, RepositionMode.SummonersRift, new Point2D(10, 10),
-            new Point2D(0, 0), new Size2D(100, 100), frame, gameId: 7);
-        session.Move(new Point2D(300, 300), frame, RepositionMode.SummonersRift);
-        var lost = session.Release(new Point2D(300, 300), live with { InGame = false });
-        Assert.Null(lost.Commit);
-        Assert.Equal(OverlayDragCancelReason.NotLive, lost.Cancelled);
-        Assert.Null(store.Fraction(PanelId.GoldTracker, RepositionMode.SummonersRift));
+        // Under 3px of travel the panel never moves, and the release commits nothing.
+        Assert.False(session.Move(new Point2D(11, 11), frame, RepositionMode.SummonersRift).Moved);
+        var release = session.Release(new Point2D(12, 11),
+            new OverlayDragSnapshot(frame, RepositionMode.SummonersRift, GameForeground: true, GameId: 7));
+        Assert.Null(release.Commit);
+        Assert.Equal(OverlayDragCancelReason.None, release.Cancelled);
+        Assert.False(session.IsActive);
     }
 
     [Fact]
