@@ -95,7 +95,7 @@ public sealed class PresetLibraryViewModel : IDisposable
 
     internal bool CanSave
         => !this.IsWorking
-            && this.LoadState == PresetLibraryLoadState.Loaded
+            && this.LoadState == PresetLibraryLoadState.Ready
             && this.Draft?.Issues?.Count == 0;
 
     internal bool CanRetrySync
@@ -364,7 +364,7 @@ public sealed class PresetLibraryViewModel : IDisposable
     {
         try
         {
-            await this.catalogs.PrepareItemCatalogAsync(cancellationToken: this.cancellationToken);
+            await this.catalogs.PrepareItemCatalogAsync(ct: this.cancellationToken);
         }
         catch (OperationCanceledException) when (this.cancellationToken.IsCancellationRequested)
         {
