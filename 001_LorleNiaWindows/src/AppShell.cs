@@ -593,10 +593,9 @@ public sealed class AppShell : IDisposable
         // GetAsyncKeyState sets the high bit (0x8000) while the key is down. Masking it reads "Tab
         // is held now" and ignores the low "pressed since last call" bit.
         var tabHeld = (Win32Ex.GetAsyncKeyState(Win32Ex.VK_TAB) & 0x8000) != 0;
-        // The shop-open trigger bit is removed from the settings flags. The shop state reaches the
-        // visibility decision only through the latched flag from the shop-key poller, which
-        // ShopKeyCanDispatch gates on the game window being in the foreground.
-        var triggers = _settings.Triggers & ~VisibilityTriggers.Shop;
+        // The shop state reaches the visibility decision only through the latched flag from the
+        // shop-key poller, which ShopKeyCanDispatch gates on the game window being in the foreground.
+        var triggers = _settings.Triggers;
         var alwaysVisiblePanels = _settings.AlwaysVisiblePanels;
         var shopLatched = _shopKeyPoller.IsLatched;
 
