@@ -15,8 +15,6 @@ public class Ed25519Checker
     public Ed25519Checker(SecurityMode mode, string? publicKey = null, string? publicKeyFile = null,
         bool readFileInChunks = false)
     {
-        SecurityMode = mode;
-        ReadFileInChunks = readFileInChunks;
         var text = string.IsNullOrWhiteSpace(publicKey) && !string.IsNullOrEmpty(publicKeyFile) && File.Exists(publicKeyFile)
             ? File.ReadAllText(publicKeyFile)
             : publicKey;
@@ -30,11 +28,6 @@ public class Ed25519Checker
             _key = null;
         }
     }
-
-    public SecurityMode SecurityMode { get; set; }
-
-    /// <summary>Kept as given; whole-array verification is the only form the callers use.</summary>
-    public bool ReadFileInChunks { get; }
 
     public bool HasValidKeyInformation() => _key is not null;
 

@@ -3,8 +3,6 @@
 namespace NetSparkleUpdater.Events;
 
 /// <summary>Progress of an installer download.</summary>
-public class ItemDownloadProgressEventArgs(long bytesReceived, long totalBytesToReceive) : EventArgs
+public class ItemDownloadProgressEventArgs : EventArgs
 {
-    public long BytesReceived { get; } = bytesReceived;
-    public long TotalBytesToReceive { get; } = totalBytesToReceive;
 }

@@ -51,7 +51,6 @@ public static class Win32Ex
     public const int SW_HIDE = 0;
     public const int SW_SHOWNOACTIVATE = 4;
     public const int SW_SHOW = 5;
-    public const int SW_RESTORE = 9;
 
     // Virtual keys
     public const int VK_TAB = 0x09;
@@ -66,11 +65,9 @@ public static class Win32Ex
     // Window messages
     public const int WM_NULL = 0x0000;
     public const int WM_MOUSEACTIVATE = 0x0021;
-    public const int WM_CONTEXTMENU = 0x007B;
     public const int WM_MOUSEMOVE = 0x0200;
     public const int WM_LBUTTONDOWN = 0x0201;
     public const int WM_LBUTTONUP = 0x0202;
-    public const int WM_LBUTTONDBLCLK = 0x0203;
     public const int WM_RBUTTONUP = 0x0205;
     public const int WM_CAPTURECHANGED = 0x0215;
     public const int WM_APP = 0x8000;
@@ -154,13 +151,6 @@ public static class Win32Ex
 
     [DllImport("user32.dll")]
     public static extern IntPtr GetForegroundWindow();
-
-    [DllImport("user32.dll")]
-    public static extern uint GetWindowThreadProcessId(IntPtr hWnd, out uint lpdwProcessId);
-
-    [DllImport("user32.dll")]
-    [return: MarshalAs(UnmanagedType.Bool)]
-    public static extern bool IsWindow(IntPtr hWnd);
 
     [DllImport("user32.dll")]
     [return: MarshalAs(UnmanagedType.Bool)]

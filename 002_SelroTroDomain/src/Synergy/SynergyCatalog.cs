@@ -29,8 +29,6 @@ public sealed class SynergyCatalog
     /// <summary>No duos: every lookup misses.</summary>
     public static readonly SynergyCatalog Empty = new([]);
 
-    public int Count => _duos.Count;
-
     /// <summary>The pair's synergy, or null when the catalog does not rate it.</summary>
     public SynergyDuo? Duo(string adcChampionId, string supportChampionId) =>
         _duos.TryGetValue((adcChampionId, supportChampionId), out var duo) ? duo : null;

@@ -16,7 +16,6 @@ public sealed class UsageTelemetry
     private Dictionary<(TelemetrySource, TelemetryOutcome), int> _sources = new();
     private Dictionary<TelemetryPhase, int> _phaseTicks = new();
 
-    public TelemetryPhase Phase { get { lock (_gate) return _phase; } }
     private TelemetryPhase _phase = TelemetryPhase.Idle;
 
     public sealed record Snapshot(

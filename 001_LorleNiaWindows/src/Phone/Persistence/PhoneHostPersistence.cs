@@ -183,6 +183,9 @@ namespace LorleNia.Windows.Phone.Persistence
             {
                 var current = JournalLocked();
                 var pending = current.Pending.Where(m => m.OperationID != marker.OperationID).Append(marker).ToList();
+                // A full journal is refused as full (the authority reports it apart from an unreadable store).
+                if (pending.Count > PhoneHostRecordCodec.MaxPendingMarkers)
+                    throw new LiveWriteJournalException(LiveWriteJournalErrorKind.Full, "This PC's shared safety record is full.");
                 SaveJournalLocked(current with { Pending = pending });
             }
         }
