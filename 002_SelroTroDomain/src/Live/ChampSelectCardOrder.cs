@@ -4,7 +4,8 @@ namespace SelroTro.Domain.Live;
 
 /// <summary>
 /// The champ-select dashboard's card order for each draft stage, putting first what the player
-/// decides next: bans while banning, counters while picking, the build once locked.
+/// decides next: bans while banning, counters while picking, the build once locked. The tier list
+/// is the Home tab's; the dashboard has no card for it.
 /// </summary>
 public static class ChampSelectCardOrder
 {
@@ -12,22 +13,22 @@ public static class ChampSelectCardOrder
     {
         ChampSelectStage.Banning =>
         [
-            ChampSelectCard.TierList, ChampSelectCard.Enemy, ChampSelectCard.Counters,
+            ChampSelectCard.Enemy, ChampSelectCard.Counters,
             ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells, ChampSelectCard.Synergy,
         ],
         ChampSelectStage.Picking =>
         [
-            ChampSelectCard.Counters, ChampSelectCard.TierList, ChampSelectCard.Enemy,
+            ChampSelectCard.Counters, ChampSelectCard.Enemy,
             ChampSelectCard.Synergy, ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells,
         ],
         ChampSelectStage.Locked =>
         [
             ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Spells, ChampSelectCard.Synergy,
-            ChampSelectCard.Enemy, ChampSelectCard.Counters, ChampSelectCard.TierList, ChampSelectCard.LoadingTeams,
+            ChampSelectCard.Enemy, ChampSelectCard.Counters, ChampSelectCard.LoadingTeams,
         ],
         _ =>
         [
-            ChampSelectCard.TierList, ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Counters,
+            ChampSelectCard.Build, ChampSelectCard.Rune, ChampSelectCard.Counters,
             ChampSelectCard.Spells, ChampSelectCard.Synergy, ChampSelectCard.Enemy,
         ],
     };
