@@ -2,6 +2,7 @@ using System.Net;
 using System.Text;
 using System.Text.Json;
 using LorleNia.Windows.Live;
+using LorleNia.Windows.Shell;
 using SelroTro.Domain.Builds;
 using SelroTro.Domain.LiveClient;
 using SelroTro.Domain.Opgg;
@@ -128,6 +129,7 @@ public sealed class OverlayTests
         Assert.Equal("Caitlyn", row.ChampKey);
         var flash = row.Spells.First(s => s.SpellKey == "SummonerFlash");
         Assert.Null(flash.Remaining);
+        Assert.Equal("Flash", DomainText.SummonerSpell(flash.SpellType));
 
         loop.Cooldown.MarkCell(row.Id, flash.Id);
         await Until(() => loop.Cooldown.Rows.Single().Spells.First(s => s.SpellKey == "SummonerFlash").Remaining > 0);
@@ -172,6 +174,7 @@ public sealed class OverlayTests
         var build = ((MetaBuildResult.BuildCase)loop.PopularBuild.Advice!.Result).Build;
         var next = build.BuildOrder(loop.PopularBuild.Owned, loop.PopularBuild.ItemCatalog).Single(s => s.IsNext);
         Assert.Equal(6672, next.Item.Id);
+        Assert.Equal("op.gg popular · unverified", DomainText.PopularPanelCaption(loop.PopularBuild.Advice!));
         // The B. F. Sword already bought counts toward Kraken Slayer.
         Assert.Equal(3100 - 1300, loop.PopularBuild.ItemCatalog.RemainingCost(6672, loop.PopularBuild.Owned));
     }

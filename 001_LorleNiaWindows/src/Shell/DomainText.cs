@@ -242,7 +242,7 @@ public static class DomainText
         // Null advice or any result other than a build case shows no pill.
         if (advice?.Result is not MetaBuildResult.BuildCase)
             return null;
-        if (advice.Source != BuildDataSource.Opgg)
+        if (advice.Source == BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg popular · not enemy-specific");
         return RiftLocalization.T("Blitz popular · {0} · not enemy-specific", Scope(advice.ScopeLabel));
     }
@@ -250,7 +250,7 @@ public static class DomainText
     /// <summary>The build panel's own source label.</summary>
     public static string PopularPanelCaption(MetaBuildAdvice advice)
     {
-        if (advice.Source != BuildDataSource.Opgg)
+        if (advice.Source == BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg popular · unverified");
         return RiftLocalization.T("Blitz popular · {0}", Scope(advice.ScopeLabel));
     }
@@ -291,7 +291,7 @@ public static class DomainText
 
     public static string MatchupBuildCaption(MatchupAdvice advice)
     {
-        if (advice.Source != BuildDataSource.Opgg)
+        if (advice.Source == BuildDataSource.Opgg)
             return RiftLocalization.T("op.gg matchup · all ranks · unverified");
 
         return RiftLocalization.T("Blitz matchup · {0}", Scope(advice.ScopeLabel));
@@ -317,9 +317,9 @@ public static class DomainText
     public static string? SpellSourceLabel(IReadOnlyList<SpellRec>? spells) =>
         BuildSourceLabels.SpellSourceLabel(spells);
 
-    /// <summary>A summoner spell's name in the active language, from its canonical English name.</summary>
+    /// <summary>A summoner spell's name in the active language, from its spell key (e.g. SummonerFlash).</summary>
     public static string SummonerSpell(string? spellType) =>
-        string.IsNullOrEmpty(spellType) ? RiftLocalization.T("Spell") : GameText.Spell(spellType);
+        string.IsNullOrEmpty(spellType) ? RiftLocalization.T("Spell") : Overlay.Panels.SpellDisplayNames.Label(spellType);
 
     /// <summary>An ability cell's label: the ability key (Q, W, E, R) in upper case.</summary>
     public static string CooldownAbility(string? abilityId) =>
