@@ -1,5 +1,4 @@
 using System.Net.Http;
-using System.Net.Http.Json;
 using System.Text.Json.Serialization;
 
 namespace SelroTro.Domain.Builds;
@@ -12,7 +11,6 @@ namespace SelroTro.Domain.Builds;
 public sealed class ChampionCatalogLoader : IDisposable
 {
     private static readonly TimeSpan ResourceTimeout = TimeSpan.FromSeconds(15);
-    private static readonly TimeSpan RequestTimeout = TimeSpan.FromSeconds(8);
 
     private readonly HttpClient _http;
     private readonly Action<string>? _logError;
@@ -32,13 +30,11 @@ public sealed class ChampionCatalogLoader : IDisposable
     {
         try
         {
-            var version = await WithRequestTimeoutAsync(token =>
-                DDragonVersion.FetchLatestAsync(_http, token), ct).ConfigureAwait(false);
-            var dto = await WithRequestTimeoutAsync(token =>
-                FetchChampionsAsync(version, token), ct).ConfigureAwait(false);
+            var (version, data) = await DDragonData.FetchLatestAsync<DDChampionDto>(_http, "champion.json", ct)
+                .ConfigureAwait(false);
 
             var byName = new Dictionary<string, ChampionInfo>();
-            foreach (var (key, entry) in dto.Data)
+            foreach (var (key, entry) in data)
             {
                 // The display name is the Live Client's key; an entry without one falls back to its id.
                 var name = string.IsNullOrEmpty(entry.Name) ? key : entry.Name!;
@@ -60,30 +56,7 @@ public sealed class ChampionCatalogLoader : IDisposable
         }
     }
 
-    private async Task<DDChampionsDto> FetchChampionsAsync(string version, CancellationToken ct)
-    {
-        var url = $"https://ddragon.leagueoflegends.com/cdn/{version}/data/en_US/champion.json";
-        using var response = await _http.GetAsync(url, ct).ConfigureAwait(false);
-        response.EnsureSuccessStatusCode();
-        var champions = await response.Content.ReadFromJsonAsync<DDChampionsDto>(ct).ConfigureAwait(false);
-        if (champions?.Data == null)
-            throw new InvalidOperationException("champion.json decoded to null/missing data");
-        return champions;
-    }
-
-    private async Task<T> WithRequestTimeoutAsync<T>(
-        Func<CancellationToken, Task<T>> fetch,
-        CancellationToken ct)
-    {
-        using var requestCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        requestCts.CancelAfter(RequestTimeout);
-        return await fetch(requestCts.Token).ConfigureAwait(false);
-    }
-
     public void Dispose() => _http.Dispose();
-
-    private sealed record DDChampionsDto([property: JsonPropertyName("data")]
-        Dictionary<string, DDChampionDto> Data);
 
     private sealed record DDChampionDto(
         [property: JsonPropertyName("id")] string? Id,
