@@ -168,33 +168,9 @@ public sealed class ChampSelectPollLoop : IDisposable
         if (_championCatalogLoad is not null)
             await _championCatalogLoad.ConfigureAwait(false);
 
-        while (!ct.IsCancellationRequested)
-        {
-            try
-            {
-                await PollOnceAsync(ct).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                // One bad cycle (a malformed select response, a late half-open handler) must not end
-                // live draft data for the rest of the app's life; the next tick retries from scratch.
-                _logError?.Invoke($"ChampSelectPollLoop: poll cycle failed (retrying next interval): {ex}");
-            }
-            try
-            {
-                // Polls run 1.5 seconds after the previous cycle ends, not at a fixed rate.
-                await Task.Delay(1500, ct)
-                    .ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                return;
-            }
-        }
+        // Polls run 1.5 seconds after the previous cycle ends, not at a fixed rate.
+        await PollCycle.RunAsync(nameof(ChampSelectPollLoop), PollOnceAsync, TimeSpan.FromMilliseconds(1500), _logError, ct)
+            .ConfigureAwait(false);
     }
 
     private async Task PollOnceAsync(CancellationToken ct)

@@ -130,30 +130,8 @@ public sealed class LiveClientPollLoop : IDisposable
             }
         }
 
-        while (!ct.IsCancellationRequested)
-        {
-            try
-            {
-                await PollOnceAsync(ct).ConfigureAwait(false);
-            }
-            catch (OperationCanceledException) when (ct.IsCancellationRequested)
-            {
-                return;
-            }
-            catch (Exception ex)
-            {
-                // One bad cycle must not end live data for the rest of the app's life.
-                _logError($"LiveClientPollLoop: poll cycle failed (retrying next interval): {ex}");
-            }
-            try
-            {
-                await Task.Delay(_interval, ct).ConfigureAwait(false);
-            }
-            catch (TaskCanceledException)
-            {
-                return;
-            }
-        }
+        await PollCycle.RunAsync(nameof(LiveClientPollLoop), PollOnceAsync, _interval, _logError, ct)
+            .ConfigureAwait(false);
     }
 
     private async Task PollOnceAsync(CancellationToken ct)
