@@ -597,6 +597,9 @@ internal sealed class PhoneLcuLeagueClient(
             // same-account bracket rejects a page list captured beyond it.
             var list = await connection.Http.GetAsync(PhoneLcuEndpoint.PerkPages, cancellationToken)
                 .ConfigureAwait(false);
+            var (last, _) = await ReadAccountAsync(connection, cancellationToken).ConfigureAwait(false);
+            if (last is null || last != account)
+                return new RunePagesRead.Failed("The League account changed during the rune page read.");
             return list is PhoneLcuResponse.Status { Code: 200 } finalOk
                    && TryDecode(() => PhoneLcuDecoding.RunePages(finalOk.Body, inventoryOk.Body),
                        out read)
