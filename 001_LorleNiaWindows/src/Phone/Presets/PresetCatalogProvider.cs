@@ -183,7 +183,10 @@ public sealed class PresetCatalogProvider : IDisposable
         PresetItemCatalogStatus refreshed;
         try { refreshed = await items.RefreshAsync().ConfigureAwait(false); }
         catch (Exception ex) when (ex is not OutOfMemoryException)
-        { refreshed = State.Items with { LastError = PresetItemCatalogError.Network(ex.GetType().Name) }; }
+        {
+            var failed = State.Items with { LastError = PresetItemCatalogError.Network(ex.GetType().Name) };
+            refreshed = failed with { Phase = PhaseWithoutRefresh(failed) };
+        }
         lock (gate)
         {
             if (disposed || generation != itemGeneration) return;
