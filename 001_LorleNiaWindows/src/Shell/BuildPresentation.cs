@@ -63,10 +63,9 @@ public static class BuildPresentation
         if (page is null) return null;
         RuneChip ChipFor(int id, string fallbackName, bool keystone)
         {
-            // Only the null-forgiving operator guards runes here; a null catalog throws as soon as
-            // a page has any rune ids. A missing id leaves info null, so the page's own name and
+            // A null catalog or a missing id leaves info null, so the page's own name and
             // an empty description are used.
-            runes!.ById.TryGetValue(id, out var info);
+            var info = runes is not null && runes.ById.TryGetValue(id, out var found) ? found : null;
             var desc = info?.ShortDesc ?? "";
             var shown = GameText.RuneShortDescription(id, desc);
             return new RuneChip(id,
@@ -87,8 +86,8 @@ public static class BuildPresentation
         }).Where(c => c is not null).Select(c => c!).ToList();
         // The first rune of each list picks the tree. With an empty list, or a tree TreeOf cannot
         // find, the heading falls back to the page name and the tree has no icon.
-        var primaryTree = page.PrimaryRuneIds.Count > 0 ? runes!.TreeOf(page.PrimaryRuneIds[0]) : null;
-        var secondaryTree = page.SecondaryRuneIds.Count > 0 ? runes!.TreeOf(page.SecondaryRuneIds[0]) : null;
+        var primaryTree = page.PrimaryRuneIds.Count > 0 ? runes?.TreeOf(page.PrimaryRuneIds[0]) : null;
+        var secondaryTree = page.SecondaryRuneIds.Count > 0 ? runes?.TreeOf(page.SecondaryRuneIds[0]) : null;
         return new RuneSection(
             primaryTree is null ? GameText.RunePath(page.PrimaryPageName) : GameText.RunePath(primaryTree.Id, primaryTree.Name),
             DDragonAssets.Rune(primaryTree?.Icon),
