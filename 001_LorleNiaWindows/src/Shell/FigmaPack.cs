@@ -305,10 +305,10 @@ public static class FigmaBalancedPack
                 dp[c, k] = double.MaxValue;
                 // cut0 may equal k, which leaves column c empty; this is how fewer than N columns
                 // can be used.
-                for (var cut0 = 0; cut0 <= k; cut0++)
+                for (var cut0 = k; cut0 >= 0; cut0--)
                 {
                     var candidate = Math.Max(dp[c - 1, cut0], Run(cut0, k));
-                    // A candidate must win by more than 0.01 px, so near ties keep the earliest
+                    // A candidate must win by more than 0.01 px, so near ties keep the latest
                     // cut and earlier cards stay in earlier columns.
                     if (candidate < dp[c, k] - 0.01)
                     {
