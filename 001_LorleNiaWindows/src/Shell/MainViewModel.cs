@@ -302,15 +302,17 @@ public sealed class MainViewModel : ObservableObject, IDisposable
     }
 
     /// <summary>
-    /// The availability gate has resolved to allow running - restart the poll loop and the
-    /// live tab, unless the window is hidden in the background.
+    /// The availability gate has resolved to allow running - start the workspace, poll loop,
+    /// live tab and survey check, unless the window is hidden in the background.
     /// </summary>
     public void ResumeFromUnavailable(bool windowVisible)
     {
         // A hidden window keeps polling stopped, matching OnWindowHidden.
         if (!windowVisible) return;
+        Workspace.Start();
         _champSelectPollLoop.Start();
         Live.OnWindowShown();
+        _ = CheckSurveyOnWindowOpenAsync();
     }
 
     /// <summary>
