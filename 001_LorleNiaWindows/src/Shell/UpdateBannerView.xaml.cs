@@ -17,7 +17,7 @@ public partial class UpdateBannerView : WinControls.UserControl
         InitializeComponent();
         // Rebinding on DataContext change moves the PropertyChanged subscription to the new model.
         DataContextChanged += (_, e) => Bind(e.NewValue as UpdateBannerViewModel);
-        Loaded += (_, _) => RaiseAboveTakeover();
+        Loaded += (_, _) => { Bind(DataContext as UpdateBannerViewModel); RaiseAboveTakeover(); };
         // Unsubscribing on unload keeps the model from holding this view through its event.
         Unloaded += (_, _) => Bind(null);
     }
