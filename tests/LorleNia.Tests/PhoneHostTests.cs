@@ -247,6 +247,7 @@ public class PhoneHostTests
         var snapshot = phone.Last<HostMessage.Snapshot>().Value;
         var view = snapshot.ReadyCheck!;
         Assert.Equal(ReadyCheckAcceptance.Available, view.Acceptance);
+        Assert.True(snapshot.Capability(CommandKind.AcceptReadyCheck)?.Available);
 
         var accept = rig.Command(snapshot, view.Authorization!.Token, new CommandPayload.AcceptReadyCheck(view.CheckID!));
         rig.Host.Receive(phone.Id, accept);

@@ -445,8 +445,8 @@ public sealed partial class BridgeHost
                 var viewSnapshot = snapshot(ClientStatus.ReadyCheck, null, projection.Unresolved);
                 return viewSnapshot with
                 {
-                    Capabilities = [.. viewSnapshot.Capabilities.Select(
-                        c => c.Kind == CommandKind.AcceptReadyCheck ? projection.Capability : c)],
+                    Capabilities = [.. viewSnapshot.Capabilities.Where(
+                        c => c.Kind != CommandKind.AcceptReadyCheck), projection.Capability],
                     ReadyCheck = projection.View
                 };
             }
