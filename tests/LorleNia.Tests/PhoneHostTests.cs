@@ -257,6 +257,19 @@ public class PhoneHostTests
         Assert.Equal("accept", Assert.Single(rig.League.Writes));
     }
 
+    [Fact]
+    public void OneWriteGateAdmitsTheNextOperationOnlyOnceTheFirstIsCleared()
+    {
+        var authority = new LiveWriteAuthority(new HostClock(() => 0), new MemoryStores(), _ => null, LiveActionPreferences.DefaultOn);
+        Assert.True(authority.LoadJournal());
+        var spells = new LiveWriteMarker("op-b", "intent-b", new IntendedEffect.Spells(4, 14));
+
+        Assert.Null(authority.BeginOperation(new LiveWriteMarker("op-a", "intent-a", new IntendedEffect.CommitAction(11))));
+        Assert.Equal(RefusalCode.Busy, authority.BeginOperation(spells)?.Code);
+        Assert.True(authority.Clear("op-a", new LiveWriteClearance.ProvenNoSubmission()));
+        Assert.Null(authority.BeginOperation(spells));
+    }
+
     private sealed class OneLibrary(PresetLibrarySnapshot snapshot) : IPresetLibraryProvider
     {
         public PresetLibrarySnapshot CurrentLibrary() => snapshot;

@@ -196,9 +196,9 @@ public sealed class LiveWriteAuthority
         {
             var revalidation = RefusalUnderLock(marker.Kind);
             if (revalidation is not null) return revalidation;
-            // The same operation ID is refused while it is being prepared, in flight, or
-            // unresolved, so one command never gets two durable markers.
-            if (_preparing.ContainsKey(marker.OperationID) || _inFlight.ContainsKey(marker.OperationID)
+            // Any operation being prepared or in flight occupies the one write gate, and the same
+            // operation ID is refused while unresolved, so one command never gets two durable markers.
+            if (_preparing.Count > 0 || _inFlight.Count > 0
                 || _unresolved.ContainsKey(marker.OperationID)) return new LiveWriteRefusal(RefusalCode.Busy, BusyText);
             // The ID is reserved in _preparing under the lock before the journal write. A
             // concurrent BeginOperation with the same ID gets Busy while the write is running
