@@ -5,7 +5,7 @@ namespace SelroTro.Domain.PublicActions;
 public static class PublicExport
 {
     public static ItemSetImportRequest? TryCreateRequest(DraftActionContext? context, int championId)
-        => PublicDraftActions.ExportRequest(context, championId);
+        => context is null ? null : PublicDraftActions.ExportRequest(context, championId);
 
     // Legality, current context, destination and exact write bytes are separate observations.
     public static async Task<ExportResult> RunExportAsync(ItemSetImportRequest request, DraftActionContext context, ExportEffects effects)
