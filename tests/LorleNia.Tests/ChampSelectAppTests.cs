@@ -249,6 +249,17 @@ public class StudyTests : IDisposable
         Assert.Equal((222, "Adc"), (context.ChampionId, context.Role));
         Assert.NotNull(PublicExport.TryCreateRequest(context, context.ChampionId));
     }
+
+    [Fact]
+    public void LaneListsInTheOlderModuleOutputAreRead()
+    {
+        var rows = LaneIndexDecoder.Rows("""
+            class Positions: top, jungle, mid, adc, support,
+            class Pick: champion, role_rate,
+            Positions([Pick("Darius", 0.9)], [], [], [Pick("Jinx", 0.95)], [])
+            """).Rows!;
+        Assert.Equal([(LanePosition.Top, "Darius"), (LanePosition.Adc, "Jinx")], rows.Select(r => (r.Lane, r.Name)));
+    }
 }
 
 public class RuneApplyTests : IDisposable

@@ -328,9 +328,13 @@ public static class LaneIndexDecoder
                 continue;
             }
 
-            // A trailing comma, as in `class A: x, y,`, yields an empty last field and rejects
-            // every declaration.
+            // A trailing comma, as in `class A: x, y,`, yields an empty last field, which is
+            // dropped.
             var fields = match.Groups[2].Value.TrimEnd('\r').Split(',').Select(f => f.Trim()).ToList();
+            if (fields.Count > 1 && fields[^1].Length == 0)
+            {
+                fields.RemoveAt(fields.Count - 1);
+            }
             // An empty field name means the declaration was malformed.
             if (fields.Contains("") || fields.Distinct().Count() != fields.Count)
             {
