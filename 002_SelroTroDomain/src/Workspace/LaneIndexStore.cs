@@ -47,7 +47,18 @@ public sealed class LaneIndexStore
 
         if (pending != null)
         {
-            var done = await pending.ConfigureAwait(false);
+            Outcome done;
+            try
+            {
+                done = await pending.ConfigureAwait(false);
+            }
+            catch
+            {
+                // A thrown fetch is not kept, so the next call starts a new one.
+                lock (_gate)
+                    if (ReferenceEquals(_inFlight, pending)) _inFlight = null;
+                throw;
+            }
             lock (_gate)
             {
                 // Keeps an outcome already stored by another waiter, so all callers of one fetch
