@@ -247,6 +247,7 @@ public class PhoneHostTests
         var snapshot = phone.Last<HostMessage.Snapshot>().Value;
         var view = snapshot.ReadyCheck!;
         Assert.Equal(ReadyCheckAcceptance.Available, view.Acceptance);
+        Assert.True(snapshot.Capability(CommandKind.AcceptReadyCheck)?.Available);
 
         var accept = rig.Command(snapshot, view.Authorization!.Token, new CommandPayload.AcceptReadyCheck(view.CheckID!));
         rig.Host.Receive(phone.Id, accept);
@@ -254,6 +255,19 @@ public class PhoneHostTests
 
         Assert.Equal(OutcomeKind.EffectObserved, outcome.Kind);
         Assert.Equal("accept", Assert.Single(rig.League.Writes));
+    }
+
+    [Fact]
+    public void OneWriteGateAdmitsTheNextOperationOnlyOnceTheFirstIsCleared()
+    {
+        var authority = new LiveWriteAuthority(new HostClock(() => 0), new MemoryStores(), _ => null, LiveActionPreferences.DefaultOn);
+        Assert.True(authority.LoadJournal());
+        var spells = new LiveWriteMarker("op-b", "intent-b", new IntendedEffect.Spells(4, 14));
+
+        Assert.Null(authority.BeginOperation(new LiveWriteMarker("op-a", "intent-a", new IntendedEffect.CommitAction(11))));
+        Assert.Equal(RefusalCode.Busy, authority.BeginOperation(spells)?.Code);
+        Assert.True(authority.Clear("op-a", new LiveWriteClearance.ProvenNoSubmission()));
+        Assert.Null(authority.BeginOperation(spells));
     }
 
     private sealed class OneLibrary(PresetLibrarySnapshot snapshot) : IPresetLibraryProvider
