@@ -6,8 +6,7 @@ public sealed partial class BridgeHost
 {
     /// <summary>
     /// Handles a phone's answer to a preset library sync: a refusal or a storage failure is
-    /// recorded against the device, and an acceptance is recorded as the phone's receipt
-    /// (INIT-2026-07-IPHONE-236).
+    /// recorded against the device, and an acceptance is recorded as the phone's receipt.
     /// </summary>
     private void HandlePresetAck(string sessionID, PresetAckFrame frame)
     {
@@ -139,7 +138,7 @@ public sealed partial class BridgeHost
     /// regardless — a failed write here must not strand the connection at the sync step.
     /// </summary>
     /// <remarks>
-    /// INIT-2026-07-IPHONE-245. Serialized by <see cref="_persistGate"/> so a plain write cannot
+    /// Serialized by <see cref="_persistGate"/> so a plain write cannot
     /// recreate a device that was revoked or forgotten while a write was in flight.
     ///
     /// A receipt that cannot be remembered is surfaced rather than treated as confirmed: the
@@ -400,7 +399,7 @@ public sealed partial class BridgeHost
 
     /// <summary>
     /// Remints only when the cached authorization leaves less than <see cref="HostConfiguration.TokenRenewBeforeMs"/>
-    /// of life (INIT-240): routine refreshes hand back the *same* unused authorization so its
+    /// of life: routine refreshes hand back the *same* unused authorization so its
     /// remaining lifetime stays one thing rather than being reset into a fresh chain on each
     /// screen refresh.
     /// </summary>
@@ -410,7 +409,7 @@ public sealed partial class BridgeHost
         if (_lifecycle != HostLifecycle.Running || session.DeviceID is not { } deviceID || !IsTrustedLocked(deviceID)) {
             return null;
         }
-        // INIT-2026-07-IPHONE-272: an Accept action token authorizes one client effect for one
+        // An Accept action token authorizes one client effect for one
         // LifecycleID, so it may only be minted from a strict read that is recent enough.
         if (_lastStrictReadAtMs is not { } readAtMs || now - readAtMs > _config.MaxAuthorizingReadAgeMs) {
             return null;
