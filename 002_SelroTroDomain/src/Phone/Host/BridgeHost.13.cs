@@ -24,11 +24,11 @@ namespace SelroTro.Domain.Phone.Host
         /// <summary>
         /// Checks whether an uncertain rune-page write for the given account actually landed.
         /// Returns null when the intent is gone or is left marked unknown; otherwise returns the
-        /// outcome from ang, which records the ownership and settles the intent.
+        /// outcome from settleWith, which records the ownership and settles the intent.
         /// </summary>
         private async Task<CommandOutcome?> EvaluateRuneIntentAsync(string intentID, string account, long? createdID, bool afterAcceptance)
         {
-            CommandOutcome ang(RuneOwnership ownership, CommandOutcome outcome) =>
+            CommandOutcome settleWith(RuneOwnership ownership, CommandOutcome outcome) =>
                 SettleRunesOutcome(ownership, outcome, intentID, account);
 
             RecoveryIntent? intent;
@@ -56,8 +56,8 @@ namespace SelroTro.Domain.Phone.Host
             long? id = null;
             LatchReason? latchReason = null;
             RuneOwnership runeOwnership = new RuneOwnership(id, null, null, latchReason, null);
-            IReadOnlyList<RunePageRecord> rr = Array.Empty<RunePageRecord>();
-            bool obs = false;
+            IReadOnlyList<RunePageRecord> records = Array.Empty<RunePageRecord>();
+            bool pagesConfirmed = false;
             lock (_gate)
             {
                 // The intent may have been settled or purged while the read was in flight.
@@ -67,67 +67,67 @@ namespace SelroTro.Domain.Phone.Host
                 }
                 if (runePagesRead is RunePagesRead.Pages pages && _accountKey == account)
                 {
-                    AccountIdentity? account2 = _account;
+                    AccountIdentity? signedIn = _account;
                     AccountIdentity accountIdentity2 = accountIdentity;
                     // The account key alone isn't enough. The stable ID must still match, so pages
                     // read from a different sign-in are never used as evidence.
-                    if (account2 != null && account2.StableID == accountIdentity2.StableID)
+                    if (signedIn != null && signedIn.StableID == accountIdentity2.StableID)
                     {
-                        obs = true;
-                        rr = pages.Records;
+                        pagesConfirmed = true;
+                        records = pages.Records;
                         runeOwnership = _ledger.OwnershipFor(account) ?? new RuneOwnership(null, null, null, null, null);
                     }
                 }
             }
-            if (!obs)
+            if (!pagesConfirmed)
             {
                 MarkUnknown(intentID, "Couldn't read this account's rune pages to confirm.");
                 return null;
             }
 
-            IntendedEffect.RuneCreate? rCi = intent.Effect as IntendedEffect.RuneCreate;
-            if (rCi is null)
+            IntendedEffect.RuneCreate? create = intent.Effect as IntendedEffect.RuneCreate;
+            if (create is null)
             {
-                if (intent.Effect is not IntendedEffect.RuneUpdate u)
+                if (intent.Effect is not IntendedEffect.RuneUpdate update)
                 {
                     return null;
                 }
                 // An update is judged by the page it targeted. If that page is missing, the owned
                 // page is cleared rather than latched.
-                RunePageRecord? rat = rr.FirstOrDefault((RunePageRecord p) => p.Id == u.PageID);
-                if (rat is null)
+                RunePageRecord? target = records.FirstOrDefault((RunePageRecord p) => p.Id == update.PageID);
+                if (target is null)
                 {
-                    return ang(new RuneOwnership(null, null, null, null, null), CommandOutcome.Unknown("the mobile page disappeared in League."));
+                    return settleWith(new RuneOwnership(null, null, null, null, null), CommandOutcome.Unknown("the mobile page disappeared in League."));
                 }
-                if (rat.Content == u.Content)
+                if (target.Content == update.Content)
                 {
-                    return ang(runeOwnership with
+                    return settleWith(runeOwnership with
                     {
-                        LastConfirmedContent = u.Content
+                        LastConfirmedContent = update.Content
                     }, CommandOutcome.Observed("Runes applied to the mobile page."));
                 }
                 // If the prior content is still showing, the write may simply not have landed yet.
                 // The intent stays open for a later pass instead of being settled.
-                if (rat.Content == u.PriorContent)
+                if (target.Content == update.PriorContent)
                 {
                     MarkUnknown(intentID, "League still shows the previous runes; the update may land later.");
                     return null;
                 }
-                return ang(runeOwnership with
+                return settleWith(runeOwnership with
                 {
                     Latched = LatchReason.PostWriteMismatch,
-                    Evidence = rat.Content
+                    Evidence = target.Content
                 }, CommandOutcome.Unknown("League shows different runes than requested; review on this PC."));
             }
             // A page with both the created ID and the requested name is preferred. Otherwise every
             // page with that name counts, so duplicate names end up flagged as ambiguous below.
-            List<RunePageRecord> list = ((!createdID.HasValue) ? null : rr.FirstOrDefault((RunePageRecord p) => p.Id == createdID.GetValueOrDefault() && p.Name == rCi.Name)) is RunePageRecord pr ? new List<RunePageRecord>(1)
+            List<RunePageRecord> list = ((!createdID.HasValue) ? null : records.FirstOrDefault((RunePageRecord p) => p.Id == createdID.GetValueOrDefault() && p.Name == create.Name)) is RunePageRecord pr ? new List<RunePageRecord>(1)
             {
                 pr
-            } : rr.Where((RunePageRecord p) => p.Name == rCi.Name).ToList();
+            } : records.Where((RunePageRecord p) => p.Name == create.Name).ToList();
             if (list.Count > 1)
             {
-                return ang(new RuneOwnership(null, null, null, LatchReason.AmbiguousRecovery, null), CommandOutcome.Unknown("more than one page matches; review on this PC."));
+                return settleWith(new RuneOwnership(null, null, null, LatchReason.AmbiguousRecovery, null), CommandOutcome.Unknown("more than one page matches; review on this PC."));
             }
             if (list.Count == 0)
             {
@@ -136,8 +136,8 @@ namespace SelroTro.Domain.Phone.Host
                 MarkUnknown(intentID, afterAcceptance ? "League accepted but the page isn't visible." : intent.Note);
                 return null;
             }
-            RunePageRecord p6 = list[0];
-            return p6.Content == rCi.Content ? ang(new RuneOwnership(p6.Id, rCi.Name, rCi.Content, null, null), CommandOutcome.Observed("Runes applied to a new “" + rCi.Name + "” page.")) : ang(new RuneOwnership(p6.Id, rCi.Name, null, LatchReason.PostWriteMismatch, p6.Content), CommandOutcome.Unknown("League shows different runes on the new page; review on this PC."));
+            RunePageRecord page = list[0];
+            return page.Content == create.Content ? settleWith(new RuneOwnership(page.Id, create.Name, create.Content, null, null), CommandOutcome.Observed("Runes applied to a new “" + create.Name + "” page.")) : settleWith(new RuneOwnership(page.Id, create.Name, null, LatchReason.PostWriteMismatch, page.Content), CommandOutcome.Unknown("League shows different runes on the new page; review on this PC."));
         }
 
         private enum TokenKind
@@ -173,14 +173,14 @@ namespace SelroTro.Domain.Phone.Host
                 CheckPresetDeadlinesLocked();
             }
             _authority.RetryDeferredClears();
-            bool needsPostCount;
+            bool hasRuneIntent;
             lock (_gate)
             {
                 RecoveryLedger? ledger = this._ledger;
                 // Rune pages are only read when a rune intent is outstanding.
-                needsPostCount = ledger != null && ledger.Intents.Any((RecoveryIntent i) => i.Resource is ResourceKey.Runes);
+                hasRuneIntent = ledger != null && ledger.Intents.Any((RecoveryIntent i) => i.Resource is ResourceKey.Runes);
             }
-            if (needsPostCount)
+            if (hasRuneIntent)
             {
                 await ReconcileRuneIntentsAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
             }

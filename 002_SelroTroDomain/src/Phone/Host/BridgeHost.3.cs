@@ -89,13 +89,13 @@ public sealed partial class BridgeHost
         // A readback counts only when it is champ select from the same account, client generation,
         // game and local cell the token was bound to; anything else returns null and is never used
         // as evidence.
-        if (observation is not ClientObservation.ChampSelect message
-            || AccountKey(message.AccountID) != token.AccountKey
-            || message.ClientGenerationID != token.Generation
-            || message.State.GameID != origin.GameID
-            || message.State.LocalCellID != origin.LocalCellID)
+        if (observation is not ClientObservation.ChampSelect champSelect
+            || AccountKey(champSelect.AccountID) != token.AccountKey
+            || champSelect.ClientGenerationID != token.Generation
+            || champSelect.State.GameID != origin.GameID
+            || champSelect.State.LocalCellID != origin.LocalCellID)
             return null;
-        return message.State;
+        return champSelect.State;
     }
 
     private async Task<ClientObservation?> ReadbackAsync() =>
@@ -157,7 +157,7 @@ public sealed partial class BridgeHost
                 return CommandOutcome.NotSubmitted(RefusalCode.ChampionNotEligible, label + " isn't available.");
             // The phase-deadline check comes last, after every cheaper refusal, so the later lease
             // is bounded by the same read.
-            if (PhaseDeadlineRefusalLocked(initial) is { } young) return young;
+            if (PhaseDeadlineRefusalLocked(initial) is { } deadlineRefusal) return deadlineRefusal;
         }
 
         var summary = (payload.ActionType == Phone.Protocol.ActionType.Ban ? "Ban " : "Lock ") + label;
@@ -310,7 +310,7 @@ public sealed partial class BridgeHost
                 return CommandOutcome.NotSubmitted(RefusalCode.CapabilityUnavailable, "Spells can't be changed now.");
             if (catalog.ValidateSpells(payload.Spell1ID, payload.Spell2ID, state.AllowedSpellIDs) is { } rule)
                 return CommandOutcome.NotSubmitted(RefusalCode.InvalidSpells, rule);
-            if (PhaseDeadlineRefusalLocked(initial) is { } young) return young;
+            if (PhaseDeadlineRefusalLocked(initial) is { } deadlineRefusal) return deadlineRefusal;
         }
         var summary = catalog.SpellName(payload.Spell1ID) + " + " + catalog.SpellName(payload.Spell2ID);
         var (reservation, failure) = Reserve(resource, new IntendedEffect.Spells(payload.Spell1ID, payload.Spell2ID), operation, summary);

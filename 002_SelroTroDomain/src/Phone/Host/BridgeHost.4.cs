@@ -25,7 +25,7 @@ public sealed partial class BridgeHost
         bool pending;
         lock (_gate)
         {
-            if (LedgerRefusalLocked() is { } latched) return latched;
+            if (LedgerRefusalLocked() is { } ledgerRefusal) return ledgerRefusal;
             pending = _ledger.IntentFor(resource) is not null;
         }
         if (pending)
@@ -61,10 +61,10 @@ public sealed partial class BridgeHost
                 return CommandOutcome.NotSubmitted(RefusalCode.RevokedBeforeSubmission, ClockFaultText);
             if (AuthorizationRefusalLocked(token, deviceID, true, now) is { } authRefusal)
                 return authRefusal;
-            var phase0 = read.State.TimerPhase;
+            var phase = read.State.TimerPhase;
             // Rune pages are only written during planning, banning or finalization; any other
             // timer phase refuses.
-            if (phase0 is not (DraftPhase.Planning
+            if (phase is not (DraftPhase.Planning
                     or DraftPhase.BanPick or DraftPhase.Finalization))
                 return CommandOutcome.NotSubmitted(RefusalCode.CapabilityUnavailable,
                     "Runes can't be changed now.");
@@ -79,8 +79,8 @@ public sealed partial class BridgeHost
         {
             if (!_clock.TryNow(out var freshNow))
                 return CommandOutcome.NotSubmitted(RefusalCode.RevokedBeforeSubmission, ClockFaultText);
-            if (AuthorizationRefusalLocked(token, deviceID, true, freshNow) is { } second)
-                return second;
+            if (AuthorizationRefusalLocked(token, deviceID, true, freshNow) is { } authRefusal)
+                return authRefusal;
             // The listing is server-shell-scoped, so a League switch during this await must not let
             // the other account's pages be decided against or mutated.
             if (_accountKey != account || _account?.StableID != read.Account.StableID)
@@ -91,7 +91,7 @@ public sealed partial class BridgeHost
                     "This PC couldn't read this account's rune pages; nothing was sent.");
             // Decide against a fresh ledger: the reconcile above released this gate, so a change
             // may have been recorded since the earlier checks.
-            if (LedgerRefusalLocked() is { } currentLatch) return currentLatch;
+            if (LedgerRefusalLocked() is { } ledgerRefusal) return ledgerRefusal;
             // The reconcile in step 1 ran outside the gate, so the ledger is checked again here; a
             // change recorded meanwhile refuses this one.
             if (_ledger.IntentFor(resource) is not null)
@@ -142,24 +142,24 @@ public sealed partial class BridgeHost
                 // The recorded page name is preferred so the update keeps the name this app gave
                 // the page, falling back to the name League lists.
                 var name = ownership.PageName ?? current.Name;
-                var into = new IntendedEffect.RuneUpdate(pageID, name, page, current.Content);
-                var (ok, fail) = Reserve(resource, into, operation, "Update mobile rune page");
-                if (fail is not null) return fail;
+                var effect = new IntendedEffect.RuneUpdate(pageID, name, page, current.Content);
+                var (updateReservation, updateRefusal) = Reserve(resource, effect, operation, "Update mobile rune page");
+                if (updateRefusal is not null) return updateRefusal;
                 try
                 {
-                    var (response, whole) = await SendDraftWriteAsync(
-                            ok!, CommandKind.ApplyRunes, token, deviceID, PhaseDeadline(read),
+                    var (response, sendFailure) = await SendDraftWriteAsync(
+                            updateReservation!, CommandKind.ApplyRunes, token, deviceID, PhaseDeadline(read),
                             permit => _client.UpdateRunePageAsync(pageID, name, page, permit))
                         .ConfigureAwait(false);
-                    if (whole is not null) return whole;
-                    return await FinishRuneWriteAsync(response!, ok!.IntentID, account, contract)
+                    if (sendFailure is not null) return sendFailure;
+                    return await FinishRuneWriteAsync(response!, updateReservation!.IntentID, account, contract)
                         .ConfigureAwait(false);
                 }
                 finally
                 {
                     // The reserved operation is finished on every path out of the write, including
                     // exceptions and early returns.
-                    _authority.FinishOperation(ok!.OperationID);
+                    _authority.FinishOperation(updateReservation!.OperationID);
                 }
             }
 
@@ -178,21 +178,21 @@ public sealed partial class BridgeHost
         // repeated creates can be told apart by name.
         var newName = MobilePagePrefix + ProtocolBytes.RandomIdentifier()[..5];
         var intent = new IntendedEffect.RuneCreate(newName, page);
-        var (ok2, fail2) = Reserve(resource, intent, operation, "Create mobile rune page");
-        if (fail2 is not null) return fail2;
+        var (createReservation, createRefusal) = Reserve(resource, intent, operation, "Create mobile rune page");
+        if (createRefusal is not null) return createRefusal;
         try
         {
-            var (response, whole) = await SendDraftWriteAsync(
-                    ok2!, CommandKind.ApplyRunes, token, deviceID, PhaseDeadline(read),
+            var (response, sendFailure) = await SendDraftWriteAsync(
+                    createReservation!, CommandKind.ApplyRunes, token, deviceID, PhaseDeadline(read),
                     permit => _client.CreateRunePageAsync(newName, page, permit))
                 .ConfigureAwait(false);
-            if (whole is not null) return whole;
-            return await FinishRuneWriteAsync(response!, ok2!.IntentID, account, contract)
+            if (sendFailure is not null) return sendFailure;
+            return await FinishRuneWriteAsync(response!, createReservation!.IntentID, account, contract)
                 .ConfigureAwait(false);
         }
         finally
         {
-            _authority.FinishOperation(ok2!.OperationID);
+            _authority.FinishOperation(createReservation!.OperationID);
         }
     }
 
@@ -282,7 +282,7 @@ public sealed partial class BridgeHost
         // Settlements are gathered under the gate and applied afterwards so settling and notifying
         // never run while the gate is held.
         var settlements =
-            new List<(RecoveryIntent Intent, Func<bool> Settle, Func<CommandOutcome> Outcome, bool NotifyFlag)>();
+            new List<(RecoveryIntent Intent, Func<bool> Settle, Func<CommandOutcome> Outcome, bool Retired)>();
         lock (_gate)
         {
             var observation = _lastObservation;
@@ -306,13 +306,13 @@ public sealed partial class BridgeHost
                         // observation.
                         if (action is null || !action.Completed) continue;
                         var type = action.Kind == ClientActionKind.Ban ? ActionType.Ban : ActionType.Pick;
-                        var text = action.ChampionID == commit.ChampionID
+                        var outcome = action.ChampionID == commit.ChampionID
                             ? CommandOutcome.Observed(CommitText(type, ChampionLabelLocked(commit.ChampionID)))
                             : CommandOutcome.Superseded(ChampionLabelLocked(action.ChampionID) + " was chosen instead.");
                         var id = intent.Id;
                         settlements.Add((intent,
                             () => Settle(id, SettlementEvidence.Authoritative, null),
-                            () => text,
+                            () => outcome,
                             false));
                         continue;
                     }
@@ -358,12 +358,12 @@ public sealed partial class BridgeHost
             }
         }
 
-        foreach (var (intent, settle, outcome, notifyFlag) in settlements)
+        foreach (var (intent, settle, outcome, retired) in settlements)
         {
             // A notification is sent only when the settlement actually succeeded, so an intent
             // settled elsewhere isn't reported twice.
             if (settle())
-                Notify(outcome(), intent.Operation, notifyFlag);
+                Notify(outcome(), intent.Operation, retired);
         }
         return Task.CompletedTask;
     }

@@ -98,7 +98,7 @@ public sealed partial class BridgeHost
             }
             if (_ledger is null)
             {
-                LoadLedgerLocked();
+                LoadLedger();
             }
             if (!_authority.IsJournalLoaded)
             {
@@ -158,7 +158,7 @@ public sealed partial class BridgeHost
         }
     }
 
-    private void LoadLedgerLocked()
+    private void LoadLedger()
     {
         try
         {

@@ -211,10 +211,10 @@ public sealed partial class BridgeHost
                              && (deviceID is null || s.DeviceID == deviceID))
                          .OrderBy(s => s.Ordinal).ToList())
             {
-                string? dictionaryDevice = session.DeviceID;
+                string? sessionDeviceID = session.DeviceID;
                 // Dropping the device's recorded issue and its refused list means the retry's
                 // offer reports fresh status.
-                if (dictionaryDevice is not null) _presetDevices.Remove(dictionaryDevice);
+                if (sessionDeviceID is not null) _presetDevices.Remove(sessionDeviceID);
                 session.PresetRefused.Clear();
                 SendPresetLibraryLocked(session, explicitRetry: true);
             }

@@ -497,7 +497,7 @@ public sealed partial class BridgeHost
             {
                 return RecoveryAdministrationError.PersistenceFailed(error.Detail);
             }
-            LoadLedgerLocked();
+            LoadLedger();
             lock (_gate)
             {
                 if (_ledger == null)

@@ -391,7 +391,7 @@ public sealed partial class BridgeHost
         var draft = snapshot.Draft;
         var auth = snapshot.Authorization;
         var check = snapshot.ReadyCheck;
-        var auth2 = check?.Authorization;
+        var checkAuth = check?.Authorization;
         return snapshot with
         {
             Sequence = 0,
@@ -402,7 +402,7 @@ public sealed partial class BridgeHost
             Authorization = auth is null ? null : auth with { Token = "", ExpiresInMs = 0 },
             ReadyCheck = check is null ? null : check with
             {
-                Authorization = auth2 is null ? null : auth2 with { Token = "", ExpiresInMs = 0 }
+                Authorization = checkAuth is null ? null : checkAuth with { Token = "", ExpiresInMs = 0 }
             },
         };
     }
