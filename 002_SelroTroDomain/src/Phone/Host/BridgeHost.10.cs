@@ -44,11 +44,9 @@ public sealed partial class BridgeHost
         var confirmedRunes = ownership?.Latched is null
             ? ownership?.LastConfirmedContent
             : null;
-        var t = state.RemainingMs;
         // Timer values outside 0 to 600000 ms are dropped to null instead of being sent.
-        var remainingMs = t is { } remaining && WireLimits.IsValid(remaining, 600000L) ? remaining : (long?)null;
-        var u = state.TotalMs;
-        var totalMs = u is { } total && WireLimits.IsValid(total, 600000L) ? total : (long?)null;
+        var remainingMs = state.RemainingMs is { } remaining && WireLimits.IsValid(remaining, 600000L) ? remaining : (long?)null;
+        var totalMs = state.TotalMs is { } total && WireLimits.IsValid(total, 600000L) ? total : (long?)null;
         var loadout = new LoadoutState(local?.Spell1ID, local?.Spell2ID, confirmedRunes);
         var legalList = new ProtocolList<ChampionChoice>(legal);
 

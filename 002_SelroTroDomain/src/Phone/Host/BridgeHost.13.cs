@@ -53,9 +53,7 @@ namespace SelroTro.Domain.Phone.Host
             // Runs outside the lock, so the ledger and the signed-in account may change during the
             // read. Both are checked again below.
             RunePagesRead runePagesRead = await ListRunePagesAsync(accountIdentity).ConfigureAwait(continueOnCapturedContext: false);
-            long? id = null;
-            LatchReason? latchReason = null;
-            RuneOwnership runeOwnership = new RuneOwnership(id, null, null, latchReason, null);
+            RuneOwnership runeOwnership = new RuneOwnership(null, null, null, null, null);
             IReadOnlyList<RunePageRecord> records = Array.Empty<RunePageRecord>();
             bool pagesConfirmed = false;
             lock (_gate)
@@ -68,10 +66,9 @@ namespace SelroTro.Domain.Phone.Host
                 if (runePagesRead is RunePagesRead.Pages pages && _accountKey == account)
                 {
                     AccountIdentity? signedIn = _account;
-                    AccountIdentity accountIdentity2 = accountIdentity;
                     // The account key alone isn't enough. The stable ID must still match, so pages
                     // read from a different sign-in are never used as evidence.
-                    if (signedIn != null && signedIn.StableID == accountIdentity2.StableID)
+                    if (signedIn != null && signedIn.StableID == accountIdentity.StableID)
                     {
                         pagesConfirmed = true;
                         records = pages.Records;

@@ -477,7 +477,7 @@ public sealed partial class BridgeHost
                 BridgeEpoch: _epoch,
                 HostName: _config.HostName,
                 Refusal: null,
-                Features: (ProtocolList<string>)features)));
+                Features: features)));
             // Every new session starts with a Locked access state and is opened only if access is
             // currently open.
             session.Sink.Send(new HostMessage.HostAccess(HostAccessState.Locked(NextAccessRevisionLocked(), LockReasonLocked())));

@@ -74,7 +74,7 @@ public sealed partial class BridgeHost
             // reservation can be released; after Begun the request may have reached the client, so
             // it is treated as sent with a lost answer.
             attempt = permit.State != LiveWritePermitState.Begun
-                ? (WriteAttempt)new WriteAttempt.NotSubmitted(RefusalCode.SourceUnavailable, "This PC couldn't prepare the League request; nothing was sent.")
+                ? new WriteAttempt.NotSubmitted(RefusalCode.SourceUnavailable, "This PC couldn't prepare the League request; nothing was sent.")
                 : new WriteAttempt.Sent(new WriteResponse.Lost(UnexpectedWriteErrorText));
         }
         finally

@@ -350,8 +350,7 @@ public sealed partial class BridgeHost
             && tokens == session.LastSentTokens && Equals(content, session.LastSentContent)) return;
         // Each sent snapshot takes the next host-wide sequence number, so sequence numbers are
         // shared across all sessions rather than counted per phone.
-        var bounded = snapshot with { Sequence = ++_sequence };
-        session.Sink.Send(new HostMessage.Snapshot(bounded));
+        session.Sink.Send(new HostMessage.Snapshot(snapshot with { Sequence = ++_sequence }));
         session.LastSentContent = content;
         session.LastSentTokens = tokens;
         session.LastSentPhaseEndMs = phaseEndsAt;

@@ -738,7 +738,7 @@ public sealed partial class BridgeHost
             (outcome.Kind == OutcomeKind.Submitted || outcome.Kind == OutcomeKind.Unknown);
         // A settled outcome is stamped with the current clock time. If the clock can't give one,
         // it falls back to the record's creation time, so it ages out sooner rather than never.
-        record.SettledAtMs = pending ? (long?)null : _clock.Now ?? record.CreatedAtMs;
+        record.SettledAtMs = pending ? null : _clock.Now ?? record.CreatedAtMs;
     }
 
     private void Notify(CommandOutcome outcome, OperationRef key, bool retired = false)
