@@ -45,8 +45,8 @@ public sealed partial class BridgeHost
             ? ownership?.LastConfirmedContent
             : null;
         // Timer values outside 0 to 600000 ms are dropped to null instead of being sent.
-        var remainingMs = state.RemainingMs is { } remaining && WireLimits.IsValid(remaining, 600000L) ? remaining : (long?)null;
-        var totalMs = state.TotalMs is { } total && WireLimits.IsValid(total, 600000L) ? total : (long?)null;
+        var remainingMs = state.RemainingMs is { } remaining && WireLimits.IsValid(remaining, WireLimits.MaxPhaseMs) ? remaining : (long?)null;
+        var totalMs = state.TotalMs is { } total && WireLimits.IsValid(total, WireLimits.MaxPhaseMs) ? total : (long?)null;
         var loadout = new LoadoutState(local?.Spell1ID, local?.Spell2ID, confirmedRunes);
         var legalList = new ProtocolList<ChampionChoice>(legal);
 
@@ -378,7 +378,7 @@ public sealed partial class BridgeHost
     private DraftSnapshot UnavailableSnapshot(
         ClientStatus status, string detail, long? age, long interval,
         IReadOnlyList<UnresolvedEffect>? unresolved = null) => new(
-            2, _epoch, 0, _client.Source,
+            RiftProtocol.Version, _epoch, 0, _client.Source,
             status, detail, age, interval, null,
             new ProtocolList<CapabilityStatus>(
                 Enum.GetValues<CommandKind>().Select(k =>

@@ -418,7 +418,7 @@ namespace SelroTro.Domain.Phone.Host
             if (read.State.IsInfinite ||
                 read.State.RemainingMs is not long remaining ||
                 !WireLimits.IsValid(
-                    remaining, 600000L))
+                    remaining, WireLimits.MaxPhaseMs))
             {
                 return null;
             }
@@ -440,7 +440,7 @@ namespace SelroTro.Domain.Phone.Host
 
             if (read.State.RemainingMs is not long remaining ||
                 !WireLimits.IsValid(
-                    remaining, 600000L))
+                    remaining, WireLimits.MaxPhaseMs))
             {
                 return CommandOutcome.NotSubmitted(
                     RefusalCode.SourceUnavailable,

@@ -413,7 +413,7 @@ public sealed partial class BridgeHost
                 RefuseHelloLocked(session, RiftProtocol.MismatchRefusalFor(request.ProtocolVersion));
                 return;
             }
-            if (!WireFeature.IsValid(request.Features) || !ProtocolBytes.IsIdentifier(request.DeviceID, 16))
+            if (!WireFeature.IsValid(request.Features) || !ProtocolBytes.IsIdentifier(request.DeviceID, RiftProtocol.IdentifierBytes))
             {
                 RefuseHelloLocked(session, MalformedHelloText);
                 return;
@@ -426,7 +426,7 @@ public sealed partial class BridgeHost
                 return;
             }
             var secret = ProtocolBytes.FromBase64Url(request.DeviceSecret);
-            if (secret is null || secret.Length != 32 || !device.Verifies(secret))
+            if (secret is null || secret.Length != RiftProtocol.DeviceSecretBytes || !device.Verifies(secret))
             {
                 RefuseHelloLocked(session, BadCredentialText);
                 return;
@@ -518,7 +518,7 @@ public sealed partial class BridgeHost
                 return new PairingStart(null, PairingStartError.HostNotReady);
             }
             var pairingID = ProtocolBytes.RandomIdentifier();
-            var secret = ProtocolBytes.Random(32);
+            var secret = ProtocolBytes.Random(RiftProtocol.PairingSecretBytes);
             string encoded;
             try
             {
@@ -603,7 +603,7 @@ public sealed partial class BridgeHost
             // The pairing id and secret are both evaluated before either is acted on, and the hash
             // comparison is constant-time. A wrong id and a wrong secret then get the same refusal
             // and the same failure count.
-            var secretMatches = pairingSecret is { Length: 32 }
+            var secretMatches = pairingSecret is { Length: RiftProtocol.PairingSecretBytes }
                 && ProtocolBytes.ConstantTimeEqual(ProtocolBytes.Sha256(pairingSecret), offer.SecretSHA256);
             if (!idMatches || !secretMatches)
             {
@@ -620,7 +620,7 @@ public sealed partial class BridgeHost
             var deviceSecret = ProtocolBytes.FromBase64Url(request.DeviceSecret);
             // The device secret must be 32 bytes and pass LooksRandom with 12, or pairing is
             // refused without consuming the offer.
-            if (deviceSecret is null || deviceSecret.Length != 32 || !ProtocolBytes.LooksRandom(deviceSecret, 12))
+            if (deviceSecret is null || deviceSecret.Length != RiftProtocol.DeviceSecretBytes || !ProtocolBytes.LooksRandom(deviceSecret, 12))
             {
                 RefusePairLocked(session, WeakSecretText);
                 return;

@@ -564,6 +564,6 @@ public sealed partial class BridgeHost
     {
         session.PresetRefused.Remove(triple);
         session.PresetRefused.Add(triple);
-        while (session.PresetRefused.Count > 8) session.PresetRefused.RemoveAt(0);
+        while (session.PresetRefused.Count > MaxRefusedPresetTriples) session.PresetRefused.RemoveAt(0);
     }
 }

@@ -368,7 +368,7 @@ public sealed partial class BridgeHost
                && _lastObservation is ClientObservation.OutsideDraft { Phase: var phase }
                && phase != "Matchmaking"
                && session.DeviceID is { } deviceId && IsTrustedLocked(deviceId)
-            ? Math.Min(30000, Math.Max(_config.IdleHeartbeatMs, _config.QuietIdleHeartbeatMs))
+            ? Math.Min(WireFeature.QuietIdleMaxHeartbeatMs, Math.Max(_config.IdleHeartbeatMs, _config.QuietIdleHeartbeatMs))
             : _config.IdleHeartbeatMs;
     }
 
@@ -409,10 +409,10 @@ public sealed partial class BridgeHost
     DraftSnapshot BuildSnapshotLocked(Session session, long now)
     {
         // Age is clamped to between 0 and 10 minutes; it is null until a strict read has happened.
-        var age = _lastStrictReadAtMs is { } readAt ? Math.Clamp(now - readAt, 0, 600_000) : (long?)null;
-        var interval = Math.Min(PollIntervalLocked(), 60_000);
+        var age = _lastStrictReadAtMs is { } readAt ? Math.Clamp(now - readAt, 0, WireLimits.MaxObservationAgeMs) : (long?)null;
+        var interval = Math.Min(PollIntervalLocked(), WireLimits.MaxPollIntervalMs);
         DraftSnapshot snapshot(ClientStatus status, string detail, IEnumerable<UnresolvedEffect> effects = null)
-            => new(2, _epoch, 0, _client.Source, status, detail, age, interval, null, [],
+            => new(RiftProtocol.Version, _epoch, 0, _client.Source, status, detail, age, interval, null, [],
                 null, [.. effects ?? []]);
 
         switch (_lastObservation)
@@ -457,7 +457,7 @@ public sealed partial class BridgeHost
                 var effects = UnresolvedEffectsLocked(accountKey, state);
                 var capabilities = CapabilityListLocked(state, accountKey, effects);
                 var auth = AuthorizeDraftLocked(session, draft, state, now);
-                return new DraftSnapshot(2, _epoch, 0, _client.Source, ClientStatus.InDraft,
+                return new DraftSnapshot(RiftProtocol.Version, _epoch, 0, _client.Source, ClientStatus.InDraft,
                     null, age, interval, view, [.. capabilities], auth, [.. effects], null);
             }
             default:

@@ -399,7 +399,7 @@ public sealed partial class BridgeHost
                 _draft?.DraftID != job.DraftID) return;
             state = snapshot.State;
             var candidates = result.Status == CandidateStatus.Available
-                ? result.Candidates.Take(6).Select(c => Sanitize(c, state)).ToList()
+                ? result.Candidates.Take(PreparationCandidates.MaxCandidates).Select(c => Sanitize(c, state)).ToList()
                 : new();
             // Recommendations promised with nothing deliverable degrade to
             // the honest no-coverage status instead of carrying a message
@@ -515,7 +515,7 @@ public sealed partial class BridgeHost
             if (!ProtocolText.IsControl(rune) && !ProtocolText.IsNewline(rune))
                 kept.Append(rune.ToString());
         // The cut is at 120 graphemes, so a combined character is never split.
-        return ProtocolText.PrefixGraphemes(kept.ToString(), 120);
+        return ProtocolText.PrefixGraphemes(kept.ToString(), PreparationCandidates.MaxTextLength);
     }
 
     /// <summary>Only an authoritative settlement or a proven non-submission

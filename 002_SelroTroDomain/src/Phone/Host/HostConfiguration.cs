@@ -58,20 +58,20 @@ public sealed record HostConfiguration
         // intervals other than the quiet one, are carried over unclamped.
         return this with
         {
-            HostName = ProtocolText.PrefixGraphemes(HostName, 64),
+            HostName = ProtocolText.PrefixGraphemes(HostName, PairingPayload.MaxHostNameLength),
             TokenLifetimeMs = tokenLifetime,
             TokenRenewBeforeMs = Clamp(TokenRenewBeforeMs, 0, tokenLifetime),
             TokenSafetyMarginMs = Clamp(TokenSafetyMarginMs, 0, 600_000),
             MinimumTokenMs = Clamp(MinimumTokenMs, 1, tokenLifetime),
             SettledRetentionMs = Clamp(SettledRetentionMs, tokenLifetime, 600_000),
-            ActivePollMs = Clamp(ActivePollMs, 50, 60_000),
-            DraftPollMs = Clamp(DraftPollMs, 50, 60_000),
-            IdlePollMs = Clamp(IdlePollMs, 50, 60_000),
-            AbsentPollMs = Clamp(AbsentPollMs, 50, 60_000),
-            QuietIdleHeartbeatMs = Clamp(QuietIdleHeartbeatMs, 1, 30_000),
+            ActivePollMs = Clamp(ActivePollMs, 50, WireLimits.MaxPollIntervalMs),
+            DraftPollMs = Clamp(DraftPollMs, 50, WireLimits.MaxPollIntervalMs),
+            IdlePollMs = Clamp(IdlePollMs, 50, WireLimits.MaxPollIntervalMs),
+            AbsentPollMs = Clamp(AbsentPollMs, 50, WireLimits.MaxPollIntervalMs),
+            QuietIdleHeartbeatMs = Clamp(QuietIdleHeartbeatMs, 1, WireFeature.QuietIdleMaxHeartbeatMs),
             MaxAuthorizingReadAgeMs = Clamp(MaxAuthorizingReadAgeMs, 50, 10_000),
             CandidateTimeoutMs = Clamp(CandidateTimeoutMs, 100, 60_000),
-            CommandsInFlightPerSession = Clamp(CommandsInFlightPerSession, 1, 4),
+            CommandsInFlightPerSession = Clamp(CommandsInFlightPerSession, 1, WireLimits.MaxCommandsInFlightPerSession),
             SupportedQueueIDs = new HashSet<int>(SupportedQueueIDs)
         };
     }
