@@ -109,7 +109,7 @@ public static class PresetEditing
 		}
 		var perks = runes.PerkIDs.ToArray();
 		var notes = new List<string>();
-		var handsKeystoneBack = false;
+		var primaryRunesReset = false;
 		// Rows 0-3 are the keystone and the three primary rows, held at PerkIDs[0..3]. A pick the
 		// new path already carries in the same row is kept, so only the slots that do not fit are
 		// reset.
@@ -120,9 +120,9 @@ public static class PresetEditing
 				continue;
 			}
 			perks[row] = style.Rows[row][0].Id;
-			handsKeystoneBack = true;
+			primaryRunesReset = true;
 		}
-		if (handsKeystoneBack)
+		if (primaryRunesReset)
 		{
 			notes.Add($"Keystone and primary runes reset to {style.Name}'s first choices.");
 		}
@@ -463,8 +463,8 @@ public static class PresetEditing
 			: [.. DefaultMaxOrder];
 		// key is one of MaxOrderKeys and the order is a full permutation of them, so IndexOf
 		// always finds it here.
-		var key2 = order.IndexOf(key);
-		(order[key2], order[position]) = (order[position], order[key2]);
+		var keyIndex = order.IndexOf(key);
+		(order[keyIndex], order[position]) = (order[position], order[keyIndex]);
 		return preset with { Skills = current with { MaxOrder = order } };
 	}
 

@@ -28,15 +28,15 @@ public static class PresetNames
     internal static string Prefix(string text, int maxGraphemes, int maxUtf8Bytes)
     {
         var output = new StringBuilder();
-        var chars = 0;
+        var graphemeCount = 0;
         var bytes = 0;
         foreach (var grapheme in ProtocolText.Graphemes(text))
         {
             var length = Encoding.UTF8.GetByteCount(grapheme);
             // Stops at the first grapheme that would overflow, so clusters are never split.
-            if (chars + 1 > maxGraphemes || bytes + length > maxUtf8Bytes) break;
+            if (graphemeCount + 1 > maxGraphemes || bytes + length > maxUtf8Bytes) break;
             _ = output.Append(grapheme);
-            chars++;
+            graphemeCount++;
             bytes += length;
         }
         return output.ToString();

@@ -358,11 +358,11 @@ public sealed record PairingPayload
         // A trailing run of digits after the last colon is dropped as a port, so "pair:8080" still
         // yields the identifier "pair". A trailing colon with nothing after it is dropped too,
         // because All is true on an empty string.
-        var idText = portStart >= 0 && hostPort[(portStart + 1)..].All(char.IsAsciiDigit)
+        var hostText = portStart >= 0 && hostPort[(portStart + 1)..].All(char.IsAsciiDigit)
             ? hostPort[..portStart]
             : hostPort;
-        if (!TryPercentDecode(idText, out var decodedHostID) ||
-            !string.Equals(decodedHostID, "pair", StringComparison.Ordinal))
+        if (!TryPercentDecode(hostText, out var decodedHost) ||
+            !string.Equals(decodedHost, "pair", StringComparison.Ordinal))
         {
             return false;
         }
