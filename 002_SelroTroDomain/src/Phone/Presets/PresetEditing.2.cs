@@ -101,7 +101,7 @@ public static class PresetEditing
 		// Every rune edit works on a full nine-slot page: 4 primary, 2 secondary, 3 shards. Any
 		// other length is rejected rather than repaired, and reselecting the current primary is
 		// also a no-op.
-		if (runes.PerkIDs.Count != 9
+		if (runes.PerkIDs.Count != BundledRuneCatalog.PageLength
 			|| runes.PrimaryStyleID == styleID
 			|| BundledRuneCatalog.Style(styleID) is not { } style)
 		{
@@ -153,7 +153,7 @@ public static class PresetEditing
 		var runes = preset.Runes;
 		// Rejecting the current secondary here keeps its picks from being wiped by a no-op
 		// selection.
-		if (runes.PerkIDs.Count != 9
+		if (runes.PerkIDs.Count != BundledRuneCatalog.PageLength
 			|| styleID == runes.PrimaryStyleID
 			|| styleID == runes.SubStyleID
 			|| BundledRuneCatalog.Style(styleID) is not { } style)
@@ -173,7 +173,7 @@ public static class PresetEditing
 	public static BuildPreset SetPrimaryRune(BuildPreset preset, long perkID, int row)
 	{
 		var runes = preset.Runes;
-		if (runes.PerkIDs.Count != 9 || row is < 0 or > 3
+		if (runes.PerkIDs.Count != BundledRuneCatalog.PageLength || row is < 0 or > 3
 			|| BundledRuneCatalog.Style(runes.PrimaryStyleID) is not { } style
 			|| !BundledRuneCatalog.RowContains(style.Rows[row], perkID))
 		{
@@ -192,7 +192,7 @@ public static class PresetEditing
 
 	// Whether a perk is one of the page's two secondary picks.
 	public static bool IsSecondarySelected(BuildPreset preset, long perkID) =>
-		preset.Runes.PerkIDs.Count == 9
+		preset.Runes.PerkIDs.Count == BundledRuneCatalog.PageLength
 			&& (preset.Runes.PerkIDs[4] == perkID || preset.Runes.PerkIDs[5] == perkID);
 
 	// Picks a secondary rune: a pick in a row already taken replaces that row's pick, otherwise
@@ -201,7 +201,7 @@ public static class PresetEditing
 	public static BuildPreset ToggleSecondaryRune(BuildPreset preset, long perkID)
 	{
 		var runes = preset.Runes;
-		if (runes.PerkIDs.Count != 9
+		if (runes.PerkIDs.Count != BundledRuneCatalog.PageLength
 			|| BundledRuneCatalog.Style(runes.SubStyleID) is not { } style
 			|| BundledRuneCatalog.MinorRow(style, perkID) is not { } row)
 		{
@@ -249,7 +249,7 @@ public static class PresetEditing
 	public static BuildPreset SetShard(BuildPreset preset, long perkID, int row)
 	{
 		var runes = preset.Runes;
-		if (runes.PerkIDs.Count != 9 || row is < 0 or > 2
+		if (runes.PerkIDs.Count != BundledRuneCatalog.PageLength || row is < 0 or > 2
 			|| !BundledRuneCatalog.RowContains(BundledRuneCatalog.ShardRows[row], perkID))
 		{
 			return preset;
@@ -280,7 +280,7 @@ public static class PresetEditing
 		}
 		var blocks = Blocks(preset).ToList();
 		// The limit of 4 matches the wording in Description for TooManyBlocks.
-		if (blocks.Count >= 4)
+		if (blocks.Count >= PresetSchema.MaxItemBlocks)
 		{
 			return new PresetItemEdit(preset, PresetItemEditError.TooManyBlocks);
 		}
@@ -356,7 +356,7 @@ public static class PresetEditing
 		{
 			return new PresetItemEdit(preset, PresetItemEditError.AlreadyInBlock);
 		}
-		else if (items.Count >= 6)
+		else if (items.Count >= PresetSchema.MaxItemsPerBlock)
 		{
 			return new PresetItemEdit(preset, PresetItemEditError.BlockFull);
 		}
@@ -398,7 +398,7 @@ public static class PresetEditing
 			var items = b.Items.ToList();
 			// The clamp also covers zero, negative and very large counts; for example, 0 becomes 1
 			// and 42 becomes 9.
-			items[position] = items[position] with { Count = Math.Clamp(count, 1, 9) };
+			items[position] = items[position] with { Count = Math.Clamp(count, PresetSchema.MinItemCount, PresetSchema.MaxItemCount) };
 			return b with { Items = items };
 		}) ?? preset;
 
@@ -413,7 +413,7 @@ public static class PresetEditing
 
 	public static BuildPreset SetOpeningSkill(BuildPreset preset, string key, int index)
 	{
-		if (!PresetSchema.SkillKeys.Contains(key) || index is < 0 or >= 6)
+		if (!PresetSchema.SkillKeys.Contains(key) || index is < 0 or >= PresetSchema.MaxOpeningSkills)
 		{
 			return preset;
 		}
@@ -504,8 +504,8 @@ public static class PresetEditing
 			return null;
 		}
 		// The label is sanitized both before and after shortening, so whitespace exposed by the
-		// cut is tidied again. The 40 and 160 are limits passed to PresetNames.Prefix.
-		var trimmed = PresetSchema.SanitizedName(PresetNames.Prefix(PresetSchema.SanitizedName(label), 40, 160));
+		// cut is tidied again. MaxNameLength and MaxNameUtf8Bytes are the limits passed to PresetNames.Prefix.
+		var trimmed = PresetSchema.SanitizedName(PresetNames.Prefix(PresetSchema.SanitizedName(label), PresetSchema.MaxNameLength, PresetSchema.MaxNameUtf8Bytes));
 		// A label that is only whitespace becomes null, matching SetBlockLabel's rule that an
 		// empty label is no label.
 		return trimmed.Length == 0 ? null : trimmed;

@@ -307,7 +307,7 @@ public sealed class PresetLibraryStore
     {
         // 9007199254740991 is 2^53 - 1. The revision stops there so that it stays exact as a JSON
         // number.
-        if (current.Revision >= 9007199254740991L)
+        if (current.Revision >= PresetSyncLimits.MaxRevision)
         {
             throw Fail(PresetLibraryError.RevisionOverflow);
         }

@@ -18,7 +18,7 @@ public static class PresetNames
             var suffix = index == 1 ? string.Empty : " " + index.ToString(System.Globalization.CultureInfo.InvariantCulture);
             // The suffix is reserved up front so the whole name fits the 40-grapheme and 160-byte
             // limits; for example, suffix " 12" leaves 37 graphemes and 157 bytes.
-            var prefix = Prefix(clean, 40 - suffix.Length, 160 - suffix.Length);
+            var prefix = Prefix(clean, PresetSchema.MaxNameLength - suffix.Length, PresetSchema.MaxNameUtf8Bytes - suffix.Length);
             var candidate = PresetSchema.SanitizedName((prefix.Length == 0 ? "Preset" : prefix) + suffix);
             if (!existing.Contains(Key(candidate))) return candidate;
         }

@@ -32,7 +32,7 @@ public static class PresetRules
 
         // The limit counts graphemes rather than UTF-16 units, so a multi-unit emoji counts as one
         // character.
-        if (ProtocolText.GraphemeCount(trimmed) > 40)
+        if (ProtocolText.GraphemeCount(trimmed) > PresetSchema.MaxNameLength)
         {
             errors.Add($"Use {40} characters or fewer.");
         }

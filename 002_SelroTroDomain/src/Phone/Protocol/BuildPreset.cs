@@ -41,14 +41,14 @@ public sealed record BuildPreset(
         if (Items is not null)
         {
             // A group count above 4 is reported once, but each group is still checked.
-            if (Items.Count > 4) errors.Add("Use 4 item groups or fewer.");
+            if (Items.Count > PresetSchema.MaxItemBlocks) errors.Add("Use 4 item groups or fewer.");
             foreach (var block in Items)
             {
                 if (!PresetSchema.ItemBlockKinds.Contains(block.Kind)) errors.Add("Unknown item group.");
                 if (block.Label is not null && PresetSchema.BlockLabelError(block.Label) is { } label) errors.Add(label);
-                if (block.Items.Count is 0 or > 6) errors.Add("An item group needs 1 to 6 items.");
+                if (block.Items.Count is 0 or > PresetSchema.MaxItemsPerBlock) errors.Add("An item group needs 1 to 6 items.");
                 if (!block.Items.All(s => PresetSchema.IsGameID(s.Id))) errors.Add("Item IDs must be positive.");
-                if (!block.Items.All(s => s.Count >= 1 && s.Count <= 9))
+                if (!block.Items.All(s => s.Count >= PresetSchema.MinItemCount && s.Count <= PresetSchema.MaxItemCount))
                     errors.Add("Item counts must be 1 to 9.");
                 // Duplicate IDs in one group are rejected so a repeated item is expressed through
                 // Count.
@@ -58,7 +58,7 @@ public sealed record BuildPreset(
         }
         if (Skills is not null)
         {
-            if (Skills.Opening.Count > 6) errors.Add("Use 6 opening skill steps or fewer.");
+            if (Skills.Opening.Count > PresetSchema.MaxOpeningSkills) errors.Add("Use 6 opening skill steps or fewer.");
             if (!Skills.Opening.All(PresetSchema.SkillKeys.Contains)) errors.Add("Unknown skill key.");
             // Requires exactly the max-order keys, each once; for example ["Q","W","E"] passes,
             // while ["Q","Q","W"] or ["Q","W"] fails.
@@ -77,7 +77,7 @@ public sealed record BuildPreset(
         if (!PresetSchema.IsGameID(Spell1ID) || !PresetSchema.IsGameID(Spell2ID)) errors.Add("Spell IDs must be positive.");
         // Runes need 1 to 9 perks; an empty or ten-entry perk list fails.
         if (!PresetSchema.IsGameID(Runes.PrimaryStyleID) || !PresetSchema.IsGameID(Runes.SubStyleID)
-            || Runes.PerkIDs.Count is 0 or > 9
+            || Runes.PerkIDs.Count is 0 or > PresetSchema.MaxPerks
             || !Runes.PerkIDs.All(PresetSchema.IsGameID))
             errors.Add("Rune IDs must be positive (1 to 9 choices).");
         if (!PresetSchema.IsLabel(CatalogLabel)) errors.Add("Catalog label is too long or has control characters.");

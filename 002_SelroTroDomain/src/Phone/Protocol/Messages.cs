@@ -93,7 +93,7 @@ public abstract record CommandPayload
             ];
 
         public override bool HasWellFormedFields =>
-            ProtocolBytes.IsIdentifier(CheckID, 16);
+            ProtocolBytes.IsIdentifier(CheckID, RiftProtocol.IdentifierBytes);
 
         internal override JObject ToJson() =>
             new JObject().Obj("acceptReadyCheck", new JObject().Str("checkID", CheckID));
@@ -148,8 +148,8 @@ public sealed record CommandEnvelope(
         string id = commandID ?? ProtocolText.NewUuidString();
         // The version passed here must match the one stored in the envelope, since
         // RecomputedDigest hashes the stored value and any mismatch would fail comparison.
-        string digest = CanonicalDigest(2, bridgeEpoch, id, token, payload);
-        return new CommandEnvelope(2, bridgeEpoch, id, token, payload, digest);
+        string digest = CanonicalDigest(RiftProtocol.Version, bridgeEpoch, id, token, payload);
+        return new CommandEnvelope(RiftProtocol.Version, bridgeEpoch, id, token, payload, digest);
     }
 
     /// <summary>SHA-256 hex digest over the envelope fields followed by the payload lines.</summary>
@@ -175,8 +175,8 @@ public sealed record CommandEnvelope(
 
     public bool HasWellFormedFields =>
         ProtocolText.TryParseUuid(CommandID, out _) &&
-        ProtocolBytes.IsIdentifier(BridgeEpoch, 16) &&
-        ProtocolBytes.IsIdentifier(ActionContextToken, 16) &&
+        ProtocolBytes.IsIdentifier(BridgeEpoch, RiftProtocol.IdentifierBytes) &&
+        ProtocolBytes.IsIdentifier(ActionContextToken, RiftProtocol.IdentifierBytes) &&
         ProtocolText.GraphemeCount(PayloadDigest) == 64 &&
         ProtocolBytes.FromHex(PayloadDigest) is not null &&
         Payload.HasWellFormedFields;

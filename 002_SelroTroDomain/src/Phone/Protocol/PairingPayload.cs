@@ -31,7 +31,7 @@ public sealed record PairingPayload
         string pairingID,
         ReadOnlySpan<byte> secret,
         double expiresAtUnixSeconds,
-        long version = 2)
+        long version = RiftProtocol.Version)
     {
         Version = version;
         HostID = hostID;
@@ -104,13 +104,13 @@ public sealed record PairingPayload
         {
             throw new PairingDecodeException(PairingDecodeErrorKind.MissingField, "v");
         }
-        if (version != 2)
+        if (version != RiftProtocol.Version)
         {
             throw new PairingDecodeException(PairingDecodeErrorKind.UnsupportedVersion, null, version);
         }
 
         var hostID = field("h");
-        if (!ProtocolBytes.IsIdentifier(hostID, 16))
+        if (!ProtocolBytes.IsIdentifier(hostID, RiftProtocol.IdentifierBytes))
         {
             throw new PairingDecodeException(PairingDecodeErrorKind.InvalidHostID);
         }
@@ -150,7 +150,7 @@ public sealed record PairingPayload
         }
 
         var pairingID = field("i");
-        if (!ProtocolBytes.IsIdentifier(pairingID, 16))
+        if (!ProtocolBytes.IsIdentifier(pairingID, RiftProtocol.IdentifierBytes))
         {
             throw new PairingDecodeException(PairingDecodeErrorKind.InvalidPairingID);
         }
@@ -158,7 +158,7 @@ public sealed record PairingPayload
         // A value that is not valid base64url, or that does not decode to exactly 32 bytes, is
         // InvalidSecret. Randomness is judged only after the length is known to be right.
         var secretBytes = ProtocolBytes.FromBase64Url(field("s"));
-        if (secretBytes is not { Length: 32 })
+        if (secretBytes is not { Length: RiftProtocol.PairingSecretBytes })
         {
             throw new PairingDecodeException(PairingDecodeErrorKind.InvalidSecret);
         }

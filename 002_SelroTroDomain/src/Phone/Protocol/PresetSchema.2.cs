@@ -138,7 +138,7 @@ public sealed record CandidateRequest(
 
     /// <summary>True when every field is in its bounded domain.</summary>
     public bool IsWellFormed =>
-        ProtocolText.TryParseUuid(RequestID, out _) && ProtocolBytes.IsIdentifier(ContextID, 16) &&
+        ProtocolText.TryParseUuid(RequestID, out _) && ProtocolBytes.IsIdentifier(ContextID, RiftProtocol.IdentifierBytes) &&
         ChampionID > 0 && ActionID is null or >= 0;
 
     /// <summary>

@@ -232,15 +232,15 @@ public sealed record PresetLibrarySnapshot
     public IReadOnlyList<string> ValidationErrors()
     {
         var errors = new List<string>();
-        if (Schema != 1) errors.Add("Unsupported preset schema " + ProtocolBytes.ToInvariant(Schema) + ".");
+        if (Schema != PresetSchema.Version) errors.Add("Unsupported preset schema " + ProtocolBytes.ToInvariant(Schema) + ".");
         // The upper bound 9007199254740991 is 2^53 - 1, the largest integer a JSON double holds
         // exactly.
-        if (Revision is < 0 or > 9007199254740991L) errors.Add("Library revision is out of range.");
+        if (Revision is < 0 or > PresetSyncLimits.MaxRevision) errors.Add("Library revision is out of range.");
         if (!IsLowercaseHexDigest(Digest)) errors.Add("Library digest is malformed.");
         errors.AddRange(Catalog.ValidationErrors(Entries));
         // Catalog findings come before the count check, so they appear first in the joined
         // description.
-        if (Entries.Count > 50) errors.Add("A library holds up to 50 presets.");
+        if (Entries.Count > PresetSyncLimits.MaxEntries) errors.Add("A library holds up to 50 presets.");
         // Duplicate preset IDs are reported once, however many presets collide.
         if (Entries.Select(e => e.Id).Distinct().Count() != Entries.Count) errors.Add("Two presets share one ID.");
         foreach (var preset in Entries)
@@ -264,7 +264,7 @@ public sealed record PresetLibrarySnapshot
     {
         // The digest is computed over a snapshot whose digest is empty, so ComputeDigest sees the
         // same fields a receiver sees after clearing the digest.
-        var snapshot = new PresetLibrarySnapshot(1, libraryID, revision, string.Empty, catalog, new ProtocolList<BuildPreset>(entries));
+        var snapshot = new PresetLibrarySnapshot(PresetSchema.Version, libraryID, revision, string.Empty, catalog, new ProtocolList<BuildPreset>(entries));
         return snapshot.WithDigest(PresetSyncCodec.ComputeDigest(snapshot));
     }
     internal PresetLibrarySnapshot(long schema, Guid libraryID, long revision, string digest, PresetCatalogMetadata catalog,

@@ -46,7 +46,7 @@ public static class PresetSyncCodec
             $"{{\"body\":{CanonicalBodyText(snapshot, true)},\"type\":\"{SnapshotType}\"}}");
         // This limit is tighter than the 65536-byte frame limit in CheckFrame. A body that passes
         // here still has room left inside one frame.
-        if (data.Length > 57344)
+        if (data.Length > PresetSyncLimits.MaxEnvelopeBytes)
             throw new PresetSyncException(PresetSyncError.TooLarge(data.Length));
         // This runs after the size check, so a message that is too large reports TooLarge rather
         // than a frame failure.
@@ -59,7 +59,7 @@ public static class PresetSyncCodec
     /// <summary>Decodes a complete body from its JSON bytes.</summary>
     public static PresetLibrarySnapshot DecodeSnapshotBody(ReadOnlyMemory<byte> data)
     {
-        if (data.Length > 57344)
+        if (data.Length > PresetSyncLimits.MaxEnvelopeBytes)
             throw new PresetSyncException(PresetSyncError.TooLarge(data.Length));
         using var document = WireJson.TryParseValidText(data);
         // Only an object or array root gets past here. An array later fails the object check in
@@ -107,7 +107,7 @@ public static class PresetSyncCodec
     /// </summary>
     public static PresetEnvelopeInspection InspectEnvelope(ReadOnlyMemory<byte> data)
     {
-        if (data.Length > 57344)
+        if (data.Length > PresetSyncLimits.MaxEnvelopeBytes)
             return new PresetEnvelopeInspection.Invalid(
                 PresetSyncError.TooLarge(data.Length));
 
@@ -236,7 +236,7 @@ public static class PresetSyncCodec
         if (reportedBody.TryGetProperty("detail", out var detailValue))
         {
             if (detailValue.ValueKind != JsonValueKind.String
-                || ProtocolText.GraphemeCount(detailValue.GetString()!) > 200)
+                || ProtocolText.GraphemeCount(detailValue.GetString()!) > PresetLibraryAck.MaxDetailLength)
             {
                 return new PresetAckFrame(sourceTriple, "The receipt's detail is malformed.");
             }
@@ -403,7 +403,7 @@ public static class PresetSyncCodec
     {
         // The frame is encoded only as a check. The framed bytes are discarded and the unframed
         // data is returned.
-        try { FrameEncoder.Encode(data, 65536); }
+        try { FrameEncoder.Encode(data, RiftProtocol.MaxFrameBytes); }
         catch (FrameException exception) { throw new PresetSyncException(PresetSyncError.Frame(exception)); }
     }
 
@@ -422,7 +422,7 @@ public static class PresetSyncCodec
     {
         // This uses the frame limit, not the 57344-byte body limit. A message rejected as too
         // large can still yield its triple.
-        if (data.Length > 65536) return null;
+        if (data.Length > RiftProtocol.MaxFrameBytes) return null;
         using var document = WireJson.TryParseValidText(data);
         if (document is null
             || document.RootElement.ValueKind != JsonValueKind.Object
@@ -453,7 +453,7 @@ public static class PresetSyncCodec
         if (!body.TryGetProperty("revision", out var revisionValue)
             || !TryInteger(revisionValue, out var revision)
             || revision < 0L
-            || revision > 9007199254740991L)
+            || revision > PresetSyncLimits.MaxRevision)
         {
             return null;
         }
@@ -511,7 +511,7 @@ public static class PresetSyncCodec
             // An empty table is refused because WriteCatalog omits empty tables. A
             // present-but-empty table could never match the canonical bytes.
             if (table.ValueKind != JsonValueKind.Array || table.GetArrayLength() == 0
-                || table.GetArrayLength() > 512)
+                || table.GetArrayLength() > PresetCatalogMetadata.MaxNamesPerTable)
             {
                 throw Malformed("catalog");
             }
@@ -537,7 +537,7 @@ public static class PresetSyncCodec
         var entries = body.GetProperty("entries");
         // Up to 50 entries are allowed, and an empty list is valid.
         if (entries.ValueKind != JsonValueKind.Array
-            || entries.GetArrayLength() > 50)
+            || entries.GetArrayLength() > PresetSyncLimits.MaxEntries)
         {
             throw Malformed("entries");
         }

@@ -98,12 +98,12 @@ public static class WireCodec
     }
 
     /// <summary>Frames <paramref name="message"/> for the wire.</summary>
-    public static byte[] Frame(ClientMessage message) => FrameEncoder.Encode(Encode(message), 65536);
+    public static byte[] Frame(ClientMessage message) => FrameEncoder.Encode(Encode(message), RiftProtocol.MaxFrameBytes);
     /// <summary>
-    /// Both directions share the 65536 argument to FrameEncoder, so a change here should be made in
+    /// Both directions share the RiftProtocol.MaxFrameBytes argument to FrameEncoder, so a change here should be made in
     /// both overloads.
     /// </summary>
-    public static byte[] Frame(HostMessage message) => FrameEncoder.Encode(Encode(message), 65536);
+    public static byte[] Frame(HostMessage message) => FrameEncoder.Encode(Encode(message), RiftProtocol.MaxFrameBytes);
 
     private static byte[] Tagged(string type, JNode body)
         => WireJson.Bytes(new JObject().Set("body", body).Str("type", type));

@@ -80,7 +80,7 @@ public sealed record HelloRequest(long ProtocolVersion, string DeviceID, string 
     /// Make always stamps protocol version 2, while FromJson keeps whatever version the peer sent.
     /// </summary>
     public static HelloRequest Make(string deviceID, string deviceSecret, ProtocolList<string>? features = null)
-        => new(2L, deviceID, deviceSecret, features);
+        => new(RiftProtocol.Version, deviceID, deviceSecret, features);
 
     /// <summary>
     /// Whether the client advertised a feature. An omitted feature list offers nothing.
@@ -120,7 +120,7 @@ public sealed record PairRequest(long ProtocolVersion, string PairingID, string 
     /// sanitizing here.
     /// </summary>
     public static PairRequest Make(string pairingID, string pairingSecret, string deviceSecret, string deviceName)
-        => new(2L, pairingID, pairingSecret, deviceSecret, deviceName);
+        => new(RiftProtocol.Version, pairingID, pairingSecret, deviceSecret, deviceName);
 
     /// <summary>
     /// Derive a safe display name from a raw platform device name. Control characters and

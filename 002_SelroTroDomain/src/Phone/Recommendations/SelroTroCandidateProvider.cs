@@ -192,7 +192,7 @@ public sealed class SelroTroCandidateProvider : IPreparationCandidateProvider
     /// <summary>A source's text passes only when it is non-blank, within the text limits and free of control
     /// characters; otherwise null.</summary>
     private static string? BoundedText(string? text)
-        => string.IsNullOrWhiteSpace(text) || ProtocolText.Utf8Count(text) > 480 || ProtocolText.GraphemeCount(text) > 120 || ProtocolText.ContainsControl(text)
+        => string.IsNullOrWhiteSpace(text) || ProtocolText.Utf8Count(text) > 480 || ProtocolText.GraphemeCount(text) > PreparationCandidates.MaxTextLength || ProtocolText.ContainsControl(text)
             ? null
             : text;
 
