@@ -66,7 +66,7 @@ public sealed record PreparationCandidates(
         .Str("source", Source).Str("provenance", Provenance).OptStr("scope", Scope).OptStr("patch", Patch)
         .Enum("freshness", Freshness).OptStr("freshnessDetail", FreshnessDetail).Bool("complete", Complete)
         .Int("fetchAgeMs", FetchAgeMs).OptInt("sourceQueueID", SourceQueueID).OptStr("sourceQueueLabel", SourceQueueLabel)
-        .Arr("candidates", Candidates.Select(c => (JNode)c.ToJson()));
+        .Arr("candidates", Candidates.Select(c => c.ToJson()));
 
     internal static PreparationCandidates FromJson(JsonElement e)
     {

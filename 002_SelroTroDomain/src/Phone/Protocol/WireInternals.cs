@@ -137,8 +137,8 @@ internal static class WireJson
         return Encoding.UTF8.GetBytes(output.ToString());
     }
 
-    internal static JArray Ints(IEnumerable<long> values) => new(values.Select(value => (JNode)new JInt(value)));
-    internal static JArray Strings(IEnumerable<string> values) => new(values.Select(value => (JNode)new JString(value)));
+    internal static JArray Ints(IEnumerable<long> values) => new(values.Select(value => new JInt(value)));
+    internal static JArray Strings(IEnumerable<string> values) => new(values.Select(value => new JString(value)));
 
     // Control characters as \u00XX, " and \ always escaped; '/' and the short
     // escapes (\n \r \t \b \f) only when escapeSlash is set; no \u007F escaping.
