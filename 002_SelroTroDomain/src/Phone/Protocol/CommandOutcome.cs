@@ -3,8 +3,8 @@ using System.Text.Json;
 namespace SelroTro.Domain.Phone.Protocol;
 
 /// <summary>
-/// The conservatively-classified outcome of a phone/driver command
-/// (<c>docs/phone-driver-contract-v1.md</c> #1a). This is the Selrotro-facing
+/// The conservatively-classified outcome of a phone/driver command.
+/// This is the Selrotro-facing
 /// classification the CDP bridge reports; it is deliberately NOT the CDP
 /// transport error. Kind names and the <see cref="RefusalCode"/> vocabulary are
 /// fixed by the contract's acceptance criteria.

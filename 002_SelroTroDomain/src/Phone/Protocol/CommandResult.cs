@@ -2,7 +2,7 @@ using System.Text.Json;
 
 namespace SelroTro.Domain.Phone.Protocol {
     // command.result — the signed reply to a `command` request the host received at least
-    // once (Transport.md §6 — a result is signed so a record crossing the loopback bridge
+    // once (a result is signed so a record crossing the loopback bridge
     // is attributable). `bridgeEpoch` is the bridge incarnation that produced it, so the
     // proxy drops the reply of a command that was in flight across a restart.
     public sealed record CommandResult(string CommandID, string BridgeEpoch, CommandOutcome Outcome) {

@@ -14,7 +14,7 @@ namespace SelroTro.Domain.Phone.Protocol {
         }
     }
 
-    // closing — Transport.md §7. A connection-level close frame, carrying no request ID.
+    // closing — a connection-level close frame, carrying no request ID.
     public sealed record Closing(string Reason) {
         /// <summary>
         /// reason is a required string, so a close frame without one fails to decode.

@@ -4,7 +4,7 @@ namespace SelroTro.Domain.Phone.Protocol;
 
 /// <summary>
 /// The local player's own current draft action; <c>null</c> at a use site means no action
-/// belongs to this player right now (<c>docs/phone-driver-contract-v1.md</c>, RequestDraft).
+/// belongs to this player right now.
 /// </summary>
 /// <param name="ActionID">The client's own action identifier.</param>
 /// <param name="Type">Pick, ban, hover/highlight, or an unmodeled future type.</param>

@@ -6,8 +6,7 @@ namespace SelroTro.Domain.Phone.Protocol;
 /// The observed state of the client's single global draft timer at one instant.
 /// Absence is never encoded as a value: <see cref="RemainingMs"/> and
 /// <see cref="TotalMs"/> are <c>null</c> when unknown — notably for the unlimited and
-/// pre-resolution phases, realistically the entire observable ban phase
-/// (<c>docs/phone-draft-observation-contract-v1.md</c>, Timer).
+/// pre-resolution phases, realistically the entire observable ban phase.
 /// </summary>
 /// <param name="Phase">The client's raw phase tag as carried at capture.</param>
 /// <param name="RemainingMs">Milliseconds left on the global timer, or <c>null</c> if unlimited or unresolved.</param>

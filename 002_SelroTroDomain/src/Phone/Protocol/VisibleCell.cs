@@ -6,8 +6,7 @@ namespace SelroTro.Domain.Phone.Protocol;
 /// One champ-select cell reduced to its settled identity: who occupies it and from
 /// which team, and what that player has picked. The client exposing the draft adds
 /// derived state and other slots freely; Selrotro reads exactly these fields and
-/// treats the rest as opaque data
-/// (<c>docs/phone-draft-observation-contract-v1.md</c>, Champ-Select Cells).
+/// treats the rest as opaque data.
 /// </summary>
 /// <param name="ChampionID">
 /// The champion this player has picked, or <c>null</c> while the cell shows no
