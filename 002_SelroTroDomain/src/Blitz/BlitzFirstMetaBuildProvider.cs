@@ -77,8 +77,8 @@ public sealed class BlitzFirstMetaBuildProvider : IMetaBuildProvider
         var opggOutcome = (await opggTask.ConfigureAwait(false)).Result;
         var (counters, status) = opggOutcome switch
         {
-            MetaBuildResult.BuildCase { Build.WeakCounters.Count: > 0 } case0
-                => (case0.Build.WeakCounters, SectionStatus.Usable),
+            MetaBuildResult.BuildCase { Build.WeakCounters.Count: > 0 } buildCase
+                => (buildCase.Build.WeakCounters, SectionStatus.Usable),
             // A build without counter data is counters "no coverage" and keeps the Blitz verdict.
             MetaBuildResult.BuildCase => (Array.Empty<CounterEntry>(), SectionStatus.NoCoverage),
             // Request/transport failures are "failed" and keep the Blitz verdict.

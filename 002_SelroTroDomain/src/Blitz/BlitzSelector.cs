@@ -111,8 +111,8 @@ public static class BlitzSelector
             return BlitzOutcome.NoCoverage<BlitzItems>("items: two boots in one core");
         }
 
-        var core5 = ids.Where(id => !reference.IsBoots(id)).ToList();
-        if (core5.Count == 0)
+        var nonBootsCore = ids.Where(id => !reference.IsBoots(id)).ToList();
+        if (nonBootsCore.Count == 0)
         {
             return BlitzOutcome.NoCoverage<BlitzItems>("items: core has no non-boots item");
         }
@@ -133,7 +133,7 @@ public static class BlitzSelector
         return BlitzOutcome.Ok(new BlitzItems(
             starterItems,
             boots.Count == 1 ? Item(boots[0]) : null,
-            core5.Select(Item).ToList(),
+            nonBootsCore.Select(Item).ToList(),
             core.Key.Split(',').Select(s => int.Parse(s, CultureInfo.InvariantCulture)).ToList(),
             (int)core.Games));
     }

@@ -77,10 +77,10 @@ public sealed class ItemCatalog
         if (directComponents.Count == 0 || depth >= MaxRecipeDepth) { return total; }
 
         // Components missing from the cost table count as 0 gold.
-        var bySelling = directComponents.Sum(c => TotalCostById.TryGetValue(c, out var cost) ? cost : 0);
+        var componentsCost = directComponents.Sum(c => TotalCostById.TryGetValue(c, out var cost) ? cost : 0);
         // Example: a 3000 item from 1300 and 1100 parts, with the 1300 part owned, costs 600 to
         // combine, 0 for the owned part and 1100 for the other, 1700 in all.
-        return Math.Max(0, total - bySelling)
+        return Math.Max(0, total - componentsCost)
             + directComponents.Sum(c => Remaining(c, TotalCostById.TryGetValue(c, out var cost) ? cost : 0, owned, depth + 1));
     }
 

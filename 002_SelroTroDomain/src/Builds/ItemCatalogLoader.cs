@@ -33,7 +33,7 @@ public sealed class ItemCatalogLoader : IDisposable
 
             var totals = new Dictionary<int, int>();
             var comps = new Dictionary<int, IReadOnlyList<int>>();
-            var spotless = new Dictionary<int, int>();
+            var specialRecipes = new Dictionary<int, int>();
             var names = new Dictionary<int, string>();
 
             foreach (var (key, entry) in data)
@@ -56,13 +56,13 @@ public sealed class ItemCatalogLoader : IDisposable
 
                 // A special recipe of zero counts as none and is not stored.
                 if (entry.SpecialRecipe is { } sr && sr != 0)
-                    spotless[id] = sr;
+                    specialRecipes[id] = sr;
 
                 if (!string.IsNullOrEmpty(entry.Name))
                     names[id] = entry.Name!;
             }
 
-            return new ItemCatalog(totals, comps, spotless, names, version);
+            return new ItemCatalog(totals, comps, specialRecipes, names, version);
         }
         catch (Exception ex)
         {

@@ -182,8 +182,8 @@ public sealed class OpggDslParser
         // Exactly 0 or 1 is treated as unreliable and left unset.
         if (values.TryGetValue("win", out var wins) && values.TryGetValue("play", out var play) && play > 0)
         {
-            var rr = wins / play;
-            if (rr is > 0 and < 1) winRate = rr;
+            var ratio = wins / play;
+            if (ratio is > 0 and < 1) winRate = ratio;
         }
 
         return new MetaRunePage(

@@ -152,17 +152,17 @@ public sealed class OpggMatchupProvider : IMatchupBuildProvider, ISummonerSpellR
             items,
             runePage: primaryRunePage);
         // The lane winner is published (lane_advantage_champion) — absence means even.
-        var won = NilIfBlank(data.LaneAdvantageChampion);
+        var laneWinner = NilIfBlank(data.LaneAdvantageChampion);
         // The published winner is normalised the same way as the two picks so the comparison is
         // slug against slug.
-        var id = won is null ? null : OpggMetaBuildProvider.OpggChampionKey(won);
+        var winnerKey = laneWinner is null ? null : OpggMetaBuildProvider.OpggChampionKey(laneWinner);
         var mine = OpggMetaBuildProvider.OpggChampionKey(myChampion);
         var theirs = OpggMetaBuildProvider.OpggChampionKey(opponentChampion);
 
         // op.gg's lane winner names the side this lane favors — whichever of the two
         // slugs it is. Any other champion gives no verdict, and a mirror is even.
-        var verdict = id is { Length: > 0 } && mine != theirs
-            ? id == mine ? MatchupVerdict.Favored : id == theirs ? MatchupVerdict.Unfavored : (MatchupVerdict?)null
+        var verdict = winnerKey is { Length: > 0 } && mine != theirs
+            ? winnerKey == mine ? MatchupVerdict.Favored : winnerKey == theirs ? MatchupVerdict.Unfavored : (MatchupVerdict?)null
             : null;
         // Without a verdict the line shows as even and unverified. That covers no winner
         // published, a third champion named, or a mirror.

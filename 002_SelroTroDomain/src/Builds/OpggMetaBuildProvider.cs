@@ -88,13 +88,13 @@ public sealed class OpggMetaBuildProvider : IMetaBuildProvider
         };
         // Only an ARAM query marks the build with this flag; a Summoner's Rift query, inferred
         // role or not, leaves it false.
-        var lane = query switch
+        var aram = query switch
         {
             MetaQuery.AramQuery => true,
             _ => false,
         };
         var build = new MetaBuild(parsed.Boots, parsed.CoreItems, parsed.PrimaryRune,
-            baseRole, roleInferred, parsed.StarterItems, parsed.SituationalSlots, lane, parsed.RunePage,
+            baseRole, roleInferred, parsed.StarterItems, parsed.SituationalSlots, aram, parsed.RunePage,
             parsed.WeakCounters);
 
         // Every build from this source carries Unverified freshness, whatever the parse produced.

@@ -136,13 +136,13 @@ public sealed partial class GoldSpentTracker
         var leaders = new HashSet<string>();
         foreach (var team in (string[])["ORDER", "CHAOS"])
         {
-            var team_ = per.Where(p => p.Team == team).ToList();
-            if (team_.Count == 0) continue;
-            var top = team_.Max(r => r.Gold);
+            var members = per.Where(p => p.Team == team).ToList();
+            if (members.Count == 0) continue;
+            var top = members.Max(r => r.Gold);
             // A team whose richest player has spent nothing gets no leader; ties at the top add
             // every tied champion.
             if (top <= 0) continue;
-            foreach (var winner in team_.Where(r => r.Gold == top))
+            foreach (var winner in members.Where(r => r.Gold == top))
             {
                 leaders.Add(winner.Champion);
             }
