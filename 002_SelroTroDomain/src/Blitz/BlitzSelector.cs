@@ -29,20 +29,19 @@ public static class BlitzSelector
         // The best-supported row is the one with the most games among those meeting MinGames.
         // Index is taken after the filter, so ties go to the earliest qualifying row in input
         // order.
-        var rowOrConsensus = forPatch
+        var row = forPatch
             .Where(r => r.Games >= policy.MinGames)
             .Select((r, i) => (Row: r, Index: i))
             .OrderByDescending(t => t.Row.Games)
             .ThenBy(t => t.Index)
             .Select(t => t.Row)
             .FirstOrDefault();
-        if (rowOrConsensus is null)
+        if (row is null)
         {
             return BlitzOutcome.NoCoverage<BlitzSections>(
                 $"Blitz sample below {policy.MinGames} games (max {forPatch.Max(r => r.Games)})");
         }
 
-        var row = rowOrConsensus;
         // The ARAM queue maps to map 12 and the "ARAM" spell mode; every other queue uses map 11
         // and "CLASSIC".
         var mapId = request.Queue == BlitzQueue.Aram ? 12 : 11;

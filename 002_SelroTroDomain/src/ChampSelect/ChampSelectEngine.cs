@@ -225,8 +225,7 @@ public sealed class ChampSelectEngine
             // Mode confirmation awaits gameflow, and a new entry or Reset can increment
             // _selectGeneration meanwhile. Comparing against this capture drops the stale map.
             var confirmGen = _selectGeneration;
-            var gameflowFetch = fetchGameflow(ct).ConfigureAwait(false);
-            var fetch = await gameflowFetch;
+            var fetch = await fetchGameflow(ct).ConfigureAwait(false);
             // A newer entry or reset happened while this fetch was in flight — apply nothing.
             if (confirmGen != _selectGeneration || Phase != ChampSelect.Phase.InSelect) { return; }
 
@@ -599,10 +598,9 @@ public sealed class ChampSelectEngine
         // (this assumes fewer than 100 allies).
         _loadingEnemies = SortedByRole(enemyTeam, _positionByChampionId).Select((p, i) => Row(100 + i, p)).ToList();
 
-        var region = await fetchRegion(ct).ConfigureAwait(false);
         // Stored before the stale check, so ToggleExpanded can use the region even if this run
         // then stops.
-        _loadingRegion = region;
+        _loadingRegion = await fetchRegion(ct).ConfigureAwait(false);
         if (Stale()) { return; }
 
         // Riot-ID name pass: rows that arrived without an inline Riot ID are looked up
