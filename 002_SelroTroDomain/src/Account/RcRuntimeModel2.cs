@@ -173,7 +173,7 @@ public sealed class RcAuthClient
     /// A request with no body counts as length 0 and always passes.
     /// </summary>
     private static RcHttpRequest Bounded(RcHttpRequest request) =>
-        (request.Body?.Length ?? 0) <= 2048 ? request : null;
+        (request.Body?.Length ?? 0) <= RcAccountHttp.MaxRequestBytes ? request : null;
 
     // ---- Network operations ----
 
