@@ -7,15 +7,15 @@ namespace SelroTro.Domain.Blitz;
 
 /// <summary>
 /// A validated query-object URL: host, path and every parameter come from
-/// constants (§5), the value parameters from validated enums.
+/// constants, the value parameters from validated enums.
 /// </summary>
 public sealed record BlitzBuildRequest
 {
-    /// <summary>The one host. Never a line argument, never environment (§5).</summary>
+    /// <summary>The one host. Never a line argument, never environment.</summary>
     public const string Endpoint = "https://data.v2.iesdev.com/api/v1/query_objects/prod/lol/champion_builds_tags";
 
     /// <summary>
-    /// A scope is queue-specific (§3): RANKED_SOLO_5X5 and HOWLING_ABYSS_ARAM
+    /// A scope is queue-specific: RANKED_SOLO_5X5 and HOWLING_ABYSS_ARAM
     /// share no data combinations and are never dragged into each other.
     /// </summary>
     public static BlitzBuildRequest? Create(int championId, BlitzQueue queue, BlitzRole? role, int? matchupChampionId = null)

@@ -9,21 +9,21 @@ namespace SelroTro.Domain.Blitz;
 
 /// <summary>
 /// The one shared online loader. Exactly one cold fetch is ever in flight across
-/// callers; every caller coalesces onto it, inside a §8 deadline.
+/// callers; every caller coalesces onto it, inside a cold deadline.
 /// </summary>
 public sealed class BlitzReferenceLoader : IBlitzReferenceProvider, IDisposable
 {
-    /// <summary>A published reference is reused for six hours (A4.7).</summary>
+    /// <summary>A published reference is reused for six hours.</summary>
     public static readonly TimeSpan Lifetime = TimeSpan.FromHours(6);
 
-    /// <summary>A failed attempt backs off for a minute before another may start (A4.7).</summary>
+    /// <summary>A failed attempt backs off for a minute before another may start.</summary>
     public static readonly TimeSpan FailureBackoff = TimeSpan.FromSeconds(60);
 
-    /// <summary>The default per-request cap. The whole load must fit the §8 cold
+    /// <summary>The default per-request cap. The whole load must fit the cold
     /// deadline, so a single request can never be allowed to consume all of it.</summary>
     public static readonly TimeSpan DefaultRequestTimeout = TimeSpan.FromSeconds(5);
 
-    /// <summary>The second budget axis (§8): one connect+download chain per load.</summary>
+    /// <summary>The second budget axis: one connect+download chain per load.</summary>
     public static readonly TimeSpan DefaultColdDeadline = TimeSpan.FromSeconds(10);
 
     /// <summary>The per-body cap: 4 MiB.</summary>
@@ -59,7 +59,7 @@ public sealed class BlitzReferenceLoader : IBlitzReferenceProvider, IDisposable
 
     /// <remarks>
     /// A caller's wait is bounded by its own token; the shared load is bounded by
-    /// the §8 deadline. The cancellation check runs before any entry condition, so
+    /// the cold deadline. The cancellation check runs before any entry condition, so
     /// a cancelled consumer never returns cached data. When the count of attached
     /// waiters drops to zero, the shared fetch is flagged abandoned and its shared
     /// token cancelled, so it can never publish into a loader that has advanced past it.
@@ -87,7 +87,7 @@ public sealed class BlitzReferenceLoader : IBlitzReferenceProvider, IDisposable
             {
                 // Ownership moves to the single in-flight operation: started work is
                 // not controlled by any caller's lifetime. The abort is bounded by the
-                // §8 deadline from the moment the load actually starts.
+                // cold deadline from the moment the load actually starts.
                 var expiredReference = _current;
                 // The deadline timer starts here, so the ten-second budget counts from when the
                 // shared load begins, not from when any caller starts waiting.
@@ -143,7 +143,7 @@ public sealed class BlitzReferenceLoader : IBlitzReferenceProvider, IDisposable
         BlitzReference? reference = null;
         try
         {
-            // No request-local timeout can extend past the one abort the operation owns (§8).
+            // No request-local timeout can extend past the one abort the operation owns.
             reference = await BlitzBoundedAwait.Bounded(LoadAsync(expired, load.Abort.Token), load.Abort.Token).ConfigureAwait(false);
         }
         catch

@@ -1,7 +1,7 @@
 namespace SelroTro.Domain.Blitz;
 
 /// <summary>
-/// DP.GG's rune-selection rule (bg_20260611_blitz_rune_and_fallback_canon):
+/// DP.GG's rune-selection rule:
 /// keystone = most games (tie: lowest id); primary runes = most-games pick per
 /// row 1-3; secondary tree = most games across runes NOT in the primary tree;
 /// secondary runes = most-games pick per distinct row of that tree, min 2
@@ -140,8 +140,8 @@ public static class BlitzRuneConstruction
     /// contradiction, rune indices outside 0-4, a keystone that is not in
     /// its rune row 0, or an index that disagrees with its rune row is a
     /// PAYLOAD ANOMALY — an evidence gap the fail-closed wire must record,
-    /// never silently accepted into a maximized selection (blitz_actual_wire
-    /// Fixture 15: the Thunderlord wire carried a keystone's own tree for a
+    /// never silently accepted into a maximized selection (for
+    /// example, a Thunderlord wire carried a keystone's own tree for a
     /// runeId that is actually a Domination secondary rune).
     /// </summary>
     public static string? PayloadAnomaly(BlitzRow row, BlitzReference reference)

@@ -4,7 +4,7 @@ using SelroTro.Domain.ChampSelect;
 namespace SelroTro.Domain.Blitz;
 
 /// <summary>
-/// Local scope to wire literals (§3). Request literals and response/expected
+/// Local scope to wire literals. Request literals and response/expected
 /// literals can differ, and each has its own mapping; an unmapped member throws.
 /// </summary>
 public static class BlitzScopeLiterals

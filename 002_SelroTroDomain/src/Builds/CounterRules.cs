@@ -3,7 +3,7 @@ using System.Text.Json.Serialization;
 namespace SelroTro.Domain.Builds;
 
 /// <summary>
-/// The external per-patch counter dataset (Directive 11.5). Per-champ overrides
+/// The external per-patch counter dataset. Per-champ overrides
 /// we are <i>confident of only</i> — most champions resolve through the Data
 /// Dragon class tag; the iceberg starts at the top. The engine's own defensive
 /// facts stand in as the fallback.
@@ -38,7 +38,7 @@ public sealed class CounterRules
         new Dictionary<string, ChampOverride>(),
         new List<ItemRule>());
 
-    /// <summary>`Cc` is an integer count (Directive 11.5).</summary>
+    /// <summary>`Cc` is an integer count.</summary>
     public sealed record ChampOverride(
         DamageType? DamageType,
         int? Cc);

@@ -2,7 +2,7 @@ using SelroTro.Domain.ChampSelect;
 
 namespace SelroTro.Domain.Builds;
 
-// S30-58: the matchup lane returns MatchupAdvice, the summoner-spell lane returns SpellRec with its
+// The matchup lane returns MatchupAdvice, the summoner-spell lane returns SpellRec with its
 // own provenance.
 
 /// <summary>The MATCHUP build lane.</summary>

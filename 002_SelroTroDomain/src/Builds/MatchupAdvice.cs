@@ -3,10 +3,10 @@ using SelroTro.Domain.ChampSelect;
 namespace SelroTro.Domain.Builds;
 
 /// <summary>
-/// S30-66. The opponent-specific advice lane: for the chosen champion against an enemy lane counter, the
+/// The opponent-specific advice lane: for the chosen champion against an enemy lane counter, the
 /// op.gg verdict ("유리"/"불리"/"대등") plus the best opponent's recommended keystone, skill order and summoner
-/// spells — distinct from the static item/rune build ([MetaBuild]). DTO-shaped on purpose
-/// (complete-modeling §2.4): the unknown verdict ("?") is NOT collapsed to a neutral — it stays unknown.
+/// spells — distinct from the static item/rune build ([MetaBuild]). DTO-shaped on purpose:
+/// the unknown verdict ("?") is NOT collapsed to a neutral — it stays unknown.
 /// </summary>
 public sealed record MatchupExtras(
     MatchupVerdict Verdict,
@@ -19,7 +19,7 @@ public sealed record MatchupExtras(
     bool VerdictKnown = true);
 
 /// <summary>
-/// S30-66. The opponent-specific advice, discriminated (complete-modeling §2.4 data-only): either a
+/// The opponent-specific advice, discriminated (data-only): either a
 /// matchup against a known lane opponent, carrying its [MatchupExtras], or the explicitly
 /// UNAVAILABLE case — no opponent, ambiguous roster, the no-game blank, or a fetch failure — carrying
 /// a stable, provenance-free reason the Now view renders verbatim (no source name leaks into the

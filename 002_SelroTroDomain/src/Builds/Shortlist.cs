@@ -2,7 +2,7 @@ namespace SelroTro.Domain.Builds;
 
 /// <summary>
 /// The chosen item build, or the explicit fact it could not be made. An empty
-/// shortlist is never a success state (Directive 11.5 / R34 R1).
+/// shortlist is never a success state.
 /// </summary>
 public abstract record Shortlist
 {
