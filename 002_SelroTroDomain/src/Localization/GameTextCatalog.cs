@@ -52,8 +52,8 @@ public sealed class GameTextCatalog
     {
         try
         {
-            using var catalog = JsonDocument.Parse(utf8Json);
-            var root = catalog.RootElement;
+            using var document = JsonDocument.Parse(utf8Json);
+            var root = document.RootElement;
             if (root.ValueKind != JsonValueKind.Object)
                 return null;
             var locale = Text(root, "locale");

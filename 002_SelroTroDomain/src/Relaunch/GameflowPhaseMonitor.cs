@@ -159,17 +159,17 @@ public sealed class GameflowPhaseMonitor : IDisposable
             // caller's thread.
             var discovered = await Task.Run(() => _discover()).ConfigureAwait(false);
             LCUClient? orphan = null;
-            var adopted = false;
+            var loopSuperseded = false;
             lock (_gate)
             {
                 // If the loop was stopped or restarted during discovery, the new client is
                 // disposed and the cycle ends without ingesting.
-                if (!IsCurrent(loop)) { orphan = discovered; adopted = true; }
+                if (!IsCurrent(loop)) { orphan = discovered; loopSuperseded = true; }
                 else if (_client is null) { _client = discovered; client = discovered; }
                 else { orphan = discovered; client = _client; }
             }
             orphan?.Dispose();
-            if (adopted) return;
+            if (loopSuperseded) return;
         }
 
         if (client is null)

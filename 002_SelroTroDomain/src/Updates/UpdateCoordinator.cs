@@ -32,7 +32,7 @@ public sealed partial class UpdateCoordinator
     private bool _downloadHeld;
     private bool _enabled = true;
     private CancellationTokenSource? _download;
-    private (UpdateCandidate Candidate, string ZipPath)? _pending;
+    private (UpdateCandidate Candidate, string InstallerPath)? _pending;
     private Task<UpdateCheckReport>? _inFlight;
     private UpdateCheckReport? _lastReport;
     private long? _lastCheckMs;
@@ -250,11 +250,11 @@ public sealed partial class UpdateCoordinator
                     bool alreadyDownloaded;
                     lock (_gate)
                     {
-                        // Same candidate as the held zip: skip the download and go to the install
+                        // Same candidate as the held installer: skip the download and go to the install
                         // gates.
                         alreadyDownloaded = _pending?.Candidate == available.Candidate;
 
-                        // Forget the previous candidate's zip first: a failed later
+                        // Forget the previous candidate's installer first: a failed later
                         // download must not hand the installer a superseded download.
                         if (!alreadyDownloaded) _pending = null;
                     }
@@ -263,7 +263,7 @@ public sealed partial class UpdateCoordinator
                     {
                         var download = await DownloadWhileSafeAsync(available.Candidate)
                             .ConfigureAwait(false);
-                        // Same as above: a download that returns after Stop leaves no pending zip.
+                        // Same as above: a download that returns after Stop leaves no pending installer.
                         if (IsStopped()) return Unavailable();
 
                         switch (download)
@@ -293,7 +293,7 @@ public sealed partial class UpdateCoordinator
                     }
                     else
                     {
-                        // Reusing the held zip counts as a successful check for backoff.
+                        // Reusing the held installer counts as a successful check for backoff.
                         lock (_gate) _failures = 0;
                     }
 
@@ -306,7 +306,7 @@ public sealed partial class UpdateCoordinator
                     lock (_gate)
                     {
                         _failures = 0;
-                        // Up to date means any held zip or waiting download is stale and is
+                        // Up to date means any held installer or waiting download is stale and is
                         // dropped.
                         _pending = null;
                         _downloadHeld = false;
@@ -517,7 +517,7 @@ public sealed partial class UpdateCoordinator
                     return Deferred(candidate, userRequested, "at the final gate");
 
                 case UpdateLaunchResult.InvalidInstaller:
-                    // A rejected installer drops the pending zip, so the next check downloads
+                    // A rejected installer drops the pending installer, so the next check downloads
                     // again instead of reusing it.
                     lock (_gate) _pending = null;
                     return Fail(UpdateFailureKind.InvalidInstaller, userRequested: true);

@@ -32,19 +32,19 @@ public sealed class RuneCatalogLoader : IDisposable
     /// </summary>
     public async Task<RuneCatalog> LoadAsync(CancellationToken ct = default)
     {
-        using var cts = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts.CancelAfter(RequestTimeout);
-        var version = await DDragonVersion.FetchLatestAsync(_http, cts.Token).ConfigureAwait(false);
+        using var versionCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        versionCts.CancelAfter(RequestTimeout);
+        var version = await DDragonVersion.FetchLatestAsync(_http, versionCts.Token).ConfigureAwait(false);
         // A second linked source restarts the eight-second budget, so slow version resolution does
         // not eat into the catalog download.
-        using var cts2 = CancellationTokenSource.CreateLinkedTokenSource(ct);
-        cts2.CancelAfter(RequestTimeout);
+        using var downloadCts = CancellationTokenSource.CreateLinkedTokenSource(ct);
+        downloadCts.CancelAfter(RequestTimeout);
         var uri = $"https://ddragon.leagueoflegends.com/cdn/{version}/data/en_US/runesReforged.json";
-        using var response = await _http.GetAsync(uri, cts2.Token).ConfigureAwait(false);
+        using var response = await _http.GetAsync(uri, downloadCts.Token).ConfigureAwait(false);
         // Non-success status throws here, letting the store treat it like any other failed refresh
         // and keep its last copy.
         response.EnsureSuccessStatusCode();
-        var dtos = await response.Content.ReadFromJsonAsync<List<TreeDto>>(cts2.Token).ConfigureAwait(false)
+        var dtos = await response.Content.ReadFromJsonAsync<List<TreeDto>>(downloadCts.Token).ConfigureAwait(false)
                    ?? throw new InvalidOperationException("runesReforged.json decoded to null");
         // Missing descriptions become empty strings before stripping, so RuneInfo never carries
         // null text.
