@@ -138,5 +138,5 @@ public static class OverlayDragGeometry
         double scale = 1.0) =>
         new(
             popularOrigin.X + popularSize.Width / 2.0 - matchupSize.Width / 2.0,
-            popularOrigin.Y + popularSize.Height + 12 * scale);
+            popularOrigin.Y + popularSize.Height + RepositionMath.LinkedBuildGap * scale);
 }

@@ -68,7 +68,7 @@ public sealed class OverlayDragSession
             // Example: moving 2px right and 2px down is about 2.83px, so the phase stays Pressed.
             var moved = Math.Sqrt(Math.Pow(cursor.X - _pressCursor.X, 2) +
                                   Math.Pow(cursor.Y - _pressCursor.Y, 2));
-            if (moved < 3) return new OverlayDragMove(false, Origin, OverlayDragCancelReason.None);
+            if (moved < OverlayDragPolicy.ThresholdPx) return new OverlayDragMove(false, Origin, OverlayDragCancelReason.None);
             Phase = OverlayDragPhase.Dragging;
         }
 
@@ -103,7 +103,7 @@ public sealed class OverlayDragSession
         // A quick flick can pass 3px between ticks without a Move call, so the release cursor is
         // measured again here.
         var wasDragging = Phase == OverlayDragPhase.Dragging ||
-                          Distance(finalCursor, _pressCursor) >= 3;
+                          Distance(finalCursor, _pressCursor) >= OverlayDragPolicy.ThresholdPx;
 
         // Checks run in this order, and the first failing one sets the reported reason; for
         // example, a lost game wins over a lost foreground.

@@ -262,7 +262,7 @@ public sealed class OverlaySettingsStore(IKeyValueStore store)
         AlwaysVisiblePanels = new HashSet<PanelId>(PanelIdExtensions.AllCases);
         // Bit 4 is taken here as the Always trigger; clearing it keeps the old whole-panel trigger
         // from acting on top of the new pins.
-        store.SetInt(Key.Triggers, (int)mask & ~4); // drop the Always bit
+        store.SetInt(Key.Triggers, (int)mask & ~(int)VisibilityTriggers.Always); // drop the Always bit
     }
 
     /// <summary>
