@@ -59,7 +59,7 @@ public sealed class FarmEngine
         // Lane CS needs both a lane position on map 11 and a non-empty benchmark; jungle, support
         // or other maps get null.
         int? laneAvailable = laneMapAndPosition && !_bench.IsEmpty
-            ? (int?)_bench.LaneCsAvailable(gameTime)
+            ? _bench.LaneCsAvailable(gameTime)
             : null;
 
         // A lane-available value of zero or below is reported as null, so the widget never shows a

@@ -75,8 +75,7 @@ public sealed class OverlayDragSession
         // Subtracting the grab offset keeps the same point of the panel under the cursor instead
         // of snapping the origin to the cursor.
         var unclamped = new Point2D(cursor.X - _grabOffset.X, cursor.Y - _grabOffset.Y);
-        var clampedOrigin = OverlayGeometry.Clamp(unclamped, _size, frame);
-        Origin = clampedOrigin;
+        Origin = OverlayGeometry.Clamp(unclamped, _size, frame);
         return new OverlayDragMove(true, Origin, OverlayDragCancelReason.None);
     }
 
