@@ -1,7 +1,7 @@
 namespace SelroTro.Domain.Positioning;
 
 /// <summary>
-/// Pure DIP→device-px geometry for the overlay's drag grip and hit-testing (design.md D5). WPF
+/// Pure DIP→device-px geometry for the overlay's drag grip and hit-testing. WPF
 /// action windows measure in *device* pixels (bitmap space) but WPF layout is in DIPs, so every
 /// hit-area conversion multiplies by the window's per-monitor-v2 scale. Pure, no Win32/WPF.
 /// </summary>
@@ -102,7 +102,7 @@ public static class OverlayDragGeometry
             : new Rect2D(x, y, right - x, bottom - y);
     }
 
-    /// <summary>The grip island = the grip's hit rectangle ∩ the panel (device px), for the window-reshape clip calculation (D5/D9).</summary>
+    /// <summary>The grip island = the grip's hit rectangle ∩ the panel (device px), for the window-reshape clip calculation.</summary>
     public static Rect2D GripIslandRect(Rect2D panelPhysical, double pixelsPerDip) =>
         Intersect(HandleHitRect(panelPhysical, pixelsPerDip), panelPhysical);
 
@@ -113,7 +113,7 @@ public static class OverlayDragGeometry
     /// <summary>
     /// Unpacks a Win32 <c>POINTS</c> (low word = screen X, high word = screen Y, device px) into a
     /// <see cref="Point2D"/>. Treats each word as SIGNED so a cursor on a monitor left of or above
-    /// the primary (negative virtual-desktop coordinates) stays correct — design.md D3/D6.
+    /// the primary (negative virtual-desktop coordinates) stays correct.
     /// </summary>
     public static Point2D ScreenPointFromPacked(uint packed) =>
         new((short)(packed & 0xFFFF), (short)((packed >> 16) & 0xFFFF));

@@ -2,7 +2,7 @@ namespace SelroTro.Domain.Positioning;
 
 /// <summary>
 /// Pure decision functions for the drag-to-reposition gesture. No Win32/WPF — the gesture
-/// measures, the policy (and its unit tests) decide. See design.md D2/D3.
+/// measures, the policy (and its unit tests) decide.
 /// </summary>
 public static class OverlayDragPolicy
 {

@@ -1,7 +1,7 @@
 namespace SelroTro.Domain.Positioning;
 
 /// <summary>
-/// The one-shot snapshot taken on mouse-down (design.md A2): the starting origin and the game
+/// The one-shot snapshot taken on mouse-down: the starting origin and the game
 /// frame are what every subsequent move is measured against; the mode is the client's DETECTED
 /// mode (never the toolbar's UI preference); foreground/identity/InGame gate whether a drag may
 /// begin at all.

@@ -1,7 +1,7 @@
 namespace SelroTro.Domain.Positioning;
 
 /// <summary>
-/// Immutable 2D point. Pure value type — no Win32 or WinUI dependencies (design.md A1).
+/// Immutable 2D point. Pure value type — no Win32 or WinUI dependencies.
 /// </summary>
 public readonly record struct Point2D(double X, double Y)
 {

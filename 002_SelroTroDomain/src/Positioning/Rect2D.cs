@@ -2,7 +2,7 @@ namespace SelroTro.Domain.Positioning;
 
 /// <summary>
 /// Immutable axis-aligned rectangle. Pure value type — no Win32, WPF, or XAML
-/// dependencies (design.md A1). Min/Max are derived from X/Y + Width/Height.
+/// dependencies. Min/Max are derived from X/Y + Width/Height.
 /// </summary>
 public readonly record struct Rect2D(double X, double Y, double Width, double Height)
 {

@@ -1,7 +1,6 @@
 namespace SelroTro.Domain.Positioning;
 
 /// <summary>
-/// Immutable width/height pair. Pure value type — no Win32 or WPF dependencies
-/// (design.md A1).
+/// Immutable width/height pair. Pure value type — no Win32 or WPF dependencies.
 /// </summary>
 public readonly record struct Size2D(double Width, double Height);
