@@ -158,7 +158,7 @@ internal static class PhoneLcuDecoding
     /// Negative, non-finite or over-30000 ms values become null rather than a clamped number.
     /// </summary>
     internal static long? ReadyCheckElapsedMs(double? seconds) =>
-        seconds is { } value && double.IsFinite(value) && value >= 0 && value * 1000 <= 30_000
+        seconds is { } value && double.IsFinite(value) && value >= 0 && value * 1000 <= ReadyCheckLifecycleTracker.MaxElapsedMs
             ? (long)Math.Floor(value * 1000)
             : null;
 
@@ -391,7 +391,7 @@ internal static class PhoneLcuDecoding
     /// Durations that fail the limit check with a 600000 ms bound become null rather than being
     /// clamped.
     /// </summary>
-    internal static long? PhaseDuration(long value) => WireLimits.IsValid(value, 600_000) ? value : null;
+    internal static long? PhaseDuration(long value) => WireLimits.IsValid(value, WireLimits.MaxPhaseMs) ? value : null;
     
     private sealed record Member(long CellID, long ChampionID, long? PickIntent, string? Position, long? Spell1, long? Spell2);
     private sealed record RawAction(long Id, long ActorCellID, long ChampionID, bool Completed, bool IsInProgress, bool? IsAllyAction, string Type);

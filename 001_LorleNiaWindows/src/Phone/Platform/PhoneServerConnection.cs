@@ -106,7 +106,7 @@ internal sealed class PhoneServerConnection
         {
             // Encoding happens outside the lock, so an oversized payload costs no lock time; only
             // a payload the encoder rejects takes the catch path.
-            frame = FrameEncoder.Encode(payload, 65536);
+            frame = FrameEncoder.Encode(payload, RiftProtocol.MaxFrameBytes);
         }
         catch (FrameException)
         {
@@ -134,8 +134,8 @@ internal sealed class PhoneServerConnection
 
             // Admission limit: 64 frames or 524288 bytes (512 KiB) pending. Past it, closing is
             // set inside the lock so no later Send slips in before the abort.
-            if (pendingFrames + 1 > 64
-                || pendingBytes + frame.Length > 524288L)
+            if (pendingFrames + 1 > WireLimits.MaxQueuedFrames
+                || pendingBytes + frame.Length > WireLimits.MaxPendingSendBytes)
             {
                 closing = true;
             }
@@ -365,7 +365,7 @@ internal sealed class PhoneServerConnection
     private async Task ReadLoopAsync(SslStream tls)
     {
         byte[] buffer = new byte[ReadBufferBytes];
-        var decoder = new FrameDecoder(65536);
+        var decoder = new FrameDecoder(RiftProtocol.MaxFrameBytes);
         CancellationToken token = lifetime.Token;
         while (true)
         {

@@ -223,11 +223,11 @@ public sealed class PresetItemCatalogStore : IDisposable
     {
         var http = transport.Value;
         var versions = await http
-            .GetAsync(PresetItemCatalogEndpoint.VersionsUrl, 262144, ct)
+            .GetAsync(PresetItemCatalogEndpoint.VersionsUrl, PresetItemCatalogEndpoint.MaxVersionsBytes, ct)
             .ConfigureAwait(false);
         // The transport is given the cap, but the length is checked again here so an oversized
         // body is refused whatever the transport does.
-        if (versions.Length > 262144)
+        if (versions.Length > PresetItemCatalogEndpoint.MaxVersionsBytes)
         {
             throw new PresetItemCatalogException(new PresetItemCatalogError(
                 PresetItemCatalogErrorKind.ResponseTooLarge, "", 0));
@@ -237,9 +237,9 @@ public sealed class PresetItemCatalogStore : IDisposable
         // must run in this order.
         var patch = PresetItemCatalogParser.LatestPatch(versions);
         var itemsUrl = PresetItemCatalogEndpoint.ItemsUrl(patch);
-        var items = await http.GetAsync(itemsUrl, 4194304, ct)
+        var items = await http.GetAsync(itemsUrl, PresetItemCatalogEndpoint.MaxItemBytes, ct)
             .ConfigureAwait(false);
-        if (items.Length > 4194304)
+        if (items.Length > PresetItemCatalogEndpoint.MaxItemBytes)
         {
             throw new PresetItemCatalogException(new PresetItemCatalogError(
                 PresetItemCatalogErrorKind.ResponseTooLarge, "", 0));
@@ -312,7 +312,7 @@ public sealed class PresetItemCatalogStore : IDisposable
             var info = new FileInfo(cacheFilePath);
             // A 4 MiB cap matches the download limit for the items response, so any file this app
             // wrote fits within it.
-            if (info.Length > 4194304L)
+            if (info.Length > PresetItemCatalogEndpoint.MaxItemBytes)
             {
                 throw new PresetItemCatalogException(new PresetItemCatalogError(
                     PresetItemCatalogErrorKind.CacheCorrupt, "file too large", 0));
@@ -328,7 +328,7 @@ public sealed class PresetItemCatalogStore : IDisposable
 
         // Rechecked after reading, because the file can grow between the metadata check and the
         // read.
-        if (data.Length > 4194304)
+        if (data.Length > PresetItemCatalogEndpoint.MaxItemBytes)
         {
             throw new PresetItemCatalogException(new PresetItemCatalogError(
                 PresetItemCatalogErrorKind.CacheCorrupt, "file too large", 0));

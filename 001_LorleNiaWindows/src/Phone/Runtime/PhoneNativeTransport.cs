@@ -68,7 +68,7 @@ internal sealed partial class PhoneNativeTransport : IPhoneTransportRun, IPhoneT
     /// At most four addresses are returned, in the order PhoneLanInfo gives them.
     /// </summary>
     public IReadOnlyList<string> PairingAddresses() => PhoneLanInfo.GetUsableAddresses(false)
-        .Select(a => a.Address.ToString()).Take(4).ToArray();
+        .Select(a => a.Address.ToString()).Take(PairingPayload.MaxAddresses).ToArray();
 
     public Task<bool> StopAsync(TimeSpan timeout)
     {

@@ -1032,7 +1032,7 @@ public partial class PresetLibraryView : UserControl
             var opening = Wrap(card);
             // There are always six level slots. A slot can be picked only up to one past the last
             // filled level, so the opening is filled in order.
-            for (var level = 0; level < 6; level++)
+            for (var level = 0; level < PresetSchema.MaxOpeningSkills; level++)
             {
                 var slot = level;
                 var current = level < skills.Opening.Count ? skills.Opening[level] : "–";
@@ -1091,13 +1091,13 @@ public partial class PresetLibraryView : UserControl
             for (var item = 0; item < block.Items.Count; item++)
                 RenderItemRow(card, block, index, item, status);
             // At most six items per group, which is when Add Item is hidden.
-            if (block.Items.Count < 6)
+            if (block.Items.Count < PresetSchema.MaxItemsPerBlock)
                 AddButton(card, "Add Item…", () => OpenItemPicker(index, null), $"AddItem-{index}",
                     status.IsItemEditingAvailable, automationName: "Add an item to " + title);
             card.Children.Add(Divider());
         }
         // At most four item groups.
-        if (blocks.Count < 4)
+        if (blocks.Count < PresetSchema.MaxItemBlocks)
         {
             AddMenu(card, "Add Item Group",
                 PresetEditing.ItemBlockOrder.Select<string, (string, Action)>(kind =>

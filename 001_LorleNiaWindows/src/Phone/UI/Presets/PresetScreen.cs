@@ -91,7 +91,7 @@ public sealed class PresetLibraryViewModel : IDisposable
     /// presets are still allowed.
     /// </summary>
     internal bool IsFull
-        => this.Entries.Count >= 50;
+        => this.Entries.Count >= PresetLibraryStore.MaxPresets;
 
     internal bool CanSave
         => !this.IsWorking
