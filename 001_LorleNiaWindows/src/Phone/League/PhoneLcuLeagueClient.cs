@@ -382,9 +382,9 @@ internal sealed class PhoneLcuLeagueClient(
 
         // Pin the wall clock before the session reads.
         var readWallMs = _wallMs();
-        var responseA = await SequenceAsync(PhoneLcuEndpoint.ChampSelectSession).ConfigureAwait(false);
+        var sessionResponse = await SequenceAsync(PhoneLcuEndpoint.ChampSelectSession).ConfigureAwait(false);
         byte[]? sessionBody;
-        switch (responseA)
+        switch (sessionResponse)
         {
             case PhoneLcuResponse.Status { Code: 200 } session:
                 sessionBody = session.Body;
@@ -396,10 +396,10 @@ internal sealed class PhoneLcuLeagueClient(
                 return new ClientObservation.SourceError("champion select read failed");
         }
 
-        var responseB = await SequenceAsync(PhoneLcuEndpoint.GameflowSession).ConfigureAwait(false);
+        var gameflowResponse = await SequenceAsync(PhoneLcuEndpoint.GameflowSession).ConfigureAwait(false);
         // The queue and game id come from the gameflow session and feed the champion-select
         // decode.
-        if (responseB is not PhoneLcuResponse.Status { Code: 200 } gameflow)
+        if (gameflowResponse is not PhoneLcuResponse.Status { Code: 200 } gameflow)
             return new ClientObservation.SourceError("gameflow session read failed");
 
         if (!TryDecode(() => PhoneLcuDecoding.Queue(gameflow.Body), out var queue))

@@ -234,10 +234,10 @@ public static class PhoneHostRecordCodec
                 // The resource and the effect must describe the same kind of action, which the
                 // encoder also requires through RequireIntent.
                 if (intent.Resource.Kind != intent.Effect.Kind) throw new Refusal(PhoneRecordError.KindMismatch);
-                PhoneRecordError temporal = EffectProblem(intent.Effect);
+                PhoneRecordError effectProblem = EffectProblem(intent.Effect);
                 // The effect's own value rules, such as positive IDs and two different spells, are
                 // checked after reading, because ReadEffect only checks the shape.
-                Check(temporal is PhoneRecordError.None, temporal);
+                Check(effectProblem is PhoneRecordError.None, effectProblem);
                 intents.Add(intent);
             }
 

@@ -202,11 +202,11 @@ public sealed partial class PhoneHostIdentityStore
     private PhoneHostIdentityResult LoadReady(HostRecord record)
     {
         // Anything not handed to the returned identity is disposed in the finally block.
-        X509Certificate2? authenticated = null;
+        X509Certificate2? parsedCertificate = null;
 #pragma warning disable CA1416
         ECDsaCng? ecdsa = null;
 #pragma warning restore CA1416
-        X509Certificate2? context = null;
+        X509Certificate2? certificateWithKey = null;
         try
         {
             var certificateDer = record.CertificateDer!;
@@ -218,7 +218,7 @@ public sealed partial class PhoneHostIdentityStore
             }
             try
             {
-                authenticated = X509CertificateLoader.LoadCertificate(certificateDer);
+                parsedCertificate = X509CertificateLoader.LoadCertificate(certificateDer);
             }
             catch (CryptographicException)
             {
@@ -227,7 +227,7 @@ public sealed partial class PhoneHostIdentityStore
 
             byte[] certificateQ;
 #pragma warning disable CA1416
-            using (var certificateKey = authenticated.GetECDsaPublicKey())
+            using (var certificateKey = parsedCertificate.GetECDsaPublicKey())
 #pragma warning restore CA1416
             {
                 // The certificate's public point is compared with the named key's point below; a
@@ -261,13 +261,13 @@ public sealed partial class PhoneHostIdentityStore
 #pragma warning disable CA1416
             // CopyWithPrivateKey returns a new certificate, so the parsed certificate is still
             // disposed in finally.
-            context = authenticated.CopyWithPrivateKey(ecdsa);
+            certificateWithKey = parsedCertificate.CopyWithPrivateKey(ecdsa);
 #pragma warning restore CA1416
-            var certificateContext = SslStreamCertificateContext.Create(context, null, true);
-            var identity = new PhoneHostIdentity(context, ecdsa, certificateContext, record.PinSha256, record.KeyName);
+            var certificateContext = SslStreamCertificateContext.Create(certificateWithKey, null, true);
+            var identity = new PhoneHostIdentity(certificateWithKey, ecdsa, certificateContext, record.PinSha256, record.KeyName);
             // Ownership passes to the identity; nulling both keeps finally from disposing what the
             // caller now holds.
-            context = null;
+            certificateWithKey = null;
             ecdsa = null;
             return new PhoneHostIdentityResult(PhoneHostIdentityStatus.Ok, identity);
         }
@@ -279,8 +279,8 @@ public sealed partial class PhoneHostIdentityStore
         }
         finally
         {
-            authenticated?.Dispose();
-            context?.Dispose();
+            parsedCertificate?.Dispose();
+            certificateWithKey?.Dispose();
             ecdsa?.Dispose();
         }
     }

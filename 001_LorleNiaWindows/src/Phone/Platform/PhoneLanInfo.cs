@@ -49,7 +49,7 @@ public static class PhoneLanInfo
             // If enumeration fails the result is empty, or only loopback when requested.
             return candidates;
         }
-        var withGateway = new List<(bool Routed, int Order, PhoneLanAddress Address)>();
+        var discovered = new List<(bool Routed, int Order, PhoneLanAddress Address)>();
         var order = 0;
         foreach (var networkInterface in interfaces)
         {
@@ -77,7 +77,7 @@ public static class PhoneLanInfo
                     {
                         continue;
                     }
-                    withGateway.Add((routed, order++, new PhoneLanAddress(address, index)));
+                    discovered.Add((routed, order++, new PhoneLanAddress(address, index)));
                 }
             }
             catch (NetworkInformationException)
@@ -86,7 +86,7 @@ public static class PhoneLanInfo
             }
         }
         // Addresses on interfaces with an IPv4 gateway come first; enumeration order breaks ties.
-        foreach (var candidate in withGateway.OrderByDescending(c => c.Routed).ThenBy(c => c.Order))
+        foreach (var candidate in discovered.OrderByDescending(c => c.Routed).ThenBy(c => c.Order))
         {
             // The cap of four includes the loopback entry when it was added.
             if (candidates.Count >= MaxAddresses)

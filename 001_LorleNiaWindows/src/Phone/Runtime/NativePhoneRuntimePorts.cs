@@ -210,13 +210,13 @@ namespace LorleNia.Windows.Phone.Runtime
 
         public bool ResetHostIdentity()
         {
-            var foundation = new PhonePrivateStore(PhonePrivateStoreOptions.ForThisBuild());
+            var store = new PhonePrivateStore(PhonePrivateStoreOptions.ForThisBuild());
             // False means the private store could not be opened. In that case no reset is
             // attempted.
-            if (foundation.Initialize() != PhoneStoreStatus.Ok) return false;
+            if (store.Initialize() != PhoneStoreStatus.Ok) return false;
             // A reset counts as successful only if the identity reads as not provisioned
             // afterwards.
-            return new PhoneHostIdentityStore(foundation).ResetOwnedIdentity()
+            return new PhoneHostIdentityStore(store).ResetOwnedIdentity()
                 == PhoneHostIdentityStatus.NotProvisioned;
         }
 
