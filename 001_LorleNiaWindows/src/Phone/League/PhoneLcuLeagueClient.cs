@@ -406,13 +406,11 @@ internal sealed class PhoneLcuLeagueClient(
             return new ClientObservation.Invalid("gameflow session");
         if (!TryDecode(() => PhoneLcuDecoding.ChampSelect(
                     sessionBody, queue.QueueId, queue.GameId, NoChampionIDs, NoChampionIDs, readWallMs: readWallMs),
-                out var state0))
+                out var state))
         {
             return new ClientObservation.Invalid(
                 "champion select session didn't match the expected shape");
         }
-
-        var state = state0;
 
         var own = state.OwnInProgressAction;
         if (own is not null)

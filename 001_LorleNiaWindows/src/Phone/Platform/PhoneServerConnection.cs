@@ -255,8 +255,7 @@ internal sealed class PhoneServerConnection
             // No protocol policy is given, so no handshake is tried; teardown still runs so the
             // server removes this connection.
             Abort(PhoneCloseReason.ProtocolViolation);
-            Task failedWriter = Task.CompletedTask;
-            await TeardownAsync(null, failedWriter, abortRegistration).ConfigureAwait(false);
+            await TeardownAsync(null, Task.CompletedTask, abortRegistration).ConfigureAwait(false);
             return;
         }
 

@@ -54,8 +54,7 @@ namespace LorleNia.Windows.Phone.Runtime
             // Returning before any port object exists keeps simulation and verification runs from
             // touching native stores or the network.
             if (options.SimulationOrVerify) return null;
-            NativePhoneRuntimePorts ports = new NativePhoneRuntimePorts(options);
-            return new PhoneRuntime(ports, options.Preferences, options.PostToUi);
+            return new PhoneRuntime(new NativePhoneRuntimePorts(options), options.Preferences, options.PostToUi);
         }
     }
 
@@ -201,8 +200,7 @@ namespace LorleNia.Windows.Phone.Runtime
 
         public IPhoneLeagueRun CreateLeague(LiveWriteAuthority authority)
         {
-            var client = PhoneLcuRuntimeFactory.Create(authority, WindowsContinuousClock.Source, _options.SafeLog);
-            return new LeagueRun(client);
+            return new LeagueRun(PhoneLcuRuntimeFactory.Create(authority, WindowsContinuousClock.Source, _options.SafeLog));
         }
 
         public IPhoneTransportRun CreateTransport(BridgeHost host, string hostID, Action changed)

@@ -292,11 +292,9 @@ public sealed partial class PhoneRuntime
         {
             // ??= stores the first stop task, so a later drain awaits the same stop instead of
             // stopping twice.
-            var t = run.TransportStop ??= SafeStop(transport);
-            await Bounded(t).ConfigureAwait(false);
+            await Bounded(run.TransportStop ??= SafeStop(transport)).ConfigureAwait(false);
         }
-        var h = run.HostStop ??= SafeHostStop(run.Host);
-        await Bounded(h).ConfigureAwait(false);
+        await Bounded(run.HostStop ??= SafeHostStop(run.Host)).ConfigureAwait(false);
         var pt = run.PollTask;
         if (pt is not null)
         {
@@ -316,8 +314,7 @@ public sealed partial class PhoneRuntime
             run.LeagueStopCalled = true;
             try { run.League.Stop(); } catch (Exception) { }
         }
-        var ld = run.LeagueDispose ??= SafeDispose(run.League);
-        await Bounded(ld).ConfigureAwait(false);
+        await Bounded(run.LeagueDispose ??= SafeDispose(run.League)).ConfigureAwait(false);
     }
 
     /// <summary>Drains every retained run once more; true when none remains.</summary>

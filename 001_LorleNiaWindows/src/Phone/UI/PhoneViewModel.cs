@@ -1769,7 +1769,7 @@ public sealed partial class PhoneViewModel : ObservableObject, IDisposable
         {
             // A thrown request is treated as a failed result, so it goes through the same stale
             // check and failure display.
-            result = new PhonePairingResult((PhonePairingOffer?)null, PhoneRuntimeError.Unexpected);
+            result = new PhonePairingResult(null, PhoneRuntimeError.Unexpected);
         }
 
         pairStartPending = false;

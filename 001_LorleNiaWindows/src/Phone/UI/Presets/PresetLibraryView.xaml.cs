@@ -839,7 +839,7 @@ public partial class PresetLibraryView : UserControl
             image.ImageFailed += (_, _) => initials.Visibility = Visibility.Visible;
             stack.Children.Add(image);
         }
-        var border = new Border
+        return new Border
         {
             Width = size,
             Height = size,
@@ -850,7 +850,6 @@ public partial class PresetLibraryView : UserControl
             Margin = new Thickness(0, 0, 5, 0),
             VerticalAlignment = VerticalAlignment.Center,
         };
-        return border;
     }
 
     private void RenderEditor(PresetDraft draft)
