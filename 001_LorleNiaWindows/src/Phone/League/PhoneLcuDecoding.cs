@@ -318,7 +318,7 @@ internal static class PhoneLcuDecoding
             // Positions are exposed only for the local team, and lowercased. An empty assignment
             // becomes null.
             var position = ally && !string.IsNullOrEmpty(member.Position) ? member.Position.ToLowerInvariant() : null;
-            // Pageant §"Decoding the session": championPickIntent and spell1/2Id are
+            // championPickIntent and spell1/2Id are
             // unset unless the occupant is you or your own team. Zero it for the rival
             // team so a value the LCU leaked for them cannot reach the accessibility
             // tree -- and from there a screen reader.

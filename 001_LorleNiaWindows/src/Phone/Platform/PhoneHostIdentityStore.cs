@@ -11,7 +11,7 @@ using System.Text.RegularExpressions;
 namespace LorleNia.Windows.Phone.Platform;
 
 /// <summary>
-/// The phone host's durable self-signed TLS identity (§117, P5-08). It is generated once,
+/// The phone host's durable self-signed TLS identity. It is generated once,
 /// stored in the private store, and then always used as
 /// <c>SslStreamCertificateContext.Create(certificate, null, true)</c>.
 /// </summary>

@@ -10,7 +10,7 @@ namespace LorleNia.Windows.Phone.Platform;
 public readonly record struct PhoneLanAddress(IPAddress Address, int InterfaceIndex);
 
 /// <summary>
-/// Network interface discovery and profile classification (§117, P5-08).
+/// Network interface discovery and profile classification.
 /// </summary>
 public static class PhoneLanInfo
 {

@@ -310,7 +310,7 @@ public sealed class PhoneRuntimeGate
     }
 }
 
-// Listener outcome from a transport start attempt [ARCH-6.8, US-131].
+// Listener outcome from a transport start attempt.
 public sealed record PhoneTransportStart(
     bool Listening,
     PhoneTransportProblem? Problem,
@@ -324,7 +324,7 @@ public sealed record PhoneTransportStart(
         new(false, problem, 0, null);
 }
 
-// This PC's current transport status toward the phone [US-132 AC-4]:
+// This PC's current transport status toward the phone:
 // listener state and port, discovery readiness, a best-effort network hint,
 // the count of open connections and whether the listener failed.
 // None is the status before anything has started.
