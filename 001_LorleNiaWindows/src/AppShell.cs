@@ -120,8 +120,8 @@ public sealed class AppShell : IDisposable
         _dispatcher = Dispatcher.CurrentDispatcher;
 
         var user = System.Environment.GetFolderPath(System.Environment.SpecialFolder.ApplicationData);
-        var appFolder = System.IO.Path.Combine(user, "LorleNia.Windows.PublicBeta", "settings.json");
-        _keyValueStore = new JsonFileKeyValueStore(appFolder);
+        var settingsPath = System.IO.Path.Combine(user, "LorleNia.Windows.PublicBeta", "settings.json");
+        _keyValueStore = new JsonFileKeyValueStore(settingsPath);
         BuildIdentity.ConfigureStore(_keyValueStore);
         _settings = new OverlaySettingsStore(_keyValueStore);
         const CdTimeFormat FallbackCooldownFormat = CdTimeFormat.Seconds;
@@ -322,7 +322,7 @@ public sealed class AppShell : IDisposable
         var failures = new List<string>();
 
         // Window and tray first: without either, the app has no way to be controlled.
-        var trayOk = ShowMainWindowResilient(activate: false);
+        var windowShown = ShowMainWindowResilient(activate: false);
         StartStep("BuildTrayIcon", BuildTrayIcon, failures);
 
         // Independent subsystems — each wrapped so one throwing cannot starve the others.
@@ -377,7 +377,7 @@ public sealed class AppShell : IDisposable
 
         // The error box appears only when both the window show and the tray failed, so the user
         // has no other way to reach the app.
-        if (!trayOk && failures.Contains("BuildTrayIcon"))
+        if (!windowShown && failures.Contains("BuildTrayIcon"))
         {
             System.Windows.MessageBox.Show(
                 LorleNia.Windows.Localization.TExtension.Translate("LorleNia could not open its window or its tray icon, so there is no way to control it. Please quit it from Task Manager and report the log file:\n\n{0}", FileLog.CurrentLogPath ?? LorleNia.Windows.Localization.TExtension.Translate("(log unavailable)")),

@@ -22,13 +22,13 @@ public static class PhoneAppRuneGuard
     /// With a runtime guard, its value (true when it throws); without one, the saved opt-in value.
     /// </summary>
     public static bool Evaluate(Func<bool>? runtimeGuard, bool savedOptIn)
-        => runtimeGuard is null ? savedOptIn : RuneGuardOrPreference(runtimeGuard);
+        => runtimeGuard is null ? savedOptIn : ReadGuardFailClosed(runtimeGuard);
 
     /// <summary>
     /// Fail closed: a guard that throws counts as an unconfirmed change, so callers block rather
     /// than allow.
     /// </summary>
-    private static bool RuneGuardOrPreference(Func<bool> guard)
+    private static bool ReadGuardFailClosed(Func<bool> guard)
     {
         try
         {

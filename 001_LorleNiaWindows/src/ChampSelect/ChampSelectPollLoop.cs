@@ -235,7 +235,7 @@ public sealed class ChampSelectPollLoop : IDisposable
     /// </summary>
     private LCUClient? Discover()
     {
-        var token = StartupTrace.Start();
+        var start = StartupTrace.Start();
         try
         {
             return _discover is null ? DiscoverCore() : _discover();
@@ -243,7 +243,7 @@ public sealed class ChampSelectPollLoop : IDisposable
         finally
         {
             // 5 is passed unchanged to StartupTrace.End with the tag "PollLoop.Discover".
-            StartupTrace.End("PollLoop.Discover", token, 5);
+            StartupTrace.End("PollLoop.Discover", start, 5);
         }
     }
 

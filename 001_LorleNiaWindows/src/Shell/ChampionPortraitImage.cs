@@ -291,7 +291,7 @@ public sealed class ChampionPortraitPanel : WrapPanel
 
         // Load every child whose slot intersects the viewport, plus the first
         // row that starts at or below the viewport's bottom edge.
-        double? firstVisibleRow = null;
+        double? firstRowBelowViewport = null;
         foreach (FrameworkElement child in InternalChildren)
         {
             var visible = false;
@@ -301,11 +301,11 @@ public sealed class ChampionPortraitPanel : WrapPanel
                 var bounds = LayoutInformation.GetLayoutSlot(child);
                 if (bounds.Height > 0 && bounds.Bottom > viewport.Top &&
                     bounds.Top >= viewport.Bottom &&
-                    firstVisibleRow == null)
-                    firstVisibleRow = bounds.Top;
+                    firstRowBelowViewport == null)
+                    firstRowBelowViewport = bounds.Top;
                 visible = bounds.Height > 0 && bounds.Bottom > viewport.Top &&
                     (bounds.Top < viewport.Bottom ||
-                     (firstVisibleRow.HasValue && bounds.Top == firstVisibleRow.Value));
+                     (firstRowBelowViewport.HasValue && bounds.Top == firstRowBelowViewport.Value));
             }
             // Write only on change to avoid needless property notifications on every scroll.
             if (visible != GetLoadPortrait(child))

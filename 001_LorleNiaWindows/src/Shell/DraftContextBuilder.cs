@@ -129,13 +129,13 @@ public static class DraftContextBuilder
     {
         // The opponent name is carried only while the matchup is loading. In every other state it
         // is null.
-        var matchupInProgress = i.Matchup == MatchupLoadState.Loading ? i.Opponent : null;
+        var loadingOpponent = i.Matchup == MatchupLoadState.Loading ? i.Opponent : null;
         var matchupTransient = i.Matchup == MatchupLoadState.Transient;
         return new DraftSnapshot(
             InSelect: i.InSelect,
             ModeConfirmed: i.ModeConfirmed,
             Timing: i.Timing,
-            LoadingOpponent: matchupInProgress,
+            LoadingOpponent: loadingOpponent,
             Retrying: matchupTransient,
             Context: Context(i),
             Route: i.Mode);

@@ -157,7 +157,7 @@ public sealed class FigmaColumnsPanel : Panel
         if (Math.Abs(finalSize.Width - _width) > 0.5)
             ComputeColumns(specs, finalSize.Width);
 
-        var cursored = new double[specs.Count];
+        var columnY = new double[specs.Count];
         var counts = new int[specs.Count];
         for (var i = 0; i < InternalChildren.Count; i++)
         {
@@ -165,14 +165,14 @@ public sealed class FigmaColumnsPanel : Panel
             var column = ColumnOf(child, i, specs.Count);
             if (!Takes(child))
             {
-                child.Arrange(new Rect(_x[column], cursored[column], _w[column], 0));
+                child.Arrange(new Rect(_x[column], columnY[column], _w[column], 0));
                 continue;
             }
 
             if (counts[column]++ > 0)
-                cursored[column] += RowGap;
-            child.Arrange(new Rect(_x[column], cursored[column], _w[column], child.DesiredSize.Height));
-            cursored[column] += child.DesiredSize.Height;
+                columnY[column] += RowGap;
+            child.Arrange(new Rect(_x[column], columnY[column], _w[column], child.DesiredSize.Height));
+            columnY[column] += child.DesiredSize.Height;
         }
 
         return finalSize;
@@ -217,7 +217,7 @@ public sealed class FigmaColumnsPanel : Panel
 
         // Space left for star columns. Example: width 1000, Columns "320,*", Gap 20 gives
         // 1000-320-20 = 660 for the star column. Never negative.
-        var star0 = Math.Max(0d, width - fixedSum - Gap * (specs.Count - 1));
+        var starSpace = Math.Max(0d, width - fixedSum - Gap * (specs.Count - 1));
 
         double x = 0;
         for (var i = 0; i < specs.Count; i++)
@@ -225,7 +225,7 @@ public sealed class FigmaColumnsPanel : Panel
             var (value, star) = specs[i];
             // Star columns split the leftover in proportion to their weights: "2*,*" over 600
             // gives 400 and 200.
-            _w[i] = star ? (stars > 0 ? star0 * value / stars : 0) : value;
+            _w[i] = star ? (stars > 0 ? starSpace * value / stars : 0) : value;
             _x[i] = x;
             x += _w[i] + Gap;
         }

@@ -95,29 +95,29 @@ public sealed class HomeTabViewModel : ObservableObject
         if (_loaded)
             return;
         _loaded = true;
-        long t = StartupTrace.Start();
-        MetaManifest? man;
+        long fetchStart = StartupTrace.Start();
+        MetaManifest? manifest;
         try
         {
             // ConfigureAwait(true) resumes on the UI thread, which the Manifest setter needs
             // because it raises property-change notifications.
-            man = await MetaManifestService.FetchAsync().ConfigureAwait(true);
+            manifest = await MetaManifestService.FetchAsync().ConfigureAwait(true);
         }
         finally
         {
-            StartupTrace.End("Home.FetchElapsed", t);
+            StartupTrace.End("Home.FetchElapsed", fetchStart);
         }
 
-        long ta = StartupTrace.Start();
+        long assignStart = StartupTrace.Start();
         try
         {
             // If the fetch throws, this is skipped and _loaded stays true, so later calls will not
             // retry.
-            Manifest = man;
+            Manifest = manifest;
         }
         finally
         {
-            StartupTrace.End("Home.ManifestAssign", ta);
+            StartupTrace.End("Home.ManifestAssign", assignStart);
         }
     }
 

@@ -307,9 +307,9 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
         InGameSubtitle = InGameNote = InGameSource = null;
         // The title and portrait are set before the switch, so they show during the waiting and
         // loading states too.
-        InGameTitle = ig?.Champion is { } icon ? GameText.Champion(icon) : RiftLocalization.T("In game");
-        InGamePortraitUrl = ig?.Champion is { } p && AliasOf(p) is { } icA
-            ? DDragonAssets.ChampionPortrait(ig.Patch ?? patch, icA)
+        InGameTitle = ig?.Champion is { } champion ? GameText.Champion(champion) : RiftLocalization.T("In game");
+        InGamePortraitUrl = ig?.Champion is { } p && AliasOf(p) is { } alias
+            ? DDragonAssets.ChampionPortrait(ig.Patch ?? patch, alias)
             : null;
 
         switch (ig?.State)
@@ -1008,7 +1008,7 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
 
     private static SpellRecRow ToSpellRow(EnemySpellRec rec)
     {
-        var pair = rec.State switch
+        var spellsLabel = rec.State switch
         {
             EnemySpellRec.SpellState.LoadingState => RiftLocalization.T("…"),
             EnemySpellRec.SpellState.UnavailableState => RiftLocalization.T("—"),
@@ -1016,10 +1016,10 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
             EnemySpellRec.SpellState.SpellsState spells => string.Join(" + ", spells.Spells.Select(sp => GameText.Spell(sp.Id, sp.Name))),
             _ => RiftLocalization.T("—"),
         };
-        var parameter = rec.State is EnemySpellRec.SpellState.SpellsState picked
+        var sourceLabel = rec.State is EnemySpellRec.SpellState.SpellsState picked
             ? DomainText.SpellSourceLabel(picked.Spells)
             : "";
-        return new SpellRecRow(GameText.Champion(rec.EnemyName), pair, parameter);
+        return new SpellRecRow(GameText.Champion(rec.EnemyName), spellsLabel, sourceLabel);
     }
 
     private static string BuildSummaryLine(MetaBuild build)
@@ -1054,7 +1054,7 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
         // The display name is preferred. Otherwise the champion name is used, then a dash. The
         // champion subtitle shows only when both exist, to avoid repeating the name.
         var name = p.DisplayName
-                   ?? (p.ChampionName is { } ic ? GameText.Champion(ic) : null)
+                   ?? (p.ChampionName is { } champion ? GameText.Champion(champion) : null)
                    ?? RiftLocalization.T("—");
         var (showPending, showOneTrick, tagText) = ToTag(p.Tag);
         var rank = p.Rank switch
@@ -1071,7 +1071,7 @@ public sealed class LiveTabViewModel : ObservableObject, IDisposable
         return new LoadingPlayerRow(
             p.Id,
             name,
-            p.DisplayName != null && p.ChampionName is { } icap ? GameText.Champion(icap) : null,
+            p.DisplayName != null && p.ChampionName is { } championName ? GameText.Champion(championName) : null,
             rank,
             record,
             p.GameName != null,

@@ -17,7 +17,7 @@ public sealed class AuthenticatedInstallerDownloader : IUpdateDownloader
     /// Field order matters to DownloadFile: _invoked is set before the _downloading exchange, so
     /// WasInvoked turns true even for an ignored duplicate request.
     /// </summary>
-    private UpdateTransport tb;
+    private UpdateTransport _transport;
     private int _downloading;
     private int _invoked;
     private Armed _armed;
@@ -25,7 +25,7 @@ public sealed class AuthenticatedInstallerDownloader : IUpdateDownloader
 
     public AuthenticatedInstallerDownloader(UpdateTransport transport)
     {
-        tb = transport;
+        _transport = transport;
         // A zero expected length with no deferral is what the transport receives if DownloadFile
         // runs before any Arm call.
         _armed = new Armed(0, CancellationToken.None);
@@ -83,7 +83,7 @@ public sealed class AuthenticatedInstallerDownloader : IUpdateDownloader
     public void CancelDownload()
     {
         // Cancel the transport so an in-flight transfer stops.
-        tb.Cancel();
+        _transport.Cancel();
     }
 
     public void Dispose()
@@ -113,11 +113,11 @@ public sealed class AuthenticatedInstallerDownloader : IUpdateDownloader
 
             // A relative or null URI is passed on as an empty string rather than as a partial
             // address.
-            failure = await tb.DownloadInstallerAsync(uri?.IsAbsoluteUri == true ? uri.AbsoluteUri : string.Empty,
+            failure = await _transport.DownloadInstallerAsync(uri?.IsAbsoluteUri == true ? uri.AbsoluteUri : string.Empty,
                 path, armed.ExpectedLength, armed.Deferral).ConfigureAwait(false);
-            // The check on tb.IsCancelled separates a deferral from an explicit CancelDownload,
+            // The check on _transport.IsCancelled separates a deferral from an explicit CancelDownload,
             // which is reported through the transport's own cancelled state.
-            if (failure == null && armed.Deferral.IsCancellationRequested && !tb.IsCancelled)
+            if (failure == null && armed.Deferral.IsCancellationRequested && !_transport.IsCancelled)
             {
                 // The deferral token stopped the operation although the body had just finished: the staged file is
                 // discarded and the result is reported as deferred.
@@ -141,7 +141,7 @@ public sealed class AuthenticatedInstallerDownloader : IUpdateDownloader
         }
 
         // A cancelled transport or a deferred failure is reported as a cancelled completion without an error.
-        var deferred = failure != null && (tb.IsCancelled || failure.Deferred);
+        var deferred = failure != null && (_transport.IsCancelled || failure.Deferred);
         // Only a real, non-deferred failure carries an exception; success and cancellation both
         // complete with a null error.
         var completedException = failure == null || deferred

@@ -254,7 +254,7 @@ public sealed class MatchupPanelViewModel : ObservableObject, IDisposable
         // Ordering depends on currently owned items, so slot kinds and the IsNext marker can
         // change between ticks as items are bought.
         var ordered = build.BuildOrder(_engine.Owned, _engine.ItemCatalog);
-        var lane = ordered.Where(s => s.Kind == BuildSlotKind.Starter).ToList();
+        var starters = ordered.Where(s => s.Kind == BuildSlotKind.Starter).ToList();
         // Starter and boots slots are excluded so the path strip holds only core items.
         var path = ordered.Where(s => s.Kind != BuildSlotKind.Starter && s.Kind != BuildSlotKind.Boots).ToList();
         // Only the first boots slot is shown; further boots entries are ignored.
@@ -262,10 +262,10 @@ public sealed class MatchupPanelViewModel : ObservableObject, IDisposable
         // The next item is looked for only in the path, never among starters or boots.
         var nextRecipeItem = path.FirstOrDefault(s => s.IsNext);
 
-        MatchupStarterLabel = lane.Count > 0
-            ? RiftLocalization.T("START: {0}", string.Join(", ", lane.Select(s => GameText.Item(s.Item.Id, s.Item.Name))))
+        MatchupStarterLabel = starters.Count > 0
+            ? RiftLocalization.T("START: {0}", string.Join(", ", starters.Select(s => GameText.Item(s.Item.Id, s.Item.Name))))
             : null;
-        MatchupStarterItems = lane.Select(s => BuildPathFormatting.Row(catalog, patch, s.Item, s.Owned)).ToList();
+        MatchupStarterItems = starters.Select(s => BuildPathFormatting.Row(catalog, patch, s.Item, s.Owned)).ToList();
         // The strip holds at most six items; the overflow label counts the rest. Example: 9 path
         // slots shows 6 tiles and "+3".
         MatchupPathItems = path.Take(6).Select(s => BuildPathFormatting.Row(catalog, patch, s.Item, s.Owned, s.IsNext)).ToList();
