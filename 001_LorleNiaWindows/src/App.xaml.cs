@@ -310,7 +310,7 @@ public partial class App : Application
         // unattended launch from hanging, and the exit code reports the refusal.
         var refuseDeadline = new DispatcherTimer { Interval = TimeSpan.FromSeconds(20) };
         // Environment.Exit ends the process even while the modal dialog is still showing.
-        refuseDeadline.Tick += (_, __) => Environment.Exit(64);
+        refuseDeadline.Tick += (_, __) => Environment.Exit(LaunchSwitchRecognizer.RefusedExitCode);
         refuseDeadline.Start();
 
         MessageBox.Show(message, "LorleNia",
@@ -319,7 +319,7 @@ public partial class App : Application
         refuseDeadline.Stop();
 
         // Passing the code keeps the process from exiting with 0.
-        Shutdown(64);
+        Shutdown(LaunchSwitchRecognizer.RefusedExitCode);
     }
 
     /// <summary>

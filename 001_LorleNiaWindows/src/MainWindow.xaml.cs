@@ -157,7 +157,7 @@ namespace LorleNia.Windows
                     {
                         // EnsureHandle creates the HWND if WPF failed before creating one, so the
                         // native show always has a window to act on.
-                        Win32Ex.ShowWindow(new WindowInteropHelper(this).EnsureHandle(), 4 /* SW_SHOWNOACTIVATE */);
+                        Win32Ex.ShowWindow(new WindowInteropHelper(this).EnsureHandle(), Win32Ex.SW_SHOWNOACTIVATE);
                     }
                     catch (Exception nativeEx)
                     {   // truly nothing more we can do
@@ -167,7 +167,7 @@ namespace LorleNia.Windows
                 finally { ShowActivated = prev; }
                 return;
             }
-            Win32Ex.ShowWindow(hwnd, 4 /* SW_SHOWNOACTIVATE */);
+            Win32Ex.ShowWindow(hwnd, Win32Ex.SW_SHOWNOACTIVATE);
         }
 
         private void OnPreviewKeyDown(object sender, KeyEventArgs e)

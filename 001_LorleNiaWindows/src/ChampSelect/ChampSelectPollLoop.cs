@@ -242,8 +242,7 @@ public sealed class ChampSelectPollLoop : IDisposable
         }
         finally
         {
-            // 5 is passed unchanged to StartupTrace.End with the tag "PollLoop.Discover".
-            StartupTrace.End("PollLoop.Discover", start, 5);
+            StartupTrace.End("PollLoop.Discover", start, StartupTrace.Detail);
         }
     }
 

@@ -7,7 +7,7 @@ public static class HudScale
     /// <summary>
     /// Reference window height in pixels that scale factors are measured against.
     /// </summary>
-    public const double BaselineHeight = 1080d;
+    public const double BaselineHeight = OverlayDragScale.BaselineHeight;
 
     public static double ForWindowHeight(double height)
     {

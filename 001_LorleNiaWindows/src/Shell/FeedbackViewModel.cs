@@ -94,7 +94,7 @@ public sealed class FeedbackViewModel : ObservableObject
     /// counts as one, against a limit of 4000.
     /// </summary>
     public string CounterText => LorleNia.Windows.Localization.TExtension.Translate(
-        "{0}/{1}", FeedbackSender.TextElementCount(Message.Trim()), 4000);
+        "{0}/{1}", FeedbackSender.TextElementCount(Message.Trim()), FeedbackSender.MaxMessage);
 
     private string _contact = "";
     public string Contact

@@ -633,7 +633,7 @@ public sealed class PublicWorkspaceViewModel : ObservableObject, IDisposable
             ? ""
             : results.Count == 0 ? TExtension.Translate("No champions match.") : TExtension.Translate("{0:N0} of {1:N0} champions", results.Count, _all.Count);
         }
-        finally { StartupTrace.EndCount("Workspace.Refilter", startup, 5, Tiles.Count); }
+        finally { StartupTrace.EndCount("Workspace.Refilter", startup, StartupTrace.Detail, Tiles.Count); }
     }
 
     private IReadOnlyList<BrowserChampion> SearchResults(string query, LanePosition? lane, LaneIndex? index)

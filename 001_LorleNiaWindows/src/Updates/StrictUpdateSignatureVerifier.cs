@@ -84,7 +84,7 @@ public sealed class StrictUpdateSignatureVerifier : ISignatureVerifier
 
             var info = new FileInfo(binaryPath);
             // Empty files and files over 400 MiB are rejected before being read fully into memory.
-            if (!info.Exists || info.Length is <= 0 or > 419_430_400)
+            if (!info.Exists || info.Length is <= 0 or > UpdateFeedPolicy.MaxInstallerBytes)
                 return ValidationResult.Invalid;
 
             // Counted only when the bytes are actually read, after the guard and size checks pass.

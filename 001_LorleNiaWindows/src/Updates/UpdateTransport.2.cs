@@ -137,7 +137,7 @@ public sealed class UpdateTransport : IDisposable
         // Installers are limited to 400 MiB (419430400 = 400 × 1024 × 1024) and must have a
         // positive advertised length.
         if (!_profile.IsAllowedInstallerUrl(url) || expectedLength <= 0
-            || expectedLength > 419430400L)
+            || expectedLength > UpdateFeedPolicy.MaxInstallerBytes)
             return new UpdateTransportFailure(UpdateFailureKind.InvalidFeed, null);
         // A deferral already requested returns before any request is built or file is touched.
         if (IsDeferred(deferral)) return DeferredFailure();
@@ -337,7 +337,7 @@ public sealed class AuthenticatedAppCastDownloader(UpdateTransport transport) : 
         {
             // The appcast is limited to 64 KiB; a failed fetch or undecodable bytes produce an
             // empty string, with the cause kept in LastFailure.
-            byte[]? bytes = await transport.GetFeedBytesAsync(url, 65536)
+            byte[]? bytes = await transport.GetFeedBytesAsync(url, UpdateFeedPolicy.MaxAppcastBytes)
                 .ConfigureAwait(false);
             return bytes is null ? string.Empty : Decode(bytes) ?? string.Empty;
         }
@@ -345,7 +345,7 @@ public sealed class AuthenticatedAppCastDownloader(UpdateTransport transport) : 
         {
             // The detached signature is limited to 256 bytes and is trimmed before its format is
             // checked.
-            byte[]? bytes = await transport.GetFeedBytesAsync(url, 256)
+            byte[]? bytes = await transport.GetFeedBytesAsync(url, UpdateFeedPolicy.MaxAppcastSignatureBytes)
                 .ConfigureAwait(false);
             if (bytes is null) return string.Empty;
             string? signature = Decode(bytes)?.Trim();

@@ -63,7 +63,7 @@ public sealed class VerifiedInstallerLauncher
             // version, compared ordinally and so case-sensitively.
             if (string.IsNullOrEmpty(directory) || !string.Equals(Path.GetFileName(full), _profile.InstallerFileName(candidate.Version), StringComparison.Ordinal)
                 || _profile.VersionFromInstallerFileName(Path.GetFileName(full)) == null
-                || candidate.Length <= 0 || candidate.Length > 419_430_400)
+                || candidate.Length <= 0 || candidate.Length > UpdateFeedPolicy.MaxInstallerBytes)
             {
                 return UpdateLaunchResult.InvalidInstaller;
             }
