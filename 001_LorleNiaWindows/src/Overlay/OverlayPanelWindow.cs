@@ -71,7 +71,7 @@ public class OverlayPanelWindow : Window
         var root = new Grid();
         root.Children.Add(content);
 
-        var handle = new Border
+        _handle = new Border
         {
             Width = 44d,
             Height = 14d,
@@ -92,7 +92,6 @@ public class OverlayPanelWindow : Window
                 Foreground = new SolidColorBrush(Color.FromArgb(208, 200, 170, 110)),
             },
         };
-        _handle = handle;
         root.Children.Add(_handle);
         _root = root;
 
