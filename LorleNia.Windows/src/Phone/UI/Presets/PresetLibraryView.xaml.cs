@@ -222,12 +222,13 @@ public partial class PresetLibraryView : UserControl
             case Surface.Champions: RenderChampionPicker(draft); break;
             default: RenderEditor(draft); break;
             }
-            // Keep a failed save visible inside the editor that still has its edits.
+            // The item picker hides the editor's feedback, so a failed command, such as preparing
+            // the item catalog, is shown above the picker.
             if (surface == Surface.Items && Model.CommandError is { } commandError)
             {
-                var editorError = Text(commandError, "PhoneReading");
-                editorError.Foreground = BrushFor("FgAmberBrush");
-                Page.Children.Insert(0, editorError);
+                var commandErrorText = Text(commandError, "PhoneReading");
+                commandErrorText.Foreground = BrushFor("FgAmberBrush");
+                Page.Children.Insert(0, commandErrorText);
             }
         }
 
