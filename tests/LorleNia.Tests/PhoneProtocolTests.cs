@@ -40,6 +40,21 @@ public class PhoneProtocolTests
     }
 
     [Fact]
+    public void SnapshotDurationsOutsideTheWireLimitsAreRejected()
+    {
+        var snapshot = new DraftSnapshot(RiftProtocol.Version, "epoch", 1, SnapshotSource.Live, ClientStatus.NotInDraft,
+            null, 0, WireLimits.MaxPollIntervalMs, null, ProtocolList<CapabilityStatus>.Empty, null, ProtocolList<UnresolvedEffect>.Empty);
+        Assert.Equal(snapshot, Assert.IsType<HostMessage.Snapshot>(
+            WireCodec.DecodeHostMessage(WireCodec.Encode(new HostMessage.Snapshot(snapshot)))).Value);
+
+        foreach (var bad in new[] { snapshot with { PollIntervalMs = -1 }, snapshot with { ObservationAgeMs = WireLimits.MaxObservationAgeMs + 1 } })
+        {
+            var error = Assert.Throws<WireException>(() => WireCodec.DecodeHostMessage(WireCodec.Encode(new HostMessage.Snapshot(bad))));
+            Assert.Equal(WireErrorKind.Undecodable, error.Kind);
+        }
+    }
+
+    [Fact]
     public void UnknownMessageTypeIsRejected()
     {
         var error = Assert.Throws<WireException>(() =>

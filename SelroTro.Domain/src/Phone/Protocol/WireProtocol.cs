@@ -62,6 +62,11 @@ public sealed record DraftSnapshot(
         string? statusDetail = WireRead.OptStr(e, "statusDetail");
         long? observationAgeMs = WireRead.OptInt(e, "observationAgeMs");
         long pollIntervalMs = WireRead.Int(e, "pollIntervalMs");
+        if (observationAgeMs is { } age && !WireLimits.IsValid(age, WireLimits.MaxObservationAgeMs)
+            || !WireLimits.IsValid(pollIntervalMs, WireLimits.MaxPollIntervalMs))
+        {
+            throw new WireDecodeFailure("duration out of bounds");
+        }
         // An absent draft, authorization or ready check decodes to null, matching how ToJson omits
         // a null value rather than writing one.
         DraftView? draft = WireRead.Optional(e, "draft") is { } draftValue ? DraftView.FromJson(draftValue) : null;
